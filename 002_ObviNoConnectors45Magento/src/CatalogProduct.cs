@@ -207,7 +207,7 @@ namespace ObviNo.Connectors45.Magento
             return Helper.Process<CatalogProduct[]>(response, proxy);
         }
 
-        public static MagentoXmlRpcResponse<CatalogProduct[]> List(string apiUrl, string sessionId, object[] args)
+        public static MagentoXmlRpcResponse<CatalogProduct[]> List(string apiUrl, string sessionId, params object[] args)
         {
             IProduct proxy = (IProduct)XmlRpcProxyGen.Create(typeof(IProduct));
             proxy.Url = apiUrl;
@@ -224,7 +224,7 @@ namespace ObviNo.Connectors45.Magento
         /// Besides the typed product, this collects every struct member from the raw response. That
         /// lets fields with no property here still be read by name.
         /// </summary>
-        public static MagentoXmlRpcResponse<CatalogProduct> Info(string apiUrl, string sessionId, object[] args)
+        public static MagentoXmlRpcResponse<CatalogProduct> Info(string apiUrl, string sessionId, params object[] args)
         {
             IProduct proxy = (IProduct)XmlRpcProxyGen.Create(typeof(IProduct));
             proxy.Url = apiUrl;
@@ -264,7 +264,7 @@ namespace ObviNo.Connectors45.Magento
             return xmlrpcResponse;
         }
 
-        public static MagentoXmlRpcResponse<string> Create(string apiUrl, string sessionId, object[] args)
+        public static MagentoXmlRpcResponse<string> Create(string apiUrl, string sessionId, params object[] args)
         {
             IProduct proxy = (IProduct)XmlRpcProxyGen.Create(typeof(IProduct));
             proxy.Url = apiUrl;
@@ -277,7 +277,7 @@ namespace ObviNo.Connectors45.Magento
             return Helper.Process<string>(response, proxy);
         }
 
-        public static MagentoXmlRpcResponse<bool> Update(string apiUrl, string sessionId, object[] args)
+        public static MagentoXmlRpcResponse<bool> Update(string apiUrl, string sessionId, params object[] args)
         {
             IProduct proxy = (IProduct)XmlRpcProxyGen.Create(typeof(IProduct));
             proxy.Url = apiUrl;
@@ -325,7 +325,7 @@ namespace ObviNo.Connectors45.Magento
             return proxy.Delete(sessionId, _catalog_product_delete, args);
         }
 
-        public static MagentoXmlRpcResponse<string> MassUpdate(string apiUrl, string sessionId, object[] args)
+        public static MagentoXmlRpcResponse<string> MassUpdate(string apiUrl, string sessionId, params object[] args)
         {
             IProduct proxy = (IProduct)XmlRpcProxyGen.Create(typeof(IProduct));
             proxy.Url = apiUrl;
@@ -341,7 +341,7 @@ namespace ObviNo.Connectors45.Magento
             return Helper.Process<string>(response, proxy);
         }
 
-        public static MagentoXmlRpcResponse<ProductAttribute[]> ListOfAdditionalAttributes(string apiUrl, string sessionid, object[] args)
+        public static MagentoXmlRpcResponse<ProductAttribute[]> ListOfAdditionalAttributes(string apiUrl, string sessionid, params object[] args)
         {
             IProduct proxy = (IProduct)XmlRpcProxyGen.Create(typeof(IProduct));
             proxy.Url = apiUrl;
@@ -367,7 +367,7 @@ namespace ObviNo.Connectors45.Magento
             return Helper.Process<ProductAttribute[]>(response, proxy);
         }
 
-        public static MagentoXmlRpcResponse<string[]> GetAllAttributeCodes(string apiUrl, string sessionId, object[] args)
+        public static MagentoXmlRpcResponse<string[]> GetAllAttributeCodes(string apiUrl, string sessionId, params object[] args)
         {
             IProduct proxy = (IProduct)XmlRpcProxyGen.Create(typeof(IProduct));
             proxy.Url = apiUrl;
@@ -380,7 +380,7 @@ namespace ObviNo.Connectors45.Magento
             return Helper.Process<string[]>(response, proxy);
         }
 
-        public static MagentoXmlRpcResponse<object[]> MasterItemDownload(string apiUrl, string sessionId, object[] args)
+        public static MagentoXmlRpcResponse<object[]> MasterItemDownload(string apiUrl, string sessionId, params object[] args)
         {
             IProduct proxy = (IProduct)XmlRpcProxyGen.Create(typeof(IProduct));
             proxy.Url = apiUrl;
@@ -396,7 +396,7 @@ namespace ObviNo.Connectors45.Magento
             return Helper.Process<object[]>(response, proxy);
         }
 
-        public static MagentoXmlRpcResponse<object[]> CategoryItemDownload(string apiUrl, string sessionId, object[] args)
+        public static MagentoXmlRpcResponse<object[]> CategoryItemDownload(string apiUrl, string sessionId, params object[] args)
         {
             IProduct proxy = (IProduct)XmlRpcProxyGen.Create(typeof(IProduct));
             proxy.Url = apiUrl;

@@ -1,4 +1,3 @@
-using ObviNo.Connectors45.Magento.CookComputingXmlRpc;
 using ObviNo.Connectors45.Magento.ExtensionMethods;
 using Realisable.Data.Transform;
 using Realisable.Resources;

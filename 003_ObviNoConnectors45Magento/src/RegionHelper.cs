@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using ObviNo.Connectors45.Magento.Proxy;
 using Realisable.Log;
 
 namespace ObviNo.Connectors45.Magento

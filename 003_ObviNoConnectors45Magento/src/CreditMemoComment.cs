@@ -1,0 +1,17 @@
+using CookComputing.XmlRpc;
+
+namespace ObviNo.Connectors45.Magento
+{
+    /// <summary>
+    /// One comment of a credit memo, as the comments of sales_order_creditmemo.info return it.
+    /// </summary>
+    [XmlRpcMissingMapping(MappingAction.Ignore)]
+    public class CreditMemoComment
+    {
+        public string comment_id { get; set; }
+        public string parent_id { get; set; }
+        public string created_at { get; set; }
+        public string comment { get; set; }
+        public string is_customer_notified { get; set; }
+    }
+}
