@@ -114,7 +114,8 @@ namespace MagentoStandIn
         }
 
         /// <summary>
-        /// A value as text, as PHP would print it: null as null, bools as 1/0, numbers invariant.
+        /// A value as text, as PHP would print it: null as null, bools as 1/0, numbers invariant,
+        /// dates as MySQL writes them.
         /// </summary>
         public static string Str(object value)
         {
@@ -125,6 +126,10 @@ namespace MagentoStandIn
             if (value is bool)
             {
                 return (bool)value ? "1" : "0";
+            }
+            if (value is DateTime)
+            {
+                return ((DateTime)value).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
             }
             if (value is double)
             {
