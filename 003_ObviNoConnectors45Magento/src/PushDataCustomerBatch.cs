@@ -405,11 +405,11 @@ namespace ObviNo.Connectors45.Magento
                                                         TraceWriter.Write("validAddressResponse is not null");
 
                                                         // Write back the customer_id field where appropriate.
-                                                        if (validAddressResponse is string)
+                                                        if (validAddressResponse is string || validAddressResponse is bool)
                                                         {
                                                             var r = validAddressResponse.ToString();
 
-                                                            // An update comes back as "true" here, so it is
+                                                            // An update comes back as boolean true ("True" here), so it is
                                                             // audited as an update. An integer string is the id
                                                             // of a created address and is written back to
                                                             // Customer_Address_Id.

@@ -54,6 +54,10 @@ namespace MagentoStandIn
                 data["set"] = Store.Str(set);
             }
             data["sku"] = Store.Str(sku);
+            if (_store.Find("catalog_product", "sku", Store.Str(sku)) != null)
+            {
+                throw new MagentoFault(102, "The value of attribute \"SKU\" must be unique");
+            }
             return Store.Str(_store.Add("catalog_product", data)["product_id"]);
         }
 
@@ -187,7 +191,7 @@ namespace MagentoStandIn
         /// <summary>
         /// products is the Base64 of the gzipped &lt;Products&gt;&lt;Product&gt;&lt;sku&gt;..&lt;/sku&gt;..&lt;TierPrice&gt;..&lt;/TierPrice&gt;&lt;GroupPrice&gt;..&lt;/GroupPrice&gt;&lt;/Product&gt;&lt;/Products&gt;
         /// the connector writes. The operation is "create" (create or update), "update" (existing
-        /// products only) or "xcreate" (new products only). Answers
+        /// products only) or "xcreate" (new products only); an attribute_set the shop does not hold is an error. Answers
         /// &lt;Records&gt;&lt;Record&gt;&lt;Sku/&gt;&lt;New/&gt;&lt;Id/&gt; or &lt;Warning/&gt; or &lt;Error/&gt;&lt;/Record&gt;&lt;/Records&gt;.
         /// </summary>
         public string MassUpdate(object products, object updateOperation)
@@ -227,6 +231,10 @@ namespace MagentoStandIn
                     else if (product != null && operation == "xcreate")
                     {
                         xml.WriteElementString("Warning", "Product exists; skipped by xcreate.");
+                    }
+                    else if (data.ContainsKey("attribute_set") && _store.Find("catalog_product_attribute_set", "name", Store.Str(data["attribute_set"])) == null)
+                    {
+                        xml.WriteElementString("Error", "Unknown attribute set '" + Store.Str(data["attribute_set"]) + "'.");
                     }
                     else
                     {

@@ -21,23 +21,28 @@ namespace Realisable.Resources
         Delete = 4
     }
 
+    /// <summary>
+    /// Three actions under several names: each import names them its own way (Abort, Cancel,
+    /// StopAll, HaltTransform stop the run; Retry, Resave, StopCurrent, AuditRetry, WriteError,
+    /// Ignore audit the entry again; Continue, Discard, IgnoreCurrent, Skip, Quaranteen drop it).
+    /// </summary>
     public enum eTransformErrorAction
     {
-        Abort,
-        AuditRetry,
-        Cancel,
-        Continue,
-        Discard,
-        HaltTransform,
-        Ignore,
-        IgnoreCurrent,
-        Quaranteen,
-        Resave,
-        Retry,
-        Skip,
-        StopAll,
-        StopCurrent,
-        WriteError
+        Abort = 0,
+        Cancel = Abort,
+        StopAll = Abort,
+        HaltTransform = Abort,
+        Retry = 1,
+        Resave = Retry,
+        StopCurrent = Retry,
+        AuditRetry = Retry,
+        WriteError = Retry,
+        Ignore = Retry,
+        Continue = 2,
+        Discard = Continue,
+        IgnoreCurrent = Continue,
+        Skip = Continue,
+        Quaranteen = Continue
     }
 
     public static class GlobalResources
