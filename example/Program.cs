@@ -25,6 +25,21 @@ namespace MagentoExample
 
         public static int Main(string[] args)
         {
+            try
+            {
+                return Run(args);
+            }
+            finally
+            {
+                // The connector ends its Magento sessions from Client's finalizer: let that run now,
+                // while the shop still answers, rather than at process exit.
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+            }
+        }
+
+        private static int Run(string[] args)
+        {
             if (args.Length < 4 || (args[0] != "meta" && args.Length < 5))
             {
                 Console.WriteLine(Usage);
@@ -63,8 +78,11 @@ namespace MagentoExample
                 transform.Options.SetProperty(pair[0], pair.Length > 1 ? pair[1] : string.Empty);
             }
 
-            // The host knows the records and fields of an import from the metadata.
+            // The host knows the records and fields of an import from the metadata; saving the reader
+            // options validates them, which adds the custom fields of Option4 and Option6.
             PullMetaExtender meta = new PullMetaExtender { ConnectorSettings = system };
+            IList<ReaderOption> readerOptions = meta.GetReaderOptions("en");
+            meta.ValidateSettings(transform, readerOptions, readerOptions.Select(option => transform.Options.GetProperty(option.Id)).ToArray());
             meta.ImportType = args[4];
             List<RecordAttributes> records = meta.MetaDataDocument[args[4]];
 

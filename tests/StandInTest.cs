@@ -91,6 +91,10 @@ namespace ObviNo.Connectors45.Magento.Tests
 
         public void Dispose()
         {
+            // Clients made by a test end their sessions from their finalizer; one that runs after the
+            // stand-in has stopped throws on the finalizer thread and brings the test process down.
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
             Shop.Dispose();
         }
     }

@@ -142,6 +142,7 @@ namespace ObviNo.Connectors45.Magento
                         break;
                 }
             }
+            _updateFlag = new Dictionary<string, bool>();
             UpdateMetaDocument();
         }
 
