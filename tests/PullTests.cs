@@ -17,6 +17,8 @@ namespace ObviNo.Connectors45.Magento.Tests
     /// </summary>
     public class PullTests : StandInTest
     {
+        private static SqlServerStandIn.Server _database;
+
         [Theory]
         [InlineData("test")]
         [InlineData("normal")]
@@ -198,6 +200,47 @@ namespace ObviNo.Connectors45.Magento.Tests
             Assert.Equal("600000002", Ids(Run("pull", importType, "test", "Option5=1", "Option3=600000002"), importType));
             // Several stores: Option3 is not used, the stores' lists are joined in Option5's order.
             Assert.Equal("600000001 600000002", Ids(Run("pull", importType, "test", "Option5=2,1", "Option3=600000002", "Option2=-2"), importType));
+        }
+
+        [Theory]
+        [InlineData("Invoice", "sales_order_invoice")]
+        [InlineData("Shipment", "sales_order_shipment")]
+        [InlineData("CreditMemo", "sales_order_creditmemo")]
+        public void NormalModeDocumentExportStartsWhereTheLastRunStopped(string importType, string resource)
+        {
+            Database();
+            AddDocument(resource, "600000001", "1");
+            AddDocument(resource, "600000002", "2");
+            Assert.Equal("600000001 600000002", Ids(Run("pull", importType, "normal", "Option5=1,2"), importType));
+            AddDocument(resource, "600000003", "2");
+            Assert.Equal("600000003", Ids(Run("pull", importType, "normal", "Option5=1,2"), importType));
+        }
+
+        [Fact]
+        public void NormalModeStopsOnDuplicateLookupRows()
+        {
+            int count;
+            SqlServerStandIn.LookupTable table = Database();
+            table.Execute("INSERT INTO LOOKUP(LOOKUPID, LKUPKEY, FLD01) VALUES ('ECIMAG', 'Magento-INV-1', '1')", out count);
+            table.Execute("INSERT INTO LOOKUP(LOOKUPID, LKUPKEY, FLD01) VALUES ('ECIMAG', 'Magento-INV-1', '5')", out count);
+            AddDocument("sales_order_invoice", "600000001", "1");
+            Exception error = Assert.ThrowsAny<Exception>(() => Run("pull", "Invoice", "normal", "Option5=1"));
+            Assert.Contains("more than 1 records in Lookup Table where LOOKUPID = 'ECIMAG' and LKUPKEY = 'Magento-INV-1'", error.Message);
+        }
+
+        /// <summary>
+        /// The LOOKUP table of the SQL Server stand-in at the address in the tests' App.config, empty
+        /// before each test. The stand-in runs until the tests end, as the client pools its connections.
+        /// </summary>
+        private static SqlServerStandIn.LookupTable Database()
+        {
+            if (_database == null)
+            {
+                _database = new SqlServerStandIn.Server();
+                _database.Start(14331);
+            }
+            _database.Table.Rows.Clear();
+            return _database.Table;
         }
 
         private Hashtable AddOrder(string incrementId, string storeId, string status, params Hashtable[] items)
