@@ -92,7 +92,10 @@ namespace Realisable.Utils
 
         public SqlConnection IntegrationManagerDatabase()
         {
-            return new SqlConnection(ConfigurationManager.AppSettings[CONNECTION_SETTING]);
+            // Read from the program's config file: under Mono, once Client has used System.Web's
+            // HttpUtility, ConfigurationManager.AppSettings answers from the web configuration instead.
+            KeyValueConfigurationElement setting = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None).AppSettings.Settings[CONNECTION_SETTING];
+            return new SqlConnection(setting == null ? null : setting.Value);
         }
 
         public static void ExecuteCommand(string sql)
