@@ -1,5 +1,8 @@
+using System;
 using System.Collections;
 using System.Linq;
+using System.Threading.Tasks;
+using CookComputing.XmlRpc;
 using Realisable.Utils.DTO;
 using Xunit;
 
@@ -96,10 +99,11 @@ namespace ObviNo.Connectors45.Magento.Tests
             Assert.Equal(syncType, Assert.Single(Shop.Store.All("sync_complete"))["update_type"]);
         }
 
-        // A row without an email, an update the shop refuses, and a good row whose unknown group code is dropped.
+        // A row without an email, an update the shop refuses, and a good row whose unknown group code
+        // is dropped and whose address update the shop refuses.
         [Theory]
-        [InlineData("WriteError", true, "Error CustomerBatch,Update CustomerBatch,Error CustomerBatch,Insert CustomerBatch")]
-        [InlineData("Quaranteen", true, "Error CustomerBatch,Error CustomerBatch,Insert CustomerBatch")]
+        [InlineData("WriteError", true, "Error CustomerBatch,Update CustomerBatch,Error CustomerBatch,Insert CustomerBatch,Error CustomerAddressBatch")]
+        [InlineData("Quaranteen", true, "Error CustomerBatch,Error CustomerBatch,Insert CustomerBatch,Error CustomerAddressBatch")]
         [InlineData("HaltTransform", false, "Error CustomerBatch")]
         public void CustomerBatchReportsRejectedRows(string errorAction, bool created, string audit)
         {
@@ -107,13 +111,15 @@ namespace ObviNo.Connectors45.Magento.Tests
             string output = Push("CustomerBatch", Records("CustomerBatch",
                 Record(F("Customer_Id", ""), F("firstname", "Dan"), F("lastname", "Gray")),
                 Record(F("Customer_Id", "99"), F("firstname", "Nobody")),
-                Record(F("Customer_Id", ""), F("firstname", "Kim"), F("lastname", "Lee"), F("email", "kim@example.com"), F("group_id", "Silver, Gold"))), "InsertUpdate", errorAction);
+                Record(F("Customer_Id", ""), F("firstname", "Kim"), F("lastname", "Lee"), F("email", "kim@example.com"), F("group_id", "Silver, Gold"),
+                    Records("CustomerAddressBatch", Record(Address("", "99", "Dayton", true))))), "InsertUpdate", errorAction);
 
             Assert.Contains("Error CustomerBatch: Required fields (firstname, lastname, email) not set.", output);
             Assert.Equal(created, output.Contains("Error CustomerBatch: Customer not exists."));
+            Assert.Equal(created, output.Contains("Error CustomerAddressBatch: Address not exists."));
             Assert.Equal(created ? "5" : null, (string)(FindCustomer("kim@example.com") ?? new Hashtable())["group_id"]);
             Assert.Equal(audit.Split(','), Audit(output));
-            Assert.Equal(audit.EndsWith("Insert CustomerBatch") ? 1 : 0, Shop.Store.All("sync_complete").Count);
+            Assert.Equal(created ? 1 : 0, Shop.Store.All("sync_complete").Count);
         }
 
         [Fact]
@@ -126,7 +132,7 @@ namespace ObviNo.Connectors45.Magento.Tests
                     F("CustomerCredit", "40"), Address("Address_", null, "Columbus"), Records("CustomerAddress", Record(Address("", null, "Dayton")))),
                 Record(F("Customer_Id", "7"), F("LastName", "Stone-Hill"), F("CustomerCredit", "12.5"), Address("Address_", "70", "Toledo"),
                     Records("CustomerSublogin", Record(F("Id"), F("EntityId", "7"), F("Email", "sub@example.com"))),
-                    Records("ObviNoCustomerSublogin", Record(F("Id"), F("CustomerId", "7"), F("Email", "obv@example.com"))))), "InsertUpdate", "Skip");
+                    Records("ObviNoCustomerSublogin", Record(F("Id"), F("CustomerId", "7"), F("Email", "obv@example.com")), Record(F("Id", "0"), F("CustomerId", "7"), F("Email", "obv0@example.com"))))), "InsertUpdate", "Skip");
 
             Hashtable kim = FindCustomer("kim@example.com");
             string kimId = (string)kim["customer_id"];
@@ -135,14 +141,34 @@ namespace ObviNo.Connectors45.Magento.Tests
             Assert.Equal(40.0, Shop.Store.Find("customer_credit", kimId)["value"]);
             Hashtable[] addresses = Shop.Store.All("customer_address").Where(a => (string)a["customer_id"] == kimId).ToArray();
             Assert.Equal(new[] { "Columbus", "Dayton" }, addresses.Select(a => a["city"]));
-            Assert.Equal("47", addresses[0]["region_id"]);
+            Assert.All(addresses, a => Assert.Equal("47", a["region_id"]));
             Assert.Equal(true, addresses[0]["is_default_billing"]);
             Assert.Equal("Stone-Hill", Shop.Store.Find("customer", "7")["lastname"]);
             Assert.Equal(12.5, Shop.Store.Find("customer_credit", "7")["value"]);
             Assert.Equal("Toledo", Shop.Store.Find("customer_address", "70")["city"]);
             Assert.Equal("7", Assert.Single(Shop.Store.All("sublogin"))["entity_id"]);
-            Assert.Equal("obv@example.com", Assert.Single(Shop.Store.All("obvino_sublogin"))["email"]);
-            Assert.Equal(new[] { "Insert Customer", "Insert CustomerAddress", "Update Customer", "Insert CustomerSublogin", "Insert ObviNoCustomerSublogin" }, Audit(output));
+            Assert.Equal(new[] { "obv@example.com", "obv0@example.com" }, Shop.Store.All("obvino_sublogin").Select(s => s["email"]));
+            Assert.Equal(new[] { "Insert Customer", "Insert CustomerAddress", "Update Customer", "Insert CustomerSublogin", "Insert ObviNoCustomerSublogin", "Insert ObviNoCustomerSublogin" }, Audit(output));
+        }
+
+        // The shop goes away before a batch is sent: each multicall reports it instead of resending
+        // its chunk for ever, and the session the client still holds does not break its finalizer.
+        [Fact]
+        public void MultiCallFailureReachesTheCaller()
+        {
+            Client client = new Client(Shop.Url, User, Key);
+            Shop.Stop();
+            Func<object>[] sends =
+            {
+                () => client.CustomerMultiCall(new[] { new CustomerCall("", client.CreateCustomerMultiCall(new XmlRpcStruct()), 0) }, 100),
+                () => client.CustomerAddressMultiCall(new[] { new CustomerAddressCall("", client.CreateCustomerAddressMultiCall(new XmlRpcStruct()), 0, 0) }, 100)
+            };
+            foreach (Func<object> send in sends)
+            {
+                Task<Exception> sent = Task.Run(() => Xunit.Record.Exception(send));
+                Assert.True(sent.Wait(TimeSpan.FromSeconds(30)), "The chunk is resent for ever.");
+                Assert.NotNull(sent.Result);
+            }
         }
 
         [Theory]
@@ -196,7 +222,10 @@ namespace ObviNo.Connectors45.Magento.Tests
         [Fact]
         public void PushMetaExtenderDescribesFieldsAndHasBitmap()
         {
-            PushMetaExtender meta = new PushMetaExtender { ConnectorSettings = new SystemConnectorDTO("Magento") { ConnectionString = Shop.Url, UserId = User, Password = Key } };
+            // A refused login keeps no settings, so the corrected ones fetch the metadata.
+            PushMetaExtender meta = new PushMetaExtender();
+            Assert.ThrowsAny<Exception>(() => meta.ConnectorSettings = new SystemConnectorDTO("Magento") { ConnectionString = Shop.Url, UserId = User, Password = "wrong" });
+            meta.ConnectorSettings = new SystemConnectorDTO("Magento") { ConnectionString = Shop.Url, UserId = User, Password = Key };
             meta.ImportType = "2";
 
             Assert.Equal("First Name", meta.MetaDataDocument["2"][0].Fields.Single(field => field.Id == "FirstName").Description);

@@ -139,21 +139,25 @@ namespace ObviNo.Connectors45.Magento.Tests
             Assert.Contains("No SKU field mapped.", output);
         }
 
-        // A tier price without Website: Continue drops only that row, Abort drops the product.
+        // A tier price without Website: Continue drops only that row, Retry drops the product and
+        // goes on with the next one, Abort stops.
         [Theory]
-        [InlineData("Continue", "Error,Insert", true)]
+        [InlineData("Continue", "Error,Insert,Insert", true)]
+        [InlineData("Retry", "Error,Error,Update,Insert", false)]
         [InlineData("Abort", "Error,Error", false)]
         public void ItemTierPriceWithoutWebsite(string errorAction, string audit, bool created)
         {
             AddShopData();
             string output = Push("Item", Records("Item", Record(F("SKU", "NEW-1"), F("Name", "Fresh"), Records("ItemTierPrice",
                 Record(F("Customer_Group_Id", "all"), F("Qty", "2"), F("Price", "1.00")),
-                Record(F("Customer_Group_Id", "all"), F("Website", "all"), F("Qty", "5"), F("Price", "0.90"))))),
+                Record(F("Customer_Group_Id", "all"), F("Website", "all"), F("Qty", "5"), F("Price", "0.90")))),
+                Record(F("SKU", "NEW-2"), F("Name", "Next"))),
                 "InsertUpdate", errorAction);
 
             Assert.Equal(audit, Audit(output));
             Assert.Contains("Website must be set on Tier Price", output);
             Assert.Equal(created, Product("NEW-1") != null);
+            Assert.Equal(errorAction != "Abort", Product("NEW-2") != null);
             if (created)
             {
                 Assert.Equal(new[] { "5/0.90" }, Prices(Product("NEW-1"), "tier_price", "qty", "price"));

@@ -19,6 +19,13 @@ namespace ObviNo.Connectors45.Magento.Tests
     {
         private static SqlServerStandIn.Server _database;
 
+        // The shop's store views: an export without Option5 downloads from each of them.
+        public PullTests()
+        {
+            Add("store", "store_id", "1");
+            Add("store", "store_id", "2");
+        }
+
         [Theory]
         [InlineData("test")]
         [InlineData("normal")]
@@ -38,6 +45,7 @@ namespace ObviNo.Connectors45.Magento.Tests
         [InlineData("normal")]
         public void OrderExportWithDetailsOptionsPaymentAndTransactions(string mode)
         {
+            Add("catalog_product", "sku", "DESK-1");
             Add("catalog_product_custom_option", "option_id", "5", "title", "Colour", "type", "drop_down",
                 "additional_fields", new ArrayList { Entity("title", "Blue", "sku", "BLUE"), Entity("title", "Red", "sku", "RED", "price", "2.0000") });
             Hashtable order = AddOrder("500000001", "1", "pending", Entity("item_id", "11", "sku", "DESK-1", "qty_ordered", "2.0000", "gift_wrap", "yes",
@@ -136,7 +144,12 @@ namespace ObviNo.Connectors45.Magento.Tests
             Assert.Contains("\n  OrderPaymentTransaction: ", output);
             Assert.Contains("\nOption5: Comma-Separated Store_ID List", output);
 
-            PullMetaExtender meta = new PullMetaExtender { ConnectorSettings = System() };
+            // A refused login keeps no settings, so the corrected ones fetch the metadata.
+            PullMetaExtender meta = new PullMetaExtender();
+            SystemConnectorDTO refused = System();
+            refused.Password = "wrong";
+            Assert.ThrowsAny<Exception>(() => meta.ConnectorSettings = refused);
+            meta.ConnectorSettings = System();
             meta.ImportType = "Order";
             Assert.Equal("increment_id", Field(meta, "Order", "Order", "increment_id").Description);
             meta.ValidateSettings(new TransformDefinition(), meta.GetReaderOptions("en"), new[] { "", "", "", "delivery_note", " gift_wrap , ,", "" });
@@ -157,6 +170,21 @@ namespace ObviNo.Connectors45.Magento.Tests
             Assert.Contains("Access denied", error.ToString());
         }
 
+        [Fact]
+        public void MissingChildRecordsReadAsNone()
+        {
+            Add("customer", "customer_id", "7", "email", "kim@example.com", "store_id", "1");
+            TransformDefinition transform = new TransformDefinition();
+            transform.Options.SetProperty(GlobalResources.SYS_CONNECT_TRAN_TYPE_OPT, "Customer");
+            using (PullDataInterop reader = new PullDataInterop())
+            {
+                reader.Initialise(transform, true, System());
+                Assert.True(reader.MoveNext());
+                Assert.False(reader.MoveChild("CustomerGroup"));
+                Assert.False(reader.MoveNext());
+            }
+        }
+
         [Theory]
         [InlineData(true, typeof(NotImplementedException))]
         [InlineData(false, typeof(XmlException))]
@@ -172,8 +200,9 @@ namespace ObviNo.Connectors45.Magento.Tests
         [InlineData("Option1=processing,complete", "500000002 500000003")]
         [InlineData("Option1=pending Option2=1", "500000001")]
         [InlineData("Option1=pending Option2=-1", "500000004")]
-        [InlineData("Option1=pending,processing,complete Option3=500000002", "500000002 500000003 500000004")]
-        [InlineData("Option2=1 Option3=500000003", "500000003")]
+        [InlineData("Option1=pending,processing,complete Option5=1 Option3=500000002", "500000002")]
+        [InlineData("Option2=1 Option5=2 Option3=500000003", "500000003")]
+        [InlineData("Option3=500000003", "500000001 500000004")]
         [InlineData("Option1=pending Option5=2", "500000004")]
         [InlineData("Option1=pending Option5=1,2 Option3=500000004", "500000001 500000004")]
         public void OrderOptionsFilter(string options, string expected)

@@ -50,17 +50,35 @@ namespace ObviNo.Connectors45.Magento.Tests
             Assert.Contains("Insert Shipment", output);
         }
 
-        [Fact]
-        public void ExistingShipmentGetsTrackAndCommentInsteadOfASecondShipment()
+        // Insert alone leaves an existing shipment as it is.
+        [Theory]
+        [InlineData("InsertUpdate", new[] { "JD015" }, new[] { "Late." })]
+        [InlineData("Insert", new string[0], new string[0])]
+        public void ExistingShipmentGetsTrackAndCommentInsteadOfASecondShipment(string operation, string[] tracks, string[] comments)
         {
             AddOrder();
             Add("sales_order_shipment", "increment_id", "300000009", "order_increment_id", Order, "items", new ArrayList(), "tracks", new ArrayList(), "comments", new ArrayList());
             string output = Push("Shipment", Recs("Shipment", Rec("ShipmentNumber", "300000009", "MagentoOrderID", Order, "Carrier", "dhl", "TrackingNumber", "JD015", "Comment", "Late.",
-                Recs("ShipmentDetail", Rec("item_id", "7", "quantity", "1")))), "InsertUpdate", "Discard");
+                Recs("ShipmentDetail", Rec("item_id", "7", "quantity", "1")))), operation, "Discard");
             Hashtable shipment = Assert.Single(Shop.Store.All("sales_order_shipment"));
-            Assert.Equal("JD015", Assert.Single(Lines(shipment, "tracks"))["number"]);
-            Assert.Equal("Late.", Assert.Single(Lines(shipment, "comments"))["comment"]);
+            Assert.Equal(tracks, Lines(shipment, "tracks").Select(track => track["number"]));
+            Assert.Equal(comments, Lines(shipment, "comments").Select(comment => comment["comment"]));
             Assert.DoesNotContain("Insert", output);
+        }
+
+        // The same order line twice fails the first document; the next record is still read as a document.
+        [Theory]
+        [InlineData("Invoice", "Retry")]
+        [InlineData("Shipment", "Discard")]
+        public void FailedDetailRowLeavesTheNextRecordToBeRead(string type, string errorAction)
+        {
+            AddOrder();
+            string detail = type + "Detail";
+            string output = Push(type, Recs(type,
+                Rec("MagentoOrderID", Order, Recs(detail, Rec("item_id", "7", "quantity", "1"), Rec("item_id", "7", "quantity", "1"))),
+                Rec("MagentoOrderID", Order, Recs(detail, Rec("item_id", "8", "quantity", "1")))), "InsertUpdate", errorAction);
+            Assert.Contains("Error " + detail, output);
+            Assert.Equal("8", Assert.Single(Lines(Document(type == "Invoice" ? "sales_order_invoice" : "sales_order_shipment"), "items"))["order_item_id"]);
         }
 
         [Fact]
@@ -163,6 +181,7 @@ namespace ObviNo.Connectors45.Magento.Tests
             AddOrder();
             string output = Push(type, Recs(type, Record(type, null, "8")), "InsertUpdate", type == "CreditMemo" ? "IgnoreCurrent" : "Discard");
             Assert.False(Made(type));
+            Assert.DoesNotContain("Insert", output);
             Assert.Equal(error != null, output.Contains("Error"));
             Assert.Contains(error ?? "Process " + type, output);
         }

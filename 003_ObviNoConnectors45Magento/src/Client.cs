@@ -163,7 +163,7 @@ namespace ObviNo.Connectors45.Magento
                 if (_regionHelper == null)
                 {
                     // The helper is created with the session id current at first access and is
-                    // then reused.
+                    // then reused until the next login.
                     _regionHelper = new RegionHelper(_url, _sessionId);
                 }
                 return _regionHelper;
@@ -249,6 +249,7 @@ namespace ObviNo.Connectors45.Magento
             // The returned session id is sent with every later call. _isConnected is set only
             // after login succeeds, so a failed login leaves the client not connected.
             _sessionId = Helper.HandleResponse<string>(apiResponse, id);
+            _regionHelper = null;
 
             _isConnected = true;
             TraceWriter.Write("Connection successful.");
@@ -381,17 +382,13 @@ namespace ObviNo.Connectors45.Magento
             orderDeleted.Add("eq", order_id);
             filter.Add("order_id", orderDeleted);
 
-            // Any failure, or an empty result, returns null.
-            try
+            // An empty result returns null; a failed call throws.
+            var apiReponse = SalesOrder.List(_url, _sessionId, filter);
+            var orderList = Helper.HandleResponse<SalesOrder[]>(apiReponse, id);
+            if (orderList.Length > 0)
             {
-                var apiReponse = SalesOrder.List(_url, _sessionId, filter);
-                var orderList = Helper.HandleResponse<SalesOrder[]>(apiReponse, id);
-                if (orderList.Length > 0)
-                {
-                    return orderList[0].increment_id;
-                }
+                return orderList[0].increment_id;
             }
-            catch { }
             return null;
         }
 
@@ -756,9 +753,9 @@ namespace ObviNo.Connectors45.Magento
         public CatalogProduct EnsureProduct(CatalogProduct orderProduct)
         {
             TraceWriter.Write("EnsureProduct()");
-            CatalogProduct ret = new CatalogProduct();
-            // A non-numeric product id skips the id lookup. ret then stays a new empty product,
-            // not null, so the SKU lookup below does not run.
+            CatalogProduct ret = null;
+            // A missing or non-numeric product id skips the id lookup, so the SKU lookup below
+            // runs.
             if (orderProduct.product_id != null)
             {
                 int productId;
@@ -1817,8 +1814,7 @@ namespace ObviNo.Connectors45.Magento
                 catch (Exception e)
                 {
                     // Only an XmlRpcServerException with exactly this message shrinks the chunk.
-                    // Any other exception is caught without changing state, so the next pass
-                    // resends the same chunk at the same size.
+                    // Any other exception goes on to the caller.
                     if (e is XmlRpcServerException && ((XmlRpcServerException)e).Message == "Request Entity Too Large")
                     {
                         TraceWriter.Write("Request Entity Too Large - decreasing chunk size...");
@@ -1839,6 +1835,10 @@ namespace ObviNo.Connectors45.Magento
                             // 0 would never remove anything, so the method gives up instead.
                             throw new Exception("Chunk size == 0");
                         }
+                    }
+                    else
+                    {
+                        throw;
                     }
                 }
             }
@@ -1979,6 +1979,10 @@ namespace ObviNo.Connectors45.Magento
                             {
                                 throw new Exception("Chunk size == 0");
                             }
+                        }
+                        else
+                        {
+                            throw;
                         }
                     }
                 }
@@ -3088,7 +3092,7 @@ namespace ObviNo.Connectors45.Magento
             xmlDoc.AppendChild(rootElementRecords);
 
             CatalogProduct[] catalogProductList = this.AllProducts;
-            List<string> productAttributes = this.ProductAttributeCodes;
+            List<string> productAttributes = new List<string>(this.ProductAttributeCodes);
             List<string> catalogProductInfoProperties = Helper.GetProperties<CatalogProduct>();
             // The attribute codes and the reflected CatalogProduct properties are merged.
             // Duplicates and price collections are removed before writing.
@@ -3293,8 +3297,8 @@ namespace ObviNo.Connectors45.Magento
                         }
                     }
                     // When the memo's extra header fields carry no order_increment_id, it is
-                    // looked up from order_id. A failed lookup returns null, and that value is
-                    // still written to the field below.
+                    // looked up from order_id. An order that is not found gives null, and that
+                    // value is still written to the field below.
                     if (incrementIdFromXML == null || incrementIdFromXML == string.Empty)
                     {
                         incrementIdFromXML = GetIncrementIdFromOrderId(creditMemoInfo.order_id);
@@ -3991,7 +3995,7 @@ namespace ObviNo.Connectors45.Magento
                                                                         ProductCustomOptionInfoEntity productCustomOptionInfo = this.GetProductCustomOptionInfo(iOptions["option_id"].ToString());
                                                                         if (productCustomOptionInfo != null)
                                                                         {
-                                                                            if (productCustomOptionInfo.additional_fields != null)
+                                                                            if (productCustomOptionInfo.additional_fields != null && productCustomOptionInfo.additional_fields.Length > 0)
                                                                             {
                                                                                 if (productCustomOptionInfo.additional_fields[0] != null)
                                                                                 {
@@ -4225,7 +4229,7 @@ namespace ObviNo.Connectors45.Magento
                         shipmentRecordElement.AppendChild(NewFieldValueElement(xmlDoc, shipmentProperty, Helper.GetValue(shipment, shipmentProperty)));
                 }
                 // order_increment_id is excluded from the property loop above and written once
-                // here, resolved from order_id. It becomes null when the lookup fails.
+                // here, resolved from order_id. It becomes null when the order is not found.
                 shipmentRecordElement.AppendChild(NewFieldValueElement(xmlDoc, "order_increment_id", this.GetIncrementIdFromOrderId(shipment.order_id)));
                 if (shipment.items != null)
                 {
@@ -4506,8 +4510,15 @@ namespace ObviNo.Connectors45.Magento
                 {
                 }
                 // Also runs from the finalizer, so the EndSession call may be sent on the
-                // finalizer thread when Dispose was never called.
-                DisconnectFromMagento();
+                // finalizer thread when Dispose was never called. A failed EndSession is dropped:
+                // thrown there, it would end the process.
+                try
+                {
+                    DisconnectFromMagento();
+                }
+                catch
+                {
+                }
                 disposedValue = true;
             }
         }

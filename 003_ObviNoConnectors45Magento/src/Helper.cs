@@ -115,8 +115,7 @@ namespace ObviNo.Connectors45.Magento
                 dict.Add(XmlRpcMemberName, propertyName);
             }
 
-            dict.OrderBy(k => k.Key);
-            return dict;
+            return dict.OrderBy(k => k.Key).ToDictionary(k => k.Key, k => k.Value);
         }
 
         public static List<string> GetProperties<T>()
@@ -396,7 +395,7 @@ namespace ObviNo.Connectors45.Magento
                                 }
                             }
 
-                            dictionary.Add(UppercaseFirst(nameNode.InnerText), "");
+                            dictionary.Add(uppercase ? UppercaseFirst(nameNode.InnerText) : nameNode.InnerText, "");
                         }
                     }
                 }

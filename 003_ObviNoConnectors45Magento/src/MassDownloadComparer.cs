@@ -14,7 +14,7 @@ namespace ObviNo.Connectors45.Magento
 
                 if (firstTable != null && secondTable != null)
                 {
-                    if (firstTable.ContainsKey("sku") && secondTable.ContainsKey("sku"))
+                    if (firstTable["sku"] != null && secondTable["sku"] != null)
                     {
                         var firstSku = firstTable["sku"].ToString();
                         var secondSku = secondTable["sku"].ToString();

@@ -135,8 +135,9 @@ namespace ObviNo.Connectors45.Magento
             ReaderPositionState state = _readerState.Peek();
 
             // The position starts at -1, so the first call selects index 0. With 3 records, three
-            // calls return true (positions 0, 1, 2) and the fourth returns false.
-            if (state.CurrentNodes.Count > state.CurrentPosition + 1)
+            // calls return true (positions 0, 1, 2) and the fourth returns false. The empty state
+            // of a missing child or root has no node list and returns false.
+            if (state.CurrentNodes != null && state.CurrentNodes.Count > state.CurrentPosition + 1)
             {
                 state.CurrentPosition++;
 
@@ -668,9 +669,12 @@ namespace ObviNo.Connectors45.Magento
         private List<string> GetRequestedStoreIds()
         {
             List<string> retList3 = new List<string>();
-            // Split without options keeps empty entries. For example, "1, 2" becomes ["1", "2"],
-            // and an empty option becomes [""].
-            retList3 = _readerOption5.Split(',').Select(o => o.Trim()).ToList();
+            // Split without options keeps empty entries. For example, "1, 2" becomes ["1", "2"].
+            // An empty option leaves the list empty, so every store is requested below.
+            if (_readerOption5 != "")
+            {
+                retList3 = _readerOption5.Split(',').Select(o => o.Trim()).ToList();
+            }
             if (retList3.Count == 0)
             {
                 retList3.Add("0");

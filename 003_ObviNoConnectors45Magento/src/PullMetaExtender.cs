@@ -37,7 +37,16 @@ namespace ObviNo.Connectors45.Magento
                     // Flags must be cleared with each new document, because a stale key such as
                     // "Orders-Header" would stop the fresh fields from getting descriptions.
                     _updateFlag = new Dictionary<string, bool>();
-                    UpdateMetaDocument();
+                    try
+                    {
+                        UpdateMetaDocument();
+                    }
+                    catch
+                    {
+                        // Without settings, setting the same system again fetches again.
+                        _connectorSettings = null;
+                        throw;
+                    }
                 }
             }
         }
@@ -151,8 +160,15 @@ namespace ObviNo.Connectors45.Magento
             // Each fetch opens its own client and disconnects it as soon as the XML string is
             // returned.
             OpenConnection(_connectorSettings);
-            string xmlString = _client.XmlDocumentPullMetaData(_customHeaderFields, _customDetailFields);
-            CloseConnection();
+            string xmlString;
+            try
+            {
+                xmlString = _client.XmlDocumentPullMetaData(_customHeaderFields, _customDetailFields);
+            }
+            finally
+            {
+                CloseConnection();
+            }
             XmlDocument tempXmlDoc = new XmlDocument();
             // With no resolver, the returned XML cannot pull in DTDs or external entities while
             // loading.

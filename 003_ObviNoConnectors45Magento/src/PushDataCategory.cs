@@ -155,6 +155,7 @@ namespace ObviNo.Connectors45.Magento
         {
             if (disposing)
             {
+                DisposeObj(_client);
             }
         }
 

@@ -45,7 +45,7 @@ namespace ObviNo.Connectors45.Magento {
 						// Only the first record's type is checked. The import is rejected outright
 						// if it does not start with a CreditMemo header.
 						if (transaction.TransactionId != "CreditMemo") {
-							throw new Exception("Invalid Data Structure. The Credit Memo Import does not contain a [" + transaction.TransactionId + "] record.");
+							throw new Exception("Invalid Data Structure. The Credit Memo Import does not contain a [CreditMemo] record.");
 						}
 					}
 					_wrapper.AuditController.OnProcess(_transformId, transaction);
@@ -64,8 +64,7 @@ namespace ObviNo.Connectors45.Magento {
 			qtys = new CookComputing.XmlRpc.XmlRpcStruct();
 			salesOrderCreditmemoData = new CookComputing.XmlRpc.XmlRpcStruct();
 			try {
-				// Without a mapped Order_Id the shop is never called. An error is audited and the
-				// memo is still reported as inserted below.
+				// Without a mapped Order_Id the shop is never called and an error is audited.
 				if (transaction.HasField("Order_Id") && transaction.IsFieldSet("Order_Id")) {
 					string strOrderId = GetFieldValuesOrEmptyString("Order_Id", transaction);
 					string strComment = GetFieldValuesOrEmptyString("Comment", transaction);
@@ -112,12 +111,12 @@ namespace ObviNo.Connectors45.Magento {
 					if (transaction.HasField("CreditMemo_Id")) {
 						transaction.SetFieldValue("CreditMemo_Id", strCreditMemoId, true);
 					}
+					_wrapper.AuditController.OnInsert(_transformId, transaction);
 				}
 				else {
 					errorEntry.ErrorReason = "No Magento Order_Id value mapped.";
 					_auditController.OnError(_transformId, new List<ErrorEntry> { errorEntry }, transaction);
 				}
-				_wrapper.AuditController.OnInsert(_transformId, transaction);
 			}
 			catch (Exception e) {
 				switch (_errAction) {

@@ -245,6 +245,10 @@ namespace ObviNo.Connectors45.Magento
                                         {
                                             TraceWriter.Write("Customer Address updated.");
                                         }
+                                        else
+                                        {
+                                            throw new Exception("Unable to update Customer Address.");
+                                        }
                                     }
                                 }
                                 else // Not set, therefore need to add and set it.
@@ -576,6 +580,7 @@ namespace ObviNo.Connectors45.Magento
                         {
                             TraceWriter.Write("Address has required fields set.");
 
+                            customerAddress = _client.SetCustomerAddressRegionId(customerAddress);
                             customer_address_id = _client.AddCustomerAddress(customerAddress);
                             if (customer_address_id != string.Empty)
                             {
@@ -708,9 +713,9 @@ namespace ObviNo.Connectors45.Magento
                     ObviNoSublogin obviNoSublogin = ParseObviNoSubloginFromTransaction(transaction);
                     string obviNoSubloginId = string.Empty;
 
-                    // Unlike the default sublogin, a set Id of "0" here leads to neither an update
-                    // nor a create. The Id is then overwritten with an empty string below.
-                    if (transaction.IsFieldSet(OBVINO_CUSTOMER_SUBLOGIN_ID_FIELD))
+                    // As with the default sublogin, an Id of "0" counts as unset, so the sublogin
+                    // is created rather than updated.
+                    if (transaction.IsFieldSet(OBVINO_CUSTOMER_SUBLOGIN_ID_FIELD) && transaction.GetValue(OBVINO_CUSTOMER_SUBLOGIN_ID_FIELD).ToString() != "0")
                     {
                         string value = transaction.GetValue(OBVINO_CUSTOMER_SUBLOGIN_ID_FIELD).ToString();
 

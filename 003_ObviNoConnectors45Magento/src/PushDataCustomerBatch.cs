@@ -294,7 +294,7 @@ namespace ObviNo.Connectors45.Magento
                                             if (r.ContainsKey("isFault"))
                                             {
                                                 bool isFault;
-                                                if (Boolean.TryParse(r["isFault"].ToString(), out isFault))
+                                                if (Boolean.TryParse(r["isFault"].ToString(), out isFault) && isFault)
                                                 {
                                                     if (r.ContainsKey("faultMessage"))
                                                     {
@@ -453,9 +453,21 @@ namespace ObviNo.Connectors45.Magento
                                                         }
                                                     }
                                                 }
-                                                catch
+                                                catch (Exception ex)
                                                 {
-                                                    
+                                                    _wrapper.LogError(transaction, ex.Message);
+                                                    TraceWriter.Write(ex.Message);
+
+                                                    switch (_errAction)
+                                                    {
+                                                        case eTransformErrorAction.HaltTransform:
+                                                            throw;
+                                                        case eTransformErrorAction.WriteError:
+                                                        case eTransformErrorAction.Quaranteen:
+                                                            break;
+                                                        default:
+                                                            throw new IndexOutOfRangeException(string.Format("Unexpected ErrorAction found: [{0}]", _errAction));
+                                                    }
                                                 }
                                             }
                                             else

@@ -107,7 +107,7 @@ namespace ObviNo.Connectors45.Magento
                 // is made.
                 addresCreated = magentoOrderId != "";
 
-                if(requiresSave && allowUpdate) exists = _client.DoesInvoiceExist(invoiceNumber);
+                if(requiresSave) exists = _client.DoesInvoiceExist(invoiceNumber);
                 // Details are read before the create call because it sends the item ids they
                 // collect.
                 if (_iterator.HasChild("InvoiceDetail"))
@@ -162,6 +162,11 @@ namespace ObviNo.Connectors45.Magento
                         _wrapper.LogError(transaction, ex, "Error whilst processing Invoice record. The entry will be discarded.");
                         break;
                 }
+            }
+            finally
+            {
+                // If we are not on the master invoice record move back up
+                if (_iterator.Item().TransactionId != "Invoice") _iterator.MoveParent();
             }
         }
 

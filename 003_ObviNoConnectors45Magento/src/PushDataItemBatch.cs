@@ -73,7 +73,7 @@ namespace ObviNo.Connectors45.Magento
                     _productFields = CacheTransactionFields(item);
                     if (item.TransactionId != "ItemBatch")
                     {
-                        throw new Exception("Invalid Data Structure. The Item Import does not contain a [" + item.TransactionId + "] record.");
+                        throw new Exception("Invalid Data Structure. The Item Import does not contain a [ItemBatch] record.");
                     }
                 }
                 // Some fields doesn't appear in the ItemBatch record. To get around this, we use the fields that appeared 
@@ -215,7 +215,9 @@ namespace ObviNo.Connectors45.Magento
                                             // An error reported for the SKU goes to the catch
                                             // below, so it follows the same Cancel/Discard
                                             // handling as a missing response.
-                                            throw new Exception(recordList[i].error + " - " + recordList[i].sku);
+                                            string error = recordList[i].error + " - " + recordList[i].sku;
+                                            recordList.RemoveAt(i);
+                                            throw new Exception(error);
                                         }
                                         else if (!String.IsNullOrEmpty(recordList[i].warning))
                                         {
@@ -363,7 +365,6 @@ namespace ObviNo.Connectors45.Magento
                                 _productTierPriceFields = CacheTransactionFields(_iterator.Item());
                             }
                             pos++;
-                            _wrapper.AuditController.OnProcess(_transformId, _iterator.Item());
                             CreateDetailEntryTierPrices(_iterator.Item());
                         }
                         _iterator.MoveParent();
@@ -379,7 +380,6 @@ namespace ObviNo.Connectors45.Magento
                                 _productGroupPriceFields = CacheTransactionFields(_iterator.Item());
                             }
                             pos++;
-                            _wrapper.AuditController.OnProcess(_transformId, _iterator.Item());
                             CreateDetailEntryGroupPrices(_iterator.Item());
                         }
                         _iterator.MoveParent();
@@ -459,12 +459,15 @@ namespace ObviNo.Connectors45.Magento
                         break;
                 }
             }
+            finally
+            {
+                // If we are not on the master product record move back up
+                if (_iterator.Item().TransactionId != "ItemBatch") _iterator.MoveParent();
+            }
         }
 
         private void CreateDetailEntryTierPrices(Transaction transaction)
         {
-            // OnProcess is also called by the caller just before this, so each tier price child is
-            // reported twice.
             this._wrapper.AuditController.OnProcess(_transformId, transaction);
             try
             {

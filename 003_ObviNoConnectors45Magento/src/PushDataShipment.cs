@@ -53,9 +53,7 @@ namespace ObviNo.Connectors45.Magento
                     {
                         if (item.TransactionId != "Shipment")
                         {
-                            // The format string has only one placeholder, so the second argument
-                            // is never shown.
-                            throw new Exception(String.Format("Invalid Data Structure. The Shipment Import does not contain a [{0}] record.", item.TransactionId, "Shipment"));
+                            throw new Exception(String.Format("Invalid Data Structure. The Shipment Import does not contain a [{1}] record.", item.TransactionId, "Shipment"));
                         }
                     }
                     this._wrapper.AuditController.OnProcess(_transformId, item);
@@ -72,12 +70,10 @@ namespace ObviNo.Connectors45.Magento
 	    {
 		    if (disposing)
 		    {
+			    _client.Dispose();
 		    }
 	    }
 
-	    /// <summary>
-	    /// The client is not disposed here.
-	    /// </summary>
 	    public void Dispose()
 	    {
 		    Dispose(true);
@@ -125,10 +121,8 @@ namespace ObviNo.Connectors45.Magento
                 orderIDSet = orderIncrementId != "";
 
                 //See if the increment id already exist.
-                if (shipmentNumberSet && updateExisting)
+                if (shipmentNumberSet)
                 {
-                    // The existence check is made only in update mode, so with insert alone a
-                    // known shipment number can still lead to a second shipment.
                     shipmentExists = this._client.DoesShipmentExist(shipmentIncrementId);
                 }
 
@@ -175,7 +169,7 @@ namespace ObviNo.Connectors45.Magento
                     }
 
                     //Create all the tracking number entries
-                    if (trackingNumber != "" && carrier != "")
+                    if (trackingNumber != "" && carrier != "" && (updateExisting || insertedNew))
                     {
                         this._client.AddShipmentTrackingNumber(shipmentIncrementId, carrier, trackingTitle, trackingNumber, description);
                         orderUpdated = true;
@@ -212,6 +206,11 @@ namespace ObviNo.Connectors45.Magento
                         this._wrapper.LogError(transaction, ex, "Error whilst processing Shipment record. The entry will be discarded.");
                         break;
                 }
+            }
+            finally
+            {
+                // If we are not on the master shipment record move back up
+                if (_iterator.Item().TransactionId != "Shipment") _iterator.MoveParent();
             }
         }
 

@@ -40,20 +40,26 @@ namespace ObviNo.Connectors45.Magento
             set
             {
                 // Metadata is fetched again only the first time, or when the system id changes.
-                // Setting null the first time throws when the system id is read.
+                // Setting null the first time throws when the system id is read. The settings are
+                // kept only once their metadata is loaded, so a failed fetch is tried again.
                 if (this._connectorSettings == null || this._connectorSettings.SystemId != value.SystemId)
                 {
-                    this._connectorSettings = value;
-                    OpenConnection(this._connectorSettings);
+                    OpenConnection(value);
 
                     String metaData;
-                    metaData = this._client.XmlDocumentPushMetaData();
-
-                    CloseConnection();
+                    try
+                    {
+                        metaData = this._client.XmlDocumentPushMetaData();
+                    }
+                    finally
+                    {
+                        CloseConnection();
+                    }
 
                     System.Xml.XmlDocument xDoc = new System.Xml.XmlDocument();
                     xDoc.LoadXml(metaData);
                     this._metaDocument = new MetaDataDocument(xDoc);
+                    this._connectorSettings = value;
                 }
             }
         }
