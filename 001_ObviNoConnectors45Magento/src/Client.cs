@@ -264,20 +264,14 @@ namespace ObviNo.Connectors45.Magento
             var xmlrpcstruct = new XmlRpcStruct();
             var filtersStruct = new XmlRpcStruct();
 
-            // A lookup failure or no match returns null rather than throwing.
+            // No match returns null; a failed lookup throws.
             filtersStruct.Add("eq", order_id);
             xmlrpcstruct.Add("order_id", filtersStruct);
 
-            try
+            var orders = Helper.HandleResponse(SalesOrder.List(_url, _sessionId, xmlrpcstruct), context);
+            if (orders.Length > 0)
             {
-                var orders = Helper.HandleResponse(SalesOrder.List(_url, _sessionId, xmlrpcstruct), context);
-                if (orders.Length > 0)
-                {
-                    return orders[0].increment_id;
-                }
-            }
-            catch
-            {
+                return orders[0].increment_id;
             }
 
             return null;
@@ -543,9 +537,9 @@ namespace ObviNo.Connectors45.Magento
         public CatalogProduct EnsureProduct(CatalogProduct orderProduct)
         {
             TraceWriter.Write("EnsureProduct()");
-            var product = new CatalogProduct();
-            // The product id is tried first and the SKU only when that yields null. A non-numeric
-            // id falls through with an empty product, which is not null, so the SKU is not tried.
+            CatalogProduct product = null;
+            // The product id is tried first and the SKU only when that yields null. A missing or
+            // non-numeric id leaves product null, so the SKU is tried.
             if (orderProduct.product_id != null)
             {
                 int intProductId;
@@ -1372,6 +1366,14 @@ namespace ObviNo.Connectors45.Magento
                                 throw new Exception("Chunk size == 0");
                             }
                         }
+                        else
+                        {
+                            throw;
+                        }
+                    }
+                    else
+                    {
+                        throw;
                     }
                 }
             }
@@ -1502,6 +1504,14 @@ namespace ObviNo.Connectors45.Magento
                                 throw new Exception("Chunk size == 0");
                             }
                         }
+                        else
+                        {
+                            throw;
+                        }
+                    }
+                    else
+                    {
+                        throw;
                     }
                 }
             }
@@ -3246,8 +3256,8 @@ namespace ObviNo.Connectors45.Magento
                     }
                 }
 
-                // The order number is resolved through a separate Order.List lookup. If that
-                // lookup fails, the value is null.
+                // The order number is resolved through a separate Order.List lookup. If no order
+                // matches, the value is null.
                 recordNode.AppendChild(NewFieldValueElement(xmlDoc, "order_increment_id", GetIncrementIdFromOrderId(shipmentInfo.order_id)));
 
                 if (shipmentInfo.items != null)
@@ -3480,8 +3490,8 @@ namespace ObviNo.Connectors45.Magento
                     }                
                     
 
-                    // When no order number was supplied, it is resolved from order_id. If that
-                    // lookup fails, null is passed on to GetOrderInfo.
+                    // When no order number was supplied, it is resolved from order_id. If no order
+                    // matches, null is passed on to GetOrderInfo.
                     if (incrementNumber == null || incrementNumber == string.Empty)
                     {
                         incrementNumber = GetIncrementIdFromOrderId(creditMemo.order_id);
@@ -3581,10 +3591,10 @@ namespace ObviNo.Connectors45.Magento
             var products = this.allProducts;
 
             
-            var productFields = this.productAttributeCodes;
+            // A copy is taken, so AddRange below leaves the cached productAttributeCodes list as
+            // it is.
+            var productFields = new List<string>(this.productAttributeCodes);
             var productFieldsX = Helper.GetProperties<CatalogProduct>();
-            // productAttributeCodes is the cached list, so AddRange grows the cached list in
-            // place. The reassignment below does not undo that.
             productFields.AddRange(productFieldsX);
             productFields = productFields.Distinct().ToList();
             productFields.Remove("tier_price");

@@ -115,7 +115,7 @@ namespace ObviNo.Connectors45.Magento
         props.Add(key, value);
       }
 
-      props.OrderBy(k => k.Key);
+      props = props.OrderBy(k => k.Key).ToDictionary(k => k.Key, k => k.Value);
 
       return props;
     }
@@ -211,7 +211,7 @@ namespace ObviNo.Connectors45.Magento
 
     public static bool IsNumeric(string text)
     {
-      return text.All(char.IsDigit);
+      return text != "" && text.All(char.IsDigit);
     }
 
     public static XmlRpcStruct BuildOrderXmlRpcStruct(string[] requestedStatuses, string store_id, string order_increment_id, int limit)

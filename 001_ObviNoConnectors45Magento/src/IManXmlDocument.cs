@@ -63,7 +63,7 @@ namespace ObviNo.Connectors45.Magento
 
     public XmlElement NewFieldValueElement(DictionaryEntry pair)
     {
-      return NewFieldValueElement(pair.Key.ToString(), pair.Value.ToString());
+      return NewFieldValueElement(pair.Key.ToString(), pair.Value);
     }
 
     public XmlElement NewFieldValueElement(KeyValuePair<string, string> pair)

@@ -96,7 +96,7 @@ namespace ObviNo.Connectors45.Magento
             var state = _readerState.Peek();
             // Because positions start at -1, the first MoveNext selects the first record. At the
             // last record it returns false without moving.
-            if (state.CurrentNodes.Count > state.CurrentPosition + 1)
+            if (state.CurrentNodes != null && state.CurrentNodes.Count > state.CurrentPosition + 1)
             {
                 state.CurrentPosition++;
                 state.CurrentNode = state.CurrentNodes[state.CurrentPosition];

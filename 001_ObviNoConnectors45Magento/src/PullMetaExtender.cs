@@ -209,8 +209,15 @@ namespace ObviNo.Connectors45.Magento
       OpenConnection(_connectorSettings);
       // If Option4 or Option6 is not among the options, its field list keeps the value from an
       // earlier call on this instance, or null if it was never set.
-      var resultXmlString = _helper.XmlDocumentSource(_customHeaderFields, _customDetailFields);
-      CloseConnection();
+      string resultXmlString;
+      try
+      {
+        resultXmlString = _helper.XmlDocumentSource(_customHeaderFields, _customDetailFields);
+      }
+      finally
+      {
+        CloseConnection();
+      }
       // open document from string source.
       var doc = new XmlDocument();
       doc.LoadXml(resultXmlString);

@@ -65,7 +65,7 @@ namespace ObviNo.Connectors45.Magento
 
                         if (transaction.TransactionId != CATEGORY)
                         {
-                            throw new Exception(String.Format("Invalid Data Structure. The Category Import does not contain a [{0}] record.", transaction.TransactionId, CATEGORY));
+                            throw new Exception(String.Format("Invalid Data Structure. The Category Import does not contain a [{1}] record.", transaction.TransactionId, CATEGORY));
                         }
                     }
                     //  Set the Transaction on the Interface Application
@@ -148,6 +148,7 @@ namespace ObviNo.Connectors45.Magento
         {
             if (disposing)
             {
+                if (_helper._isConnected) _helper.DisconnectFromMagento();
             }
         }
 

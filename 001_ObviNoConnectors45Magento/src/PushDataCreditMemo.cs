@@ -67,7 +67,7 @@ namespace ObviNo.Connectors45.Magento
 
                         if (transaction.TransactionId != "CreditMemo")
                         {
-                            throw new Exception(String.Format("Invalid Data Structure. The Credit Memo Import does not contain a [{0}] record.", transaction.TransactionId, "CreditMemo"));
+                            throw new Exception(String.Format("Invalid Data Structure. The Credit Memo Import does not contain a [{1}] record.", transaction.TransactionId, "CreditMemo"));
                         }
                     }
                     //  Set the Transaction on the Interface Application
@@ -99,8 +99,7 @@ namespace ObviNo.Connectors45.Magento
 
             try
             {
-                // Without an order id no refund is created; the record is reported as an error but
-                // still passes on to OnInsert below.
+                // Without an order id no refund is created and the record is reported as an error.
                 if (transaction.HasField("Order_Id") && transaction.IsFieldSet("Order_Id"))
                 {
                     //Required fields
@@ -160,15 +159,15 @@ namespace ObviNo.Connectors45.Magento
                     {
                         transaction.SetFieldValue("CreditMemo_Id", creditMemoId, true);
                     }
+
+                    // Set the transaction on the interface application
+                    _wrapper.AuditController.OnInsert(_transformId, transaction);
                 }
                 else
                 {
                     errors.ErrorReason = "No Magento Order_Id value mapped.";
                     _auditController.OnError(_transformId, new List<ErrorEntry> { errors }, transaction);
                 }
-
-                // Set the transaction on the interface application
-                _wrapper.AuditController.OnInsert(_transformId, transaction);
             }
             catch (Exception exp)
             {
@@ -305,6 +304,7 @@ namespace ObviNo.Connectors45.Magento
         {
             if (disposing)
             {
+                if (helper._isConnected) helper.DisconnectFromMagento();
             }
         }
 

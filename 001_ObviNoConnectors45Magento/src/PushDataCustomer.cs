@@ -196,6 +196,10 @@ namespace ObviNo.Connectors45.Magento
                                             {
                                                 TraceWriter.Write("Customer Address updated.");
                                             }
+                                            else
+                                            {
+                                                throw new Exception("Unable to update Customer Address.");
+                                            }
                                         }
 
                                     }
@@ -508,6 +512,8 @@ namespace ObviNo.Connectors45.Magento
                         {
                             TraceWriter.Write("Address has required fields set.");
 
+                            address = _client.SetCustomerAddressRegionId(address);
+
                             customerAddressId = _client.AddCustomerAddress(address);
                             if (customerAddressId != string.Empty)
                             {
@@ -685,11 +691,11 @@ namespace ObviNo.Connectors45.Magento
 
                 foreach (string group_id in groups)
                 {
-                    // Numeric entries are passed through as they are, without being checked
-                    // against the store's groups.
-                    if (Helper.IsNumeric(group_id)) //if a numeric value just add the string representation
+                    // Numeric entries are passed through trimmed, without being checked against
+                    // the store's groups.
+                    if (Helper.IsNumeric(group_id.Trim())) //if a numeric value just add the string representation
                     {
-                        groupIDs.Add(group_id);
+                        groupIDs.Add(group_id.Trim());
                     } else
                     {
                         //find group by internal code

@@ -112,9 +112,7 @@ namespace ObviNo.Connectors45.Magento
 
                         if (transaction.TransactionId != CUSTOMER_RECORD_ID)
                         {
-                            // Only the first format argument is used, so the message shows the
-                            // record type that was found rather than the one expected.
-                            throw (new Exception(string.Format("Invalid Data Structure. The Customer Batch Import does not contain a [{0}] record.", transaction.TransactionId, CUSTOMER_RECORD_ID)));
+                            throw (new Exception(string.Format("Invalid Data Structure. The Customer Batch Import does not contain a [{1}] record.", transaction.TransactionId, CUSTOMER_RECORD_ID)));
                         }
                     }
 
@@ -428,10 +426,10 @@ namespace ObviNo.Connectors45.Magento
                                                     if (thisResp != null)
                                                     {
                                                         TraceWriter.Write("validAddressResponse is not null");
-                                                        // Here an update is recognised by the string "true"
-                                                        // rather than a bool, unlike the customer check. A
-                                                        // numeric string is taken as a new address id.
-                                                        if (thisResp is string) //Inserted
+                                                        // An update is recognised by a bool true (or the
+                                                        // string "true"). A numeric string is taken as a new
+                                                        // address id.
+                                                        if (thisResp is string || thisResp is bool) //Inserted
                                                         {
                                                             string strResponse = thisResp.ToString();
                                                             if (strResponse.ToLower() == "true")//updated
@@ -470,8 +468,19 @@ namespace ObviNo.Connectors45.Magento
                                                         }
                                                     }
                                                 }
-                                                catch
+                                                catch (Exception ex)
                                                 {
+                                                    _wrapper.LogError(transaction, ex.Message);
+                                                    TraceWriter.Write(ex.Message);
+                                                    switch (_errAction)
+                                                    {
+                                                        case eTransformErrorAction.Abort:
+                                                            throw;
+                                                        case eTransformErrorAction.LogDBAndContinue:
+                                                            break;
+                                                        case eTransformErrorAction.LogDBCommitContinue:
+                                                            break;
+                                                    }
                                                 }
                                             }
                                             else
@@ -800,9 +809,9 @@ namespace ObviNo.Connectors45.Magento
                         }
                         else //Didn't match a group name, try to see if it was a group number
                         {
-                            if (Helper.IsNumeric(group_id))
+                            if (Helper.IsNumeric(group_id_nospace))
                             {
-                                valNames.Add(group_id);
+                                valNames.Add(group_id_nospace);
                             }
                             else //wasn't a name or a number.  Meh.
                             {

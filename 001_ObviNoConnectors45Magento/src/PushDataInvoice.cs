@@ -150,10 +150,10 @@ namespace ObviNo.Connectors45.Magento
                 bIsIncrementSet = (increment_id != "");
                 bIsOrderSet = (order_id != "");
 
-                // The existence check runs only when an invoice number is given and updates are
-                // allowed. Otherwise bInvoicePreviouslyCreated stays false, and a create is
-                // attempted whenever creating is allowed.
-                if (bIsIncrementSet && bAllowUpdate)
+                // The existence check runs whenever an invoice number is given. Otherwise
+                // bInvoicePreviouslyCreated stays false, and a create is attempted whenever
+                // creating is allowed.
+                if (bIsIncrementSet)
                 {
                     bInvoicePreviouslyCreated = helper.DoesInvoiceExist(increment_id);
                 }
@@ -228,6 +228,12 @@ namespace ObviNo.Connectors45.Magento
                     default:
                         break;
                 }
+            }
+            finally
+            {
+                // If we are not on the master invoice record move back up
+                if (_iterator.Item().TransactionId != "Invoice")
+                    _iterator.MoveParent();
             }
         }
 

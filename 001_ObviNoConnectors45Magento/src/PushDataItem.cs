@@ -326,6 +326,12 @@ namespace ObviNo.Connectors45.Magento
                         break;
                 }
             }
+            finally
+            {
+                // If we are not on the master item record move back up
+                if (_iterator.Item().TransactionId != ITEM_RECORD_ID)
+                    _iterator.MoveParent();
+            }
         }
 
         /// <summary>

@@ -361,7 +361,6 @@ namespace ObviNo.Connectors45.Magento
                             }
                             detailCount++;
 
-                            _wrapper.AuditController.OnProcess(_transformId, _iterator.Item());
                             CreateDetailEntryTierPrices(_iterator.Item());
                         }
 
@@ -381,7 +380,6 @@ namespace ObviNo.Connectors45.Magento
                             }
                             detailCount++;
 
-                            _wrapper.AuditController.OnProcess(_transformId, _iterator.Item());
                             CreateDetailEntryGroupPrices(_iterator.Item());
                         }
 
@@ -460,6 +458,12 @@ namespace ObviNo.Connectors45.Magento
                     default:
                         break;
                 }
+            }
+            finally
+            {
+                // If we are not on the master item batch record move back up
+                if (_iterator.Item().TransactionId != "ItemBatch")
+                    _iterator.MoveParent();
             }
         }
 

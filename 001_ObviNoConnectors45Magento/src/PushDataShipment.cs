@@ -104,10 +104,8 @@ namespace ObviNo.Connectors45.Magento
                 seekingShipment = (shipmentIncrementId != "");
                 createNewShipment = (magentoOrderId != "");
 
-                if (seekingShipment && doUpdate)
+                if (seekingShipment)
                 {
-                    // An existing shipment is only looked up when updates are allowed; otherwise a
-                    // new one may be created even when a ShipmentNumber was given.
                     updateExistingShipment = helper.DoesShipmentExist(shipmentIncrementId);
                 }
 
@@ -159,9 +157,9 @@ namespace ObviNo.Connectors45.Magento
                         updatedShipment = true;
                     }
 
-                    // Tracking needs both carrier and number, and is added whether the shipment is
-                    // new or existing.
-                    if ((trackingNumber != "") && (carrier != ""))
+                    // Tracking needs both carrier and number, and is added to a new shipment, or to
+                    // an existing one when updates are allowed.
+                    if ((trackingNumber != "") && (carrier != "") && (doUpdate || newShipment))
                     {
                         helper.AddShipmentTrackingNumber(
                             shipmentIncrementId,
@@ -202,6 +200,12 @@ namespace ObviNo.Connectors45.Magento
                         _wrapper.LogError(transaction, jobEx, "Error whilst processing Shipment record. The entry will be discarded.");
                         break;
                 }
+            }
+            finally
+            {
+                // If we are not on the master shipment record move back up
+                if (_iterator.Item().TransactionId != "Shipment")
+                    _iterator.MoveParent();
             }
         }
 

@@ -48,8 +48,15 @@ namespace ObviNo.Connectors45.Magento
                     // Build a new meta document from a magento call.
                     OpenConnection(this._connectorSettings);
                     // The connection is opened only long enough to fetch the layout XML.
-                    string value1 = this.helper.XmlDocumentPushSource();
-                    this.CloseConnection();
+                    string value1;
+                    try
+                    {
+                        value1 = this.helper.XmlDocumentPushSource();
+                    }
+                    finally
+                    {
+                        this.CloseConnection();
+                    }
 
                     XmlDocument doc = new XmlDocument();
                     doc.LoadXml(value1);

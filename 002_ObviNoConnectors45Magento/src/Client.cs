@@ -311,8 +311,8 @@ namespace ObviNo.Connectors45.Magento
         }
 
         /// <summary>
-        /// Maps an internal order_id to its increment_id. Returns null when nothing matches and
-        /// also when the lookup throws for any reason, so callers cannot tell the two cases apart.
+        /// Maps an internal order_id to its increment_id. Returns null when nothing matches; a
+        /// failed lookup throws.
         /// </summary>
         private string GetIncrementIdFromOrderId(string order_id)
         {
@@ -324,16 +324,11 @@ namespace ObviNo.Connectors45.Magento
             order_id_filter.Add("eq", order_id);
             filters.Add("order_id", order_id_filter);
 
-            try
+            var ordersProxy = Helper.HandleResponse(SalesOrder.List(this._url, this._sessionId, filters), methodName);
+            if (ordersProxy.Length > 0)
             {
-                var ordersProxy = Helper.HandleResponse(SalesOrder.List(this._url, this._sessionId, filters), methodName);
-                if (ordersProxy.Length > 0)
-                {
-                    return ordersProxy[0].increment_id;
-                }
+                return ordersProxy[0].increment_id;
             }
-            catch
-            { } //Non-existent order is not an error.
 
             return null;
         }
@@ -635,7 +630,7 @@ namespace ObviNo.Connectors45.Magento
         public CatalogProduct EnsureProduct(CatalogProduct orderProduct)
         {
             TraceWriter.Write("EnsureProduct()");
-            var prod = new CatalogProduct();
+            CatalogProduct prod = null;
             int parsed;
             if (orderProduct.product_id != null && int.TryParse(orderProduct.product_id, out parsed))
             {
@@ -1501,7 +1496,7 @@ namespace ObviNo.Connectors45.Magento
         /// Sends customer multicalls in chunks of chunkSize, keeping results in call order. When
         /// the server answers "Request Entity Too Large", the chunk is halved and the same records
         /// are retried. For example, 100 becomes 50, then 25. A chunk size of 1 that is still too
-        /// large aborts. Other exceptions are swallowed, so the same chunk is sent again.
+        /// large aborts. Other exceptions go on to the caller.
         /// </summary>
         public object[] CustomerMultiCall(IList<CustomerCall> calls, int chunkSize)
         {
@@ -1552,7 +1547,7 @@ namespace ObviNo.Connectors45.Magento
                 catch (Exception ex)
                 {
                     // The exception message is matched exactly. Any other wording is not treated
-                    // as an oversized request.
+                    // as an oversized request, and goes on to the caller.
                     if (ex is XmlRpcServerException && ((XmlRpcServerException)ex).Message == "Request Entity Too Large")
                     {
                         TraceWriter.Write("Request Entity Too Large - decreasing chunk size...");
@@ -1565,6 +1560,10 @@ namespace ObviNo.Connectors45.Magento
                         {
                             throw new Exception("Chunk size == 0");
                         }
+                    }
+                    else
+                    {
+                        throw;
                     }
                 }
             }
@@ -1696,6 +1695,10 @@ namespace ObviNo.Connectors45.Magento
                         {
                             throw new Exception("Chunk size == 0");
                         }
+                    }
+                    else
+                    {
+                        throw;
                     }
 
                 }
@@ -3073,9 +3076,9 @@ namespace ObviNo.Connectors45.Magento
                                                                             //Just pulling in the AdditionalField information to draw out additional cost information.
                                                                             ProductCustomOptionInfoEntity pcoInfo = GetProductCustomOptionInfo(option["option_id"].ToString());
                                                                             // Only the first additional field is read for text
-                                                                            // options. An empty additional_fields array throws
-                                                                            // here and aborts the order download.
-                                                                            if (pcoInfo != null && pcoInfo.additional_fields != null && pcoInfo.additional_fields[0] != null)
+                                                                            // options. An empty additional_fields array gives no
+                                                                            // option record.
+                                                                            if (pcoInfo != null && pcoInfo.additional_fields != null && pcoInfo.additional_fields.Length > 0 && pcoInfo.additional_fields[0] != null)
                                                                             {
                                                                                 ProductCustomOptionAdditionalField opAdFi = pcoInfo.additional_fields[0];
                                                                                 var orderDetailOptionsRecord = NewRecordNode(xmlDoc);
@@ -3396,8 +3399,8 @@ namespace ObviNo.Connectors45.Magento
                         xmlNodeRecord.AppendChild(NewFieldValueElement(xmlDoc, field, Helper.GetValue(shipmentInfo, field)));
                     }
                 }
-                // order_increment_id is resolved by a separate lookup and is null when that lookup
-                // fails.
+                // order_increment_id is resolved by a separate lookup and is null when no order
+                // matches.
                 xmlNodeRecord.AppendChild(NewFieldValueElement(xmlDoc, "order_increment_id", GetIncrementIdFromOrderId(shipmentInfo.order_id)));
 
                 if (shipmentInfo.items != null)
@@ -3730,7 +3733,7 @@ namespace ObviNo.Connectors45.Magento
             xmlDoc.AppendChild(xmlNodeRecords);
 
             var products = this.allProducts;
-            var attributes = productAttributeCodes;
+            var attributes = new List<string>(productAttributeCodes);
             var properties = Helper.GetProperties<CatalogProduct>();
 
             attributes.AddRange(properties);

@@ -119,7 +119,7 @@ namespace ObviNo.Connectors45.Magento
                 dictionary.Add(name, modifiedName);
             }
 
-            dictionary.OrderBy(k => k.Key);
+            dictionary = dictionary.OrderBy(k => k.Key).ToDictionary(k => k.Key, k => k.Value);
 
             return dictionary;
         }
@@ -392,7 +392,7 @@ namespace ObviNo.Connectors45.Magento
                                 continue;
                             }
 
-                            responseDictionary.Add(UppercaseFirst(childNameNode.InnerText), string.Empty);
+                            responseDictionary.Add(uppercase ? UppercaseFirst(childNameNode.InnerText) : childNameNode.InnerText, string.Empty);
                         }
                     }
                 }

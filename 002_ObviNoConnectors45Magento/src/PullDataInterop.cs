@@ -93,10 +93,10 @@ namespace ObviNo.Connectors45.Magento
 
         public bool MoveNext()
         {
-            // Positions start at -1, so the first MoveNext lands on record 0. On an empty state
-            // CurrentNodes is null and this line throws.
+            // Positions start at -1, so the first MoveNext lands on record 0. An empty state has
+            // null CurrentNodes and no records.
             var rps = _readerState.Peek();
-            if (rps.CurrentNodes.Count > rps.CurrentPosition + 1)
+            if (rps.CurrentNodes != null && rps.CurrentNodes.Count > rps.CurrentPosition + 1)
             {
                 ++rps.CurrentPosition;
                 rps.CurrentNode = rps.CurrentNodes[rps.CurrentPosition];

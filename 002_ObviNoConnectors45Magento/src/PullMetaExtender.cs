@@ -49,18 +49,27 @@ namespace ObviNo.Connectors45.Magento
                     //reset the update flag for the new connector settings
                     _updateFlag = new Dictionary<string, bool>();
 
-                    _connectorSettings = value;
-                    OpenConnection(_connectorSettings);
+                    OpenConnection(value);
                     // Empty arrays ask for the standard fields only; custom fields are added in
                     // ValidateSettings.
-                    string xmlResult = _helper.XmlDocumentSource(new string[0], new string[0]);
-                    CloseConnection();
+                    string xmlResult;
+                    try
+                    {
+                        xmlResult = _helper.XmlDocumentSource(new string[0], new string[0]);
+                    }
+                    finally
+                    {
+                        CloseConnection();
+                    }
                     XmlDocument xDoc = new XmlDocument();
                     // With no resolver, external DTDs and entities in the returned XML are not
                     // fetched.
                     xDoc.XmlResolver = null;
                     xDoc.LoadXml(xmlResult);
                     _metaDocument = PullConnectorMetaGatherer.RetrieveMetaDocument(xDoc);
+                    // The settings are kept only once their metadata has loaded, so a failed load
+                    // is tried again when the same system is set again.
+                    _connectorSettings = value;
                 }
             }
         }
@@ -183,11 +192,20 @@ namespace ObviNo.Connectors45.Magento
                         break;
                 }
             }
+            // The new document has new field objects, so their descriptions are filled again.
+            _updateFlag = new Dictionary<string, bool>();
             // When Option4 or Option6 is absent, the arrays keep an earlier call's values, or null
             // if never set.
             OpenConnection(_connectorSettings);
-            string xmlResult = _helper.XmlDocumentSource(_customHeaderFields, _customDetailFields);
-            CloseConnection();
+            string xmlResult;
+            try
+            {
+                xmlResult = _helper.XmlDocumentSource(_customHeaderFields, _customDetailFields);
+            }
+            finally
+            {
+                CloseConnection();
+            }
             XmlDocument xDoc = new XmlDocument();
             xDoc.XmlResolver = null;
             xDoc.LoadXml(xmlResult);

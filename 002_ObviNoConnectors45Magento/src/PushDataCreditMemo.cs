@@ -137,6 +137,7 @@ namespace ObviNo.Connectors45.Magento
                     // CreditMemo_Id field.
                     if (transaction.HasField("CreditMemo_Id"))
                         transaction.SetFieldValue("CreditMemo_Id", newId, true);
+                    _wrapper.AuditController.OnInsert(_transformId, transaction);
 
                 }
                 else
@@ -144,9 +145,6 @@ namespace ObviNo.Connectors45.Magento
                     errorEntry.ErrorReason = "No Magento Order_Id value mapped.";
                     _auditController.OnError(_transformId, new List<ErrorEntry>(new ErrorEntry[] { errorEntry }), transaction);
                 }
-                // Reached also after a missing Order_Id has been reported through OnError, so such
-                // a record is both errored and inserted in the audit.
-                _wrapper.AuditController.OnInsert(_transformId, transaction);
 
             }
             catch (Exception ex)

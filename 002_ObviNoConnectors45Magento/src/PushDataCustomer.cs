@@ -554,7 +554,7 @@ namespace ObviNo.Connectors45.Magento
                         if (newCustomerAddress.HasRequiredFieldsSet())
                         {
                             TraceWriter.Write("Address has required fields set.", "CreateDetailEntryAddress");
-                            
+                            newCustomerAddress = _client.SetCustomerAddressRegionId(newCustomerAddress);
                             id = _client.AddCustomerAddress(newCustomerAddress);
 
                             // Check for Success

@@ -285,9 +285,9 @@ namespace ObviNo.Connectors45.Magento
                                             var hash = (Hashtable)response;
                                             bool isFault = false;
 
-                                            // In this pass any parsable isFault value raises an
-                                            // error, even false, because its value is not checked.
-                                            if (hash.ContainsKey("isFault") && bool.TryParse(hash["isFault"].ToString(), out isFault))
+                                            // A struct counts as a fault only when isFault parses
+                                            // as true.
+                                            if (hash.ContainsKey("isFault") && bool.TryParse(hash["isFault"].ToString(), out isFault) && isFault)
                                             {
                                                 if (hash.ContainsKey("faultMessage"))
                                                 {
@@ -396,12 +396,12 @@ namespace ObviNo.Connectors45.Magento
                                                     {
                                                         TraceWriter.Write("validAddressResponse is not null", "CreateTransactions");
 
-                                                        if (response is string)
+                                                        if (response is string || response is bool)
                                                         {
                                                             var strResponse = response.ToString();
 
-                                                            // An address update response is read here as the
-                                                            // string "true". A numeric string is the new address
+                                                            // An address update response, boolean true, reads
+                                                            // here as "true". A numeric string is the new address
                                                             // id.
                                                             if (strResponse.ToLower() == "true")
                                                             {
@@ -435,8 +435,15 @@ namespace ObviNo.Connectors45.Magento
                                                         }
                                                     }
                                                 }
-                                                catch
+                                                catch (Exception ex)
                                                 {
+                                                    _wrapper.LogError(trn, ex.Message);
+                                                    TraceWriter.Write(ex.Message, "CreateTransactions");
+
+                                                    switch (_errAction)
+                                                    {
+                                                        case eTransformErrorAction.throwerror: throw;
+                                                    }
                                                 }
 
 

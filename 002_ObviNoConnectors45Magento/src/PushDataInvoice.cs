@@ -88,13 +88,10 @@ namespace ObviNo.Connectors45.Magento
 
                 if (idFilled)
                 {
-                    // The existence lookup runs only when an invoice number is supplied and
-                    // updates are allowed; otherwise the record is treated as new.
-                    if (isUpdate)
-                    {
-                        // Does the invoice exist
-                        recordExists = helper.DoesInvoiceExist(id);
-                    }
+                    // The existence lookup runs whenever an invoice number is supplied, so an
+                    // existing invoice is not created again.
+                    // Does the invoice exist
+                    recordExists = helper.DoesInvoiceExist(id);
                 }
 
                 // The details must be read before the invoice is created, since they fill the item
@@ -157,6 +154,15 @@ namespace ObviNo.Connectors45.Magento
                 else if (_errAction == eTransformErrorAction.SkipErroneous)
                 {
                     _wrapper.LogError(transaction, ex, "Error whilst processing Invoice record. The entry will be discarded.");
+                }
+            }
+            finally
+            {
+                // A failed detail can leave the iterator on an InvoiceDetail, so step back to the
+                // header level before the outer loop reads on.
+                if (_iterator.Item().TransactionId != "Invoice")
+                {
+                    _iterator.MoveParent();
                 }
             }
         }

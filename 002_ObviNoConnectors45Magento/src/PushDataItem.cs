@@ -261,6 +261,15 @@ namespace ObviNo.Connectors45.Magento
                     _wrapper.LogError(transaction, ex, "Error whilst processing Product record. The entry will be discarded.");
                 }
             }
+            finally
+            {
+                // A failed tier price can leave the iterator on a child record, so step back to
+                // the product level before the outer loop reads on.
+                if (_iterator.Item().TransactionId != ITEM_RECORD_ID)
+                {
+                    _iterator.MoveParent();
+                }
+            }
         }
 
         /// <summary>

@@ -187,7 +187,9 @@ namespace ObviNo.Connectors45.Magento {
                                             // row with a warning is not also reported as inserted
                                             // or updated.
                                             if (!String.IsNullOrEmpty(products[i].error)) {
-                                                throw new Exception(products[i].error + " - " + products[i].sku);
+                                                Exception error = new Exception(products[i].error + " - " + products[i].sku);
+                                                products.RemoveAt(i);
+                                                throw error;
                                             } else if (!String.IsNullOrEmpty(products[i].warning)) {
                                                 ErrorEntry warn = new ErrorEntry();
                                                 warn.ErrorReason = products[i].warning;
@@ -204,7 +206,8 @@ namespace ObviNo.Connectors45.Magento {
                                                 transaction.SetFieldValue(PRODUCT_ID_FIELD, products[i].id, true);
                                             }
                                             // The matched result is removed so each one is used
-                                            // only once. If two rows share a SKU, they match
+                                            // only once (an error result is removed before it is
+                                            // thrown). If two rows share a SKU, they match
                                             // successive results in order.
                                             products.RemoveAt(i);
                                             break;
@@ -247,9 +250,8 @@ namespace ObviNo.Connectors45.Magento {
             _tierPrices = new List<ProductTierPrice>();
             _groupPrices = new List<ProductGroupPrice>();
             try {
-                // This tests the combined field list, not the current row. Once any row has a
-                // settable "sku", a later row without one reaches GetValue for "sku".
-                if (_productFields.Contains(SKU_FIELD)) {
+                // A row without a settable "sku" is rejected, whatever the other rows hold.
+                if (_wrapper.CanFieldBeSet(transaction, SKU_FIELD)) {
                     if (_iterator.MoveChild("ItemBatchTierPrice")) {
                         int counter = 0;
                         while (_iterator.Read()) {
@@ -260,7 +262,6 @@ namespace ObviNo.Connectors45.Magento {
                                 _productTierPriceFields = CacheTransactionFields(_iterator.Item());
                             }
                             counter++;
-                            _wrapper.AuditController.OnProcess(_transformId, _iterator.Item());
                             CreateDetailEntryTierPrices(_iterator.Item());
                         }
                         // MoveParent must be called after reading the children, so the outer Read
@@ -275,7 +276,6 @@ namespace ObviNo.Connectors45.Magento {
                                 _productGroupPriceFields = CacheTransactionFields(_iterator.Item());
                             }
                             counter++;
-                            _wrapper.AuditController.OnProcess(_transformId, _iterator.Item());
                             CreateDetailEntryGroupPrices(_iterator.Item());
                         }
                         _iterator.MoveParent();
@@ -331,6 +331,13 @@ namespace ObviNo.Connectors45.Magento {
                         break;
                 }
             }
+            finally {
+                // A failed price row can leave the iterator on a child record, so step back to
+                // the product level before the outer loop reads on.
+                if (_iterator.Item().TransactionId != "ItemBatch") {
+                    _iterator.MoveParent();
+                }
+            }
         }
 
         /// <summary>
@@ -339,8 +346,6 @@ namespace ObviNo.Connectors45.Magento {
         /// <param name="transaction">A ProductTierPrice transaction that comes directly from the syncmanager transformed
         /// instance document</param>
         private void CreateDetailEntryTierPrices(Transaction transaction) {
-            // OnProcess is also called by the loop in CreateEntry, so each tier-price row is
-            // reported twice.
             _wrapper.AuditController.OnProcess(_transformId, transaction);
             try {
                 // Fields that cannot be set become empty strings. The tier price is still added

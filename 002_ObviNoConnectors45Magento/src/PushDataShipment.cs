@@ -98,8 +98,8 @@ namespace ObviNo.Connectors45.Magento {
                 if (shipNum != "") { shipmentNumberIsSet = true; }
                 if (orderId != "") { magentoOrderIDIsSet = true; }
 
-                // If the shipment number is set, can we update the shipment? We should only update if we're told to do so
-                if (shipmentNumberIsSet && doUpdate) {
+                // If the shipment number is set, does the shipment exist? We should only update if we're told to do so
+                if (shipmentNumberIsSet) {
                     shipmentUpdated = helper.DoesShipmentExist(shipNum);
                 }
 
@@ -137,13 +137,13 @@ namespace ObviNo.Connectors45.Magento {
                         shipmentUpdated = true;
                     }
 
-                    // Also can add tracking numbers
-                    if (trackingNum != "" && carrier != "") {
+                    // Also can add tracking numbers, to a new shipment or if we're updating
+                    if (trackingNum != "" && carrier != "" && (creating || doUpdate)) {
                         helper.AddShipmentTrackingNumber(shipNum, carrier, title, trackingNum);
                         shipmentUpdated = true;
                     }
 
-                    if (shipmentUpdated) {
+                    if (shipmentUpdated && (creating || doUpdate)) {
                         _auditController.OnUpdate(_transformId, transaction);
                     }
                 }
@@ -166,6 +166,13 @@ namespace ObviNo.Connectors45.Magento {
                     case eTransformErrorAction.CONTINUE_WITH_ERROR:
                         _wrapper.LogError(transaction, ex, "Error whilst processing Shipment record. The entry will be discarded.");
                         break;
+                }
+            }
+            finally {
+                // A failed detail can leave the iterator on a ShipmentDetail, so step back to the
+                // header level before the outer loop reads on.
+                if (_iterator.Item().TransactionId != "Shipment") {
+                    _iterator.MoveParent();
                 }
             }
         }

@@ -32,17 +32,22 @@ namespace ObviNo.Connectors45.Magento {
                 // The metadata is fetched again only when the system id changes. Setting the same
                 // system again keeps the cached document.
                 if (_connectorSettings == null || _connectorSettings.SystemId != value.SystemId) {
-                    _connectorSettings = value;
-
                     // The connection is opened only long enough to fetch the XML. It is closed
-                    // before the XML is parsed.
-                    OpenConnection(_connectorSettings);
-                    String xmlDocumentPushSource = helper.XmlDocumentPushSource();
-                    CloseConnection();
+                    // before the XML is parsed, also when the fetch fails.
+                    OpenConnection(value);
+                    String xmlDocumentPushSource;
+                    try {
+                        xmlDocumentPushSource = helper.XmlDocumentPushSource();
+                    } finally {
+                        CloseConnection();
+                    }
 
                     XmlDocument document = new XmlDocument();
                     document.LoadXml(xmlDocumentPushSource);
                     _metaDocument = new Realisable.Connectors.MetaDataDocument(document);
+                    // The settings are kept only once their metadata has loaded, so a failed load
+                    // is tried again when the same system is set again.
+                    _connectorSettings = value;
                 }
             }
         }
