@@ -618,13 +618,11 @@ namespace ObviNo.Connectors45.Magento
                     ObviNoSublogin sublogin = ParseObviNoSubloginFromTransaction(transaction);
                     string customerSubloginId = string.Empty;
 
-                    //check does the transaction have an Id populated
-                    if (transaction.IsFieldSet(OBVINO_CUSTOMER_SUBLOGIN_ID_FIELD))
+                    //check does the transaction have an Id populated; as in CreateDetailEntrySublogin, "0" counts as none
+                    if (transaction.IsFieldSet(OBVINO_CUSTOMER_SUBLOGIN_ID_FIELD) && transaction.GetValue(OBVINO_CUSTOMER_SUBLOGIN_ID_FIELD).ToString() != "0")
                     {
                         string customer_id = transaction.GetValue(OBVINO_CUSTOMER_SUBLOGIN_ID_FIELD).ToString();
                         TraceWriter.Write("Sublogin Id: [{0}]", customer_id);
-                        // Here an Id of "0" causes no store call, and the empty customerSubloginId
-                        // is then written into the Id field.
                         if (customer_id != "0")
                         {
                             customerSubloginId = _client.ObviNoSubloginUpdate(transaction.GetValue(OBVINO_CUSTOMER_SUBLOGIN_ID_FIELD).ToString(), sublogin);
@@ -633,8 +631,7 @@ namespace ObviNo.Connectors45.Magento
                     }
                     else
                     {
-                        // A create happens only when Id is mapped but not set. This differs from
-                        // CreateDetailEntrySublogin, where "0" also creates.
+                        // A create happens when Id is mapped but not set, or set to "0".
                         customerSubloginId = _client.ObviNoSubloginCreate(sublogin);
                         _helper.AuditController.OnInsert(_transformId, transaction);
                     }

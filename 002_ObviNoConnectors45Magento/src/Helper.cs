@@ -210,7 +210,7 @@ namespace ObviNo.Connectors45.Magento
 
         public static bool IsNumeric(string text)
         {
-            return text.All(char.IsDigit);
+            return text != "" && text.All(char.IsDigit);
         }
 
         public static XmlRpcStruct BuildOrderXmlRpcStruct(IEnumerable<string> requestedStatuses, string store_id, string order_increment_id, int limit)

@@ -744,9 +744,9 @@ namespace ObviNo.Connectors45.Magento
                 {
                     string group_id = groups[i];
                     // If this is already a group ID then just attempt to set it.
-                    if (Helper.IsNumeric(group_id))
+                    if (Helper.IsNumeric(group_id.Trim()))
                     {
-                        groupIds.Add(group_id);
+                        groupIds.Add(group_id.Trim());
                     }
                     else
                     {

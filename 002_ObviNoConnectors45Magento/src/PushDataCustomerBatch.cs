@@ -759,9 +759,9 @@ namespace ObviNo.Connectors45.Magento
                     {
                         groupIds.Add(customerGroup.First().customer_group_id);
                     }
-                    else if (Helper.IsNumeric(group_id))
+                    else if (Helper.IsNumeric(group_id.Trim()))
                     {
-                        groupIds.Add(group_id);
+                        groupIds.Add(group_id.Trim());
                     }
                 }
 

@@ -787,11 +787,11 @@ namespace ObviNo.Connectors45.Magento
                 var values = customer.group_id.Split(new[] { "," }, StringSplitOptions.RemoveEmptyEntries);
                 foreach (var groupId in values)
                 {
-                    // Integer entries are passed through unchanged. They are not checked against
-                    // the fetched groups and are not trimmed.
-                    if (groupId.IsInteger()) 
+                    // Integer entries are passed through trimmed. They are not checked against
+                    // the fetched groups.
+                    if (groupId.Trim().IsInteger()) 
                     {
-                        idsToAdd.Add(groupId);
+                        idsToAdd.Add(groupId.Trim());
                     }
                     else
                     {

@@ -786,9 +786,9 @@ namespace ObviNo.Connectors45.Magento
                     }
                     else
                     {
-                        if (groupId.IsInteger())
+                        if (groupId.Trim().IsInteger())
                         {
-                            temp.Add(groupId);
+                            temp.Add(groupId.Trim());
                         }
                         else
                         {
