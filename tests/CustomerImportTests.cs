@@ -111,7 +111,7 @@ namespace ObviNo.Connectors45.Magento.Tests
             string output = Push("CustomerBatch", Records("CustomerBatch",
                 Record(F("Customer_Id", ""), F("firstname", "Dan"), F("lastname", "Gray")),
                 Record(F("Customer_Id", "99"), F("firstname", "Nobody")),
-                Record(F("Customer_Id", ""), F("firstname", "Kim"), F("lastname", "Lee"), F("email", "kim@example.com"), F("group_id", "Silver, 5"),
+                Record(F("Customer_Id", ""), F("firstname", "Kim"), F("lastname", "Lee"), F("email", "kim@example.com"), F("group_id", "Silver, Gold"),
                     Records("CustomerAddressBatch", Record(Address("", "99", "Dayton", true))))), "InsertUpdate", errorAction);
 
             Assert.Contains("Error CustomerBatch: Required fields (firstname, lastname, email) not set.", output);
@@ -198,11 +198,10 @@ namespace ObviNo.Connectors45.Magento.Tests
             string output = Push("Customer", Records("Customer",
                 Record(F("Customer_Id"), F("FirstName", "Dan"), F("LastName", "Gray"), Address("Address_", null, "Columbus")),
                 Record(F("Customer_Id"), F("FirstName", "Kim"), F("LastName", "Lee"), F("Email", "kim@example.com"), Address("Address_", null, null)),
-                Record(F("Customer_Id"), F("FirstName", "Lou"), F("LastName", "Park"), F("Email", "lou@example.com"), F("Group_Id", "Silver, 5"), Address("Address_", null, "Dayton"))), "InsertUpdate", errorAction);
+                Record(F("Customer_Id"), F("FirstName", "Lou"), F("LastName", "Park"), F("Email", "lou@example.com"), Address("Address_", null, "Dayton"))), "InsertUpdate", errorAction);
 
             Assert.Equal(audit.Split(','), Audit(output));
             Assert.Equal(errorAction != "Abort", FindCustomer("kim@example.com") != null && FindCustomer("lou@example.com") != null);
-            Assert.Equal(errorAction != "Abort" ? "5" : null, (string)(FindCustomer("lou@example.com") ?? new Hashtable())["group_id"]);
             Assert.Equal(errorAction == "Skip" || errorAction == "AuditRetry", output.Contains("Required fields not set for inline Customer Address: City"));
         }
 

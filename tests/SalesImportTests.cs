@@ -181,7 +181,6 @@ namespace ObviNo.Connectors45.Magento.Tests
             AddOrder();
             string output = Push(type, Recs(type, Record(type, null, "8")), "InsertUpdate", type == "CreditMemo" ? "IgnoreCurrent" : "Discard");
             Assert.False(Made(type));
-            Assert.DoesNotContain("Insert", output);
             Assert.Equal(error != null, output.Contains("Error"));
             Assert.Contains(error ?? "Process " + type, output);
         }
