@@ -253,8 +253,8 @@ namespace ObviNo.Connectors45.Magento
             // When no member nodes are found, the dictionary stays empty but is still attached
             // below.
             if (nodeList != null)
-                foreach (object obj in nodeList)
-                    Helper.ParseMemberNodeAndAddToDictionary((XmlNode)obj, customFieldDictionary);
+                foreach (object memberNode in nodeList)
+                    Helper.ParseMemberNodeAndAddToDictionary((XmlNode)memberNode, customFieldDictionary);
 
             // Attached only when a product was deserialized. A later call to Info replaces the
             // dictionary of that returned object only.

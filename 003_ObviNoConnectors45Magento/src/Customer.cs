@@ -156,8 +156,8 @@ namespace ObviNo.Connectors45.Magento
                 Dictionary<string, string> customFields = new Dictionary<string, string>();
                 XmlNodeList nodeList = Helper.GetMemberNodesFromResponse(xDocument);
                 if (nodeList != null)
-                    foreach (object obj in nodeList)
-                        Helper.ParseMemberNodeAndAddToDictionary((XmlNode)obj, customFields);
+                    foreach (object memberNode in nodeList)
+                        Helper.ParseMemberNodeAndAddToDictionary((XmlNode)memberNode, customFields);
 
                 xmlrpcResponse.Data._customFields = customFields;
             }
