@@ -524,20 +524,20 @@ namespace ObviNo.Connectors45.Magento
         /// </summary>
         public GroupPrice[] GetGroupPrices(string sku)
         {
-            var productArray = GetProductBySKU(sku);
-            if (productArray != null)
+            var prod = GetProductBySKU(sku);
+            if (prod != null)
             {
-                return productArray.group_price;
+                return prod.group_price;
             }
             return null;
         }
 
         public ProductTierPrice[] GetTierPrices(string sku)
         {
-            var productArray = GetProductBySKU(sku);
-            if (productArray != null)
+            var prod = GetProductBySKU(sku);
+            if (prod != null)
             {
-                return productArray.tier_price;
+                return prod.tier_price;
             }
             return null;
         }
@@ -685,9 +685,9 @@ namespace ObviNo.Connectors45.Magento
 
             // The payload is UTF-8 XML, gzip-compressed and Base64-encoded, in that order. The
             // server side must reverse the same steps.
-            var massUpdateRecords = CompressString(WriteXML(dic));
+            var compressed = CompressString(WriteXML(dic));
 
-            return Helper.HandleResponse(CatalogProduct.MassUpdate(_url, _sessionId, massUpdateRecords, updateOperation, columns), methodName);
+            return Helper.HandleResponse(CatalogProduct.MassUpdate(_url, _sessionId, compressed, updateOperation, columns), methodName);
         }
 
         /// <summary>
@@ -825,11 +825,11 @@ namespace ObviNo.Connectors45.Magento
             byte[] compressedData = new byte[memoryStream.Length];
             memoryStream.Read(compressedData, 0, compressedData.Length);
 
-            var toBeEncrypted = Convert.ToBase64String(compressedData);
+            var compressedValue = Convert.ToBase64String(compressedData);
 
             memoryStream.Close();
 
-            return toBeEncrypted;
+            return compressedValue;
         }
 
         private static string Encrypt(string text)
@@ -1177,17 +1177,17 @@ namespace ObviNo.Connectors45.Magento
         {
             var methodName = string.Format("UpdateInventory() - Inventory.Update({0}, {1})", sku, quantity);
 
-            var side_stock = new CatalogInventoryStockItem { sku = sku, qty = quantity.ToString() };
-            return Helper.HandleResponse(CatalogInventoryStockItem.Update(_url, _sessionId, sku, side_stock), methodName);
+            var newStockInfo = new CatalogInventoryStockItem { sku = sku, qty = quantity.ToString() };
+            return Helper.HandleResponse(CatalogInventoryStockItem.Update(_url, _sessionId, sku, newStockInfo), methodName);
         }
 
         public bool UpdateInventory(string sku, int quantity, int isInStock)
         {
             var methodName = string.Format("UpdateIsInStock() - Inventory.Update({0}, {1}, {2})", sku, quantity, isInStock);
 
-            var side_stock = new CatalogInventoryStockItem { sku = sku, qty = quantity.ToString(), is_in_stock = isInStock.ToString() };
+            var newStockInfo = new CatalogInventoryStockItem { sku = sku, qty = quantity.ToString(), is_in_stock = isInStock.ToString() };
 
-            return Helper.HandleResponse(CatalogInventoryStockItem.Update(_url, _sessionId, sku, side_stock), methodName);
+            return Helper.HandleResponse(CatalogInventoryStockItem.Update(_url, _sessionId, sku, newStockInfo), methodName);
         }
 
         /// <summary>
