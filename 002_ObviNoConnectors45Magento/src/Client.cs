@@ -1514,11 +1514,11 @@ namespace ObviNo.Connectors45.Magento
             {
                 TraceWriter.Write(string.Format("MultiCall count is greater than 0: {0}", runningCalls.Count));
 
-                var tempChunk = new List<object>();
+                var listToSend = new List<object>();
                 if (runningCalls.Count > chunk)
                 {
                     TraceWriter.Write(string.Format("multicall Count ({0}) greater than chunk size ({1})", runningCalls.Count, chunk));
-                    tempChunk = runningCalls.GetRange(0, chunk);
+                    listToSend = runningCalls.GetRange(0, chunk);
                 }
                 else
                 {
@@ -1526,19 +1526,19 @@ namespace ObviNo.Connectors45.Magento
                     // On the final pass the chunk becomes the whole remainder, and chunk is set to
                     // its size so RemoveRange clears exactly what was sent. Once lowered, chunk is
                     // never raised again for the rest of the call.
-                    tempChunk = runningCalls;
+                    listToSend = runningCalls;
                     chunk = runningCalls.Count;
                 }
 
                 try
                 {
-                    TraceWriter.Write(string.Format("Attempting Multicall with size of: {0}", tempChunk.Count));
-                    var multiCall = Customer.MultiCall(_url, _sessionId, tempChunk.ToArray());
+                    TraceWriter.Write(string.Format("Attempting Multicall with size of: {0}", listToSend.Count));
+                    var retvals = Customer.MultiCall(_url, _sessionId, listToSend.ToArray());
 
                     TraceWriter.Write("Returned result, add return value to list, reduce group");
-                    foreach (var call in multiCall)
+                    foreach (var retval in retvals)
                     {
-                        results.Add(call);
+                        results.Add(retval);
                     }
 
                     //Success
@@ -1659,20 +1659,20 @@ namespace ObviNo.Connectors45.Magento
 
             while (runningCalls.Count > 0)
             {
-                var tempChunk = new List<object>();
+                var listToSend = new List<object>();
                 if (runningCalls.Count > chunk)
                 {
-                    tempChunk = runningCalls.GetRange(0, chunk);
+                    listToSend = runningCalls.GetRange(0, chunk);
                 }
                 else
                 {
-                    tempChunk = runningCalls;
+                    listToSend = runningCalls;
                     chunk = runningCalls.Count;
                 }
 
                 try
                 {
-                    var subResults = CustomerAddress.MultiCall(_url, _sessionId, tempChunk.ToArray());
+                    var subResults = CustomerAddress.MultiCall(_url, _sessionId, listToSend.ToArray());
                     
                     foreach (var result in subResults)
                     {
