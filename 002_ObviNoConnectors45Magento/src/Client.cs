@@ -917,18 +917,18 @@ namespace ObviNo.Connectors45.Magento
         private ProductCustomOptionAdditionalField GetOptionAdditionalField(string optionId, string optionValue)
         {
             TraceWriter.Write(string.Format("GetOptionAdditionalField({0}, {1})", optionId, optionValue));
-            ProductCustomOptionInfoEntity pcoInfo = GetProductCustomOptionInfo(optionId);
+            ProductCustomOptionInfoEntity productCustomOptionInfo = GetProductCustomOptionInfo(optionId);
 
             //HTML encoded % breaks comparison
             string decodedValue = System.Web.HttpUtility.HtmlDecode(optionValue);
 
-            if (pcoInfo != null && pcoInfo.additional_fields != null)
+            if (productCustomOptionInfo != null && productCustomOptionInfo.additional_fields != null)
             {
-                foreach (ProductCustomOptionAdditionalField opAF in pcoInfo.additional_fields)
+                foreach (ProductCustomOptionAdditionalField additionalField in productCustomOptionInfo.additional_fields)
                 {
-                    if (opAF.title == decodedValue)
+                    if (additionalField.title == decodedValue)
                     {
-                        return opAF;
+                        return additionalField;
                     }
                 }
             }
@@ -2763,13 +2763,13 @@ namespace ObviNo.Connectors45.Magento
 
             if (true)
             {
-                foreach (var orderItem in ordersList)
+                foreach (var salesOrder in ordersList)
                 {
                     var xmlNodeRecord = NewRecordNode(xmlDoc);
                     xmlNodeRecords.AppendChild(xmlNodeRecord);
                     // The Record element is appended before the info call. An order whose info is
                     // null still produces an empty Record.
-                    var orderInfo = GetOrderInfo(orderItem);
+                    var orderInfo = GetOrderInfo(salesOrder);
                     if (orderInfo != null)
                     {
                         //both these maps have indexed objects 
@@ -2782,12 +2782,12 @@ namespace ObviNo.Connectors45.Magento
                         foreach (var field in orderFields)
                         {
                             var fieldValue = string.Empty;
-                            var propInfo = orderItem.GetType().GetProperty(field);
+                            var propInfo = salesOrder.GetType().GetProperty(field);
                             if (propInfo != null)
                             {
                                 // Assumes every SalesOrder property matched by name is a string.
                                 // Any other type makes this cast throw.
-                                fieldValue = (string)propInfo.GetValue(orderItem, null);
+                                fieldValue = (string)propInfo.GetValue(salesOrder, null);
                             }
                             else
                             {
@@ -2874,9 +2874,9 @@ namespace ObviNo.Connectors45.Magento
                         //Order Payment Info -> Additional Information
                         if (orderInfo.AuthorizeNetFields != null && orderInfo.AuthorizeNetFields.Count > 0)
                         {
-                            var orderPaymentAdditinalInformation = orderInfo.AuthorizeNetFields;
+                            var orderPaymentAdditionalInformation = orderInfo.AuthorizeNetFields;
                             var additionalInfoKvpList = new List<string>();
-                            foreach (var kvp in orderPaymentAdditinalInformation)
+                            foreach (var kvp in orderPaymentAdditionalInformation)
                             {
                                 // Joined as "key:value" pairs separated by ";". For example, {a:1,
                                 // b:2} becomes "a:1;b:2". Neither separator is escaped.
@@ -2914,7 +2914,7 @@ namespace ObviNo.Connectors45.Magento
                                         // order line's own data is used instead.
                                         if (faultEx.FaultCode == 101 && faultEx.FaultString == "Product not exists.")
                                         {
-                                            throw new Exception(string.Format("Magento Order [{0}] product [{1}] has been deleted.  Order download will now abort.", orderItem.increment_id, orderProduct.sku));
+                                            throw new Exception(string.Format("Magento Order [{0}] product [{1}] has been deleted.  Order download will now abort.", salesOrder.increment_id, orderProduct.sku));
                                         }
                                     }
                                 }
@@ -3027,15 +3027,15 @@ namespace ObviNo.Connectors45.Magento
                                                                     case "radio":
                                                                         try
                                                                         {
-                                                                            ProductCustomOptionAdditionalField opAdFi = GetOptionAdditionalField(option["option_id"].ToString(), option["value"].ToString());
-                                                                            if (opAdFi != null)
+                                                                            ProductCustomOptionAdditionalField additionalField = GetOptionAdditionalField(option["option_id"].ToString(), option["value"].ToString());
+                                                                            if (additionalField != null)
                                                                             {
                                                                                 var orderDetailOptionsRecord = NewRecordNode(xmlDoc);
                                                                                 orderDetailOptionsRecordsParent.AppendChild(orderDetailOptionsRecord);
 
                                                                                 foreach (var field in optionAdditionalFields)
                                                                                 {
-                                                                                    orderDetailOptionsRecord.AppendChild(NewFieldValueElement(xmlDoc, field, Helper.GetValue(opAdFi, field)));
+                                                                                    orderDetailOptionsRecord.AppendChild(NewFieldValueElement(xmlDoc, field, Helper.GetValue(additionalField, field)));
                                                                                 }
 
                                                                                 foreach (DictionaryEntry element in option)
@@ -3074,19 +3074,19 @@ namespace ObviNo.Connectors45.Magento
                                                                         try
                                                                         {
                                                                             //Just pulling in the AdditionalField information to draw out additional cost information.
-                                                                            ProductCustomOptionInfoEntity pcoInfo = GetProductCustomOptionInfo(option["option_id"].ToString());
+                                                                            ProductCustomOptionInfoEntity productCustomOptionInfo = GetProductCustomOptionInfo(option["option_id"].ToString());
                                                                             // Only the first additional field is read for text
                                                                             // options. An empty additional_fields array gives no
                                                                             // option record.
-                                                                            if (pcoInfo != null && pcoInfo.additional_fields != null && pcoInfo.additional_fields.Length > 0 && pcoInfo.additional_fields[0] != null)
+                                                                            if (productCustomOptionInfo != null && productCustomOptionInfo.additional_fields != null && productCustomOptionInfo.additional_fields.Length > 0 && productCustomOptionInfo.additional_fields[0] != null)
                                                                             {
-                                                                                ProductCustomOptionAdditionalField opAdFi = pcoInfo.additional_fields[0];
+                                                                                ProductCustomOptionAdditionalField additionalField = productCustomOptionInfo.additional_fields[0];
                                                                                 var orderDetailOptionsRecord = NewRecordNode(xmlDoc);
                                                                                 orderDetailOptionsRecordsParent.AppendChild(orderDetailOptionsRecord);
 
                                                                                 foreach (var field in optionAdditionalFields)
                                                                                 {
-                                                                                    orderDetailOptionsRecord.AppendChild(NewFieldValueElement(xmlDoc, field, Helper.GetValue(opAdFi, field)));
+                                                                                    orderDetailOptionsRecord.AppendChild(NewFieldValueElement(xmlDoc, field, Helper.GetValue(additionalField, field)));
                                                                                 }
 
                                                                                 foreach (DictionaryEntry element in option)
@@ -3117,15 +3117,15 @@ namespace ObviNo.Connectors45.Magento
                                                                         {
                                                                             try
                                                                             {
-                                                                                ProductCustomOptionAdditionalField opAdFi = GetOptionAdditionalField(option["option_id"].ToString(), values[j].Trim());
-                                                                                if (opAdFi != null)
+                                                                                ProductCustomOptionAdditionalField additionalField = GetOptionAdditionalField(option["option_id"].ToString(), values[j].Trim());
+                                                                                if (additionalField != null)
                                                                                 {
                                                                                     var orderDetailOptionsRecord = NewRecordNode(xmlDoc);
                                                                                     orderDetailOptionsRecordsParent.AppendChild(orderDetailOptionsRecord);
 
                                                                                     foreach (var field in optionAdditionalFields)
                                                                                     {
-                                                                                        orderDetailOptionsRecord.AppendChild(NewFieldValueElement(xmlDoc, field, Helper.GetValue(opAdFi, field)));
+                                                                                        orderDetailOptionsRecord.AppendChild(NewFieldValueElement(xmlDoc, field, Helper.GetValue(additionalField, field)));
                                                                                     }
 
                                                                                     foreach (DictionaryEntry element in option)
@@ -3185,7 +3185,7 @@ namespace ObviNo.Connectors45.Magento
                             // header section above.
                             if (orderInfo.AuthorizeNetFields.Count > 0)
                             {
-                                var orderPaymentAdditinalInformation = orderInfo.AuthorizeNetFields;
+                                var orderPaymentAdditionalInformation = orderInfo.AuthorizeNetFields;
                                 var additionalInfoKvpList = new List<string>();
                                 foreach (var kvp in orderInfo.AuthorizeNetFields)
                                 {
@@ -3196,16 +3196,16 @@ namespace ObviNo.Connectors45.Magento
                                 orderPaymentRecord.AppendChild(NewFieldValueElement(xmlDoc, "AdditionalInformation", additionalInfoValue));
                             }
 
-                            var orderPaymentAdditionInfoRecords = NewRecordsNode(xmlDoc, "OrderPaymentAdditionalInformation");
-                            orderPaymentRecord.AppendChild(orderPaymentAdditionInfoRecords);
+                            var orderPaymentAdditionalInformationRecords = NewRecordsNode(xmlDoc, "OrderPaymentAdditionalInformation");
+                            orderPaymentRecord.AppendChild(orderPaymentAdditionalInformationRecords);
                             if (orderInfo.AdditionalInformation != null)
                             {
-                                var orderPaymentAdditinalInformation = orderInfo.AdditionalInformation;
-                                if (orderPaymentAdditinalInformation.Count > 0)
+                                var orderPaymentAdditionalInformation = orderInfo.AdditionalInformation;
+                                if (orderPaymentAdditionalInformation.Count > 0)
                                 {
                                     var orderPaymentAdditionalInformationRecord = NewRecordNode(xmlDoc);
-                                    orderPaymentAdditionInfoRecords.AppendChild(orderPaymentAdditionalInformationRecord);
-                                    foreach (var kvp in orderPaymentAdditinalInformation)
+                                    orderPaymentAdditionalInformationRecords.AppendChild(orderPaymentAdditionalInformationRecord);
+                                    foreach (var kvp in orderPaymentAdditionalInformation)
                                     {
                                         orderPaymentAdditionalInformationRecord.AppendChild(NewFieldValueElement(xmlDoc, kvp.Key, kvp.Value));
                                     }
@@ -3218,7 +3218,7 @@ namespace ObviNo.Connectors45.Magento
                     //Payment Transaction
                     if (IsPaymentTransactionExtensionInstalled())
                     {
-                        var orderPaymentTransactions = GetPaymentTransactionInfo(orderItem);
+                        var orderPaymentTransactions = GetPaymentTransactionInfo(salesOrder);
 
                         if (orderPaymentTransactions != null)
                         {
