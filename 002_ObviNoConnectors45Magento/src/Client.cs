@@ -3507,18 +3507,18 @@ namespace ObviNo.Connectors45.Magento
                 var xmlNodeRecord = xmlDoc.NewRecordElement();
                 xmlDoc.AppendFieldValueChildren(xmlNodeRecord, customer, customerFields);
 
-                var xmlNodeRecords2 = xmlDoc.NewRecordsElement("CustomerAddress");
+                var xmlNodeRecordsCustomerAddress = xmlDoc.NewRecordsElement("CustomerAddress");
                 if (customer.customer_id != null)
                 {
                     var customerAddressArray = GetCustomerAddresses(customer.customer_id);
                     foreach (var customerAddress in customerAddressArray)
                     {
-                        var xmlNodeRecord2 = xmlDoc.NewRecordElement();
-                        xmlDoc.AppendFieldValueChildren(xmlNodeRecord2, customerAddress, customerAddressFields);
-                        xmlNodeRecords2.AppendChild(xmlNodeRecord2);
+                        var xmlNodeRecordCustomerAddress = xmlDoc.NewRecordElement();
+                        xmlDoc.AppendFieldValueChildren(xmlNodeRecordCustomerAddress, customerAddress, customerAddressFields);
+                        xmlNodeRecordsCustomerAddress.AppendChild(xmlNodeRecordCustomerAddress);
                     }
                 }
-                xmlNodeRecord.AppendChild(xmlNodeRecords2);
+                xmlNodeRecord.AppendChild(xmlNodeRecordsCustomerAddress);
                 xmlNodeRecords.AppendChild(xmlNodeRecord);
             }
             xmlDoc.AppendChild(xmlNodeRecords);
