@@ -2074,7 +2074,7 @@ namespace ObviNo.Connectors45.Magento
 
         public List<string> AddressBatchXMLPushFields()
         {
-            var fields = new List<string>()
+            return new List<string>()
             {
                 "city",
                 "company",
@@ -2097,13 +2097,11 @@ namespace ObviNo.Connectors45.Magento
                 "is_default_billing",
                 "is_default_shipping"
             };
-            return fields;
         }
 
         private string[] SalesOrderXMLPushFields()
         {
-            var fields = new string[] { "increment_id", "OrderNumberReference", "NewMagentoStatus", "AccpacTrackingNumber", "Comment", "Notify" };
-            return fields;
+            return new string[] { "increment_id", "OrderNumberReference", "NewMagentoStatus", "AccpacTrackingNumber", "Comment", "Notify" };
         }
 
         /// <summary>
@@ -2222,24 +2220,20 @@ namespace ObviNo.Connectors45.Magento
 
         private string[] ItemBatchTierPriceXMLPushFields()
         {
-            var fields = new[]{
+            return new[]{
                 "customer_group_id",
                 "price",
                 "qty"
             };
-
-            return fields;
         }
 
         private string[] ItemBatchGroupPriceXMLPushFields()
         {
-            var fields = new[]{
+            return new[]{
                 "group",
                 "price",
                 "website_id"
             };
-
-            return fields;
         }
 
         #endregion
