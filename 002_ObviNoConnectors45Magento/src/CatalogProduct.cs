@@ -341,14 +341,14 @@ namespace ObviNo.Connectors45.Magento
             return Helper.Process<string>(response, proxy);
         }
 
-        public static MagentoXmlRpcResponse<ProductAttribute[]> ListOfAdditionalAttributes(string apiUrl, string sessionid, params object[] args)
+        public static MagentoXmlRpcResponse<ProductAttribute[]> ListOfAdditionalAttributes(string apiUrl, string sessionId, params object[] args)
         {
             IProduct proxy = (IProduct)XmlRpcProxyGen.Create(typeof(IProduct));
             proxy.Url = apiUrl;
 
             Func<ProductAttribute[]> response = () =>
             {
-                return proxy.ListOfAdditionalAttributes(sessionid, _catalog_product_listOfAdditionalAttributes, args);
+                return proxy.ListOfAdditionalAttributes(sessionId, _catalog_product_listOfAdditionalAttributes, args);
             };
 
             return Helper.Process<ProductAttribute[]>(response, proxy);
