@@ -3370,7 +3370,7 @@ namespace ObviNo.Connectors45.Magento
                 }
                 else
                 {
-                    shipmentResults = shipmentResults = shipmentResults.Skip(fullCount - requestCount).ToList();
+                    shipmentResults = shipmentResults.Skip(fullCount - requestCount).ToList();
                 }
             }
 
