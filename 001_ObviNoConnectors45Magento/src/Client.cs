@@ -867,8 +867,8 @@ namespace ObviNo.Connectors45.Magento
             var context = string.Format("CreateShipment() - Shipment.Create({0}, {1}, {2}, {3})", ordernumber, items.Count, comment, sendEmail);
             // Only "true" in any case, or "1", sends the email. Anything else, including empty,
             // does not.
-            bool b = (sendEmail.ToUpper() == "TRUE" || sendEmail == "1") ? true : false;
-            return Helper.HandleResponse(Shipment.Create(_url, _sessionId, ordernumber, items, comment, b), context);
+            bool sendEmailBool = (sendEmail.ToUpper() == "TRUE" || sendEmail == "1") ? true : false;
+            return Helper.HandleResponse(Shipment.Create(_url, _sessionId, ordernumber, items, comment, sendEmailBool), context);
         }
 
         public bool AddShipmentComment(string shipment_id, string comment)
@@ -960,8 +960,8 @@ namespace ObviNo.Connectors45.Magento
             var context = string.Format("CreateInvoice() - Invoice.Create({0}, {1}, {2}, {3})", ordernumber, items.Count, comment, sendEmail);
             // Only "true" in any case, or "1", sends the email. Anything else, including empty,
             // does not.
-            bool b = (sendEmail.ToUpper() == "TRUE" || sendEmail == "1") ? true : false;
-            return Helper.HandleResponse(Invoice.Create(_url,_sessionId,ordernumber,items,comment,b),context);
+            bool sendEmailBool = (sendEmail.ToUpper() == "TRUE" || sendEmail == "1") ? true : false;
+            return Helper.HandleResponse(Invoice.Create(_url,_sessionId,ordernumber,items,comment,sendEmailBool),context);
         }
 
         private CreditMemo[] GetCreditMemoList(string store_id, string creditmemo_increment_id)
