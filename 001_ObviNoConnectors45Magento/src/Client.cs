@@ -603,9 +603,9 @@ namespace ObviNo.Connectors45.Magento
             var context = string.Format("MassUpdate() - Product.MassUpdate({0},{1},{2})", dic.Count, updateOperation, string.Join("|", columns));
             var payload = WriteXML(dic);
             // The payload is gzip-compressed and then Base64-encoded, not encrypted.
-            var encryptedPayload = CompressString(payload);
+            var compressed = CompressString(payload);
 
-            return Helper.HandleResponse(CatalogProduct.MassUpdate(this._url, this._sessionId, encryptedPayload, updateOperation, columns), context);
+            return Helper.HandleResponse(CatalogProduct.MassUpdate(this._url, this._sessionId, compressed, updateOperation, columns), context);
         }
 
         private static string WriteXML(List<Dictionary<string, object>> massUpdateRecords)
