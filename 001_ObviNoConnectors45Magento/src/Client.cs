@@ -673,8 +673,8 @@ namespace ObviNo.Connectors45.Magento
 
             foreach (var record in massUpdateRecords)
             {
-                var record1 = new XElement("Record");
-                products.Add(record1);
+                var xRecord = new XElement("Record");
+                products.Add(xRecord);
 
                 foreach (var fieldValue in record)
                 {
@@ -682,27 +682,27 @@ namespace ObviNo.Connectors45.Magento
                     {
                         foreach (var tierprice in (List<Dictionary<string, string>>)fieldValue.Value)
                         {
-                            var tp1 = new XElement("TierPrice");
+                            var xTierPrice = new XElement("TierPrice");
                             foreach (var tp in tierprice)
                             {
-                                tp1.Add(new XElement(tp.Key, tp.Value));
+                                xTierPrice.Add(new XElement(tp.Key, tp.Value));
                             }
-                            record1.Add(tp1);
+                            xRecord.Add(xTierPrice);
                         }
                     } else if (fieldValue.Key == "GroupPrices")
                     {
                         foreach (var groupPrice in (List<Dictionary<string, string>>)fieldValue.Value)
                         {
-                            var gp1 = new XElement("GroupPrice");
+                            var xGroupPrice = new XElement("GroupPrice");
                             foreach (var gp in groupPrice)
                             {
-                                gp1.Add(new XElement(gp.Key, gp.Value));
+                                xGroupPrice.Add(new XElement(gp.Key, gp.Value));
                             }
-                            record1.Add(gp1);
+                            xRecord.Add(xGroupPrice);
                         }
                     } else
                     {
-                        record1.Add(new XElement(fieldValue.Key, fieldValue.Value.ToString()));
+                        xRecord.Add(new XElement(fieldValue.Key, fieldValue.Value.ToString()));
                     }
                 }
             }
@@ -743,12 +743,12 @@ namespace ObviNo.Connectors45.Magento
             des.Mode = CipherMode.ECB;
             des.Padding = PaddingMode.Zeros;
 
-            ICryptoTransform desdencrypt = des.CreateEncryptor();
+            ICryptoTransform transform = des.CreateEncryptor();
             byte[] Buffer = Encoding.UTF8.GetBytes(message);
 
             if (bCompress)
             {
-                var encBuffer = desdencrypt.TransformFinalBlock(Buffer, 0, Buffer.Length);
+                var encBuffer = transform.TransformFinalBlock(Buffer, 0, Buffer.Length);
                 var memoryStream = new MemoryStream();
                 var zipStream = new DeflateStream(memoryStream, CompressionMode.Compress);
                 zipStream.Write(encBuffer, 0, encBuffer.Length);
@@ -758,7 +758,7 @@ namespace ObviNo.Connectors45.Magento
                 memoryStream.Close();
                 return Convert.ToBase64String(result);
             }
-            return Convert.ToBase64String(desdencrypt.TransformFinalBlock(Buffer, 0, Buffer.Length));
+            return Convert.ToBase64String(transform.TransformFinalBlock(Buffer, 0, Buffer.Length));
         }
 
         public ProductTierPrice[] GetProductTierPrices(string sku)
