@@ -301,8 +301,8 @@ namespace ObviNo.Connectors45.Magento
             List<Customer> customers = new List<Customer>();
             foreach (var item in list)
             {
-                Customer[] temp = GetCustomerList(item.Key);
-                foreach (Customer cust in temp)
+                Customer[] customerArray = GetCustomerList(item.Key);
+                foreach (Customer cust in customerArray)
                 {
                     customers.Add(cust);
                 }
@@ -905,8 +905,8 @@ namespace ObviNo.Connectors45.Magento
 
             foreach (var item in list)
             {
-                var temp = GetInvoiceList(item.Key, item.Value);
-                foreach (var invoice in temp)
+                var invoiceArray = GetInvoiceList(item.Key, item.Value);
+                foreach (var invoice in invoiceArray)
                 {
                     invoices.Add(invoice);
                 }
@@ -986,8 +986,8 @@ namespace ObviNo.Connectors45.Magento
 
             foreach (var item in list)
             {
-                var temp = GetCreditMemoList(item.Key, item.Value);
-                foreach (var memo in temp)
+                var creditmemoArray = GetCreditMemoList(item.Key, item.Value);
+                foreach (var memo in creditmemoArray)
                 {
                     creditmemos.Add(memo);
                 }
@@ -2552,8 +2552,8 @@ namespace ObviNo.Connectors45.Magento
             // each one fetches everything and the limit is applied after the merge.
             if (list.Count == 1)
             {
-                var temp = GetOrderList(orderStatuses, list.First().Key, list.First().Value, requestedOrderCount);
-                foreach (var order in temp)
+                var orderList = GetOrderList(orderStatuses, list.First().Key, list.First().Value, requestedOrderCount);
+                foreach (var order in orderList)
                 {
                     TraceWriter.Write("Adding order# {0}...",order.increment_id);
                     orders.Add(order);
@@ -2563,9 +2563,9 @@ namespace ObviNo.Connectors45.Magento
             {
                 foreach (var item in list)
                 {
-                    var temp = GetOrderList(orderStatuses, item.Key, item.Value, int.MaxValue);
-                    TraceWriter.Write("Store Id [{0}] - Increment Id [{1}] - {2} Records.", item.Key, item.Value, temp.Count());
-                    foreach (var order in temp)
+                    var orderList = GetOrderList(orderStatuses, item.Key, item.Value, int.MaxValue);
+                    TraceWriter.Write("Store Id [{0}] - Increment Id [{1}] - {2} Records.", item.Key, item.Value, orderList.Count());
+                    foreach (var order in orderList)
                     {
                         TraceWriter.Write("Found order [{0}]",order.increment_id);
                         orders.Add(order);
@@ -3208,8 +3208,8 @@ namespace ObviNo.Connectors45.Magento
             var shipments = new List<Shipment>();
             foreach (var item in list)
             {
-                var temp = GetShipmentList(item.Key, item.Value);
-                foreach (var shipment in temp)
+                var shipmentList = GetShipmentList(item.Key, item.Value);
+                foreach (var shipment in shipmentList)
                 {
                     shipments.Add(shipment);
                 }
