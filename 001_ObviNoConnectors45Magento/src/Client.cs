@@ -1668,15 +1668,15 @@ namespace ObviNo.Connectors45.Magento
             // shrinks to max.
             int downloadchunk = Math.Min(max, 1000);
             var items = new List<object>();
-            bool duplicatefound = false;
+            bool isFinished = false;
             int page = 1;
             // Paging stops at the first record already collected, when max is reached, or when a
             // page comes back short. The repeated-record check ends the loop when the shop keeps
             // returning the last page for page numbers past the end.
-            while (!duplicatefound)
+            while (!isFinished)
             {
-                object[] tempItems = this.MasterItemDownload(downloadchunk, page++);
-                foreach (var item in tempItems)
+                object[] queryResult = this.MasterItemDownload(downloadchunk, page++);
+                foreach (var item in queryResult)
                 {
                     if (items.Count < max)
                     {
@@ -1688,21 +1688,21 @@ namespace ObviNo.Connectors45.Magento
                         }
                         else
                         {
-                            duplicatefound = true;
+                            isFinished = true;
                             break;
                         }
                     }
                     else
                     {
-                        duplicatefound = true;
+                        isFinished = true;
                         break;
                     }
                 }
 
                 // A page smaller than the requested size is taken as the last page.
-                if (tempItems.Count() < downloadchunk)
+                if (queryResult.Count() < downloadchunk)
                 {
-                    duplicatefound = true;
+                    isFinished = true;
                 }
             }
             return items.ToArray();
@@ -1713,12 +1713,12 @@ namespace ObviNo.Connectors45.Magento
             // Category pages use a fixed size of 2000 regardless of max.
             int downloadchunk = 2000;
             var items = new List<object>();
-            bool duplicatefound = false;
+            bool isFinished = false;
             int page = 1;
-            while (!duplicatefound)
+            while (!isFinished)
             {
-                object[] tempItems = this.CategoryItemDownload(downloadchunk, page++);
-                foreach (var item in tempItems)
+                object[] queryResult = this.CategoryItemDownload(downloadchunk, page++);
+                foreach (var item in queryResult)
                 {
                     if (items.Count < max)
                     {
@@ -1728,20 +1728,20 @@ namespace ObviNo.Connectors45.Magento
                         }
                         else
                         {
-                            duplicatefound = true;
+                            isFinished = true;
                             break;
                         }
                     }
                     else
                     {
-                        duplicatefound = true;
+                        isFinished = true;
                         break;
                     }
                 }
                 // A page smaller than 2000 is taken as the last page.
-                if (tempItems.Count() < downloadchunk)
+                if (queryResult.Count() < downloadchunk)
                 {
-                    duplicatefound = true;
+                    isFinished = true;
                 }
             }
             return items.ToArray();
