@@ -1751,9 +1751,9 @@ namespace ObviNo.Connectors45.Magento
         {
             var attributeCodes = this.productAttributeCodes;
             var magentoCatalogProductProperties = Helper.GetProperties<CatalogProduct>();
-            var catalogproduct = attributeCodes.Union(magentoCatalogProductProperties).ToList();
-            catalogproduct.Sort();
-            return catalogproduct;
+            var productFields = attributeCodes.Union(magentoCatalogProductProperties).ToList();
+            productFields.Sort();
+            return productFields;
         }
 
         public static List<string> GetAllShipmentProperties()
@@ -2070,7 +2070,7 @@ namespace ObviNo.Connectors45.Magento
             List<string> productTierPriceFields = Helper.GetProperties<ProductTierPrice>();
             List<string> orderFields = Helper.GetProperties<SalesOrder>();
             List<string> orderProductFields = this.GetAllOrderProductProperties();
-            List<string> orderProductAdditionalopFields = Helper.GetProperties<ProductCustomOptionAdditionalField>();
+            List<string> orderProductAdditionalOptionFields = Helper.GetProperties<ProductCustomOptionAdditionalField>();
             List<string> paymentFields = Helper.GetProperties<Payment>();
             List<string> additionalInformationFields = Helper.GetProperties<AdditionalInformation>();
             paymentFields.Add("AdditionalInformation");
@@ -2169,7 +2169,7 @@ namespace ObviNo.Connectors45.Magento
                     xmlWriter.WriteRecordFieldList(orderProductFields);
 
                     xmlWriter.WriteStartElementWithAttributeString("Record", "name", "OrderDetailOptions");
-                    xmlWriter.WriteRecordFieldList(orderProductAdditionalopFields);
+                    xmlWriter.WriteRecordFieldList(orderProductAdditionalOptionFields);
                     xmlWriter.WriteRecordFieldList(new List<string> { "value", "label", "option_type", "option_value", "print_value", "option_id", "custom_view" });
 
                     xmlWriter.WriteEndElement();
@@ -3594,8 +3594,8 @@ namespace ObviNo.Connectors45.Magento
             // A copy is taken, so AddRange below leaves the cached productAttributeCodes list as
             // it is.
             var productFields = new List<string>(this.productAttributeCodes);
-            var productFieldsX = Helper.GetProperties<CatalogProduct>();
-            productFields.AddRange(productFieldsX);
+            var properties = Helper.GetProperties<CatalogProduct>();
+            productFields.AddRange(properties);
             productFields = productFields.Distinct().ToList();
             productFields.Remove("tier_price");
             productFields.Remove("group_price");
