@@ -2724,13 +2724,13 @@ namespace ObviNo.Connectors45.Magento
                     {
                         if (orderDetailAuthorizenetCustomFields.Count > 0)
                         {
-                            var strAuthroizeNetCustomFields = new List<string>();
+                            var strAuthorizeNetCustomFields = new List<string>();
                             foreach (var item in orderDetailAuthorizenetCustomFields)
                             {
                                 // Entries are joined as key:value pairs separated by ';'.
-                                strAuthroizeNetCustomFields.Add(item.Key + ":" + item.Value.ToString());
+                                strAuthorizeNetCustomFields.Add(item.Key + ":" + item.Value.ToString());
                             }
-                            var authorizeNetCustomFieldsValue = String.Join(";", strAuthroizeNetCustomFields.ToArray());
+                            var authorizeNetCustomFieldsValue = String.Join(";", strAuthorizeNetCustomFields.ToArray());
                             recordNode.AppendChild(NewFieldValueElement(xmlDoc, "payment_AdditionalInformation", authorizeNetCustomFieldsValue));
                         }
                     }
@@ -2883,16 +2883,16 @@ namespace ObviNo.Connectors45.Magento
                                                                     var option = GetOptionAdditionalField(tempHashtable["option_id"].ToString(), tempHashtable["value"].ToString());
                                                                     if (option != null)
                                                                     {
-                                                                        var orderDetailsDropwdownRecord = NewRecordNode(xmlDoc);
-                                                                        orderDetailsDropdownNode.AppendChild(orderDetailsDropwdownRecord);
+                                                                        var orderDetailsDropdownRecord = NewRecordNode(xmlDoc);
+                                                                        orderDetailsDropdownNode.AppendChild(orderDetailsDropdownRecord);
                                                                         foreach (var field in orderProductAdditionalOptionFields)
                                                                         {
-                                                                            orderDetailsDropwdownRecord.AppendChild(NewFieldValueElement(xmlDoc, field, Helper.GetValue(option, field)));
+                                                                            orderDetailsDropdownRecord.AppendChild(NewFieldValueElement(xmlDoc, field, Helper.GetValue(option, field)));
                                                                         }
 
                                                                         foreach (DictionaryEntry p in tempHashtable)
                                                                         {
-                                                                            orderDetailsDropwdownRecord.AppendChild(NewFieldValueElement(xmlDoc, p.Key.ToString(), p.Value.ToString())); 
+                                                                            orderDetailsDropdownRecord.AppendChild(NewFieldValueElement(xmlDoc, p.Key.ToString(), p.Value.ToString())); 
                                                                         }
                                                                     }
                                                                 }
@@ -3038,12 +3038,12 @@ namespace ObviNo.Connectors45.Magento
                             // earlier block.
                             if (orderDetail.AuthorizeNetFields.Count > 0)
                             {
-                                var strAuthroizeNetCustomFields = new List<string>();
+                                var strAuthorizeNetCustomFields = new List<string>();
                                 foreach (var item in orderDetail.AuthorizeNetFields)
                                 {
-                                    strAuthroizeNetCustomFields.Add(item.Key + ":" + item.Value.ToString());
+                                    strAuthorizeNetCustomFields.Add(item.Key + ":" + item.Value.ToString());
                                 }
-                                var authorizeNetCustomFieldsValue = String.Join(";", strAuthroizeNetCustomFields.ToArray());
+                                var authorizeNetCustomFieldsValue = String.Join(";", strAuthorizeNetCustomFields.ToArray());
                                 orderPaymentsRecordsNode.AppendChild(NewFieldValueElement(xmlDoc, "AdditionalInformation", authorizeNetCustomFieldsValue));
                             }
 
