@@ -2654,9 +2654,9 @@ namespace ObviNo.Connectors45.Magento
                     {
                         if (customer.GetCustomFields() != null)
                         {
-                            Dictionary<string, string> tempCustomFields = customer.GetCustomFields();
+                            Dictionary<string, string> customerCustomFields = customer.GetCustomFields();
 
-                            foreach (var item in tempCustomFields)
+                            foreach (var item in customerCustomFields)
                             {
                                 if (!customerFields.Contains(item.Key))
                                 {
@@ -2866,21 +2866,21 @@ namespace ObviNo.Connectors45.Magento
                                             var orderDetailsDropdownNode = NewRecordsNode(xmlDoc, "OrderDetailOptions");
                                             orderDetailsAdditionalNode.AppendChild(orderDetailsDropdownNode);
 
-                                            var tempList = (ArrayList)productOptions["options"];
-                                            for (int i = 0; i < tempList.Count; i++)
+                                            var customOptions = (ArrayList)productOptions["options"];
+                                            for (int i = 0; i < customOptions.Count; i++)
                                             {
-                                                if (tempList[i] is Hashtable)
+                                                if (customOptions[i] is Hashtable)
                                                 {
-                                                    Hashtable tempHashtable = (Hashtable)tempList[i];
-                                                    if (tempHashtable["option_type"] != null)
+                                                    Hashtable customOption = (Hashtable)customOptions[i];
+                                                    if (customOption["option_type"] != null)
                                                     {
-                                                        switch (tempHashtable["option_type"].ToString())
+                                                        switch (customOption["option_type"].ToString())
                                                         {
                                                             case "drop_down":
                                                             case "radio":
                                                                 try
                                                                 {
-                                                                    var option = GetOptionAdditionalField(tempHashtable["option_id"].ToString(), tempHashtable["value"].ToString());
+                                                                    var option = GetOptionAdditionalField(customOption["option_id"].ToString(), customOption["value"].ToString());
                                                                     if (option != null)
                                                                     {
                                                                         var orderDetailsDropdownRecord = NewRecordNode(xmlDoc);
@@ -2890,7 +2890,7 @@ namespace ObviNo.Connectors45.Magento
                                                                             orderDetailsDropdownRecord.AppendChild(NewFieldValueElement(xmlDoc, field, Helper.GetValue(option, field)));
                                                                         }
 
-                                                                        foreach (DictionaryEntry p in tempHashtable)
+                                                                        foreach (DictionaryEntry p in customOption)
                                                                         {
                                                                             orderDetailsDropdownRecord.AppendChild(NewFieldValueElement(xmlDoc, p.Key.ToString(), p.Value.ToString())); 
                                                                         }
@@ -2901,13 +2901,13 @@ namespace ObviNo.Connectors45.Magento
                                                                     TraceWriter.WriteError(e.Message);
                                                                     if (e is XmlRpcFaultException)
                                                                     {
-                                                                        var invalidXml = e as XmlRpcFaultException;
-                                                                        if (invalidXml.FaultCode == 105)
+                                                                        var xmlRpcFault = e as XmlRpcFaultException;
+                                                                        if (xmlRpcFault.FaultCode == 105)
                                                                         {
                                                                             // Fault 105 aborts the download unless the option id
                                                                             // is int.MaxValue. That id is only logged and the
                                                                             // option is skipped.
-                                                                            if (tempHashtable["option_id"].ToString() != int.MaxValue.ToString())
+                                                                            if (customOption["option_id"].ToString() != int.MaxValue.ToString())
                                                                             {
                                                                                 throw new Exception(string.Format("{0}\n\nUnable to look up Custom Option field on product {1} for order {2}", ((XmlRpcFaultException)e).FaultString, catalogProduct.sku, orderDetail.increment_id));
                                                                             }
@@ -2923,7 +2923,7 @@ namespace ObviNo.Connectors45.Magento
                                                             case "area":
                                                                 try
                                                                 {
-                                                                    var option = this.GetProductCustomOptionInfo(tempHashtable["option_id"].ToString());
+                                                                    var option = this.GetProductCustomOptionInfo(customOption["option_id"].ToString());
                                                                     if (option != null)
                                                                     {
                                                                         if (option.additional_fields != null)
@@ -2940,7 +2940,7 @@ namespace ObviNo.Connectors45.Magento
                                                                                     customOptionFieldsAdditionalNode.AppendChild(NewFieldValueElement(xmlDoc, field, Helper.GetValue(customOptionFieldsAdditionalOption,field)));
                                                                                 }
 
-                                                                                foreach (DictionaryEntry p in tempHashtable)
+                                                                                foreach (DictionaryEntry p in customOption)
                                                                                 {
                                                                                     customOptionFieldsAdditionalNode.AppendChild(NewFieldValueElement(xmlDoc, p.Key.ToString(), p.Value.ToString())); 
                                                                                 }
@@ -2960,14 +2960,14 @@ namespace ObviNo.Connectors45.Magento
                                                                 // commas and paired by position. option_value and
                                                                 // print_value need at least as many parts as value,
                                                                 // or the indexer throws.
-                                                                var tempValue = tempHashtable["value"].ToString().Split(',');
-                                                                var tempOptionValue = tempHashtable["option_value"].ToString().Split(',');
-                                                                var tempPrintValue = tempHashtable["print_value"].ToString().Split(',');
-                                                                for (int j = 0; j < tempValue.Length; j++)
+                                                                var values = customOption["value"].ToString().Split(',');
+                                                                var optionValues = customOption["option_value"].ToString().Split(',');
+                                                                var printValues = customOption["print_value"].ToString().Split(',');
+                                                                for (int j = 0; j < values.Length; j++)
                                                                 {
                                                                     try
                                                                     {
-                                                                        var option = this.GetOptionAdditionalField(tempHashtable["option_id"].ToString(), tempValue[j].Trim());
+                                                                        var option = this.GetOptionAdditionalField(customOption["option_id"].ToString(), values[j].Trim());
                                                                         if (option != null)
                                                                         {
                                                                             var detailCheckboxAdditionalNode = NewRecordNode(xmlDoc);
@@ -2977,19 +2977,19 @@ namespace ObviNo.Connectors45.Magento
                                                                                 detailCheckboxAdditionalNode.AppendChild(NewFieldValueElement(xmlDoc, field, Helper.GetValue(option, field))); 
                                                                             }
 
-                                                                            foreach (DictionaryEntry p in tempHashtable)
+                                                                            foreach (DictionaryEntry p in customOption)
                                                                             {
                                                                                 if (p.Key.ToString() == "value")
                                                                                 {
-                                                                                    detailCheckboxAdditionalNode.AppendChild(NewFieldValueElement(xmlDoc, p.Key.ToString(), tempValue[j].Trim()));
+                                                                                    detailCheckboxAdditionalNode.AppendChild(NewFieldValueElement(xmlDoc, p.Key.ToString(), values[j].Trim()));
                                                                                 }
                                                                                 else if (p.Key.ToString() == "print_value")
                                                                                 {
-                                                                                    detailCheckboxAdditionalNode.AppendChild(NewFieldValueElement(xmlDoc, p.Key.ToString(), tempPrintValue[j].Trim()));
+                                                                                    detailCheckboxAdditionalNode.AppendChild(NewFieldValueElement(xmlDoc, p.Key.ToString(), printValues[j].Trim()));
                                                                                 }
                                                                                 else if (p.Key.ToString() == "option_value")
                                                                                 {
-                                                                                    detailCheckboxAdditionalNode.AppendChild(NewFieldValueElement(xmlDoc, p.Key.ToString(), tempOptionValue[j].Trim()));
+                                                                                    detailCheckboxAdditionalNode.AppendChild(NewFieldValueElement(xmlDoc, p.Key.ToString(), optionValues[j].Trim()));
                                                                                 }
                                                                                 else
                                                                                 {
