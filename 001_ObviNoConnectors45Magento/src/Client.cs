@@ -3364,10 +3364,10 @@ namespace ObviNo.Connectors45.Magento
                 if (customer.customer_id != null)
                 {
                     var customerAddresses = GetCustomerAddresses(customer.customer_id);
-                    foreach (var custAdrr in customerAddresses)
+                    foreach (var custAddr in customerAddresses)
                     {
                         var custAddrRecordNode = xmlDoc.NewRecordElement();
-                        xmlDoc.AppendFieldValueChildren(custAddrRecordNode, custAdrr, customerAddressFields);
+                        xmlDoc.AppendFieldValueChildren(custAddrRecordNode, custAddr, customerAddressFields);
                         customerAddressRecordsNode.AppendChild(custAddrRecordNode);
                     }
                 }
