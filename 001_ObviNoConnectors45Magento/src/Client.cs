@@ -3426,8 +3426,8 @@ namespace ObviNo.Connectors45.Magento
                     if (creditMemo.items != null)
                     {
                         var creditMemoItemsRecordsNode = xmlDoc.NewRecordsElement("CreditMemoItem");
-                        var tempItems = creditMemo.items;
-                        foreach (var item in tempItems)
+                        var creditMemoItems = creditMemo.items;
+                        foreach (var item in creditMemoItems)
                         {
                             var creditMemoItemsRecordNode = xmlDoc.NewRecordElement();
 
@@ -3450,8 +3450,8 @@ namespace ObviNo.Connectors45.Magento
                     if (creditMemo.comments != null)
                     {
                         var creditMemoCommentsRecordsNode = xmlDoc.NewRecordsElement("CreditMemoComment");
-                        var tempComments = creditMemo.comments;
-                        foreach (var comment in tempComments)
+                        var creditMemoComments = creditMemo.comments;
+                        foreach (var comment in creditMemoComments)
                         {
                             var creditMemoCommentsRecordNode = xmlDoc.NewRecordElement();
                             xmlDoc.AppendFieldValueChildren(creditMemoCommentsRecordNode, comment, creditMemoCommentFields);
@@ -3499,40 +3499,40 @@ namespace ObviNo.Connectors45.Magento
 
                     recordNode.AppendChild(xmlDoc.NewFieldValueElement("order_increment_id", incrementNumber));
 
-                    var tempOrderInfo = GetOrderInfo(incrementNumber);
-                    if (tempOrderInfo != null)
+                    var orderInfo = GetOrderInfo(incrementNumber);
+                    if (orderInfo != null)
                     {
-                        if (tempOrderInfo.payment != null)
+                        if (orderInfo.payment != null)
                         {
                             foreach (var field in paymentFields)
                             {
-                                recordNode.AppendChild(xmlDoc.NewFieldValueElement("payment_" + field, Helper.GetValue(tempOrderInfo.payment, field)));
+                                recordNode.AppendChild(xmlDoc.NewFieldValueElement("payment_" + field, Helper.GetValue(orderInfo.payment, field)));
                             }
                         }
 
-                        recordNode.AppendChild(xmlDoc.NewFieldValueElement("customer_email", tempOrderInfo.customer_email));
+                        recordNode.AppendChild(xmlDoc.NewFieldValueElement("customer_email", orderInfo.customer_email));
                         
                         // Guest orders have no customer_id, so the first and last names are
                         // omitted.
-                        if (!String.IsNullOrEmpty(tempOrderInfo.customer_id))
+                        if (!String.IsNullOrEmpty(orderInfo.customer_id))
                         {
-                            var tempCustomer = GetCustomer(tempOrderInfo.customer_id);
-                            recordNode.AppendChild(xmlDoc.NewFieldValueElement("customer_firstname", tempCustomer.firstname));
-                            recordNode.AppendChild(xmlDoc.NewFieldValueElement("customer_lastname", tempCustomer.lastname));
+                            var customer = GetCustomer(orderInfo.customer_id);
+                            recordNode.AppendChild(xmlDoc.NewFieldValueElement("customer_firstname", customer.firstname));
+                            recordNode.AppendChild(xmlDoc.NewFieldValueElement("customer_lastname", customer.lastname));
                         }
 
-                        if (tempOrderInfo.billing_address != null)
+                        if (orderInfo.billing_address != null)
                         {
-                            var tempBillingAddress = tempOrderInfo.billing_address;
+                            var billingAddress = orderInfo.billing_address;
                             foreach (var prop in Helper.GetProperties<OrderAddress>())
                             {
                                 if (prop != "street")
-                                    recordNode.AppendChild(xmlDoc.NewFieldValueElement("billing_address_" + prop, Helper.GetValue(tempBillingAddress, prop)));
+                                    recordNode.AppendChild(xmlDoc.NewFieldValueElement("billing_address_" + prop, Helper.GetValue(billingAddress, prop)));
                             }
-                            if (tempBillingAddress.street != null)
+                            if (billingAddress.street != null)
                             {
                                 // Only the first two newline-separated street lines are exported.
-                                string[] street = tempBillingAddress.street.Split('\n');
+                                string[] street = billingAddress.street.Split('\n');
                                 if (street.Length > 0)
                                 {
                                     recordNode.AppendChild(xmlDoc.NewFieldValueElement("billing_address_street1", street[0]));    
