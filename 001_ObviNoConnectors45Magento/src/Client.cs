@@ -3683,9 +3683,9 @@ namespace ObviNo.Connectors45.Magento
                 {
                     if (item is Hashtable)
                     {
-                        Hashtable tempItem = (Hashtable)item;
+                        Hashtable row = (Hashtable)item;
                         var recordElement = xmlDoc.NewRecordElement();
-                        foreach (DictionaryEntry dicField in tempItem)
+                        foreach (DictionaryEntry dicField in row)
                         {
                             recordElement.AppendChild(xmlDoc.NewFieldValueElement(dicField.Key.ToString(), dicField.Value.ToString()));
                         }
@@ -3710,59 +3710,59 @@ namespace ObviNo.Connectors45.Magento
                 {
                     if (item is Hashtable)
                     {
-                        Hashtable tempItem = (Hashtable)item;
-                        var categories = new List<string>();
-                        var categoryBuilder = new List<string>();
+                        Hashtable row = (Hashtable)item;
+                        var categoryIds = new List<string>();
+                        var categoryPaths = new List<string>();
 
-                        if (tempItem.ContainsKey("category_ids"))
+                        if (row.ContainsKey("category_ids"))
                         {
                             // The ids are split on ", " and the paths on " ;; ", and the two lists
                             // are paired by position. Each category id produces one record.
-                            categories = tempItem["category_ids"].ToString().Split(new string[]{", "}, StringSplitOptions.RemoveEmptyEntries).ToList();
+                            categoryIds = row["category_ids"].ToString().Split(new string[]{", "}, StringSplitOptions.RemoveEmptyEntries).ToList();
                         }
 
-                        if (tempItem.ContainsKey("categories"))
+                        if (row.ContainsKey("categories"))
                         {
-                            categoryBuilder = tempItem["categories"].ToString().Split(new string[]{" ;; "}, StringSplitOptions.RemoveEmptyEntries).ToList();
+                            categoryPaths = row["categories"].ToString().Split(new string[]{" ;; "}, StringSplitOptions.RemoveEmptyEntries).ToList();
                         }
 
                         // An item with no categories is written once, unchanged.
-                        if (categories.Count == 0)
+                        if (categoryIds.Count == 0)
                         {
-                            var recordElement = xmlDoc.NewRecordElement(tempItem);
+                            var recordElement = xmlDoc.NewRecordElement(row);
                             recordsElement.AppendChild(recordElement);
                         }
                         else
                         {
-                            for (int i = 0; i < categories.Count; i++)
+                            for (int i = 0; i < categoryIds.Count; i++)
                             {
                                 var recordElement = xmlDoc.NewRecordElement();
 
-                                foreach (DictionaryEntry dicField in tempItem)
+                                foreach (DictionaryEntry dicField in row)
                                 {
-                                    var dicFieldValue = dicField.Key.ToString();
+                                    var dicFieldKey = dicField.Key.ToString();
 
                                     // Modify categories
-                                    if (dicFieldValue == "category_ids")
+                                    if (dicFieldKey == "category_ids")
                                     {
-                                        recordElement.AppendChild(xmlDoc.NewFieldValueElement(dicFieldValue, categories[i]));
+                                        recordElement.AppendChild(xmlDoc.NewFieldValueElement(dicFieldKey, categoryIds[i]));
                                     }
-                                    else if (dicFieldValue == "categories")
+                                    else if (dicFieldKey == "categories")
                                     {
                                         // Make sure there are categories to look for.  If there is a correct offset, then lookup the category.
-                                        if (categoryBuilder.Count > i)
+                                        if (categoryPaths.Count > i)
                                         {
-                                            var cat = categoryBuilder[i];
-                                            recordElement.AppendChild(xmlDoc.NewFieldValueElement(dicFieldValue, cat));
-                                            var heir = cat.Split(new string[]{"/"},StringSplitOptions.RemoveEmptyEntries).ToList();
+                                            var cat = categoryPaths[i];
+                                            recordElement.AppendChild(xmlDoc.NewFieldValueElement(dicFieldKey, cat));
+                                            var categoryHierarchy = cat.Split(new string[]{"/"},StringSplitOptions.RemoveEmptyEntries).ToList();
                                             // At most five levels of the slash-separated category
                                             // path are written as category_level_1 to
                                             // category_level_5.
                                             for (int j = 0; j < 5; j++)
                                             {
-                                                if (heir.Count >= j + 1)
+                                                if (categoryHierarchy.Count >= j + 1)
                                                 {
-                                                    recordElement.AppendChild(xmlDoc.NewFieldValueElement("category_level_" + (j+1), heir[j]));    
+                                                    recordElement.AppendChild(xmlDoc.NewFieldValueElement("category_level_" + (j+1), categoryHierarchy[j]));    
                                                 }
                                             }
                                         }
