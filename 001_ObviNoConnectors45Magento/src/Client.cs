@@ -1524,16 +1524,14 @@ namespace ObviNo.Connectors45.Magento
             TraceWriter.Write("CreateCustomerMultiCall()");
 
             object[] parameters = new object[] { customer };
-            object[] result = new object[] { "customer.create", parameters };
-            return result;
+            return new object[] { "customer.create", parameters };
         }
 
         public object[] CreateCustomerAddressMultiCall(XmlRpcStruct customerAddress)
         {
             TraceWriter.Write("CreateCustomerAddressMultiCall()");
             object[] parameters = new object[] { customerAddress };
-            object[] result = new object[] { "customer_address.create", parameters };
-            return result;
+            return new object[] { "customer_address.create", parameters };
         }
 
         public object[] UpdateCustomerMultiCall(XmlRpcStruct customer)
@@ -1549,8 +1547,7 @@ namespace ObviNo.Connectors45.Magento
                     // removed from the payload. The struct is changed in place.
                     customer.Remove("customer_id");
                     object[] parameters = new object[] { id, customer };
-                    object[] result = new object[] { "customer.update", parameters };
-                    return result;
+                    return new object[] { "customer.update", parameters };
                 }
                 else
                 {
@@ -1575,8 +1572,7 @@ namespace ObviNo.Connectors45.Magento
                 {
                     // Unlike the customer update, customer_address_id stays in the struct here.
                     object[] parameters = new object[] { id, customerAddress };
-                    object[] result = new object[] { "customer_address.update", parameters };
-                    return result;
+                    return new object[] { "customer_address.update", parameters };
                 }
                 else
                 {
@@ -1996,8 +1992,7 @@ namespace ObviNo.Connectors45.Magento
 
             commonCatalogProductProperties.Sort();
             
-            var results = commonCatalogProductProperties.ToArray();
-            return results;
+            return commonCatalogProductProperties.ToArray();
         }
 
         public List<string> GetMediaImageFields()
@@ -3088,8 +3083,7 @@ namespace ObviNo.Connectors45.Magento
                 #endregion
             }
 
-            string result = xmlDoc.OuterXml;
-            return result;
+            return xmlDoc.OuterXml;
         }
 
         public XmlResult XmlDocumentInvoices(List<KeyValuePair<string, string>> list, string requestedCount)
@@ -3184,8 +3178,7 @@ namespace ObviNo.Connectors45.Magento
                     xml.WriteEndElement();
                     xml.WriteEndDocument();
 
-                    var ret = new XmlResult(stores, stringWriter.ToString());
-                    return ret;
+                    return new XmlResult(stores, stringWriter.ToString());
                 }
             }
         }
