@@ -3218,7 +3218,7 @@ namespace ObviNo.Connectors45.Magento
                 }
                 else
                 {
-                    shipments = shipments=shipments.Skip(totalCount - requestedCountAsInt).ToList();
+                    shipments = shipments.Skip(totalCount - requestedCountAsInt).ToList();
                 }
             }
 
