@@ -2493,7 +2493,7 @@ namespace ObviNo.Connectors45.Magento
 
         public string XmlDocumentOrder(string requestedStatus, int requestedOrderCount, List<KeyValuePair<string, string>> list)
         {
-            return XmlDocumentOrder(requestedStatus, requestedOrderCount, (string[])null, (string[])null, list);
+            return XmlDocumentOrder(requestedStatus, requestedOrderCount, null, null, list);
         }
 
         public string XmlDocumentOrder(string requestedStatus, string[] customHeaders, string[] customDetails, List<KeyValuePair<string, string>> list)
@@ -2522,7 +2522,7 @@ namespace ObviNo.Connectors45.Magento
 
         public string XmlDocumentOrder(string requestedStatus, List<KeyValuePair<string, string>> list)
         {
-            return XmlDocumentOrder(requestedStatus, int.MaxValue, (string[])null, (string[])null, list);
+            return XmlDocumentOrder(requestedStatus, int.MaxValue, null, null, list);
         }
 
         public string XmlDocumentOrder(string[] orderStatuses, int requestedOrderCount, string[] customHeaders, string[] customDetails, List<KeyValuePair<string, string>> list)
