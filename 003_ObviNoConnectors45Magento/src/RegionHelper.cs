@@ -71,18 +71,18 @@ namespace ObviNo.Connectors45.Magento
             {
                 // The query is deferred, so each Count() and Single() enumerates the region array
                 // again.
-                var foo = regions.Where(re => string.Compare(regionName, re.name, true) == 0);
-                if (foo.Count() == 1)
+                var regionQuery = regions.Where(re => string.Compare(regionName, re.name, true) == 0);
+                if (regionQuery.Count() == 1)
                 {
-                    result = foo.Single();
+                    result = regionQuery.Single();
                 }
                 else
-                if (foo.Count() == 0)
+                if (regionQuery.Count() == 0)
                 {
-                    var bar = regions.Where(re => string.Compare(regionName, re.code, true) == 0);
-                    if (bar.Count() == 1)
+                    var regionCodeQuery = regions.Where(re => string.Compare(regionName, re.code, true) == 0);
+                    if (regionCodeQuery.Count() == 1)
                     {
-                        result = bar.Single();
+                        result = regionCodeQuery.Single();
                     }
                 }
             }
@@ -103,10 +103,10 @@ namespace ObviNo.Connectors45.Magento
 
             if (regions != null)
             {
-                var reb = regions.Where(re => string.Compare(regionId, re.region_id, true) == 0);
-                if (reb.Count() == 1)
+                var regionQuery = regions.Where(re => string.Compare(regionId, re.region_id, true) == 0);
+                if (regionQuery.Count() == 1)
                 {
-                    result = reb.Single();
+                    result = regionQuery.Single();
                 }
             }
 
@@ -127,11 +127,11 @@ namespace ObviNo.Connectors45.Magento
             }
             else
             {
-                var foo = GetRegionList(country);
-                if (foo != null)
+                var regionData = GetRegionList(country);
+                if (regionData != null)
                 {
-                    _regionData.Add(country, foo);
-                    result = foo;
+                    _regionData.Add(country, regionData);
+                    result = regionData;
                 }
             }
 
