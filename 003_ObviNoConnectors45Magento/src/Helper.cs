@@ -71,17 +71,17 @@ namespace ObviNo.Connectors45.Magento
                 }
                 else if (response.Error is XmlRpcTypeMismatchException)
                 {
-                    var illFormedException = (XmlRpcTypeMismatchException) response.Error;
+                    var exception = (XmlRpcTypeMismatchException) response.Error;
                     TraceWriter.WriteError("Type mismatch found.  Please check XML response.");
-                    TraceWriter.WriteError("[" + illFormedException.Message + "]");
+                    TraceWriter.WriteError("[" + exception.Message + "]");
                     TraceWriter.WriteError("If you recently upgraded to Magento 1.9.3, please install extension 'DigitalPianism/BugFixes'.");
                 }
                 else if (response.Error is XmlRpcServerException)
                 {
-                    var illFormedException = (XmlRpcServerException) response.Error;
-                    TraceWriter.WriteError("[" + illFormedException.Message + "]");
+                    var exception = (XmlRpcServerException) response.Error;
+                    TraceWriter.WriteError("[" + exception.Message + "]");
 
-                    if (illFormedException.Message == "Internal Server Error")
+                    if (exception.Message == "Internal Server Error")
                     {
                         TraceWriter.WriteError("Internal Server Error - Please check Magento and Apache logs for more details.");
                     }
@@ -157,25 +157,25 @@ namespace ObviNo.Connectors45.Magento
 
             if (prop != null)
             {
-                var v1 = prop.GetValue(obj, null);
-                if (v1 != null)
+                var targetValue = prop.GetValue(obj, null);
+                if (targetValue != null)
                 {
                     if (prop.PropertyType.Name == "String[]")
                     {
-                        var v2 = (string[]) v1;
+                        var targetStringArray = (string[]) targetValue;
 
-                        if (v2 != null)
+                        if (targetStringArray != null)
                         {
-                            val = "[" + string.Join(", ", v2) + "]";
+                            val = "[" + string.Join(", ", targetStringArray) + "]";
                         }
                     }
                     else if (prop.PropertyType.Name == "String")
                     {
-                        val = (string) v1;
+                        val = (string) targetValue;
                     }
                     else
                     {
-                        val = v1.ToString();
+                        val = targetValue.ToString();
                     }
                 }
             }
@@ -422,23 +422,23 @@ namespace ObviNo.Connectors45.Magento
                     if (structNodes.Count == 2)
                     {
                         // key member node
-                        var structNode1 = structNodes[0]; //struct > member
+                        var keyMemberNode = structNodes[0]; //struct > member
                         // value member node
-                        var structNode2 = structNodes[1]; //struct > member
+                        var valueMemberNode = structNodes[1]; //struct > member
 
-                        xmlNodeKey = structNode1.ChildNodes[1].FirstChild.InnerText;
-                        var structNode2ValueNode = structNode2.ChildNodes[1];
-                        if (structNode2ValueNode.Name == "value")
+                        xmlNodeKey = keyMemberNode.ChildNodes[1].FirstChild.InnerText;
+                        var valueNode = valueMemberNode.ChildNodes[1];
+                        if (valueNode.Name == "value")
                         {
-                            if (structNode2ValueNode.FirstChild.Name == "nil")
+                            if (valueNode.FirstChild.Name == "nil")
                             {
                                 continue;
                             }
-                            else if (structNode2ValueNode.FirstChild.Name == "string")
+                            else if (valueNode.FirstChild.Name == "string")
                             {
-                                if (structNode2ValueNode.FirstChild.FirstChild != null)
+                                if (valueNode.FirstChild.FirstChild != null)
                                 {
-                                    xmlNodeValue = structNode2ValueNode.FirstChild.FirstChild.InnerText;
+                                    xmlNodeValue = valueNode.FirstChild.FirstChild.InnerText;
                                 }
                             }
                         }
@@ -479,10 +479,10 @@ namespace ObviNo.Connectors45.Magento
 
         private static XmlNodeList GetChildNodesOrNull(XmlNode xmlNode, string xpath)
         {
-            var xmlNode2 = xmlNode.SelectSingleNode(xpath);
-            if (xmlNode2 != null)
+            var node = xmlNode.SelectSingleNode(xpath);
+            if (node != null)
             {
-                return xmlNode2.ChildNodes;
+                return node.ChildNodes;
             }
 
             return null;
