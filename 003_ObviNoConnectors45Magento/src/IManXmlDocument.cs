@@ -97,9 +97,9 @@ namespace ObviNo.Connectors45.Magento
         /// <param name="fields"> The ordered enumerable field list.</param>
         public void AppendFieldValueChildren(XmlElement parent, object obj, IEnumerable<string> fields)
         {
-            foreach (var pair in fields)
+            foreach (var field in fields)
             {
-                parent.AppendChild(NewFieldValueElement(pair, Helper.GetValue(obj, pair)));
+                parent.AppendChild(NewFieldValueElement(field, Helper.GetValue(obj, field)));
             }
         }
 
@@ -112,11 +112,11 @@ namespace ObviNo.Connectors45.Magento
         public void AppendFieldValueChildren(XmlElement parent, object obj, IEnumerable<string> fields, IList<string> ignoreList = null, string prefix = "")
         {
             ignoreList = ignoreList ?? new string[0];
-            foreach (var pair in fields)
+            foreach (var field in fields)
             {
-                if (!ignoreList.Contains(pair))
+                if (!ignoreList.Contains(field))
                 {
-                    parent.AppendChild(NewFieldValueElement(prefix + pair, Helper.GetValue(obj, pair)));
+                    parent.AppendChild(NewFieldValueElement(prefix + field, Helper.GetValue(obj, field)));
                 }
             }
         }
