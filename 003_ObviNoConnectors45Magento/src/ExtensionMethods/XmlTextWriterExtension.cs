@@ -51,9 +51,9 @@ namespace ObviNo.Connectors45.Magento.ExtensionMethods
         /// </summary>
         public static void WriteViewFields(this XmlTextWriter xml, Dictionary<string,string> dictionary, string prefix = "")
         {
-            foreach (var record in dictionary)
+            foreach (var field in dictionary)
             {
-                xml.WriteStartElementWithAttributeString("FIELD", "id", prefix + record.Key);
+                xml.WriteStartElementWithAttributeString("FIELD", "id", prefix + field.Key);
                 xml.WriteEndElement();
             }
         }
