@@ -31,10 +31,10 @@ namespace ObviNo.Connectors45.Magento.ExtensionMethods
                 return string.Empty;
             }
             // Return string with its first char uppercased.
-            char[] a = s.ToCharArray();
+            char[] chars = s.ToCharArray();
             // Only the first char changes, using the current culture; the rest stay as given.
-            a[0] = char.ToUpper(a[0]);
-            return new string(a);
+            chars[0] = char.ToUpper(chars[0]);
+            return new string(chars);
         }
 
         /// <summary>
