@@ -160,14 +160,14 @@ namespace ObviNo.Connectors45.Magento
             }
             else
             {
-                Region[] r = GetRegionList(country);
+                Region[] regionData = GetRegionList(country);
 
-                if (r != null)
+                if (regionData != null)
                 {
                     // Cache results
-                    _regionData.Add(country, r);
+                    _regionData.Add(country, regionData);
 
-                    regions = r;
+                    regions = regionData;
                 }
             }
 
