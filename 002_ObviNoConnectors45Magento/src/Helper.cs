@@ -103,12 +103,12 @@ namespace ObviNo.Connectors45.Magento
             foreach (PropertyInfo property in typeof(T).GetProperties())
             {
                 string name = property.Name;
-                string modifiedName = property.Name;
+                string propertyName = property.Name;
 
                 object[] attribs = property.GetCustomAttributes(true);
-                foreach (object section in attribs)
+                foreach (object attr in attribs)
                 {
-                    XmlRpcMemberAttribute memberAttrib = section as XmlRpcMemberAttribute;
+                    XmlRpcMemberAttribute memberAttrib = attr as XmlRpcMemberAttribute;
                     if (memberAttrib != null)
                     {
                         name = memberAttrib.Member;
@@ -116,7 +116,7 @@ namespace ObviNo.Connectors45.Magento
                     }
                 }
 
-                dictionary.Add(name, modifiedName);
+                dictionary.Add(name, propertyName);
             }
 
             dictionary = dictionary.OrderBy(k => k.Key).ToDictionary(k => k.Key, k => k.Value);
@@ -136,9 +136,9 @@ namespace ObviNo.Connectors45.Magento
             {
                 string name = property.Name;
                 object[] attribs = property.GetCustomAttributes(true);
-                foreach (object section in attribs)
+                foreach (object attr in attribs)
                 {
-                    XmlRpcMemberAttribute memberAttrib = section as XmlRpcMemberAttribute;
+                    XmlRpcMemberAttribute memberAttrib = attr as XmlRpcMemberAttribute;
                     if (memberAttrib != null)
                     {
                         name = memberAttrib.Member;
@@ -300,34 +300,34 @@ namespace ObviNo.Connectors45.Magento
                     var skuNode = recordNode.XPathSelectElement("Sku");
                     if (skuNode != null)
                     {
-                        var results = new ItemBatchRecord();
-                        results.sku = skuNode.Value;
+                        var rec = new ItemBatchRecord();
+                        rec.sku = skuNode.Value;
 
                         var errorNode = recordNode.XPathSelectElement("Error");
                         if (errorNode != null)
                         {
-                            results.error = errorNode.Value;
+                            rec.error = errorNode.Value;
                         }
 
                         var warningNode = recordNode.XPathSelectElement("Warning");
                         if (warningNode != null)
                         {
-                            results.warning = warningNode.Value;
+                            rec.warning = warningNode.Value;
                         }
 
                         var isNewNode = recordNode.XPathSelectElement("New");
                         if (isNewNode != null)
                         {
-                            results.isNew = isNewNode.Value == "1" ? true : false;
+                            rec.isNew = isNewNode.Value == "1" ? true : false;
                         }
 
                         var idNode = recordNode.XPathSelectElement("Id");
                         if (idNode != null)
                         {
-                            results.id = idNode.Value;
+                            rec.id = idNode.Value;
                         }
                     
-                        resultList.Add(results);
+                        resultList.Add(rec);
                     }
                 }
             }
@@ -504,12 +504,12 @@ namespace ObviNo.Connectors45.Magento
             }
 
             // convert to array of chars
-            char[] a = s.ToCharArray();
+            char[] innerchars = s.ToCharArray();
 
             // uppercase first char
-            a[0] = char.ToUpper(a[0]);
+            innerchars[0] = char.ToUpper(innerchars[0]);
 
-            return new string(a);
+            return new string(innerchars);
         }
 
 
