@@ -93,9 +93,9 @@ namespace ObviNo.Connectors45.Magento
 
         public void AppendFieldValueChildren(XmlElement parent, object obj, IEnumerable<string> fields)
         {
-            foreach (string pair in fields)
+            foreach (string field in fields)
             {
-                parent.AppendChild(NewFieldValueElement(pair, Helper.GetValue(obj, pair)));
+                parent.AppendChild(NewFieldValueElement(field, Helper.GetValue(obj, field)));
             }
         }
 
@@ -106,9 +106,9 @@ namespace ObviNo.Connectors45.Magento
                 ignoreList = new string[0];
             }
 
-            foreach (string pair in fields.Where(pair => ignoreList.Contains(pair) == false))
+            foreach (string field in fields.Where(field => ignoreList.Contains(field) == false))
             {
-                parent.AppendChild(NewFieldValueElement(prefix + pair, Helper.GetValue(obj, pair)));
+                parent.AppendChild(NewFieldValueElement(prefix + field, Helper.GetValue(obj, field)));
             }
         }
 
