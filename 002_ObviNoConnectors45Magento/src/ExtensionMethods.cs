@@ -37,9 +37,9 @@ namespace ObviNo.Connectors45.Magento {
         }
 
         public static void WriteViewFields(this XmlTextWriter xml, IList<string> fields, string prefix = "") {
-            foreach (var f in fields) {
+            foreach (var field in fields) {
                 // Each FIELD element is closed at once, so it carries only its prefixed id.
-                xml.WriteStartElementWithAttributeString("FIELD", "id", prefix + f);
+                xml.WriteStartElementWithAttributeString("FIELD", "id", prefix + field);
                 xml.WriteEndElement();
             }
         }
@@ -58,9 +58,9 @@ namespace ObviNo.Connectors45.Magento {
             // A null ignore list skips nothing. Matching is exact and case-sensitive on the name
             // before the prefix is added.
             ignore = ignore ?? new List<string>();
-            foreach (var f in fields) {
-                if (!ignore.Contains(f)) {
-                    xml.WriteRecordField(f, prefix);
+            foreach (var field in fields) {
+                if (!ignore.Contains(field)) {
+                    xml.WriteRecordField(field, prefix);
                 }
             }
         }
