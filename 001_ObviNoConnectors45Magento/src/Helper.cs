@@ -422,12 +422,12 @@ namespace ObviNo.Connectors45.Magento
           var structNodes = child.SelectNodes("member");
           if (structNodes.Count == 2)
           {
-            var valueNode = structNodes[0];
-            var nameNode = structNodes[1];
+            var keyMemberNode = structNodes[0];
+            var valueMemberNode = structNodes[1];
 
-            name = valueNode.ChildNodes[1].FirstChild.InnerText;
+            name = keyMemberNode.ChildNodes[1].FirstChild.InnerText;
 
-            var valueChildNode = nameNode.ChildNodes[1];
+            var valueChildNode = valueMemberNode.ChildNodes[1];
 
             if (valueChildNode.Name == "value")
             {
@@ -512,9 +512,9 @@ namespace ObviNo.Connectors45.Magento
         return string.Empty;
       }
       // Return char and concat substring.
-      char[] a = s.ToCharArray();
-      a[0] = char.ToUpper(a[0]);
-      return new string(a);
+      char[] innerchars = s.ToCharArray();
+      innerchars[0] = char.ToUpper(innerchars[0]);
+      return new string(innerchars);
   }
   }
 
