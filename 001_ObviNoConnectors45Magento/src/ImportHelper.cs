@@ -44,10 +44,10 @@ namespace ObviNo.Connectors45.Magento
 
         if (isInline)
         {
-          string aName = "Address_" + fieldName;
-          if (CanFieldBeSet(transaction, aName))
+          string inlineFieldName = "Address_" + fieldName;
+          if (CanFieldBeSet(transaction, inlineFieldName))
           {
-            SetField(address, fieldName, transaction.GetValue(aName));
+            SetField(address, fieldName, transaction.GetValue(inlineFieldName));
           }
         }
         else
