@@ -2666,16 +2666,15 @@ namespace ObviNo.Connectors45.Magento
                         recordNode.AppendChild(NewFieldValueElement(xmlDoc, item.Key, item.Value));
                     }
 
-                    // The lookup uses billing address values, even though the local names say
-                    // shipping. The region code is added only when the region name resolves.
+                    // The region code is added only when the region name resolves.
                     if (orderAddresses.ContainsKey("Billing_Address_Country_id") && orderAddresses.ContainsKey("Billing_Address_Region"))
                     {
-                        string shippingCountryId = orderAddresses["Billing_Address_Country_id"];
-                        string shippingRegion = orderAddresses["Billing_Address_Region"];
-                        Region shippingRegionDTO = RegionHelper.GetRegionByName(shippingCountryId, shippingRegion);
-                        if (shippingRegionDTO != null)
+                        string billCountryId = orderAddresses["Billing_Address_Country_id"];
+                        string billState = orderAddresses["Billing_Address_Region"];
+                        Region billRegion = RegionHelper.GetRegionByName(billCountryId, billState);
+                        if (billRegion != null)
                         {
-                            recordNode.AppendChild(NewFieldValueElement(xmlDoc, "Billing_Address_Region_Code", shippingRegionDTO.code));    
+                            recordNode.AppendChild(NewFieldValueElement(xmlDoc, "Billing_Address_Region_Code", billRegion.code));    
                         }
                     }
 
