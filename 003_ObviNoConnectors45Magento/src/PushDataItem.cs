@@ -87,13 +87,13 @@ namespace ObviNo.Connectors45.Magento
         private void CreateEntry(Transaction transaction)
         {
             bool newRecord = false;
-            bool itemNotExist=false;
+            bool recordExists=false;
 
             bool allowUpdate = ((_updateOp & eERPUpdateOperation.Update) == eERPUpdateOperation.Update);
             bool allowCreate = ((_updateOp & eERPUpdateOperation.Create) == eERPUpdateOperation.Create);
-            bool isUpdateOperation = allowCreate && allowUpdate;
+            bool allowCreateAndUpdate = allowCreate && allowUpdate;
             
-            CatalogProduct _item = new CatalogProduct();
+            CatalogProduct item = new CatalogProduct();
             // Reset per record so tier prices from the previous product are not carried over.
             _tierPrices = new List<ProductTierPrice>();
             string storeId = "";
@@ -108,11 +108,11 @@ namespace ObviNo.Connectors45.Magento
             {
                 if (transaction.HasField("SKU") && transaction.IsFieldSet("SKU"))
                 {
-                    _item.sku = transaction.GetValue("SKU").ToString();
-                    // The lookup runs only when Update is allowed; otherwise itemNotExist stays
+                    item.sku = transaction.GetValue("SKU").ToString();
+                    // The lookup runs only when Update is allowed; otherwise recordExists stays
                     // false and the create path is taken. Its true result is what selects the
                     // update branch.
-                    if (allowUpdate) itemNotExist = _client.DoesItemExistBySKU(_item.sku);
+                    if (allowUpdate) recordExists = _client.DoesItemExistBySKU(item.sku);
 
                     // Tier prices are read before tier_price is set below, so that array holds
                     // this record's child rows.
@@ -132,46 +132,46 @@ namespace ObviNo.Connectors45.Magento
                         }
                     }
                    
-                    _wrapper.SetField(_item, "Name", transaction);
-                    _wrapper.SetField(_item, "Description", transaction);
-                    _wrapper.SetField(_item, "Short_Description", transaction);
-                    _wrapper.SetField(_item, "Weight", transaction);
-                    _wrapper.SetField(_item, "Status", transaction);
-                    _wrapper.SetField(_item, "Country_Of_Manufacture", transaction);
-                    _wrapper.SetField(_item, "Price", transaction);                
-                    _wrapper.SetField(_item, "Special_Price", transaction);
-                    _wrapper.SetField(_item, "Cost", transaction);   
-                    _wrapper.SetField(_item, "MSRP_Enabled", transaction);
-                    _wrapper.SetField(_item, "MSRP_Display_Actual_Price_Type", transaction);
-                    _wrapper.SetField(_item, "MSRP", transaction);
-                    _wrapper.SetField(_item, "Enable_Googlecheckout", transaction);
-                    _wrapper.SetField(_item, "Meta_Title", transaction);
-                    _wrapper.SetField(_item, "Meta_Keyword", transaction);
-                    _wrapper.SetField(_item, "Meta_Description", transaction);
-                    _wrapper.SetField(_item, "Websites", transaction); 
+                    _wrapper.SetField(item, "Name", transaction);
+                    _wrapper.SetField(item, "Description", transaction);
+                    _wrapper.SetField(item, "Short_Description", transaction);
+                    _wrapper.SetField(item, "Weight", transaction);
+                    _wrapper.SetField(item, "Status", transaction);
+                    _wrapper.SetField(item, "Country_Of_Manufacture", transaction);
+                    _wrapper.SetField(item, "Price", transaction);                
+                    _wrapper.SetField(item, "Special_Price", transaction);
+                    _wrapper.SetField(item, "Cost", transaction);   
+                    _wrapper.SetField(item, "MSRP_Enabled", transaction);
+                    _wrapper.SetField(item, "MSRP_Display_Actual_Price_Type", transaction);
+                    _wrapper.SetField(item, "MSRP", transaction);
+                    _wrapper.SetField(item, "Enable_Googlecheckout", transaction);
+                    _wrapper.SetField(item, "Meta_Title", transaction);
+                    _wrapper.SetField(item, "Meta_Keyword", transaction);
+                    _wrapper.SetField(item, "Meta_Description", transaction);
+                    _wrapper.SetField(item, "Websites", transaction); 
                    
                     // An empty list still sends an empty tier price array.
-                    _item.tier_price = _tierPrices.ToArray();
+                    item.tier_price = _tierPrices.ToArray();
 
-                    if (itemNotExist)
+                    if (recordExists)
                     {
-                        if (_client.UpdateProductBySku(_item,storeId)== true)
+                        if (_client.UpdateProductBySku(item,storeId)== true)
                         {
                             // Inventory must parse as an int; Is_In_Stock is sent only when
                             // mapped, and must also parse.
                             if (transaction.HasField("Inventory") && transaction.IsFieldSet("Inventory"))
                             {
                                 string stockLevel = transaction.GetValue("Inventory").ToString();
-                                int conv;
-                                if (Int32.TryParse(stockLevel, out conv))
+                                int qty;
+                                if (Int32.TryParse(stockLevel, out qty))
                                 {
                                     if (transaction.HasField("Is_In_Stock") && transaction.IsFieldSet("Is_In_Stock"))
                                     {
                                         string stockStatus = transaction.GetValue("Is_In_Stock").ToString();
-                                        int statusConv;
-                                        if (Int32.TryParse(stockStatus, out statusConv))
+                                        int inStock;
+                                        if (Int32.TryParse(stockStatus, out inStock))
                                         {
-                                            _client.UpdateInventory(_item.sku, conv, statusConv);
+                                            _client.UpdateInventory(item.sku, qty, inStock);
                                         }
                                         else
                                         {
@@ -180,7 +180,7 @@ namespace ObviNo.Connectors45.Magento
                                     }
                                     else
                                     {
-                                        _client.UpdateInventory(_item.sku, conv);
+                                        _client.UpdateInventory(item.sku, qty);
                                     }
                                 }
                                 else
@@ -193,7 +193,7 @@ namespace ObviNo.Connectors45.Magento
                         else
                         {
                             // A false result from the update throws, so the error policy applies.
-                            throw new Exception("Product '" + _item.sku + "' cannot be updated.");
+                            throw new Exception("Product '" + item.sku + "' cannot be updated.");
                         }
                         
                     }
@@ -203,33 +203,33 @@ namespace ObviNo.Connectors45.Magento
                         {
                             // Defaults are filled only for values still null after mapping; a
                             // mapped value is kept.
-                            if (_item.tax_class_id == null)
+                            if (item.tax_class_id == null)
                             {
-                                _item.tax_class_id = "2";
+                                item.tax_class_id = "2";
                             }
 
-                            if (_item.visibility == null)
+                            if (item.visibility == null)
                             {
-                                _item.visibility = "4";
+                                item.visibility = "4";
                             }
 
-                            if (_item.status == null)
+                            if (item.status == null)
                             {
-                                _item.status = "1";
+                                item.status = "1";
                             }
 
-                            if (_item.weight == null)
+                            if (item.weight == null)
                             {
-                                _item.weight = "1";
+                                item.weight = "1";
                             }
 
-                            string productId = _client.CreateProductSimple(_item);
+                            string productId = _client.CreateProductSimple(item);
 
                             // An empty id from the create call counts as failure and throws before
                             // the stock update runs.
                             if (productId == "")
                             {
-                                throw new Exception("Product '" + _item.sku + "' could not be added.");
+                                throw new Exception("Product '" + item.sku + "' could not be added.");
                             }
                             else
                             {
@@ -242,12 +242,12 @@ namespace ObviNo.Connectors45.Magento
                             if (transaction.HasField("Inventory") && transaction.IsFieldSet("Inventory"))
                             {
                                 string stockLevel = transaction.GetValue("Inventory").ToString();
-                                int conv;
-                                if (Int32.TryParse(stockLevel, out conv))
+                                int qty;
+                                if (Int32.TryParse(stockLevel, out qty))
                                 {
                                     // On create only the stock level is sent; Is_In_Stock is not
                                     // read on this path.
-                                    _client.UpdateInventory(_item.sku, conv);
+                                    _client.UpdateInventory(item.sku, qty);
                                 }
                                 else
                                 {
