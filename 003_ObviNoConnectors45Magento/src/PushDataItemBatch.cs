@@ -102,9 +102,9 @@ namespace ObviNo.Connectors45.Magento
             // Insert together with update maps to "create". Update alone maps to "update", and
             // insert alone maps to "xcreate". If neither flag is set, nothing is sent and no
             // results are logged.
-            bool doMassUpdate = creatingProducts && updatingProducts;
+            bool creatingAndUpdating = creatingProducts && updatingProducts;
             string updateOperation;
-            if (doMassUpdate)
+            if (creatingAndUpdating)
             {
                 updateOperation = "create";
             }
@@ -586,7 +586,7 @@ namespace ObviNo.Connectors45.Magento
         /// </summary>
         private static List<string> CacheTransactionFields(Transaction trn)
         {
-            List<String> ret = new List<String>();
+            List<String> fieldsToSet = new List<String>();
             if (trn != null)
             {
                 if (trn.Definition != null)
@@ -595,12 +595,12 @@ namespace ObviNo.Connectors45.Magento
                     {
                         if (ImportHelper.CanFieldBeSet(trn, field.Name))
                         {
-                            ret.Add(field.Name);
+                            fieldsToSet.Add(field.Name);
                         }
                     }
                 }
             }
-            return ret;
+            return fieldsToSet;
         }
     }
 }
