@@ -118,21 +118,21 @@ namespace ObviNo.Connectors45.Magento
             }
             catch (Exception ex)
             {
-                String reso = String.Format("Error whilst processing {0} record.", ENTITY_DESC);
+                String errorMsg = String.Format("Error whilst processing {0} record.", ENTITY_DESC);
 
                 switch (_errAction)
                 {
                     case eTransformErrorAction.Cancel:
-                        _wrapper.LogError(transaction, ex, String.Format("{0}  The entry will be discarded.", reso));
+                        _wrapper.LogError(transaction, ex, String.Format("{0}  The entry will be discarded.", errorMsg));
                         throw;
                     case eTransformErrorAction.Resave:
-                        _wrapper.LogError(transaction, ex, String.Format("{0}  The entry will attempt to re-save.", reso));
+                        _wrapper.LogError(transaction, ex, String.Format("{0}  The entry will attempt to re-save.", errorMsg));
                         // Resave records the failed entry as an insert in the audit log without
                         // retrying the call.
                         _wrapper.AuditController.OnInsert(_transformId, transaction);
                         break;
                     case eTransformErrorAction.Discard:
-                        _wrapper.LogError(transaction, ex, String.Format("{0}  The entry will be discarded.", reso));
+                        _wrapper.LogError(transaction, ex, String.Format("{0}  The entry will be discarded.", errorMsg));
                         break;
                 }
             }
