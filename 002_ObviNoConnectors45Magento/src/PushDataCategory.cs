@@ -23,7 +23,7 @@ namespace ObviNo.Connectors45.Magento
         private TransactionIterator _iterator;
         private ImportHelper _wrapper;
         private eERPUpdateOperation _updateOp;
-        private Client _helper = new Client();
+        private Client _client = new Client();
         private SystemConnectorDTO _system;
         private ITransformAuditController _auditController;
 
@@ -37,7 +37,7 @@ namespace ObviNo.Connectors45.Magento
             _wrapper = wrapper;
             _system = system;
 
-            _helper.ConnectToMagento(system);
+            _client.ConnectToMagento(system);
         }
 
         public void CreateTransactions()

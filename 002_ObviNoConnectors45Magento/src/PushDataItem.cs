@@ -16,7 +16,7 @@ namespace ObviNo.Connectors45.Magento
 
         #region variables and constants
 
-        private Client helper = new Client();
+        private Client _client = new Client();
 
         private const string ITEM_RECORD_ID = "Item";
         private const string ITEM_RECORD_DETAIL_ID = "ItemTierPrice";
@@ -42,7 +42,7 @@ namespace ObviNo.Connectors45.Magento
             _updateOp = updateOperation;
             _wrapper = wrapper;
             _system = system;
-            helper.ConnectToMagento(system);
+            _client.ConnectToMagento(system);
         }
 
         public void CreateTransactions()
@@ -95,7 +95,7 @@ namespace ObviNo.Connectors45.Magento
                     // existing SKU falls through to the insert path.
                     if (isUpdate)
                     {
-                        recordExists = helper.DoesItemExistBySKU(item.sku);
+                        recordExists = _client.DoesItemExistBySKU(item.sku);
                     }
 
                     // Tier prices are collected before the product fields, so the full list can be
@@ -141,7 +141,7 @@ namespace ObviNo.Connectors45.Magento
                     // otherwise.
                     if (recordExists)
                     {
-                        if (helper.UpdateProductBySku(item, storeCode))
+                        if (_client.UpdateProductBySku(item, storeCode))
                         {
                             // Inventory is pushed only after the product update succeeds;
                             // Is_In_Stock is sent only when it is mapped, and a value that will
@@ -156,7 +156,7 @@ namespace ObviNo.Connectors45.Magento
                                         int inStock;
                                         if (int.TryParse(((object)transaction.GetValue("Is_In_Stock")).ToString(), out inStock))
                                         {
-                                            helper.UpdateInventory(item.sku, qty, inStock);
+                                            _client.UpdateInventory(item.sku, qty, inStock);
                                         }
                                         else
                                         {
@@ -165,7 +165,7 @@ namespace ObviNo.Connectors45.Magento
                                     }
                                     else
                                     {
-                                        helper.UpdateInventory(item.sku, qty);
+                                        _client.UpdateInventory(item.sku, qty);
                                     }
                                 }
                                 else
@@ -192,7 +192,7 @@ namespace ObviNo.Connectors45.Magento
                         if (item.status == null) item.status = "1";
                         if (item.weight == null) item.weight = "1";
 
-                        string productId = helper.CreateProductSimple(item);
+                        string productId = _client.CreateProductSimple(item);
 
                         // An empty product ID from the create call is treated as a failure.
                         if (productId == "")
@@ -218,7 +218,7 @@ namespace ObviNo.Connectors45.Magento
                             int qty;
                             if (int.TryParse(((object)transaction.GetValue("Inventory")).ToString(), out qty))
                             {
-                                helper.UpdateInventory(item.sku, qty);
+                                _client.UpdateInventory(item.sku, qty);
                             }
                             else
                             {

@@ -26,7 +26,7 @@ namespace ObviNo.Connectors45.Magento {
         private const int BATCH_SIZE = 2000;
 
         // Instance variables
-        private Client helper = new Client();
+        private Client _client = new Client();
         private string _transformId;
         private eTransformErrorAction _errAction;
         private TransactionIterator _iterator;
@@ -77,7 +77,7 @@ namespace ObviNo.Connectors45.Magento {
 
             // The connection is opened here and is not closed by this class. CreateTransactions
             // relies on it still being open.
-            helper.ConnectToMagento(system);
+            _client.ConnectToMagento(system);
         }
 
         /// <summary>
@@ -137,7 +137,7 @@ namespace ObviNo.Connectors45.Magento {
                     string response = "<Records></Records>";
                     Exception serverException = null;
                     try {
-                        response = helper.MassUpdater(_MassUpdateRecords, updateMode, _productFields.ToArray(), BATCH_SIZE);
+                        response = _client.MassUpdater(_MassUpdateRecords, updateMode, _productFields.ToArray(), BATCH_SIZE);
                         TraceWriter.Write(String.Format("Response from MassUpdate: {0}", response));
                     } catch (Exception ex) {
                         serverException = ex;
