@@ -44,13 +44,13 @@ namespace ObviNo.Connectors45.Magento
         {
             if (!_iterator.EOF)
             {
-                int k = 0;
+                int counter = 0;
                 while (_iterator.Read())
                 {
                     Transaction transaction = _iterator.Item();
                     // Only the first transaction is checked for the Category id; later
                     // transactions are accepted whatever their id.
-                    if (k == 0)
+                    if (counter == 0)
                     {
                         CacheTransactionFields(transaction);
                         if (transaction.TransactionId != CATEGORY)
@@ -61,7 +61,7 @@ namespace ObviNo.Connectors45.Magento
                     }
                     _wrapper.AuditController.OnProcess(_transformId, transaction);
                     CreateEntry(transaction);
-                    k++;
+                    counter++;
                 }
             }
         }
