@@ -83,14 +83,14 @@ namespace ObviNo.Connectors45.Magento
             string storeCode = "";
             if (transaction.HasField("Store_Id") && transaction.IsFieldSet("Store_Id"))
             {
-                storeCode = ((object)transaction.GetValue("Store_Id")).ToString();
+                storeCode = transaction.GetValue("Store_Id").ToString();
             }
 
             try
             {
                 if (transaction.HasField("SKU") && transaction.IsFieldSet("SKU"))
                 {
-                    item.sku = (((object)transaction.GetValue("SKU")).ToString());
+                    item.sku = (transaction.GetValue("SKU").ToString());
                     // The existence lookup runs only when updates are allowed; otherwise an
                     // existing SKU falls through to the insert path.
                     if (isUpdate)
@@ -149,12 +149,12 @@ namespace ObviNo.Connectors45.Magento
                             if (transaction.HasField("Inventory") && transaction.IsFieldSet("Inventory"))
                             {
                                 int qty;
-                                if (int.TryParse(((object)transaction.GetValue("Inventory")).ToString(), out qty))
+                                if (int.TryParse(transaction.GetValue("Inventory").ToString(), out qty))
                                 {
                                     if (transaction.HasField("Is_In_Stock") && transaction.IsFieldSet("Is_In_Stock"))
                                     {
                                         int inStock;
-                                        if (int.TryParse(((object)transaction.GetValue("Is_In_Stock")).ToString(), out inStock))
+                                        if (int.TryParse(transaction.GetValue("Is_In_Stock").ToString(), out inStock))
                                         {
                                             _client.UpdateInventory(item.sku, qty, inStock);
                                         }
@@ -216,7 +216,7 @@ namespace ObviNo.Connectors45.Magento
                         if (transaction.HasField("Inventory") && transaction.IsFieldSet("Inventory"))
                         {
                             int qty;
-                            if (int.TryParse(((object)transaction.GetValue("Inventory")).ToString(), out qty))
+                            if (int.TryParse(transaction.GetValue("Inventory").ToString(), out qty))
                             {
                                 _client.UpdateInventory(item.sku, qty);
                             }
@@ -289,11 +289,11 @@ namespace ObviNo.Connectors45.Magento
 
                 if (transaction.HasField("Customer_Group_Id") && transaction.IsFieldSet("Customer_Group_Id"))
                 {
-                    group = ((object)transaction.GetValue("Customer_Group_Id")).ToString();
+                    group = transaction.GetValue("Customer_Group_Id").ToString();
                     
                     if (transaction.HasField("Website") && transaction.IsFieldSet("Website"))
                     {
-                        website = ((object)transaction.GetValue("Website")).ToString();
+                        website = transaction.GetValue("Website").ToString();
                     }
                     else
                     {
@@ -301,7 +301,7 @@ namespace ObviNo.Connectors45.Magento
                     }
                     if (transaction.HasField("Qty") && transaction.IsFieldSet("Qty"))
                     {
-                        qty = ((object)transaction.GetValue("Qty")).ToString();
+                        qty = transaction.GetValue("Qty").ToString();
                     }
                     else
                     {
@@ -309,7 +309,7 @@ namespace ObviNo.Connectors45.Magento
                     }
                     if (transaction.HasField("Price") && transaction.IsFieldSet("Price"))
                     {
-                        price = ((object)transaction.GetValue("Price")).ToString();
+                        price = transaction.GetValue("Price").ToString();
                     }
 
                     ProductTierPrice tierPrice = new ProductTierPrice();
