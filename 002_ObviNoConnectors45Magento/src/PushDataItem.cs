@@ -71,7 +71,7 @@ namespace ObviNo.Connectors45.Magento
         {
             bool insert = false;
             bool recordExists = false;
-            bool isUpdate = (((int)_updateOp & 2) == 2);
+            bool allowUpdate = (((int)_updateOp & 2) == 2);
             bool canInsert = (((int)_updateOp & 1) == 1);
 
             CatalogProduct item = new CatalogProduct();
@@ -93,7 +93,7 @@ namespace ObviNo.Connectors45.Magento
                     item.sku = (transaction.GetValue("SKU").ToString());
                     // The existence lookup runs only when updates are allowed; otherwise an
                     // existing SKU falls through to the insert path.
-                    if (isUpdate)
+                    if (allowUpdate)
                     {
                         recordExists = _client.DoesItemExistBySKU(item.sku);
                     }
