@@ -102,8 +102,7 @@ namespace ObviNo.Connectors45.Magento
                     // attached in a single call.
                     if (_iterator.HasChild(ITEM_RECORD_DETAIL_ID))
                     {
-                        bool childLoop = _iterator.MoveChild(ITEM_RECORD_DETAIL_ID);
-                        if (childLoop)
+                        if (_iterator.MoveChild(ITEM_RECORD_DETAIL_ID))
                         {
                             int recordChildCount = 0;
                             while (_iterator.Read())
