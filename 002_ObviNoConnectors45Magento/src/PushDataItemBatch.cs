@@ -173,14 +173,14 @@ namespace ObviNo.Connectors45.Magento {
                             // matching is an exact, case-sensitive string compare.
                             if (_wrapper.CanFieldBeSet(transaction, SKU_FIELD)) {
                                 string sku = transaction.GetValue(SKU_FIELD).ToString();
-                                bool complete = false;
+                                bool foundMatch = false;
                                 // numRecords stays fixed while products gets smaller, so the `i <
                                 // products.Count` guard stops the index going past the end of the
                                 // list.
                                 for (int i = 0; i < numRecords; i++) {
                                     if (i < products.Count) {
                                         if (products[i].sku == sku) {
-                                            complete = true;
+                                            foundMatch = true;
 
                                             // An error takes precedence over a warning, and a
                                             // warning takes precedence over insert or update. A
@@ -219,7 +219,7 @@ namespace ObviNo.Connectors45.Magento {
 
                                 // A product with no matching result is reported as an error rather
                                 // than passed over without a report.
-                                if (!complete) {
+                                if (!foundMatch) {
                                     TraceWriter.Write(String.Format("Finished iterating through response for product: [{0}]", sku));
                                     throw new Exception(String.Format("No Magento response for product sku: [{0}]", sku));
                                 }
@@ -288,27 +288,27 @@ namespace ObviNo.Connectors45.Magento {
                         record.Add(field, transaction.GetValue(field).ToString());
                     }
                     if (_tierPrices.Count > 0) {
-                        List<Dictionary<string, string>> tp = new List<Dictionary<string, string>>();
-                        foreach (ProductTierPrice tierPrice in _tierPrices) {
-                            Dictionary<string, string> t = new Dictionary<string, string>();
+                        List<Dictionary<string, string>> magentoTierPrices = new List<Dictionary<string, string>>();
+                        foreach (ProductTierPrice priceRecord in _tierPrices) {
+                            Dictionary<string, string> tierPrice = new Dictionary<string, string>();
                             foreach (string key in _productTierPriceFields) {
-                                t.Add(key, Helper.GetValue(tierPrice, key));
+                                tierPrice.Add(key, Helper.GetValue(priceRecord, key));
                             }
-                            tp.Add(t);
+                            magentoTierPrices.Add(tierPrice);
                         }
-                        record.Add("TierPrices", tp);
+                        record.Add("TierPrices", magentoTierPrices);
                     }
 
                     if (_groupPrices.Count > 0) {
-                        List<Dictionary<string, string>> gp = new List<Dictionary<string, string>>();
-                        foreach (ProductGroupPrice groupPrice in _groupPrices) {
-                            Dictionary<string, string> g = new Dictionary<string, string>();
+                        List<Dictionary<string, string>> magentoGroupPrices = new List<Dictionary<string, string>>();
+                        foreach (ProductGroupPrice priceRecord in _groupPrices) {
+                            Dictionary<string, string> groupPrice = new Dictionary<string, string>();
                             foreach (string key in _productGroupPriceFields) {
-                                g.Add(key, Helper.GetValue(groupPrice, key));
+                                groupPrice.Add(key, Helper.GetValue(priceRecord, key));
                             }
-                            gp.Add(g);
+                            magentoGroupPrices.Add(groupPrice);
                         }
-                        record.Add("GroupPrices", gp);
+                        record.Add("GroupPrices", magentoGroupPrices);
                     }
 
                     _MassUpdateRecords.Add(record);
