@@ -106,20 +106,20 @@ namespace ObviNo.Connectors45.Magento {
                 _wrapper.AuditController.OnUpdate(_transformId, transaction);
             }
             catch (Exception ex) {
-                String exMessage = String.Format("Error whilst processing {0} record.", ENTITY_DESC);
+                String errorMsg = String.Format("Error whilst processing {0} record.", ENTITY_DESC);
 
                 switch (_errAction) {
                     case eTransformErrorAction.CANCEL_JOB:
-                        _wrapper.LogError(transaction, ex, String.Format("{0}  The entry will be discarded.", exMessage));
+                        _wrapper.LogError(transaction, ex, String.Format("{0}  The entry will be discarded.", errorMsg));
                         throw;
                     case eTransformErrorAction.RESAVE_ERROR:
-                        _wrapper.LogError(transaction, ex, String.Format("{0}  The entry will attempt to re-save.", exMessage));
+                        _wrapper.LogError(transaction, ex, String.Format("{0}  The entry will attempt to re-save.", errorMsg));
                         // With RESAVE_ERROR, the failed row is logged and then audited as an
                         // insert.
                         _wrapper.AuditController.OnInsert(_transformId, transaction);
                         break;
                     case eTransformErrorAction.CONTINUE_WITH_ERROR:
-                        _wrapper.LogError(transaction, ex, String.Format("{0}  The entry will be discarded.", exMessage));
+                        _wrapper.LogError(transaction, ex, String.Format("{0}  The entry will be discarded.", errorMsg));
                         break;
                 }
             }
