@@ -16,7 +16,7 @@ namespace ObviNo.Connectors45.Magento
 
         private const string CATEGORY = "Category";
 
-        private Client _helper = new Client();
+        private Client _client = new Client();
 
         private string _transformId;
         private eTransformErrorAction _errAction;
@@ -39,7 +39,7 @@ namespace ObviNo.Connectors45.Magento
             _updateOp = updateOperation;
             _wrapper = wrapper;
             _system = system;
-            _helper.ConnectToMagento(system);
+            _client.ConnectToMagento(system);
         }
 
         /// <summary>
@@ -148,7 +148,7 @@ namespace ObviNo.Connectors45.Magento
         {
             if (disposing)
             {
-                if (_helper._isConnected) _helper.DisconnectFromMagento();
+                if (_client._isConnected) _client.DisconnectFromMagento();
             }
         }
 

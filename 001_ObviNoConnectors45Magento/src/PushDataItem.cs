@@ -49,7 +49,7 @@ namespace ObviNo.Connectors45.Magento
         /// </summary>
         List<ProductTierPrice> _tierPrices;
 
-        private Client helper = new Client();
+        private Client _client = new Client();
 
         /// <summary>
         /// Initialise instance of PushDataItem
@@ -70,7 +70,7 @@ namespace ObviNo.Connectors45.Magento
             _updateOp = updateOperation;
             _wrapper = wrapper;
             _system = system;
-            helper.ConnectToMagento(system);
+            _client.ConnectToMagento(system);
         }
 
         /// <summary>
@@ -144,7 +144,7 @@ namespace ObviNo.Connectors45.Magento
                     // exists stays false and every SKU goes to the create path.
                     if (bAllowUpdate)
                     {
-                        exists = helper.DoesItemExistBySKU(product.sku);
+                        exists = _client.DoesItemExistBySKU(product.sku);
                     }
 
 
@@ -198,7 +198,7 @@ namespace ObviNo.Connectors45.Magento
                     {
                         // A false return from UpdateProductBySku is turned into an exception, so
                         // it follows the same error action as any other failure.
-                        if (helper.UpdateProductBySku(product, store_id))
+                        if (_client.UpdateProductBySku(product, store_id))
                         {
                             //inventory
                             if (transaction.HasField("Inventory") && transaction.IsFieldSet("Inventory"))
@@ -215,7 +215,7 @@ namespace ObviNo.Connectors45.Magento
                                         string is_in_stock = (transaction.GetValue("Is_In_Stock")).ToString();
                                         if (int.TryParse(is_in_stock, out int is_in_stock_num))
                                         {
-                                            helper.UpdateInventory(product.sku, inventory_num, is_in_stock_num);
+                                            _client.UpdateInventory(product.sku, inventory_num, is_in_stock_num);
                                         }
                                         else
                                         {
@@ -224,7 +224,7 @@ namespace ObviNo.Connectors45.Magento
                                     }
                                     else
                                     {
-                                        helper.UpdateInventory(product.sku, inventory_num);
+                                        _client.UpdateInventory(product.sku, inventory_num);
                                     }
                                 }
                                 else
@@ -258,7 +258,7 @@ namespace ObviNo.Connectors45.Magento
                                 product.weight = "1";
 
 
-                            product_id = helper.CreateProductSimple(product);
+                            product_id = _client.CreateProductSimple(product);
 
                             // An empty product id from the create call is treated as a failure.
                             if (product_id == "")
@@ -281,7 +281,7 @@ namespace ObviNo.Connectors45.Magento
                                 {
                                     // On create, only the quantity is sent. Is_In_Stock is not
                                     // used in this path.
-                                    helper.UpdateInventory(product.sku, inventory_num);
+                                    _client.UpdateInventory(product.sku, inventory_num);
                                 }
                                 else
                                 {

@@ -53,7 +53,7 @@ namespace ObviNo.Connectors45.Magento
         List<ProductTierPrice> _tierPrices;
         List<ProductGroupPrice> _groupPrices;
 
-        private Client helper = new Client();
+        private Client _client = new Client();
 
         /// <summary>
         /// The union of fields that can be set, across all records. It becomes the column list sent
@@ -89,7 +89,7 @@ namespace ObviNo.Connectors45.Magento
             _system = system;
             _auditController = auditController;
 
-            helper.ConnectToMagento(system);
+            _client.ConnectToMagento(system);
         }
 
         /// <summary>
@@ -183,7 +183,7 @@ namespace ObviNo.Connectors45.Magento
                     Exception e = null;
                     try
                     {
-                        response = helper.MassUpdater(_MassUpdateRecords, mode, _productFields.ToArray(), BATCH_SIZE);
+                        response = _client.MassUpdater(_MassUpdateRecords, mode, _productFields.ToArray(), BATCH_SIZE);
                         TraceWriter.Write("Response from MassUpdate: {0}", response);
                     }
                     catch (Exception ex)
