@@ -379,14 +379,14 @@ namespace ObviNo.Connectors45.Magento
                         price = (transaction.GetValue("Price")).ToString();
                     }
 
-                    ProductTierPrice tp = new ProductTierPrice();
+                    ProductTierPrice tierPrice = new ProductTierPrice();
 
-                    tp.customer_group_id = customer_group_id;
-                    tp.website = website;
-                    tp.qty = qty;
-                    tp.price = price;
+                    tierPrice.customer_group_id = customer_group_id;
+                    tierPrice.website = website;
+                    tierPrice.qty = qty;
+                    tierPrice.price = price;
 
-                    _tierPrices.Add(tp);
+                    _tierPrices.Add(tierPrice);
 
 
 
