@@ -180,7 +180,7 @@ namespace ObviNo.Connectors45.Magento
                     // still works. The stored error is then logged against each record.
                     string response = "<Records></Records>";
 
-                    Exception e = null;
+                    Exception clientException = null;
                     try
                     {
                         response = _client.MassUpdater(_MassUpdateRecords, mode, _productFields.ToArray(), BATCH_SIZE);
@@ -188,7 +188,7 @@ namespace ObviNo.Connectors45.Magento
                     }
                     catch (Exception ex)
                     {
-                        e = ex;
+                        clientException = ex;
 
                         //specific XMLRPC error messages, based on FaultCode
                         if (ex is XmlRpcFaultException)
@@ -199,12 +199,12 @@ namespace ObviNo.Connectors45.Magento
                             if (xre.FaultCode == 3)
                             {
                                 //Mass updater extension was not found.
-                                e = new Exception(xre.FaultString + "\n\nMagento extension 'ObviNo_MassUpdater' not found.  This extension is either not installed or installed incorrectly.");
+                                clientException = new Exception(xre.FaultString + "\n\nMagento extension 'ObviNo_MassUpdater' not found.  This extension is either not installed or installed incorrectly.");
                             }
                             else if (xre.FaultCode == 2)
                             {
                                 //Access Permssion denied for current API user to use MassUpdater.  API Role did not have rights.
-                                e = new Exception(xre.FaultString + "\n\nPlease ensure Resouce Access is configured correctly for this API user.  You may need to switch your access to 'All' if you do not see 'MAGMI Mass Update' listed under the Catalog/Product node..");
+                                clientException = new Exception(xre.FaultString + "\n\nPlease ensure Resouce Access is configured correctly for this API user.  You may need to switch your access to 'All' if you do not see 'MAGMI Mass Update' listed under the Catalog/Product node..");
                             }
                         }
                     }
@@ -225,8 +225,8 @@ namespace ObviNo.Connectors45.Magento
                         {
                             // If the whole call failed, each record logs the same error. Under
                             // HaltProcess, the first such record stops the run.
-                            if (e != null)
-                                throw new Exception(e.Message);
+                            if (clientException != null)
+                                throw new Exception(clientException.Message);
 
                             string product_sku;
 
@@ -388,49 +388,49 @@ namespace ObviNo.Connectors45.Magento
 
                    
 
-                    Dictionary<string, object> pd = new Dictionary<string, object>();
+                    Dictionary<string, object> data = new Dictionary<string, object>();
 
                     foreach (string field in _productFields)
                     {
                         // Every cached field is read from every record, including fields this
                         // record did not set. ToString on a null value throws, and the error
                         // action then decides what happens.
-                        pd.Add(field, (transaction.GetValue(field)).ToString());
+                        data.Add(field, (transaction.GetValue(field)).ToString());
                     }
 
                     if (_tierPrices.Count > 0)
                     {
-                        List<Dictionary<string, string>> ptp = new List<Dictionary<string, string>>();
-                        foreach (ProductTierPrice tp in _tierPrices)
+                        List<Dictionary<string, string>> magentoTierPrices = new List<Dictionary<string, string>>();
+                        foreach (ProductTierPrice priceRecord in _tierPrices)
                         {
-                            Dictionary<string, string> ptp1 = new Dictionary<string, string>();
+                            Dictionary<string, string> tierPrice = new Dictionary<string, string>();
                             foreach (string field in _productTierPriceFields)
                             {
                                 // Tier prices are built from the cached field names, so a field
                                 // name must match a ProductTierPrice member for Helper.GetValue to
                                 // find it.
-                                ptp1.Add(field, Helper.GetValue(tp, field));
+                                tierPrice.Add(field, Helper.GetValue(priceRecord, field));
                             }
-                            ptp.Add(ptp1);
+                            magentoTierPrices.Add(tierPrice);
                         }
-                        pd.Add("TierPrices", ptp);
+                        data.Add("TierPrices", magentoTierPrices);
                     }
                     if (_groupPrices.Count > 0)
                     {
-                        List<Dictionary<string, string>> pgp = new List<Dictionary<string, string>>();
-                        foreach (ProductGroupPrice gp in _groupPrices)
+                        List<Dictionary<string, string>> magentoGroupPrices = new List<Dictionary<string, string>>();
+                        foreach (ProductGroupPrice priceRecord in _groupPrices)
                         {
-                            Dictionary<string, string> pgp1 = new Dictionary<string, string>();
+                            Dictionary<string, string> groupPrice = new Dictionary<string, string>();
                             foreach (string field in _productGroupPriceFields)
                             {
-                                pgp1.Add(field, Helper.GetValue(gp, field));
+                                groupPrice.Add(field, Helper.GetValue(priceRecord, field));
                             }
-                            pgp.Add(pgp1);
+                            magentoGroupPrices.Add(groupPrice);
                         }
-                        pd.Add("GroupPrices", pgp);
+                        data.Add("GroupPrices", magentoGroupPrices);
                     }
 
-                    _MassUpdateRecords.Add(pd);
+                    _MassUpdateRecords.Add(data);
                  
 
                 }
@@ -499,14 +499,14 @@ namespace ObviNo.Connectors45.Magento
                     price = (transaction.GetValue("price")).ToString();
                 }
 
-                ProductTierPrice tp = new ProductTierPrice();
+                ProductTierPrice tierPrice = new ProductTierPrice();
 
-                tp.customer_group_id = customer_group_id;
-                tp.website = website;
-                tp.qty = qty;
-                tp.price = price;
+                tierPrice.customer_group_id = customer_group_id;
+                tierPrice.website = website;
+                tierPrice.qty = qty;
+                tierPrice.price = price;
 
-                _tierPrices.Add(tp);
+                _tierPrices.Add(tierPrice);
             }
             catch (Exception ex)
             {
@@ -555,7 +555,7 @@ namespace ObviNo.Connectors45.Magento
                 // website_id is added only when it is set.
                 if (sgroup != string.Empty && sprice != string.Empty)
                 {
-                    ProductGroupPrice gp = new ProductGroupPrice()
+                    ProductGroupPrice groupPrice = new ProductGroupPrice()
                     {
                         group = sgroup,
                         price = sprice
@@ -563,10 +563,10 @@ namespace ObviNo.Connectors45.Magento
 
                     if (swebsite_id != string.Empty)
                     {
-                        gp.website_id = swebsite_id;
+                        groupPrice.website_id = swebsite_id;
                     }
 
-                    _groupPrices.Add(gp);
+                    _groupPrices.Add(groupPrice);
                 }
             }
             catch (Exception ex)
@@ -593,7 +593,7 @@ namespace ObviNo.Connectors45.Magento
         {
             // Collects the names of fields that can be set on this record, in definition order. A
             // null record or null definition gives an empty list.
-            List<string> _fields = new List<string>();
+            List<string> fieldsToSet = new List<string>();
 
             if (trn != null)
             {
@@ -603,15 +603,15 @@ namespace ObviNo.Connectors45.Magento
                     {
                         if (_wrapper.CanFieldBeSet(trn, fld.Name))
                         {
-                            _fields.Add(fld.Name);
+                            fieldsToSet.Add(fld.Name);
                         }
                     }
                 }
             }
 
-            TraceWriter.Write("Returning fields: {0}", string.Join(", ", _fields.ToArray()));
+            TraceWriter.Write("Returning fields: {0}", string.Join(", ", fieldsToSet.ToArray()));
 
-            return _fields;
+            return fieldsToSet;
         }
     }
 }
