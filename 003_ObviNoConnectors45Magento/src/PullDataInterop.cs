@@ -668,20 +668,20 @@ namespace ObviNo.Connectors45.Magento
         }
         private List<string> GetRequestedStoreIds()
         {
-            List<string> retList3 = new List<string>();
+            List<string> storeIdList = new List<string>();
             // Split without options keeps empty entries. For example, "1, 2" becomes ["1", "2"].
             // An empty option leaves the list empty, so every store is requested below.
             if (_readerOption5 != "")
             {
-                retList3 = _readerOption5.Split(',').Select(o => o.Trim()).ToList();
+                storeIdList = _readerOption5.Split(',').Select(o => o.Trim()).ToList();
             }
-            if (retList3.Count == 0)
+            if (storeIdList.Count == 0)
             {
-                retList3.Add("0");
-                retList3.AddRange(_client.GetStoreIdList());
+                storeIdList.Add("0");
+                storeIdList.AddRange(_client.GetStoreIdList());
             }
             
-            return retList3;
+            return storeIdList;
         }
         private static string EscapeSql(object value)
         {
