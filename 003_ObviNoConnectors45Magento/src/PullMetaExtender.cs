@@ -73,8 +73,8 @@ namespace ObviNo.Connectors45.Magento
                 {
                     // The key is the import id plus the record id, so each record's descriptions
                     // are filled once per document.
-                    string xf_key = _currentImportId + "-" + attribute.Id;
-                    if (!_updateFlag.ContainsKey(xf_key) || !_updateFlag[xf_key])
+                    string key = _currentImportId + "-" + attribute.Id;
+                    if (!_updateFlag.ContainsKey(key) || !_updateFlag[key])
                     {
                         var fields = attribute.Fields;
                         foreach (var field in fields)
@@ -84,7 +84,7 @@ namespace ObviNo.Connectors45.Magento
                                 field.Description = Helper.WordifyString(field.Id);
                             }
                         }
-                        _updateFlag.Add(xf_key, true);
+                        _updateFlag.Add(key, true);
                     }
                 }
             }
@@ -169,12 +169,12 @@ namespace ObviNo.Connectors45.Magento
             {
                 CloseConnection();
             }
-            XmlDocument tempXmlDoc = new XmlDocument();
+            XmlDocument doc = new XmlDocument();
             // With no resolver, the returned XML cannot pull in DTDs or external entities while
             // loading.
-            tempXmlDoc.XmlResolver = null;
-            tempXmlDoc.LoadXml(xmlString);
-            _metaDocument = PullConnectorMetaGatherer.RetrieveMetaDocument(tempXmlDoc);
+            doc.XmlResolver = null;
+            doc.LoadXml(xmlString);
+            _metaDocument = PullConnectorMetaGatherer.RetrieveMetaDocument(doc);
         }
 
         private void OpenConnection(SystemConnectorDTO system)
