@@ -58,7 +58,7 @@ namespace ObviNo.Connectors45.Magento
                 if(importEngine != null && importEngine is IDisposable)
                 {
                     ((IDisposable)importEngine).Dispose();
-                    importEngine = (IImportProcess)null;  
+                    importEngine = null;  
                 }
             }
         }
