@@ -153,9 +153,9 @@ namespace ObviNo.Connectors45.Magento {
 				if (transaction.HasField("Order_Item_Id") && transaction.IsFieldSet("Order_Item_Id")) {
 					if (transaction.HasField("Qty") && transaction.IsFieldSet("Qty")) {
 						string strOrderItemId = GetFieldValuesOrEmptyString("Order_Item_Id", transaction);
-						string stpQty = GetFieldValuesOrEmptyString("Qty", transaction);
+						string strQty = GetFieldValuesOrEmptyString("Qty", transaction);
 						int qty;
-						if (Int32.TryParse(stpQty, out qty)) {
+						if (Int32.TryParse(strQty, out qty)) {
 							//check to make sure the order_item_id isn't already present
 							if (qtys.ContainsKey(strOrderItemId)) {
 								// Repeated Order_Item_Id rows are summed into one entry, because
@@ -172,7 +172,7 @@ namespace ObviNo.Connectors45.Magento {
 								// The first quantity is stored as the raw string. TryParse has
 								// already shown it is an integer, so a later duplicate can still
 								// parse and add to it.
-								qtys.Add(strOrderItemId, stpQty);
+								qtys.Add(strOrderItemId, strQty);
 								_wrapper.AuditController.OnInsert(_transformId, transaction);
 							}
 						}
