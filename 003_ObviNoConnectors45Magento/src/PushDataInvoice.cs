@@ -84,8 +84,8 @@ namespace ObviNo.Connectors45.Magento
             bool newRecord = false;
             bool allowUpdate = ((_updateOperation & eERPUpdateOperation.Update) == eERPUpdateOperation.Update);
             bool allowCreate = ((_updateOperation & eERPUpdateOperation.Create) == eERPUpdateOperation.Create);
-            bool requiresSave = false;
-            bool addresCreated = false;
+            bool invoiceNumberSet = false;
+            bool orderIdSet = false;
 
             bool exists = false;
             ApplicationObject invoice = ApplicationObject.Create();
@@ -102,12 +102,12 @@ namespace ObviNo.Connectors45.Magento
 
                 // An invoice number is needed to look up an existing invoice; with no number,
                 // exists stays false.
-                requiresSave = invoiceNumber != "";
+                invoiceNumberSet = invoiceNumber != "";
                 // An order id is required to create; without one the record is read but no invoice
                 // is made.
-                addresCreated = magentoOrderId != "";
+                orderIdSet = magentoOrderId != "";
 
-                if(requiresSave) exists = _client.DoesInvoiceExist(invoiceNumber);
+                if(invoiceNumberSet) exists = _client.DoesInvoiceExist(invoiceNumber);
                 // Details are read before the create call because it sends the item ids they
                 // collect.
                 if (_iterator.HasChild("InvoiceDetail"))
@@ -127,7 +127,7 @@ namespace ObviNo.Connectors45.Magento
                     }
                 }
 
-                if (exists == false && addresCreated == true && allowCreate == true)
+                if (exists == false && orderIdSet == true && allowCreate == true)
                 {
                     newRecord = true;
                     invoiceNumber = _client.CreateInvoice(magentoOrderId, _item_ids, comment, sendEmail);
