@@ -21,7 +21,7 @@ namespace ObviNo.Connectors45.Magento
     /// </summary>
     public class PullDataInterop : IReader, IDisposable
     {
-        private Client helper = new Client();
+        private Client _client = new Client();
         private const string LOOKUPID = "ECIMAG";
         /// <summary>
         /// Key is system id, document type and store id, e.g. system "S1", type "INV", store "2"
@@ -192,7 +192,7 @@ namespace ObviNo.Connectors45.Magento
                 // With no stores configured, store "0" comes first, then every store the client
                 // returns.
                 storeIdList.Add("0");
-                storeIdList.AddRange(helper.GetStoreIdList());
+                storeIdList.AddRange(_client.GetStoreIdList());
             }
 
             storeIDs = _readerOption1.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
@@ -207,31 +207,31 @@ namespace ObviNo.Connectors45.Magento
                 switch (importId)
                 {
                     case "Customer":
-                        xmlData = helper.XmlDocumentCustomers(storeIdAndStartingValuesList);
+                        xmlData = _client.XmlDocumentCustomers(storeIdAndStartingValuesList);
                         break;
                     case "Order":
-                        xmlData = helper.XmlDocumentOrder(storeIDs, storeIdAndStartingValuesList, maxRecords);
+                        xmlData = _client.XmlDocumentOrder(storeIDs, storeIdAndStartingValuesList, maxRecords);
                         break;
                     case "Item":
-                        xmlData = helper.XmlDocumentItems();
+                        xmlData = _client.XmlDocumentItems();
                         break;
                     case "Invoice":
-                        XmlResult result = helper.XmlDocumentInvoices(storeIdAndStartingValuesList, _readerOption2);
+                        XmlResult result = _client.XmlDocumentInvoices(storeIdAndStartingValuesList, _readerOption2);
                         xmlData = result.Xml;
                         break;
                     case "Shipment":
-                        XmlResult result2 = helper.XmlDocumentShipments(storeIdAndStartingValuesList, _readerOption2);
+                        XmlResult result2 = _client.XmlDocumentShipments(storeIdAndStartingValuesList, _readerOption2);
                         xmlData = result2.Xml;
                         break;
                     case "CreditMemo":
-                        XmlResult result3 = helper.XmlDocumentCreditMemos(storeIdAndStartingValuesList, _readerOption2);
+                        XmlResult result3 = _client.XmlDocumentCreditMemos(storeIdAndStartingValuesList, _readerOption2);
                         xmlData = result3.Xml;
                         break;
                     case "RAPIDWebSyncItemMaster":
-                        xmlData = helper.XmlDocumentMasterItemDownload(32);
+                        xmlData = _client.XmlDocumentMasterItemDownload(32);
                         break;
                     case "RAPIDWebSyncItemCategory":
-                        xmlData = helper.XmlDocumentCategoryItemDownload(32);
+                        xmlData = _client.XmlDocumentCategoryItemDownload(32);
                         break;
                 }
             } else
@@ -241,23 +241,23 @@ namespace ObviNo.Connectors45.Magento
                 {
                     case "Customer":
                         storeIdAndStartingValuesList = BuildStoreIdIncrementIdList(storeIdList);
-                        xmlData = helper.XmlDocumentCustomers(storeIdAndStartingValuesList);
+                        xmlData = _client.XmlDocumentCustomers(storeIdAndStartingValuesList);
                         break;
                     case "Order":
                         storeIdAndStartingValuesList = BuildStoreIdIncrementIdList(storeIdList);
-                        xmlData = helper.XmlDocumentOrder(storeIDs, storeIdAndStartingValuesList, maxRecords);
+                        xmlData = _client.XmlDocumentOrder(storeIDs, storeIdAndStartingValuesList, maxRecords);
                         break;
                     case "Item":
                         storeIdAndStartingValuesList = BuildStoreIdIncrementIdList(storeIdList);
-                        xmlData = helper.XmlDocumentItems();
+                        xmlData = _client.XmlDocumentItems();
                         break;
                     case "RAPIDWebSyncItemMaster":
                         storeIdAndStartingValuesList = BuildStoreIdIncrementIdList(storeIdList);
-                        xmlData = helper.XmlDocumentMasterItemDownload(System.Int32.MaxValue);
+                        xmlData = _client.XmlDocumentMasterItemDownload(System.Int32.MaxValue);
                         break;
                     case "RAPIDWebSyncItemCategory":
                         storeIdAndStartingValuesList = BuildStoreIdIncrementIdList(storeIdList);
-                        xmlData = helper.XmlDocumentCategoryItemDownload(System.Int32.MaxValue);
+                        xmlData = _client.XmlDocumentCategoryItemDownload(System.Int32.MaxValue);
                         break;
                     case "Invoice":
                         // For each store, read its resume point, or create a row starting at "1",
@@ -295,7 +295,7 @@ namespace ObviNo.Connectors45.Magento
                         }
                         // Option2 is passed through as the raw string here, not the parsed
                         // maxRecords.
-                        XmlResult result = helper.XmlDocumentInvoices(storeIdAndStartingValuesList, _readerOption2);
+                        XmlResult result = _client.XmlDocumentInvoices(storeIdAndStartingValuesList, _readerOption2);
                         xmlData = result.Xml;
                         if (result.SuccessfulDownloads.Count > 0)
                         {
@@ -352,7 +352,7 @@ namespace ObviNo.Connectors45.Magento
                                 }
                             }
                         }
-                        XmlResult result2 = helper.XmlDocumentShipments(storeIdAndStartingValuesList, _readerOption2);
+                        XmlResult result2 = _client.XmlDocumentShipments(storeIdAndStartingValuesList, _readerOption2);
                         xmlData = result2.Xml;
                         if (result2.SuccessfulDownloads.Count > 0)
                         {
@@ -411,7 +411,7 @@ namespace ObviNo.Connectors45.Magento
                                 }
                             }
                         }
-                        XmlResult result3 = helper.XmlDocumentCreditMemos(storeIdAndStartingValuesList, _readerOption2);
+                        XmlResult result3 = _client.XmlDocumentCreditMemos(storeIdAndStartingValuesList, _readerOption2);
                         xmlData = result3.Xml;
                         if (result3.SuccessfulDownloads.Count > 0)
                         {
@@ -470,7 +470,7 @@ namespace ObviNo.Connectors45.Magento
 
         private void Connect(SystemConnectorDTO system)
         {
-            helper.ConnectToMagento(system);
+            _client.ConnectToMagento(system);
         }
 
         private string LookupSelect(string type, string storeId)

@@ -27,7 +27,7 @@ namespace ObviNo.Connectors45.Magento
         private string[] _customHeaderFields;
         private string[] _customDetailFields;
 
-        private Client _helper = new Client();
+        private Client _client = new Client();
 
         public Bitmap ConnectorBitmap
         {
@@ -55,7 +55,7 @@ namespace ObviNo.Connectors45.Magento
                     string xmlResult;
                     try
                     {
-                        xmlResult = _helper.XmlDocumentSource(new string[0], new string[0]);
+                        xmlResult = _client.XmlDocumentSource(new string[0], new string[0]);
                     }
                     finally
                     {
@@ -200,7 +200,7 @@ namespace ObviNo.Connectors45.Magento
             string xmlResult;
             try
             {
-                xmlResult = _helper.XmlDocumentSource(_customHeaderFields, _customDetailFields);
+                xmlResult = _client.XmlDocumentSource(_customHeaderFields, _customDetailFields);
             }
             finally
             {
@@ -216,12 +216,12 @@ namespace ObviNo.Connectors45.Magento
 
         private void OpenConnection(Realisable.Utils.DTO.SystemConnectorDTO system)
         {
-            _helper.ConnectToMagento(system);
+            _client.ConnectToMagento(system);
         }
 
         private void CloseConnection()
         {
-            _helper.DisconnectFromMagento();
+            _client.DisconnectFromMagento();
         }
     }
 }

@@ -16,7 +16,7 @@ namespace ObviNo.Connectors45.Magento
         private string _transformId;
         private eTransformErrorAction _errAction;
         private TransactionIterator _iterator;
-        private Client helper = new Client();
+        private Client _client = new Client();
         private ImportHelper _wrapper;
         private eERPUpdateOperation _updateOp;
         private SystemConnectorDTO _system;
@@ -43,7 +43,7 @@ namespace ObviNo.Connectors45.Magento
             _wrapper = wrapper;
             _system = system;
             // One connection is opened here and reused for every credit memo in the run.
-            helper.ConnectToMagento(system);
+            _client.ConnectToMagento(system);
         }
 
         public void CreateTransactions()
@@ -132,7 +132,7 @@ namespace ObviNo.Connectors45.Magento
                     // Quantities are attached only after all child items have been read, since
                     // CreateDetailEntry fills qtys as it goes.
                     salesOrderCreditmemoData.Add("qtys", qtys);
-                    string newId = helper.CreateCreditMemo(incrementId, salesOrderCreditmemoData, comment, postNotifyCustomer, postIncludeComment, postRefund);
+                    string newId = _client.CreateCreditMemo(incrementId, salesOrderCreditmemoData, comment, postNotifyCustomer, postIncludeComment, postRefund);
                     // The new document number is written back only when the mapping has a
                     // CreditMemo_Id field.
                     if (transaction.HasField("CreditMemo_Id"))

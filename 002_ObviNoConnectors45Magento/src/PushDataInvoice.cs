@@ -13,7 +13,7 @@ namespace ObviNo.Connectors45.Magento
     /// </summary>
     class PushDataInvoice : IImportProcess
     {
-        Client helper = new Client();
+        Client _client = new Client();
         string _transformId;
         eTransformErrorAction _errAction;
         eERPUpdateOperation _updateOperation;
@@ -34,7 +34,7 @@ namespace ObviNo.Connectors45.Magento
             _wrapper = wrapper;
             _system = system;
             // Connects once per run; every record below reuses this connection.
-            helper.ConnectToMagento(system);
+            _client.ConnectToMagento(system);
         }
 
         /// <summary>
@@ -91,7 +91,7 @@ namespace ObviNo.Connectors45.Magento
                     // The existence lookup runs whenever an invoice number is supplied, so an
                     // existing invoice is not created again.
                     // Does the invoice exist
-                    recordExists = helper.DoesInvoiceExist(id);
+                    recordExists = _client.DoesInvoiceExist(id);
                 }
 
                 // The details must be read before the invoice is created, since they fill the item
@@ -119,7 +119,7 @@ namespace ObviNo.Connectors45.Magento
                 {
                     insert = true;
 
-                    id = helper.CreateInvoice(order_id, _item_ids, comment, send_email);
+                    id = _client.CreateInvoice(order_id, _item_ids, comment, send_email);
 
                     _auditController.OnInsert(_transformId, transaction);
 

@@ -12,7 +12,7 @@ namespace ObviNo.Connectors45.Magento {
     /// then adds comments and tracking.
     /// </summary>
     class PushDataShipment : IImportProcess {
-        private Client helper = new Client();
+        private Client _client = new Client();
         private string _transformId;
         private TransactionIterator _iterator;
         private eERPUpdateOperation _updateOp;
@@ -48,7 +48,7 @@ namespace ObviNo.Connectors45.Magento {
             _system = system;
             _auditController = auditController;
 
-            helper.ConnectToMagento(system);
+            _client.ConnectToMagento(system);
         }
 
         /// <summary>
@@ -100,7 +100,7 @@ namespace ObviNo.Connectors45.Magento {
 
                 // If the shipment number is set, does the shipment exist? We should only update if we're told to do so
                 if (shipmentNumberIsSet) {
-                    shipmentUpdated = helper.DoesShipmentExist(shipNum);
+                    shipmentUpdated = _client.DoesShipmentExist(shipNum);
                 }
 
                 // If there are shipment details, iterate through them and log all the qtys
@@ -121,7 +121,7 @@ namespace ObviNo.Connectors45.Magento {
                     creating = true;
                     // The new shipment number replaces the incoming one. That lets tracking be
                     // added to the new shipment below.
-                    shipNum = helper.CreateShipment(orderId, _item_ids, comment, sendEmail);
+                    shipNum = _client.CreateShipment(orderId, _item_ids, comment, sendEmail);
                     _auditController.OnInsert(_transformId, transaction);
 
                     // Set the shipment number if it's in the sync transform
@@ -133,13 +133,13 @@ namespace ObviNo.Connectors45.Magento {
                 if (shipNum != "") {
                     // If we have a shipment number, add comments if we're updating and there's comments to add
                     if (comment != "" && doUpdate && !creating) {
-                        helper.AddShipmentComment(shipNum, comment);
+                        _client.AddShipmentComment(shipNum, comment);
                         shipmentUpdated = true;
                     }
 
                     // Also can add tracking numbers, to a new shipment or if we're updating
                     if (trackingNum != "" && carrier != "" && (creating || doUpdate)) {
-                        helper.AddShipmentTrackingNumber(shipNum, carrier, title, trackingNum);
+                        _client.AddShipmentTrackingNumber(shipNum, carrier, title, trackingNum);
                         shipmentUpdated = true;
                     }
 

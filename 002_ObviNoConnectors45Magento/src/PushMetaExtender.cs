@@ -17,7 +17,7 @@ namespace ObviNo.Connectors45.Magento {
         private SystemConnectorDTO _connectorSettings;
         private MetaDataDocument _metaDocument;
         private string _currentImportId;
-        private Client helper = new Client();
+        private Client _client = new Client();
 
         // ICustomMetaExtender methods
         public Bitmap ConnectorBitmap {
@@ -37,7 +37,7 @@ namespace ObviNo.Connectors45.Magento {
                     OpenConnection(value);
                     String xmlDocumentPushSource;
                     try {
-                        xmlDocumentPushSource = helper.XmlDocumentPushSource();
+                        xmlDocumentPushSource = _client.XmlDocumentPushSource();
                     } finally {
                         CloseConnection();
                     }
@@ -105,11 +105,11 @@ namespace ObviNo.Connectors45.Magento {
         }
 
         private void OpenConnection(SystemConnectorDTO system) {
-            helper.ConnectToMagento(system);
+            _client.ConnectToMagento(system);
         }
 
         private void CloseConnection() {
-            helper.DisconnectFromMagento();
+            _client.DisconnectFromMagento();
         }
     }
 }
