@@ -71,12 +71,12 @@ namespace ObviNo.Connectors45.Magento
                 var fId = fieldIds[k];
                 // The field id is concatenated into the XPath unescaped, so an id containing a
                 // quote makes the expression invalid.
-                var value = node.SelectSingleNode("Field[@name='" + fId + "']");
-                if (value != null)
+                var field = node.SelectSingleNode("Field[@name='" + fId + "']");
+                if (field != null)
                 {
                     // Fields with no matching node stay null in the returned array instead of
                     // being skipped, so indexes keep lining up with fieldIds.
-                    values[k] = value.Attributes["value"].Value;
+                    values[k] = field.Attributes["value"].Value;
                 }
             }
             return values;
@@ -171,7 +171,7 @@ namespace ObviNo.Connectors45.Magento
             TraceWriter.Write(string.Format("TestMode: {0}", _testMode));
 
             string xmlData = string.Empty;
-            string[] storeIDs;
+            string[] requestedOrderStatuses;
             int maxRecords;
             List<string> storeIdList = new List<string>();
             List<KeyValuePair<string, string>> storeIdAndStartingValuesList = new List<KeyValuePair<string, string>>();
@@ -195,7 +195,7 @@ namespace ObviNo.Connectors45.Magento
                 storeIdList.AddRange(_client.GetStoreIdList());
             }
 
-            storeIDs = _readerOption1.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
+            requestedOrderStatuses = _readerOption1.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
                 .Select(val => val.Trim())
                 .ToArray();
 
@@ -210,22 +210,22 @@ namespace ObviNo.Connectors45.Magento
                         xmlData = _client.XmlDocumentCustomers(storeIdAndStartingValuesList);
                         break;
                     case "Order":
-                        xmlData = _client.XmlDocumentOrder(storeIDs, storeIdAndStartingValuesList, maxRecords);
+                        xmlData = _client.XmlDocumentOrder(requestedOrderStatuses, storeIdAndStartingValuesList, maxRecords);
                         break;
                     case "Item":
                         xmlData = _client.XmlDocumentItems();
                         break;
                     case "Invoice":
-                        XmlResult result = _client.XmlDocumentInvoices(storeIdAndStartingValuesList, _readerOption2);
-                        xmlData = result.Xml;
+                        XmlResult invoiceResult = _client.XmlDocumentInvoices(storeIdAndStartingValuesList, _readerOption2);
+                        xmlData = invoiceResult.Xml;
                         break;
                     case "Shipment":
-                        XmlResult result2 = _client.XmlDocumentShipments(storeIdAndStartingValuesList, _readerOption2);
-                        xmlData = result2.Xml;
+                        XmlResult shipmentResult = _client.XmlDocumentShipments(storeIdAndStartingValuesList, _readerOption2);
+                        xmlData = shipmentResult.Xml;
                         break;
                     case "CreditMemo":
-                        XmlResult result3 = _client.XmlDocumentCreditMemos(storeIdAndStartingValuesList, _readerOption2);
-                        xmlData = result3.Xml;
+                        XmlResult creditMemoResult = _client.XmlDocumentCreditMemos(storeIdAndStartingValuesList, _readerOption2);
+                        xmlData = creditMemoResult.Xml;
                         break;
                     case "RAPIDWebSyncItemMaster":
                         xmlData = _client.XmlDocumentMasterItemDownload(32);
@@ -245,7 +245,7 @@ namespace ObviNo.Connectors45.Magento
                         break;
                     case "Order":
                         storeIdAndStartingValuesList = BuildStoreIdIncrementIdList(storeIdList);
-                        xmlData = _client.XmlDocumentOrder(storeIDs, storeIdAndStartingValuesList, maxRecords);
+                        xmlData = _client.XmlDocumentOrder(requestedOrderStatuses, storeIdAndStartingValuesList, maxRecords);
                         break;
                     case "Item":
                         storeIdAndStartingValuesList = BuildStoreIdIncrementIdList(storeIdList);
@@ -271,7 +271,7 @@ namespace ObviNo.Connectors45.Magento
                                 // Starting value used when the store has no lookup row yet.
                                 string startingValue = "1";
                                 var lkup = new DataTable();
-                                var selectCmd = new SqlDataAdapter(query, conn).Fill(lkup);
+                                var rowCount = new SqlDataAdapter(query, conn).Fill(lkup);
                                 if (lkup.Rows.Count == 0)
                                 {
                                     storeIdAndStartingValuesList.Add(new KeyValuePair<string, string>(storeId, startingValue));
@@ -295,17 +295,17 @@ namespace ObviNo.Connectors45.Magento
                         }
                         // Option2 is passed through as the raw string here, not the parsed
                         // maxRecords.
-                        XmlResult result = _client.XmlDocumentInvoices(storeIdAndStartingValuesList, _readerOption2);
-                        xmlData = result.Xml;
-                        if (result.SuccessfulDownloads.Count > 0)
+                        XmlResult invoiceResult = _client.XmlDocumentInvoices(storeIdAndStartingValuesList, _readerOption2);
+                        xmlData = invoiceResult.Xml;
+                        if (invoiceResult.SuccessfulDownloads.Count > 0)
                         {
-                            foreach (var dictionaryItem in result.SuccessfulDownloads)
+                            foreach (var dictionaryItem in invoiceResult.SuccessfulDownloads)
                             {
                                 using (var conn = utils.IntegrationManagerDatabase())
                                 {
                                     string query = LookupSelect("INV", dictionaryItem.Key);
                                     var lkup = new DataTable();
-                                    var selectCmd = new SqlDataAdapter(query, conn).Fill(lkup);
+                                    var rowCount = new SqlDataAdapter(query, conn).Fill(lkup);
                                     // A row missing at this point, e.g. for a store id that was
                                     // not in storeIdList, is inserted with the downloaded value
                                     // instead of updated.
@@ -334,7 +334,7 @@ namespace ObviNo.Connectors45.Magento
                                 string query = LookupSelect("SHIP", storeId);
                                 string startingValue = "1";
                                 var lkup = new DataTable();
-                                var selectCmd = new SqlDataAdapter(query, conn).Fill(lkup);
+                                var rowCount = new SqlDataAdapter(query, conn).Fill(lkup);
                                 if (lkup.Rows.Count == 0)
                                 {
                                     storeIdAndStartingValuesList.Add(new KeyValuePair<string, string>(storeId, startingValue));
@@ -352,17 +352,17 @@ namespace ObviNo.Connectors45.Magento
                                 }
                             }
                         }
-                        XmlResult result2 = _client.XmlDocumentShipments(storeIdAndStartingValuesList, _readerOption2);
-                        xmlData = result2.Xml;
-                        if (result2.SuccessfulDownloads.Count > 0)
+                        XmlResult shipmentResult = _client.XmlDocumentShipments(storeIdAndStartingValuesList, _readerOption2);
+                        xmlData = shipmentResult.Xml;
+                        if (shipmentResult.SuccessfulDownloads.Count > 0)
                         {
-                            foreach (var dictionaryItem in result2.SuccessfulDownloads)
+                            foreach (var dictionaryItem in shipmentResult.SuccessfulDownloads)
                             {
                                 using (var conn = utils.IntegrationManagerDatabase())
                                 {
                                     string query = LookupSelect("SHIP", dictionaryItem.Key);
                                     var lkup = new DataTable();
-                                    var selectCmd = new SqlDataAdapter(query, conn).Fill(lkup);
+                                    var rowCount = new SqlDataAdapter(query, conn).Fill(lkup);
                                     if (lkup.Rows.Count == 0)
                                     {
                                         InsertLookupRecord("SHIP", dictionaryItem.Key, "", dictionaryItem.Value, "");
@@ -389,7 +389,7 @@ namespace ObviNo.Connectors45.Magento
                                 string query = LookupSelect("CRM", storeId);
                                 string startingValue = "1";
                                 var lkup = new DataTable();
-                                var selectCmd = new SqlDataAdapter(query, conn).Fill(lkup);
+                                var rowCount = new SqlDataAdapter(query, conn).Fill(lkup);
                                 if (lkup.Rows.Count == 0)
                                 {
                                     TraceWriter.Write("SELECT found 0 rows.  Creating INSERT.");
@@ -411,17 +411,17 @@ namespace ObviNo.Connectors45.Magento
                                 }
                             }
                         }
-                        XmlResult result3 = _client.XmlDocumentCreditMemos(storeIdAndStartingValuesList, _readerOption2);
-                        xmlData = result3.Xml;
-                        if (result3.SuccessfulDownloads.Count > 0)
+                        XmlResult creditMemoResult = _client.XmlDocumentCreditMemos(storeIdAndStartingValuesList, _readerOption2);
+                        xmlData = creditMemoResult.Xml;
+                        if (creditMemoResult.SuccessfulDownloads.Count > 0)
                         {
-                            foreach (var dictionaryItem in result3.SuccessfulDownloads)
+                            foreach (var dictionaryItem in creditMemoResult.SuccessfulDownloads)
                             {
                                 using (var conn = utils.IntegrationManagerDatabase())
                                 {
                                     string query = LookupSelect("CRM", dictionaryItem.Key);
                                     var lkup = new DataTable();
-                                    var selectCmd = new SqlDataAdapter(query, conn).Fill(lkup);
+                                    var rowCount = new SqlDataAdapter(query, conn).Fill(lkup);
                                     if (lkup.Rows.Count == 0)
                                     {
                                         TraceWriter.Write("SELECT found 0 rows.  Creating INSERT.");
@@ -567,10 +567,10 @@ namespace ObviNo.Connectors45.Magento
             else
             {
                 TraceWriter.Write("Multiple store_ids found.  Not filtering by increment_id, only store_id.");
-                foreach (string lookupValue in storeIds)
+                foreach (string storeId in storeIds)
                 {
-                    TraceWriter.Write(string.Format("Adding store_id [{0}].", lookupValue));
-                    values.Add(new KeyValuePair<string, string>(lookupValue, ""));
+                    TraceWriter.Write(string.Format("Adding store_id [{0}].", storeId));
+                    values.Add(new KeyValuePair<string, string>(storeId, ""));
                 }
             }
             return values;
