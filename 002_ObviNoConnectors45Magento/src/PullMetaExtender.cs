@@ -96,15 +96,15 @@ namespace ObviNo.Connectors45.Magento
                 _currentImportId = value;
                 // ConnectorSettings must be set first: the setter builds _metaDocument, and until
                 // then this indexer runs on a null document.
-                foreach (RecordAttributes import in _metaDocument[_currentImportId])
+                foreach (RecordAttributes attribute in _metaDocument[_currentImportId])
                 {
                     // The key joins the import and record ids, e.g. import "A" and record "B" give
                     // "A-B", so equal record ids in different imports stay apart.
-                    string RecordId = _currentImportId + "-" + import.Id;
+                    string key = _currentImportId + "-" + attribute.Id;
                     //if this record is not in the list, or not already updated
-                    if (!_updateFlag.ContainsKey(RecordId) || _updateFlag[RecordId] == false)
+                    if (!_updateFlag.ContainsKey(key) || _updateFlag[key] == false)
                     {
-                        foreach (FieldAttributes field in import.Fields)
+                        foreach (FieldAttributes field in attribute.Fields)
                         {
                             if (String.IsNullOrEmpty(field.Description))
                             {
@@ -114,7 +114,7 @@ namespace ObviNo.Connectors45.Magento
                             }
                         }
                         //add the record id, and mark it as updated.
-                        _updateFlag.Add(RecordId, true);
+                        _updateFlag.Add(key, true);
                     }
                 }
             }
