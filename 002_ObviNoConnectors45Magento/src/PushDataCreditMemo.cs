@@ -195,8 +195,8 @@ namespace ObviNo.Connectors45.Magento
                     // error and no audit insert.
                     string orderItemId = GetFieldValuesOrEmptyString("Order_Item_Id", transaction);
                     string detailOrderQty = GetFieldValuesOrEmptyString("Qty", transaction);
-                    int res;
-                    if (Int32.TryParse(detailOrderQty, out res))
+                    int qty;
+                    if (Int32.TryParse(detailOrderQty, out qty))
                     {
                         
                         // Repeated rows for one order item are merged into a single quantity. For
@@ -207,7 +207,7 @@ namespace ObviNo.Connectors45.Magento
                         {
                             int oldQty = int.Parse(qtys[orderItemId].ToString());
                             qtys.Remove(orderItemId);
-                            qtys.Add(orderItemId, (res + oldQty));
+                            qtys.Add(orderItemId, (qty + oldQty));
                             _wrapper.AuditController.OnInsert(_transformId, transaction);
                         }
                         else
