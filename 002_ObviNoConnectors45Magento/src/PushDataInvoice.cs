@@ -181,8 +181,8 @@ namespace ObviNo.Connectors45.Magento
                 {
                     if (transaction.HasField("quantity") && transaction.IsFieldSet("quantity"))
                     {
-                        string item_id = ((object)transaction.GetValue("item_id")).ToString();
-                        string qty = ((object)transaction.GetValue("quantity")).ToString();
+                        string item_id = transaction.GetValue("item_id").ToString();
+                        string qty = transaction.GetValue("quantity").ToString();
 
                         // A duplicate item ID within one invoice makes Add throw, and that error
                         // is handled by the catch below.
@@ -210,7 +210,7 @@ namespace ObviNo.Connectors45.Magento
         {
             if (transaction.HasField(fieldname) && transaction.IsFieldSet(fieldname))
             {
-                return ((object)transaction.GetValue(fieldname)).ToString();
+                return transaction.GetValue(fieldname).ToString();
             }
             return "";
         }
