@@ -25,7 +25,7 @@ namespace ObviNo.Connectors45.Magento
         private readonly Stack<ReaderPositionState> _readerState = new Stack<ReaderPositionState>();
         private string _systemId;
         private bool _testMode;
-        private Client helper = new Client();
+        private Client _client = new Client();
         private const string LOOKUPID = "ECIMAG";
 
         private string _readerOption1;
@@ -199,7 +199,7 @@ namespace ObviNo.Connectors45.Magento
             if (storeIdList.Count == 0)
             {
                 storeIdList.Add("0");
-                storeIdList.AddRange(helper.GetStoreIdList());
+                storeIdList.AddRange(_client.GetStoreIdList());
             }
 
             status = _readerOption1.Split(new[] {','}, StringSplitOptions.RemoveEmptyEntries).Select(val => val.Trim()).ToArray();
@@ -213,32 +213,32 @@ namespace ObviNo.Connectors45.Magento
                 switch (importId)
                 {
                     case "Customer":
-                        xmlResult = helper.XmlDocumentCustomers(storeIncOrderList);
+                        xmlResult = _client.XmlDocumentCustomers(storeIncOrderList);
                         break;
                     case "Order":
-                        xmlResult = helper.XmlDocumentOrder(status, numberOfRecordsToPull, value1row, value2row, storeIncOrderList);
+                        xmlResult = _client.XmlDocumentOrder(status, numberOfRecordsToPull, value1row, value2row, storeIncOrderList);
                         break;
                     case "Item":
-                        xmlResult = helper.XmlDocumentItems();
+                        xmlResult = _client.XmlDocumentItems();
                         break;
                     case "Invoice":
-                        downloadResult = helper.XmlDocumentInvoices(storeIncOrderList, _readerOption2);
+                        downloadResult = _client.XmlDocumentInvoices(storeIncOrderList, _readerOption2);
                         xmlResult = downloadResult.Xml;
                         break;
                     case "Shipment":
-                        downloadResult = helper.XmlDocumentShipments(storeIncOrderList, _readerOption2);
+                        downloadResult = _client.XmlDocumentShipments(storeIncOrderList, _readerOption2);
                         xmlResult = downloadResult.Xml;
                         break;
                     case "CreditMemo":
-                        downloadResult = helper.XmlDocumentCreditMemos(storeIncOrderList, _readerOption2);
+                        downloadResult = _client.XmlDocumentCreditMemos(storeIncOrderList, _readerOption2);
                         xmlResult = downloadResult.Xml;
                         break;
                     case "RAPIDWebSyncItemMaster":
                         // Test mode passes 32 here, where a live run passes Int32.MaxValue.
-                        xmlResult = helper.XmlDocumentMasterItemDownload(32);
+                        xmlResult = _client.XmlDocumentMasterItemDownload(32);
                         break;
                     case "RAPIDWebSyncItemCategory":
-                        xmlResult = helper.XmlDocumentCategoryItemDownload(32);
+                        xmlResult = _client.XmlDocumentCategoryItemDownload(32);
                         break;
                 }
             }
@@ -250,27 +250,27 @@ namespace ObviNo.Connectors45.Magento
                 {
                     case "Customer":
                         storeIncOrderList = BuildStoreIdIncrementIdList(storeIdList);
-                        xmlResult = helper.XmlDocumentCustomers(storeIncOrderList);
+                        xmlResult = _client.XmlDocumentCustomers(storeIncOrderList);
                         break;
 
                     case "Order":
                         storeIncOrderList = BuildStoreIdIncrementIdList(storeIdList);
-                        xmlResult = helper.XmlDocumentOrder(status, numberOfRecordsToPull, value1row, value2row, storeIncOrderList);
+                        xmlResult = _client.XmlDocumentOrder(status, numberOfRecordsToPull, value1row, value2row, storeIncOrderList);
                         break;
 
                     case "Item":
                         storeIncOrderList = BuildStoreIdIncrementIdList(storeIdList);
-                        xmlResult = helper.XmlDocumentItems();
+                        xmlResult = _client.XmlDocumentItems();
                         break;
 
                     case "RAPIDWebSyncItemMaster":
                         storeIncOrderList = BuildStoreIdIncrementIdList(storeIdList);
-                        xmlResult = helper.XmlDocumentMasterItemDownload(Int32.MaxValue);
+                        xmlResult = _client.XmlDocumentMasterItemDownload(Int32.MaxValue);
                         break;
 
                     case "RAPIDWebSyncItemCategory":
                         storeIncOrderList = BuildStoreIdIncrementIdList(storeIdList);
-                        xmlResult = helper.XmlDocumentCategoryItemDownload(Int32.MaxValue);
+                        xmlResult = _client.XmlDocumentCategoryItemDownload(Int32.MaxValue);
                         break;
 
                     case "Invoice":
@@ -311,7 +311,7 @@ namespace ObviNo.Connectors45.Magento
                         }
 
                         // These per-store starting numbers come from LOOKUP, not from Option3.
-                        downloadResult = helper.XmlDocumentInvoices(storeIncOrderList, _readerOption2);
+                        downloadResult = _client.XmlDocumentInvoices(storeIncOrderList, _readerOption2);
                         xmlResult = downloadResult.Xml;
 
                         // Only stores listed in SuccessfulDownloads get FLD01 advanced. Any other
@@ -382,7 +382,7 @@ namespace ObviNo.Connectors45.Magento
                             }
                         }
 
-                        downloadResult = helper.XmlDocumentShipments(storeIncOrderList, _readerOption2);
+                        downloadResult = _client.XmlDocumentShipments(storeIncOrderList, _readerOption2);
                         xmlResult = downloadResult.Xml;
 
                         if (downloadResult.SuccessfulDownloads.Count > 0)
@@ -449,7 +449,7 @@ namespace ObviNo.Connectors45.Magento
                             }
                         }
 
-                        downloadResult = helper.XmlDocumentCreditMemos(storeIncOrderList, _readerOption2);
+                        downloadResult = _client.XmlDocumentCreditMemos(storeIncOrderList, _readerOption2);
                         xmlResult = downloadResult.Xml;
 
                         if (downloadResult.SuccessfulDownloads.Count > 0)
@@ -515,7 +515,7 @@ namespace ObviNo.Connectors45.Magento
         /// <param name="system">the database connector</param>
         private void Connect(SystemConnectorDTO system)
         {
-            helper.ConnectToMagento(system);
+            _client.ConnectToMagento(system);
         }
         #endregion
 

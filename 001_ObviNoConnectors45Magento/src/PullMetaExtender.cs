@@ -17,7 +17,7 @@ namespace ObviNo.Connectors45.Magento
     private Dictionary<string, bool> _updateFlag = new Dictionary<string, bool>();
     private SystemConnectorDTO _connectorSettings;
     private MetaDataDocument _metaDocument;
-    private Client _helper = new Client();
+    private Client _client = new Client();
     private string _currentImportId;
     private string[] _customHeaderFields;
     private string[] _customDetailFields;
@@ -60,7 +60,7 @@ namespace ObviNo.Connectors45.Magento
           OpenConnection(_connectorSettings);
           // Empty arrays fetch the base layout without custom header or detail fields.
           // ValidateSettings later rebuilds the layout with them.
-          var xmlDocument = _helper.XmlDocumentSource(new string[] { }, new string[] { });
+          var xmlDocument = _client.XmlDocumentSource(new string[] { }, new string[] { });
           CloseConnection();
           // open document from string source.
           var doc = new XmlDocument();
@@ -212,7 +212,7 @@ namespace ObviNo.Connectors45.Magento
       string resultXmlString;
       try
       {
-        resultXmlString = _helper.XmlDocumentSource(_customHeaderFields, _customDetailFields);
+        resultXmlString = _client.XmlDocumentSource(_customHeaderFields, _customDetailFields);
       }
       finally
       {
@@ -234,12 +234,12 @@ namespace ObviNo.Connectors45.Magento
     /// <param name="system">the system connector</param>
     private void OpenConnection(SystemConnectorDTO system)
     {
-      _helper.ConnectToMagento(system);
+      _client.ConnectToMagento(system);
     }
 
     private void CloseConnection()
     {
-      _helper.DisconnectFromMagento();
+      _client.DisconnectFromMagento();
     }
   }
 }

@@ -16,7 +16,7 @@ namespace ObviNo.Connectors45.Magento
     {
         #region Declarations
 
-        private Client helper = new Client();
+        private Client _client = new Client();
 
         private string _transformId;
         private eTransformErrorAction _errAction;
@@ -47,7 +47,7 @@ namespace ObviNo.Connectors45.Magento
             _updateOp = updateOperation;
             _wrapper = wrapper;
             _system = system;
-            helper.ConnectToMagento(system);
+            _client.ConnectToMagento(system);
         }
 
         public void CreateTransactions()
@@ -152,7 +152,7 @@ namespace ObviNo.Connectors45.Magento
 
                     // The returned id is only written back when the record has a CreditMemo_Id
                     // field to hold it.
-                    string creditMemoId = helper.CreateCreditMemo(orderId, salesOrderCreditmemoData, comment, notify, includeComment, refundToStoreCreditAmount);  
+                    string creditMemoId = _client.CreateCreditMemo(orderId, salesOrderCreditmemoData, comment, notify, includeComment, refundToStoreCreditAmount);  
             
 
                     if (transaction.HasField("CreditMemo_Id"))
@@ -304,7 +304,7 @@ namespace ObviNo.Connectors45.Magento
         {
             if (disposing)
             {
-                if (helper._isConnected) helper.DisconnectFromMagento();
+                if (_client._isConnected) _client.DisconnectFromMagento();
             }
         }
 

@@ -53,7 +53,7 @@ namespace ObviNo.Connectors45.Magento
         /// </summary>
         private XmlRpcStruct _item_ids;
 
-        private Client helper = new Client();
+        private Client _client = new Client();
 
         /// <summary>
         /// Initialise instance of PushDataInvoice
@@ -76,7 +76,7 @@ namespace ObviNo.Connectors45.Magento
             _system = system;
             // Connects at Initialise, so a connection failure stops the run before any record is
             // read.
-            helper.ConnectToMagento(system);
+            _client.ConnectToMagento(system);
         }
 
         /// <summary>
@@ -155,7 +155,7 @@ namespace ObviNo.Connectors45.Magento
                 // creating is allowed.
                 if (bIsIncrementSet)
                 {
-                    bInvoicePreviouslyCreated = helper.DoesInvoiceExist(increment_id);
+                    bInvoicePreviouslyCreated = _client.DoesInvoiceExist(increment_id);
                 }
 
                 //Invoice is an array, and should only HAVE invoice records.
@@ -186,7 +186,7 @@ namespace ObviNo.Connectors45.Magento
                 {
                     isNew = true;
 
-                    increment_id = helper.CreateInvoice(order_id, _item_ids, comment, sendemail);
+                    increment_id = _client.CreateInvoice(order_id, _item_ids, comment, sendemail);
 
                     _auditController.OnInsert(_transformId, transaction);
 

@@ -27,7 +27,7 @@ namespace ObviNo.Connectors45.Magento
         #endregion
 
         #region Public Methods
-        private Client helper = new Client();
+        private Client _client = new Client();
 
         public void Initialise(string transformId, TransactionIterator iterator, eERPUpdateOperation updateOperation,
             eTransformErrorAction errorAction, ImportHelper wrapper, SystemConnectorDTO system, ITransformAuditController auditController)
@@ -39,7 +39,7 @@ namespace ObviNo.Connectors45.Magento
             _wrapper = wrapper;
             _system = system;
             _auditController = auditController;
-            helper.ConnectToMagento(system);
+            _client.ConnectToMagento(system);
         }
         #endregion
 
@@ -106,7 +106,7 @@ namespace ObviNo.Connectors45.Magento
 
                 if (seekingShipment)
                 {
-                    updateExistingShipment = helper.DoesShipmentExist(shipmentIncrementId);
+                    updateExistingShipment = _client.DoesShipmentExist(shipmentIncrementId);
                 }
 
                 // Detail rows must be read before CreateShipment, which sends the collected item
@@ -136,7 +136,7 @@ namespace ObviNo.Connectors45.Magento
                     newShipment = true;
                     // The returned increment id replaces any given one, so the comment and
                     // tracking steps below act on the new shipment.
-                    shipmentIncrementId = helper.CreateShipment(magentoOrderId, _item_ids, comment, sendEmail);
+                    shipmentIncrementId = _client.CreateShipment(magentoOrderId, _item_ids, comment, sendEmail);
                     
                     _auditController.OnInsert(_transformId, transaction);
                     // If we have pulled the shipmentIncrementId from a Magento InsertShipment call then make sure wse update the transaction to record it.
@@ -153,7 +153,7 @@ namespace ObviNo.Connectors45.Magento
                     // added separately for existing shipments.
                     if ((comment != "") && (doUpdate) && (!newShipment))
                     {
-                        helper.AddShipmentComment(shipmentIncrementId,comment);
+                        _client.AddShipmentComment(shipmentIncrementId,comment);
                         updatedShipment = true;
                     }
 
@@ -161,7 +161,7 @@ namespace ObviNo.Connectors45.Magento
                     // an existing one when updates are allowed.
                     if ((trackingNumber != "") && (carrier != "") && (doUpdate || newShipment))
                     {
-                        helper.AddShipmentTrackingNumber(
+                        _client.AddShipmentTrackingNumber(
                             shipmentIncrementId,
                             carrier, 
                             title,

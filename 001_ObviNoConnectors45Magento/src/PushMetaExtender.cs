@@ -51,7 +51,7 @@ namespace ObviNo.Connectors45.Magento
                     string value1;
                     try
                     {
-                        value1 = this.helper.XmlDocumentPushSource();
+                        value1 = this._client.XmlDocumentPushSource();
                     }
                     finally
                     {
@@ -112,11 +112,11 @@ namespace ObviNo.Connectors45.Magento
         #endregion
 
         #region Private Methods
-        private Client helper = new Client();
+        private Client _client = new Client();
 
         private void OpenConnection(SystemConnectorDTO system)
         {
-            helper.ConnectToMagento(system);
+            _client.ConnectToMagento(system);
         }
 
         /// <summary>
@@ -124,7 +124,7 @@ namespace ObviNo.Connectors45.Magento
         /// </summary>
         private void CloseConnection()
         {
-            helper.DisconnectFromMagento();
+            _client.DisconnectFromMagento();
         }
         #endregion
 
