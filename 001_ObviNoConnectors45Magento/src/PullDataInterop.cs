@@ -171,7 +171,7 @@ namespace ObviNo.Connectors45.Magento
             var xmlResult = string.Empty;
             string[] status;
             var numberOfRecordsToPull = 0;
-            string[] value1row, value2row;
+            string[] customHeaders, customDetails;
             var storeIdList = new List<string>();
             var storeIncOrderList = new List<KeyValuePair<string, string>>();
 
@@ -183,8 +183,8 @@ namespace ObviNo.Connectors45.Magento
             }
 
             // set custom fields for header and detail connectors
-            value1row = _readerOption4.Split(new[] {','}, StringSplitOptions.RemoveEmptyEntries).Select(val => val.Trim()).ToArray();
-            value2row = _readerOption6.Split(new[] {','}, StringSplitOptions.RemoveEmptyEntries).Select(val => val.Trim()).ToArray();
+            customHeaders = _readerOption4.Split(new[] {','}, StringSplitOptions.RemoveEmptyEntries).Select(val => val.Trim()).ToArray();
+            customDetails = _readerOption6.Split(new[] {','}, StringSplitOptions.RemoveEmptyEntries).Select(val => val.Trim()).ToArray();
 
             // Only an exactly empty Option5 means all stores. Empty entries are kept here, so
             // "1,,2" gives "1", "" and "2".
@@ -216,7 +216,7 @@ namespace ObviNo.Connectors45.Magento
                         xmlResult = _client.XmlDocumentCustomers(storeIncOrderList);
                         break;
                     case "Order":
-                        xmlResult = _client.XmlDocumentOrder(status, numberOfRecordsToPull, value1row, value2row, storeIncOrderList);
+                        xmlResult = _client.XmlDocumentOrder(status, numberOfRecordsToPull, customHeaders, customDetails, storeIncOrderList);
                         break;
                     case "Item":
                         xmlResult = _client.XmlDocumentItems();
@@ -255,7 +255,7 @@ namespace ObviNo.Connectors45.Magento
 
                     case "Order":
                         storeIncOrderList = BuildStoreIdIncrementIdList(storeIdList);
-                        xmlResult = _client.XmlDocumentOrder(status, numberOfRecordsToPull, value1row, value2row, storeIncOrderList);
+                        xmlResult = _client.XmlDocumentOrder(status, numberOfRecordsToPull, customHeaders, customDetails, storeIncOrderList);
                         break;
 
                     case "Item":
@@ -318,11 +318,11 @@ namespace ObviNo.Connectors45.Magento
                         // store keeps its value, so the next run starts from the same point.
                         if (downloadResult.SuccessfulDownloads.Count > 0)
                         {
-                            foreach (var successes in downloadResult.SuccessfulDownloads)
+                            foreach (var download in downloadResult.SuccessfulDownloads)
                             {
                                 using (var conn = utils.IntegrationManagerDatabase())
                                 {
-                                    var query = lookupSelect("INV", successes.Key);
+                                    var query = lookupSelect("INV", download.Key);
                                     var dataAd = new SqlDataAdapter(query, conn);
                                     var lookupTable = new DataTable();
                                     dataAd.Fill(lookupTable);
@@ -332,18 +332,18 @@ namespace ObviNo.Connectors45.Magento
                                     // above.
                                     if (lookupTable.Rows.Count == 0)
                                     {
-                                        InsertLookupRecord("INV", successes.Key, string.Empty, successes.Value, string.Empty);
+                                        InsertLookupRecord("INV", download.Key, string.Empty, download.Value, string.Empty);
                                     }
                                     else if (lookupTable.Rows.Count == 1)
                                     {
                                         // Sets LKUPRESULT to "Success", FLD01 to the value
                                         // returned for the store, FLD02 to the current UTC time
                                         // and FLD03 to the message.
-                                        UpdateLookupRecord("Success", successes.Value, "Invoices downloaded.", "INV", successes.Key);
+                                        UpdateLookupRecord("Success", download.Value, "Invoices downloaded.", "INV", download.Key);
                                     }
                                     else
                                     {
-                                        throw new Exception(string.Format("There were more than 1 records in Lookup Table where LOOKUPID = '{0}' and LKUPKEY = '{1}'", LOOKUPID, string.Format("{0}-INV-{1}", _systemId, successes.Key)));
+                                        throw new Exception(string.Format("There were more than 1 records in Lookup Table where LOOKUPID = '{0}' and LKUPKEY = '{1}'", LOOKUPID, string.Format("{0}-INV-{1}", _systemId, download.Key)));
                                     }
                                 }
                             }
@@ -387,26 +387,26 @@ namespace ObviNo.Connectors45.Magento
 
                         if (downloadResult.SuccessfulDownloads.Count > 0)
                         {
-                            foreach (var successes in downloadResult.SuccessfulDownloads)
+                            foreach (var download in downloadResult.SuccessfulDownloads)
                             {
                                 using (var conn = utils.IntegrationManagerDatabase())
                                 {
-                                    var query = lookupSelect("SHIP", successes.Key);
+                                    var query = lookupSelect("SHIP", download.Key);
                                     var dataAd = new SqlDataAdapter(query, conn);
                                     var lookupTable = new DataTable();
                                     dataAd.Fill(lookupTable);
 
                                     if (lookupTable.Rows.Count == 0)
                                     {
-                                        InsertLookupRecord("SHIP", successes.Key, string.Empty, successes.Value, string.Empty);
+                                        InsertLookupRecord("SHIP", download.Key, string.Empty, download.Value, string.Empty);
                                     }
                                     else if (lookupTable.Rows.Count == 1)
                                     {
-                                        UpdateLookupRecord("Success", successes.Value, "Shipments downloaded.", "SHIP", successes.Key);
+                                        UpdateLookupRecord("Success", download.Value, "Shipments downloaded.", "SHIP", download.Key);
                                     }
                                     else
                                     {
-                                        throw new Exception(string.Format("There were more than 1 records in Lookup Table where LOOKUPID = '{0}' and LKUPKEY = '{1}'", LOOKUPID, string.Format("{0}-SHIP-{1}", _systemId, successes.Key)));
+                                        throw new Exception(string.Format("There were more than 1 records in Lookup Table where LOOKUPID = '{0}' and LKUPKEY = '{1}'", LOOKUPID, string.Format("{0}-SHIP-{1}", _systemId, download.Key)));
                                     }
                                 }
                             }
@@ -454,11 +454,11 @@ namespace ObviNo.Connectors45.Magento
 
                         if (downloadResult.SuccessfulDownloads.Count > 0)
                         {
-                            foreach (var successes in downloadResult.SuccessfulDownloads)
+                            foreach (var download in downloadResult.SuccessfulDownloads)
                             {
                                 using (var conn = utils.IntegrationManagerDatabase())
                                 {
-                                    var query = lookupSelect("CRM", successes.Key);
+                                    var query = lookupSelect("CRM", download.Key);
                                     var dataAd = new SqlDataAdapter(query, conn);
                                     var lookupTable = new DataTable();
                                     dataAd.Fill(lookupTable);
@@ -466,17 +466,17 @@ namespace ObviNo.Connectors45.Magento
                                     if (lookupTable.Rows.Count == 0)
                                     {
                                         TraceWriter.Write("SELECT found 0 rows.  Creating INSERT.");
-                                        InsertLookupRecord("CRM", successes.Key, string.Empty, successes.Value, string.Empty);
+                                        InsertLookupRecord("CRM", download.Key, string.Empty, download.Value, string.Empty);
                                     }
                                     else if (lookupTable.Rows.Count == 1)
                                     {
                                         TraceWriter.Write("SELECT found 1 row.  Creating UPDATE.");
-                                        UpdateLookupRecord("Success", successes.Value, "Credit Memos downloaded.", "CRM", successes.Key);
+                                        UpdateLookupRecord("Success", download.Value, "Credit Memos downloaded.", "CRM", download.Key);
                                     }
                                     else
                                     {
                                         TraceWriter.Write("SELECT found more than 1 row.  ERROR.");
-                                        throw new Exception(string.Format("There were more than 1 records in Lookup Table where LOOKUPID = '{0}' and LKUPKEY = '{1}'", LOOKUPID, string.Format("{0}-CRM-{1}", _systemId, successes.Key)));
+                                        throw new Exception(string.Format("There were more than 1 records in Lookup Table where LOOKUPID = '{0}' and LKUPKEY = '{1}'", LOOKUPID, string.Format("{0}-CRM-{1}", _systemId, download.Key)));
                                     }
                                 }
                             }
@@ -548,19 +548,19 @@ namespace ObviNo.Connectors45.Magento
 
         private void InsertLookupRecord(string type, string store_id, string result, string nextStartingVal, string message)
         {
-            var datatype = string.Empty;
+            var typeDescription = string.Empty;
             // Only INV, SHIP and CRM get a name. Any other type gives a description such as " -
             // Store 2".
             switch (type)
             {
                 case "INV":
-                    datatype = "Invoice";
+                    typeDescription = "Invoice";
                     break;
                 case "SHIP":
-                    datatype = "Shipment";
+                    typeDescription = "Shipment";
                     break;
                 case "CRM":
-                    datatype = "Credit Memo";
+                    typeDescription = "Credit Memo";
                     break;
             }
 
@@ -570,7 +570,7 @@ namespace ObviNo.Connectors45.Magento
                 LOOKUPID,
                 string.Format("{0}-{1}-{2}", _systemId, type, store_id),
                 result,
-                string.Format("{0} - Store {1}", datatype, store_id),
+                string.Format("{0} - Store {1}", typeDescription, store_id),
                 nextStartingVal,
                 DateTime.UtcNow.ToString(),
                 message);
