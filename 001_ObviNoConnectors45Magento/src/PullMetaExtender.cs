@@ -60,11 +60,11 @@ namespace ObviNo.Connectors45.Magento
           OpenConnection(_connectorSettings);
           // Empty arrays fetch the base layout without custom header or detail fields.
           // ValidateSettings later rebuilds the layout with them.
-          var xmlDocument = _client.XmlDocumentSource(new string[] { }, new string[] { });
+          var xmlString = _client.XmlDocumentSource(new string[] { }, new string[] { });
           CloseConnection();
           // open document from string source.
           var doc = new XmlDocument();
-          doc.LoadXml(xmlDocument);
+          doc.LoadXml(xmlString);
 
           _metaDocument = PullConnectorMetaGatherer.RetrieveMetaDocument(doc);
         }
