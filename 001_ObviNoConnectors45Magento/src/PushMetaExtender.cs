@@ -48,10 +48,10 @@ namespace ObviNo.Connectors45.Magento
                     // Build a new meta document from a magento call.
                     OpenConnection(this._connectorSettings);
                     // The connection is opened only long enough to fetch the layout XML.
-                    string value1;
+                    string xmlDocumentPushSource;
                     try
                     {
-                        value1 = this._client.XmlDocumentPushSource();
+                        xmlDocumentPushSource = this._client.XmlDocumentPushSource();
                     }
                     finally
                     {
@@ -59,7 +59,7 @@ namespace ObviNo.Connectors45.Magento
                     }
 
                     XmlDocument doc = new XmlDocument();
-                    doc.LoadXml(value1);
+                    doc.LoadXml(xmlDocumentPushSource);
                     this._metaDocument = new MetaDataDocument(doc);
                 }
             }
