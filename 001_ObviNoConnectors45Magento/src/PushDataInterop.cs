@@ -37,23 +37,23 @@ namespace ObviNo.Connectors45.Magento
         /// </summary>
         public void Process()
         {
-            IImportProcess iRecord = null;
+            IImportProcess importProcess = null;
 
             try
             {
                 ImportHelper wrapper = new ImportHelper(_transformDef.TransformId, _auditController);
-                iRecord = CreateImportObject();
-                iRecord.Initialise(_transformDef.TransformId, _iterator, _updateOperation, _errAction, wrapper, _system, _auditController);
-                iRecord.CreateTransactions();
+                importProcess = CreateImportObject();
+                importProcess.Initialise(_transformDef.TransformId, _iterator, _updateOperation, _errAction, wrapper, _system, _auditController);
+                importProcess.CreateTransactions();
             }
             finally
             {
                 // Only some import classes implement IDisposable, so the object is checked before
                 // it is disposed.
-                if ((iRecord != null) && (iRecord is IDisposable))
+                if ((importProcess != null) && (importProcess is IDisposable))
                 {
-                    ((IDisposable)iRecord).Dispose();
-                    iRecord = null;
+                    ((IDisposable)importProcess).Dispose();
+                    importProcess = null;
                 }
             }
         }
