@@ -86,13 +86,13 @@ namespace ObviNo.Connectors45.Magento
         private void CreateEntry(Transaction transaction)
         {
             // Neither flag affects the flow below.
-            var trueVal = (_updateOp & eERPUpdateOperation.ERPUpdateOnError) == eERPUpdateOperation.ERPUpdateOnError;
+            var updateOnError = (_updateOp & eERPUpdateOperation.ERPUpdateOnError) == eERPUpdateOperation.ERPUpdateOnError;
 
             var insertOnUpdate = (_updateOp & eERPUpdateOperation.ERPUpdateOnUpdate) == eERPUpdateOperation.ERPUpdateOnUpdate;
 
 
             var creditMemo = ApplicationObject.Create();
-            var errors = new ErrorEntry();
+            var errorEntry = new ErrorEntry();
 
             qtys = new XmlRpcStruct();
             salesOrderCreditmemoData = new XmlRpcStruct();
@@ -165,8 +165,8 @@ namespace ObviNo.Connectors45.Magento
                 }
                 else
                 {
-                    errors.ErrorReason = "No Magento Order_Id value mapped.";
-                    _auditController.OnError(_transformId, new List<ErrorEntry> { errors }, transaction);
+                    errorEntry.ErrorReason = "No Magento Order_Id value mapped.";
+                    _auditController.OnError(_transformId, new List<ErrorEntry> { errorEntry }, transaction);
                 }
             }
             catch (Exception exp)
@@ -216,7 +216,7 @@ namespace ObviNo.Connectors45.Magento
                 {
                     if (transaction.HasField("Qty") && transaction.IsFieldSet("Qty"))
                     {
-                        var detainId = GetFieldValuesOrEmptyString("Order_Item_Id", transaction);
+                        var orderItemId = GetFieldValuesOrEmptyString("Order_Item_Id", transaction);
                         var qty = GetFieldValuesOrEmptyString("Qty", transaction);
 
                         int parsedQty;
@@ -227,18 +227,18 @@ namespace ObviNo.Connectors45.Magento
                         if (int.TryParse(qty, out parsedQty))
                         {
                             //Magento expects qty_id = qty
-                            if (qtys.ContainsKey(detainId))
+                            if (qtys.ContainsKey(orderItemId))
                             {
                                 // Remove and re-add because Add throws on a key that is already
                                 // present.
-                                int _curQty = int.Parse(qtys[detainId].ToString());
-                                qtys.Remove(detainId);
-                                qtys.Add(detainId, parsedQty + _curQty);
+                                int existingQty = int.Parse(qtys[orderItemId].ToString());
+                                qtys.Remove(orderItemId);
+                                qtys.Add(orderItemId, parsedQty + existingQty);
                                 _wrapper.AuditController.OnInsert(_transformId, transaction);
                             }
                             else
                             {
-                                qtys.Add(detainId, qty);
+                                qtys.Add(orderItemId, qty);
                                 _wrapper.AuditController.OnInsert(_transformId, transaction);
                             }
                         }
