@@ -367,9 +367,9 @@ namespace ObviNo.Connectors45.Magento
         {
             string id = string.Format("AddOrderComment() - Order.AddComment({0}, {1}, {2}, {3})", orderNumber, status, comment, notify.ToString());
 
-            var apiReponse = SalesOrder.AddComment(_url, _sessionId, orderNumber, status, comment, notify);
+            var apiResponse = SalesOrder.AddComment(_url, _sessionId, orderNumber, status, comment, notify);
 
-            return Helper.HandleResponse<Boolean>(apiReponse, id);
+            return Helper.HandleResponse<Boolean>(apiResponse, id);
         }
 
         private string GetIncrementIdFromOrderId(string order_id)
@@ -383,8 +383,8 @@ namespace ObviNo.Connectors45.Magento
             filter.Add("order_id", orderDeleted);
 
             // An empty result returns null; a failed call throws.
-            var apiReponse = SalesOrder.List(_url, _sessionId, filter);
-            var orderList = Helper.HandleResponse<SalesOrder[]>(apiReponse, id);
+            var apiResponse = SalesOrder.List(_url, _sessionId, filter);
+            var orderList = Helper.HandleResponse<SalesOrder[]>(apiResponse, id);
             if (orderList.Length > 0)
             {
                 return orderList[0].increment_id;
@@ -411,8 +411,8 @@ namespace ObviNo.Connectors45.Magento
             }
 
             // Retrieve all Customer List.
-            var apiReponse = Customer.List(_url, _sessionId, customerList);
-            return Helper.HandleResponse<Customer[]>(apiReponse, id);
+            var apiResponse = Customer.List(_url, _sessionId, customerList);
+            return Helper.HandleResponse<Customer[]>(apiResponse, id);
         }
 
         private List<Customer> BuildCustomerList(List<KeyValuePair<string, string>> list)
@@ -515,25 +515,25 @@ namespace ObviNo.Connectors45.Magento
         public string AddCustomerAddress(CustomerAddress customerAddress)
         {
             string id = string.Format("AddCustomerAddress() - CustomerAddress.Create()");
-            var apiReponse = CustomerAddress.Create(_url, _sessionId, customerAddress);
+            var apiResponse = CustomerAddress.Create(_url, _sessionId, customerAddress);
 
-            return Helper.HandleResponse<string>(apiReponse, id);
+            return Helper.HandleResponse<string>(apiResponse, id);
         }
 
         public bool UpdateCustomerAddress(CustomerAddress customerAddress)
         {
             string id = string.Format("UpdateCustomerAddress() - CustomerAddress.Update({0})", customerAddress.customer_address_id);
-            var apiReponse = CustomerAddress.Update(_url, _sessionId, customerAddress.customer_address_id, customerAddress);
+            var apiResponse = CustomerAddress.Update(_url, _sessionId, customerAddress.customer_address_id, customerAddress);
 
-            return Helper.HandleResponse<Boolean>(apiReponse, id);
+            return Helper.HandleResponse<Boolean>(apiResponse, id);
         }
 
         public bool DeleteCustomerAddress(int customerAddressId)
         {
             string id = string.Format("DeleteCustomerAddress() - CustomerAddress.Delete({0})", customerAddressId);
-            var apiReponse = CustomerAddress.Delete(_url, _sessionId, customerAddressId);
+            var apiResponse = CustomerAddress.Delete(_url, _sessionId, customerAddressId);
 
-            return Helper.HandleResponse<Boolean>(apiReponse, id);
+            return Helper.HandleResponse<Boolean>(apiResponse, id);
         }
 
         /// <summary>
@@ -623,9 +623,9 @@ namespace ObviNo.Connectors45.Magento
             
             // Every product created here uses the attribute set named "Default". If no set has
             // that name, attributeSetId is null.
-            var apiReponse = CatalogProduct.Create(_url, _sessionId, "simple", attributeSetId, prod.sku, prod);
+            var apiResponse = CatalogProduct.Create(_url, _sessionId, "simple", attributeSetId, prod.sku, prod);
 
-            return Helper.HandleResponse<string>(apiReponse, id);
+            return Helper.HandleResponse<string>(apiResponse, id);
         }
 
         /// <summary>
@@ -648,26 +648,26 @@ namespace ObviNo.Connectors45.Magento
             // which will check for this condition, and always look up by
             // SKU, and never assume a number is a product_id
 
-            var apiReponse = CatalogProduct.Update(_url, _sessionId, prod.sku + " " , prod);
+            var apiResponse = CatalogProduct.Update(_url, _sessionId, prod.sku + " " , prod);
 
-            return Helper.HandleResponse<Boolean>(apiReponse, id);
+            return Helper.HandleResponse<Boolean>(apiResponse, id);
         }
 
         public bool UpdateProductBySku(CatalogProduct prod, string store_id)
         {
             string id = string.Format("UpdateProductBySku() - CatalogProduct.Update({0}, {0})", prod.sku, store_id);
             // See comment in function directly above
-            var apiReponse = CatalogProduct.Update(_url, _sessionId, prod.sku + " ", prod, store_id);
+            var apiResponse = CatalogProduct.Update(_url, _sessionId, prod.sku + " ", prod, store_id);
 
-            return Helper.HandleResponse<Boolean>(apiReponse, id);
+            return Helper.HandleResponse<Boolean>(apiResponse, id);
         }
 
         public bool UpdateProductByProductId(CatalogProduct prod, string store_id)
         {
             string id = string.Format("UpdateProductByProductId() - CatalogProduct.Update({0}, {1})", prod.product_id, store_id);
-            var apiReponse = CatalogProduct.Update(_url, _sessionId, prod.product_id, prod, store_id);
+            var apiResponse = CatalogProduct.Update(_url, _sessionId, prod.product_id, prod, store_id);
 
-            return Helper.HandleResponse<Boolean>(apiReponse, id);
+            return Helper.HandleResponse<Boolean>(apiResponse, id);
         }
 
         private CatalogProduct[] GetAllProducts()
@@ -680,8 +680,8 @@ namespace ObviNo.Connectors45.Magento
                 skuFilter.Add("like", "%");
                 filter.Add("sku", skuFilter);
 
-                var apiReponse = CatalogProduct.List(_url, _sessionId, filter);
-                return Helper.HandleResponse<CatalogProduct[]>(apiReponse, id);
+                var apiResponse = CatalogProduct.List(_url, _sessionId, filter);
+                return Helper.HandleResponse<CatalogProduct[]>(apiResponse, id);
            
         }
 
@@ -693,8 +693,8 @@ namespace ObviNo.Connectors45.Magento
         {
             string id = string.Format("GetProductByProductId() - CatalogProduct.Info({0})", productId);
 
-            var apiReponse = CatalogProduct.Info(_url, _sessionId, productId);
-            return Helper.HandleResponse<CatalogProduct>(apiReponse, id);
+            var apiResponse = CatalogProduct.Info(_url, _sessionId, productId);
+            return Helper.HandleResponse<CatalogProduct>(apiResponse, id);
         }
 
         /// <summary>
@@ -706,8 +706,8 @@ namespace ObviNo.Connectors45.Magento
             string id = string.Format("GetProductBySKU() - CatalogProduct.Info({0})", sku);
 
             // See comment in function UpdateProductBySku
-            var apiReponse = CatalogProduct.Info(_url, _sessionId, sku +" ");
-            return Helper.HandleResponse<CatalogProduct>(apiReponse, id);
+            var apiResponse = CatalogProduct.Info(_url, _sessionId, sku +" ");
+            return Helper.HandleResponse<CatalogProduct>(apiResponse, id);
         }
 
         /// <summary>
@@ -788,8 +788,8 @@ namespace ObviNo.Connectors45.Magento
 
             // See comment in function UpdateProductBySku
 
-            var apiReponse = ProductTierPrice.List(_url, _sessionId, sku + " ");
-            return Helper.HandleResponse<ProductTierPrice[]>(apiReponse, id);
+            var apiResponse = ProductTierPrice.List(_url, _sessionId, sku + " ");
+            return Helper.HandleResponse<ProductTierPrice[]>(apiResponse, id);
         }
         #endregion
 
@@ -805,8 +805,8 @@ namespace ObviNo.Connectors45.Magento
             string id = string.Format("GetCreditMemos() - CreditMemo.List({0} - {1})", store_id, creditmemo_increment_id);
 
             XmlRpcStruct filter = Helper.BuildXmlRpcStruct(store_id, creditmemo_increment_id);
-            var apiReponse = CreditMemo.List(_url, _sessionId, filter);
-            return Helper.HandleResponse<CreditMemo[]>(apiReponse, id);
+            var apiResponse = CreditMemo.List(_url, _sessionId, filter);
+            return Helper.HandleResponse<CreditMemo[]>(apiResponse, id);
         }
 
         public List<CreditMemo> BuildCreditMemoList(List<KeyValuePair<string, string>> list, string requestedCount)
@@ -865,8 +865,8 @@ namespace ObviNo.Connectors45.Magento
         {
             string id = string.Format("GetCreditMemoInfo() - CreditMemo.Info({0})", memoId);
 
-            var apiReponse = CreditMemo.Info(_url, _sessionId, memoId);
-            return Helper.HandleResponse<CreditMemo>(apiReponse, id);
+            var apiResponse = CreditMemo.Info(_url, _sessionId, memoId);
+            return Helper.HandleResponse<CreditMemo>(apiResponse, id);
         }
 
         /// <summary>
@@ -878,8 +878,8 @@ namespace ObviNo.Connectors45.Magento
         {
             string id = string.Format("CreateCreditMemo() - CreditMemo.Create({0})", order_id);
 
-            var apiReponse = CreditMemo.Create(_url, _sessionId, order_id);
-            return Helper.HandleResponse<string>(apiReponse, id);
+            var apiResponse = CreditMemo.Create(_url, _sessionId, order_id);
+            return Helper.HandleResponse<string>(apiResponse, id);
         }
 
         /// <summary>
@@ -891,8 +891,8 @@ namespace ObviNo.Connectors45.Magento
         {
             string id = string.Format("CreateCreditMemo() - CreditMemo.Create({0}, {1})", order_id, comment);
 
-            var apiReponse = CreditMemo.Create(_url, _sessionId, order_id, new CreditMemoItem[] { }, comment);
-            return Helper.HandleResponse<string>(apiReponse, id);
+            var apiResponse = CreditMemo.Create(_url, _sessionId, order_id, new CreditMemoItem[] { }, comment);
+            return Helper.HandleResponse<string>(apiResponse, id);
         }
 
         /// <summary>
@@ -904,8 +904,8 @@ namespace ObviNo.Connectors45.Magento
         {
             string id = string.Format("CreateCreditMemo() - CreditMemo.Create({0}, {1}, {2}, {3}, {4}", order_id, comment, notify, include_comment, refund);
 
-            var apiReponse = CreditMemo.Create(_url, _sessionId, order_id, new CreditMemoItem[] { }, comment, notify, include_comment, refund);
-            return Helper.HandleResponse<string>(apiReponse, id);
+            var apiResponse = CreditMemo.Create(_url, _sessionId, order_id, new CreditMemoItem[] { }, comment, notify, include_comment, refund);
+            return Helper.HandleResponse<string>(apiResponse, id);
         }
 
         /// <summary>
@@ -917,8 +917,8 @@ namespace ObviNo.Connectors45.Magento
         {
             string id = string.Format("CreateCreditMemo() - CreditMemo.Create({0}, {1}, {2}, {3}, {4}, {5}", order_id, credit_memos.Count, comment, notify, include_comment, refund);
 
-            var apiReponse = CreditMemo.Create(_url, _sessionId, order_id, credit_memos, comment, notify, include_comment, refund);
-            return Helper.HandleResponse<string>(apiReponse, id);
+            var apiResponse = CreditMemo.Create(_url, _sessionId, order_id, credit_memos, comment, notify, include_comment, refund);
+            return Helper.HandleResponse<string>(apiResponse, id);
         }
         #endregion
 
@@ -976,8 +976,8 @@ namespace ObviNo.Connectors45.Magento
             string dataXmlString = WriteXML(dic);
             string compressed = CompressString(dataXmlString);
 
-            var apiReponse = CatalogProduct.MassUpdate(_url, _sessionId, compressed, updateOperation, columns);
-            return Helper.HandleResponse<string>(apiReponse, id);
+            var apiResponse = CatalogProduct.MassUpdate(_url, _sessionId, compressed, updateOperation, columns);
+            return Helper.HandleResponse<string>(apiResponse, id);
         }
 
         /// <summary>
@@ -1135,8 +1135,8 @@ namespace ObviNo.Connectors45.Magento
         {
             string id = string.Format("GetProductAttributeSetList() - ProductAttributeSet.List()");
 
-            var apiReponse = ProductAttributeSet.List(_url, _sessionId);
-            return Helper.HandleResponse<ProductAttributeSet[]>(apiReponse, id);
+            var apiResponse = ProductAttributeSet.List(_url, _sessionId);
+            return Helper.HandleResponse<ProductAttributeSet[]>(apiResponse, id);
         }
 
         #endregion
@@ -1151,8 +1151,8 @@ namespace ObviNo.Connectors45.Magento
         private ProductAttribute GetProductAttributeInfo(string productAttributeId)
         {
             string id = string.Format("GetProductAttributeInfo() - ProductAttribute.Info({0})", productAttributeId);
-            var apiReponse = ProductAttribute.Info(_url, _sessionId, productAttributeId);
-            return Helper.HandleResponse<ProductAttribute>(apiReponse, id);
+            var apiResponse = ProductAttribute.Info(_url, _sessionId, productAttributeId);
+            return Helper.HandleResponse<ProductAttribute>(apiResponse, id);
         }
 
         #endregion
@@ -1162,15 +1162,15 @@ namespace ObviNo.Connectors45.Magento
         public ProductAttribute[] GetAllProductAttributes()
         {
             string id = "GetAllProductAttributes()";
-            var apiReponse = CatalogProduct.GetAllAttributes(_url, _sessionId);
-            return Helper.HandleResponse<ProductAttribute[]>(apiReponse, id);
+            var apiResponse = CatalogProduct.GetAllAttributes(_url, _sessionId);
+            return Helper.HandleResponse<ProductAttribute[]>(apiResponse, id);
         }
 
         public ProductAttribute[] GetListOfAdditionalAttributes()
         {
             string id = "GetAllProductAttributes()";
-            var apiReponse = CatalogProduct.ListOfAdditionalAttributes(_url, _sessionId, "simple", DefaultProductAttributeSetId);
-            return Helper.HandleResponse<ProductAttribute[]>(apiReponse, id);
+            var apiResponse = CatalogProduct.ListOfAdditionalAttributes(_url, _sessionId, "simple", DefaultProductAttributeSetId);
+            return Helper.HandleResponse<ProductAttribute[]>(apiResponse, id);
         }
 
         /// <summary>
@@ -1181,8 +1181,8 @@ namespace ObviNo.Connectors45.Magento
         private ProductAttribute[] GetProductAttributeList(string attributeSetId)
         {
             string id = string.Format("GetProductAttributeArray() - ProductAttribute.List({0})", attributeSetId);
-            var apiReponse = ProductAttribute.List(_url, _sessionId, attributeSetId);
-            return Helper.HandleResponse<ProductAttribute[]>(apiReponse, id);
+            var apiResponse = ProductAttribute.List(_url, _sessionId, attributeSetId);
+            return Helper.HandleResponse<ProductAttribute[]>(apiResponse, id);
         }
 
         #endregion
@@ -1217,8 +1217,8 @@ namespace ObviNo.Connectors45.Magento
         private ProductCustomOptionInfoEntity GetProductCustomOptionInfo(string optionId)
         {
              string id = string.Format("GetProductCustomOptionInfo() - ProductCustomOption.Info({0})", optionId);
-             var apiReponse = ProductCustomOption.Info(_url, _sessionId, optionId);
-             return Helper.HandleResponse<ProductCustomOptionInfoEntity>(apiReponse, id);
+             var apiResponse = ProductCustomOption.Info(_url, _sessionId, optionId);
+             return Helper.HandleResponse<ProductCustomOptionInfoEntity>(apiResponse, id);
         }
 
         #endregion
@@ -1234,9 +1234,9 @@ namespace ObviNo.Connectors45.Magento
         {
             string id = string.Format("GetShipmentList() - Shipment.List({0}, {1})", store_id, shipment_increment_id);
             XmlRpcStruct filter = Helper.BuildXmlRpcStruct(store_id, shipment_increment_id);
-            var apiReponse = Shipment.List(_url, _sessionId, filter);
+            var apiResponse = Shipment.List(_url, _sessionId, filter);
 
-            return Helper.HandleResponse<Shipment[]>(apiReponse, id);
+            return Helper.HandleResponse<Shipment[]>(apiResponse, id);
         }
 
         /// <summary>
@@ -1248,8 +1248,8 @@ namespace ObviNo.Connectors45.Magento
         {
             string id = string.Format("GetShipmentInfo() - Shipment.Info({0})", increment_id);
 
-            var apiReponse = Shipment.Info(_url, _sessionId, increment_id);
-            return Helper.HandleResponse<ShipmentInfo>(apiReponse, id);
+            var apiResponse = Shipment.Info(_url, _sessionId, increment_id);
+            return Helper.HandleResponse<ShipmentInfo>(apiResponse, id);
         }
 
         /// <summary>
@@ -1288,8 +1288,8 @@ namespace ObviNo.Connectors45.Magento
             // means no email.
             bool isEmailingToBeDone = sendEmail.ToUpper() == "TRUE" || sendEmail == "1";
 
-            var apiReponse = Shipment.Create(_url, _sessionId, ordernumber, items, comment, isEmailingToBeDone);
-            return Helper.HandleResponse<string>(apiReponse, id);
+            var apiResponse = Shipment.Create(_url, _sessionId, ordernumber, items, comment, isEmailingToBeDone);
+            return Helper.HandleResponse<string>(apiResponse, id);
         }
 
         /// <summary>
@@ -1302,8 +1302,8 @@ namespace ObviNo.Connectors45.Magento
         {
             string id = string.Format("AddShipmentComment() - Shipment.AddComment({0}, {1})", shipment_id, comment);
 
-            var apiReponse = Shipment.AddComment(_url, _sessionId, shipment_id, comment);
-            return Helper.HandleResponse<Boolean>(apiReponse, id);
+            var apiResponse = Shipment.AddComment(_url, _sessionId, shipment_id, comment);
+            return Helper.HandleResponse<Boolean>(apiResponse, id);
         }
 
         /// <summary>
@@ -1318,8 +1318,8 @@ namespace ObviNo.Connectors45.Magento
         {
             string id = string.Format("AddShipmentTrackingNumber() - Shipment.AddTrack({0}, {1}, {2}, {3})", shipment_id, carrier, title, trackingnumber);
 
-            var apiReponse = Shipment.AddTrack(_url, _sessionId, shipment_id, carrier, title, trackingnumber, description);
-            return Helper.HandleResponse<string>(apiReponse, id);
+            var apiResponse = Shipment.AddTrack(_url, _sessionId, shipment_id, carrier, title, trackingnumber, description);
+            return Helper.HandleResponse<string>(apiResponse, id);
         }
         #endregion
 
@@ -1334,9 +1334,9 @@ namespace ObviNo.Connectors45.Magento
         {
             string id = string.Format("GetInvoiceList() - Invoice.List({0}, {1})", store_id, invoice_increment_id);
             XmlRpcStruct filter = Helper.BuildXmlRpcStruct(store_id, invoice_increment_id);
-            var apiReponse = Invoice.List(_url, _sessionId, filter);
+            var apiResponse = Invoice.List(_url, _sessionId, filter);
 
-            return Helper.HandleResponse<Invoice[]>(apiReponse, id);
+            return Helper.HandleResponse<Invoice[]>(apiResponse, id);
         }
 
         public List<Invoice> BuildInvoiceList(List<KeyValuePair<string, string>> list, string requestedCount)
@@ -1389,8 +1389,8 @@ namespace ObviNo.Connectors45.Magento
         {
             string id = string.Format("GetInvoiceInfo() - Invoice.Info({0})", increment_id);
 
-            var apiReponse = Invoice.Info(_url, _sessionId, increment_id);
-            return Helper.HandleResponse<Invoice>(apiReponse, id);
+            var apiResponse = Invoice.Info(_url, _sessionId, increment_id);
+            return Helper.HandleResponse<Invoice>(apiResponse, id);
         }
 
         /// <summary>
@@ -1427,8 +1427,8 @@ namespace ObviNo.Connectors45.Magento
             // Same flag rule as CreateShipment: "true" in any case, or "1".
             bool isEmailingToBeDone = sendEmail.ToUpper() == "TRUE" || sendEmail == "1";
 
-            var apiReponse = Invoice.Create(_url, _sessionId, ordernumber, items, comment, isEmailingToBeDone);
-            return Helper.HandleResponse<string>(apiReponse, id);
+            var apiResponse = Invoice.Create(_url, _sessionId, ordernumber, items, comment, isEmailingToBeDone);
+            return Helper.HandleResponse<string>(apiResponse, id);
         }
 
         #endregion
@@ -1441,8 +1441,8 @@ namespace ObviNo.Connectors45.Magento
             newStockInfo.sku = sku;
             newStockInfo.qty = quantity.ToString();
 
-            var apiReponse = CatalogInventoryStockItem.Update(_url, _sessionId, sku, newStockInfo);
-            return Helper.HandleResponse<Boolean>(apiReponse, id);            
+            var apiResponse = CatalogInventoryStockItem.Update(_url, _sessionId, sku, newStockInfo);
+            return Helper.HandleResponse<Boolean>(apiResponse, id);            
         }
 
         public bool UpdateInventory(string sku, int quantity, int isInStock)
@@ -1453,8 +1453,8 @@ namespace ObviNo.Connectors45.Magento
             newStockInfo.qty = quantity.ToString();
             newStockInfo.is_in_stock = isInStock.ToString();
 
-            var apiReponse = CatalogInventoryStockItem.Update(_url, _sessionId, sku, newStockInfo);
-            return Helper.HandleResponse<Boolean>(apiReponse, id);
+            var apiResponse = CatalogInventoryStockItem.Update(_url, _sessionId, sku, newStockInfo);
+            return Helper.HandleResponse<Boolean>(apiResponse, id);
         }
 
         #endregion
@@ -1470,18 +1470,18 @@ namespace ObviNo.Connectors45.Magento
         {
             string id = string.Format("GetPaymentTransactionInfo({0})", order_id);
 
-            var apiReponse = SalesOrder.GetTransaction(_url, _sessionId, order_id);
+            var apiResponse = SalesOrder.GetTransaction(_url, _sessionId, order_id);
 
-            return Helper.HandleResponse<PaymentTransaction[]>(apiReponse, id);
+            return Helper.HandleResponse<PaymentTransaction[]>(apiResponse, id);
         }
 
         public PaymentTransaction[] GetPaymentTransactions()
         {
             string id = "GetPaymentTransactions()";
 
-            var apiReponse = SalesOrder.GetTransactions(_url, _sessionId);
+            var apiResponse = SalesOrder.GetTransactions(_url, _sessionId);
 
-            return Helper.HandleResponse<PaymentTransaction[]>(apiReponse, id);
+            return Helper.HandleResponse<PaymentTransaction[]>(apiResponse, id);
         }
 
         public bool IsPaymentTransactionExtensionInstalled()
@@ -1513,8 +1513,8 @@ namespace ObviNo.Connectors45.Magento
         {
             string id = string.Format("GetStoreList() - Store.List()");
 
-            var apiReponse = Store.List(_url, _sessionId);
-            return Helper.HandleResponse<Store[]>(apiReponse, id);
+            var apiResponse = Store.List(_url, _sessionId);
+            return Helper.HandleResponse<Store[]>(apiResponse, id);
         }
         #endregion
 
@@ -1550,33 +1550,33 @@ namespace ObviNo.Connectors45.Magento
         public string SubloginCreate(Sublogin sublogin)
         {
             string id = string.Format("SubloginCreate() - Sublogin.Create({0}, {1})", sublogin.EntityId, sublogin.Email);
-            var apiReponse = Sublogin.Create(_url, _sessionId, sublogin);
+            var apiResponse = Sublogin.Create(_url, _sessionId, sublogin);
 
-            return Helper.HandleResponse<string>(apiReponse, id);
+            return Helper.HandleResponse<string>(apiResponse, id);
         }
 
         public bool SubloginDelete(string id)
         {
             string methodName = string.Format("SubloginDelete() - Sublogin.Delete({0})", id);
-            var apiReponse = Sublogin.Delete(_url, _sessionId, id);
+            var apiResponse = Sublogin.Delete(_url, _sessionId, id);
 
-            return Helper.HandleResponse<Boolean>(apiReponse, methodName);
+            return Helper.HandleResponse<Boolean>(apiResponse, methodName);
         }
 
         public Sublogin GetSubloginInfo(string id)
         {
             string methodName = string.Format("GetSubloginInfo() - Sublogin.Info({0})", id);
 
-            var apiReponse = Sublogin.Info(_url, _sessionId, id);
-            return Helper.HandleResponse<Sublogin>(apiReponse, methodName);
+            var apiResponse = Sublogin.Info(_url, _sessionId, id);
+            return Helper.HandleResponse<Sublogin>(apiResponse, methodName);
         }
 
         public Sublogin[] GetSubloginList(string id)
         {
             string methodName = string.Format("GetSubloginList() - Sublogin.List({0})", id);
 
-            var apiReponse = Sublogin.List(_url, _sessionId, id);
-            return Helper.HandleResponse<Sublogin[]>(apiReponse, methodName);
+            var apiResponse = Sublogin.List(_url, _sessionId, id);
+            return Helper.HandleResponse<Sublogin[]>(apiResponse, methodName);
         }
 
         public string SubloginUpdate(string subloginId, Sublogin sublogin)
@@ -1590,9 +1590,9 @@ namespace ObviNo.Connectors45.Magento
                 return string.Empty;
             }
 
-            var apiReponse = Sublogin.Update(_url, _sessionId, subloginId, sublogin);
+            var apiResponse = Sublogin.Update(_url, _sessionId, subloginId, sublogin);
 
-            return Helper.HandleResponse<string>(apiReponse, id);
+            return Helper.HandleResponse<string>(apiResponse, id);
         }
         #endregion
 
@@ -1617,33 +1617,33 @@ namespace ObviNo.Connectors45.Magento
         public string ObviNoSubloginCreate(ObviNoSublogin obvinoSublogin)
         {
             string id = string.Format("ObviNoSubloginCreate() - ObviNoSublogin.Create({0}, {1})", obvinoSublogin.EntityId, obvinoSublogin.Email);
-            var apiReponse = ObviNoSublogin.Create(_url, _sessionId, obvinoSublogin);
+            var apiResponse = ObviNoSublogin.Create(_url, _sessionId, obvinoSublogin);
 
-            return Helper.HandleResponse<string>(apiReponse, id);
+            return Helper.HandleResponse<string>(apiResponse, id);
         }
 
         public bool ObviNoSubloginDelete(string id)
         {
             string methodName = string.Format("ObviNoSubloginDelete() - ObviNoSublogin.Delete({0})", id);
-            var apiReponse = ObviNoSublogin.Delete(_url, _sessionId, id);
+            var apiResponse = ObviNoSublogin.Delete(_url, _sessionId, id);
 
-            return Helper.HandleResponse<Boolean>(apiReponse, methodName);
+            return Helper.HandleResponse<Boolean>(apiResponse, methodName);
         }
 
         public ObviNoSublogin GetObviNoSubloginInfo(string id)
         {
             string methodName = string.Format("ObviNoGetSubloginInfo() - ObviNoSublogin.Info({0})", id);
 
-            var apiReponse = ObviNoSublogin.Info(_url, _sessionId, id);
-            return Helper.HandleResponse<ObviNoSublogin>(apiReponse, methodName);
+            var apiResponse = ObviNoSublogin.Info(_url, _sessionId, id);
+            return Helper.HandleResponse<ObviNoSublogin>(apiResponse, methodName);
         }
 
         public ObviNoSublogin[] GetObviNoSubloginList(string id)
         {
             string methodName = string.Format("ObviNoGetSubloginList() - ObviNoSublogin.List({0})", id);
 
-            var apiReponse = ObviNoSublogin.List(_url, _sessionId, id);
-            return Helper.HandleResponse<ObviNoSublogin[]>(apiReponse, methodName);
+            var apiResponse = ObviNoSublogin.List(_url, _sessionId, id);
+            return Helper.HandleResponse<ObviNoSublogin[]>(apiResponse, methodName);
         }
 
         public string ObviNoSubloginUpdate(string obvinoSubloginId, ObviNoSublogin obvinoSublogin)
@@ -1656,9 +1656,9 @@ namespace ObviNo.Connectors45.Magento
                 return string.Empty;
             }
 
-            var apiReponse = ObviNoSublogin.Update(_url, _sessionId, obvinoSubloginId, obvinoSublogin);
+            var apiResponse = ObviNoSublogin.Update(_url, _sessionId, obvinoSubloginId, obvinoSublogin);
 
-            return Helper.HandleResponse<string>(apiReponse, id);
+            return Helper.HandleResponse<string>(apiResponse, id);
         }
 
         public bool ObviNoSubloginConvert(string toObvinoSubloginCustomerId, string masterCustomerId)
@@ -1677,9 +1677,9 @@ namespace ObviNo.Connectors45.Magento
                 throw new ArgumentNullException("ObviNoSubloginMasterCustomerId must have a value.");
             }
             
-            var apiReponse = ObviNoSublogin.Convert(_url, _sessionId, toObvinoSubloginCustomerId, masterCustomerId);
+            var apiResponse = ObviNoSublogin.Convert(_url, _sessionId, toObvinoSubloginCustomerId, masterCustomerId);
 
-            return Helper.HandleResponse<Boolean>(apiReponse, id);
+            return Helper.HandleResponse<Boolean>(apiResponse, id);
         }
 
 
@@ -1710,36 +1710,36 @@ namespace ObviNo.Connectors45.Magento
         public double GetCustomerCredit(string customer_id)
         {
             string id = string.Format("GetCustomerCredit() - CustomerCredit.GetCredit({0})", customer_id);
-            var apiReponse = CustomerCredit.GetCredit(_url, _sessionId, customer_id);
-            return Helper.HandleResponse<double>(apiReponse, id);
+            var apiResponse = CustomerCredit.GetCredit(_url, _sessionId, customer_id);
+            return Helper.HandleResponse<double>(apiResponse, id);
         }
 
         public bool SetCustomerCredit(string customer_id, double amount)
         {
             string id = string.Format("SetCustomerCredit() - CustomerCredit.SetCredit({0}, {1})", customer_id, amount);
-            var apiReponse = CustomerCredit.SetCredit(_url, _sessionId, customer_id, amount);
-            return Helper.HandleResponse<Boolean>(apiReponse, id);
+            var apiResponse = CustomerCredit.SetCredit(_url, _sessionId, customer_id, amount);
+            return Helper.HandleResponse<Boolean>(apiResponse, id);
         }
 
         public bool IncreaseCustomerCredit(int customer_id, double amount)
         {
             string id = string.Format("IncreaseCustomerCredit() - CustomerCredit.IncreaseCredit({0}, {1})", customer_id, amount);
-            var apiReponse = CustomerCredit.IncreaseCredit(_url, _sessionId, customer_id, amount);
-            return Helper.HandleResponse<Boolean>(apiReponse, id);
+            var apiResponse = CustomerCredit.IncreaseCredit(_url, _sessionId, customer_id, amount);
+            return Helper.HandleResponse<Boolean>(apiResponse, id);
         }
 
         public bool DecreaseCustomerCredit(int customer_id, double amount)
         {
             string id = string.Format("DecreaseCustomerCredit() - CustomerCredit.DecreaseCredit({0}, {1})", customer_id, amount);
-            var apiReponse = CustomerCredit.DecreaseCredit(_url, _sessionId, customer_id, amount);
-            return Helper.HandleResponse<Boolean>(apiReponse, id);
+            var apiResponse = CustomerCredit.DecreaseCredit(_url, _sessionId, customer_id, amount);
+            return Helper.HandleResponse<Boolean>(apiResponse, id);
         }
 
         public CustomerCredit[] CustomerCreditList()
         {
             string id = string.Format("CustomerCreditList() - CustomerCredit.List()");
-            var apiReponse = CustomerCredit.List(_url, _sessionId);
-            return Helper.HandleResponse<CustomerCredit[]>(apiReponse, id);
+            var apiResponse = CustomerCredit.List(_url, _sessionId);
+            return Helper.HandleResponse<CustomerCredit[]>(apiResponse, id);
         }
 
         #endregion
@@ -2070,23 +2070,23 @@ namespace ObviNo.Connectors45.Magento
         {
             string id = "GetMasterItemDowload()";
 
-            var apiReponse = CatalogProduct.MasterItemDownload(_url, _sessionId, limit, page);
-            object[] ret = Helper.HandleResponse<object[]>(apiReponse, id);
+            var apiResponse = CatalogProduct.MasterItemDownload(_url, _sessionId, limit, page);
+            object[] ret = Helper.HandleResponse<object[]>(apiResponse, id);
             return ret;
         }
 
         public object[] CategoryItemDownload(int limit = int.MaxValue, int page = 1)
         {
             string id = "GetCategoryItemDownload()";
-            var apiReponse = CatalogProduct.CategoryItemDownload(_url, _sessionId, limit, page);
-            return Helper.HandleResponse<object[]>(apiReponse, id);
+            var apiResponse = CatalogProduct.CategoryItemDownload(_url, _sessionId, limit, page);
+            return Helper.HandleResponse<object[]>(apiResponse, id);
         }
 
         public string[] GetAllAttributeCodes()
         {
             string id = "GetAllAttributeCodes()";
-            var apiReponse = CatalogProduct.GetAllAttributeCodes(_url, _sessionId);
-            return Helper.HandleResponse<string[]>(apiReponse, id);
+            var apiResponse = CatalogProduct.GetAllAttributeCodes(_url, _sessionId);
+            return Helper.HandleResponse<string[]>(apiResponse, id);
         }
 
         private List<string> MasterItemDownloadFields()
