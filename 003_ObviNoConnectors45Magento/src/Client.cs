@@ -378,9 +378,9 @@ namespace ObviNo.Connectors45.Magento
             TraceWriter.Write(id);
 
             XmlRpcStruct filter = new XmlRpcStruct();
-            XmlRpcStruct orderDeleted = new XmlRpcStruct();
-            orderDeleted.Add("eq", order_id);
-            filter.Add("order_id", orderDeleted);
+            XmlRpcStruct orderIdFilter = new XmlRpcStruct();
+            orderIdFilter.Add("eq", order_id);
+            filter.Add("order_id", orderIdFilter);
 
             // An empty result returns null; a failed call throws.
             var apiResponse = SalesOrder.List(_url, _sessionId, filter);
@@ -400,18 +400,18 @@ namespace ObviNo.Connectors45.Magento
         {
             string id = string.Format("GetCustomerList() - Customer.List({0})", store_id);
 
-            XmlRpcStruct customerList = new XmlRpcStruct();
+            XmlRpcStruct filters = new XmlRpcStruct();
             // An empty store id sends no filter, which asks for customers of every store.
             if (!String.IsNullOrEmpty(store_id))
             {
                 XmlRpcStruct storeFilter = new XmlRpcStruct();
                 storeFilter.Add("eq", store_id);
 
-                customerList.Add("store_id", storeFilter);
+                filters.Add("store_id", storeFilter);
             }
 
             // Retrieve all Customer List.
-            var apiResponse = Customer.List(_url, _sessionId, customerList);
+            var apiResponse = Customer.List(_url, _sessionId, filters);
             return Helper.HandleResponse<Customer[]>(apiResponse, id);
         }
 
