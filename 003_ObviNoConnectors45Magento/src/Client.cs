@@ -829,9 +829,9 @@ namespace ObviNo.Connectors45.Magento
             foreach (var keyvaluepair in list)
             {
                 CreditMemo[] creditMemoListForStore = GetCreditMemoList(keyvaluepair.Key, keyvaluepair.Value);
-                foreach (CreditMemo order in creditMemoListForStore)
+                foreach (CreditMemo creditMemo in creditMemoListForStore)
                 {
-                    creditMemoList.Add(order);
+                    creditMemoList.Add(creditMemo);
                 }
             }
             // Determine how many orders (if any) need to be stripped from
@@ -1357,9 +1357,9 @@ namespace ObviNo.Connectors45.Magento
             foreach (var keyvaluepair in list)
             {
                 Invoice[] invoiceListForStore = GetInvoiceList(keyvaluepair.Key, keyvaluepair.Value);
-                foreach (Invoice order in invoiceListForStore)
+                foreach (Invoice invoice in invoiceListForStore)
                 {
-                    invoiceList.Add(order);
+                    invoiceList.Add(invoice);
                 }
             }
             // Determine how many orders (if any) need to be stripped from
@@ -3214,10 +3214,10 @@ namespace ObviNo.Connectors45.Magento
 
             List<CreditMemo> creditMemoList = this.BuildCreditMemoList(list, requestedCount);
 
-            foreach (CreditMemo orderBasic in creditMemoList) //update all..
+            foreach (CreditMemo creditMemoBasic in creditMemoList) //update all..
             {
                 //Get MemoInfo data
-                CreditMemo creditMemoInfo = GetCreditMemoInfo(orderBasic.increment_id);
+                CreditMemo creditMemoInfo = GetCreditMemoInfo(creditMemoBasic.increment_id);
                 if (creditMemoInfo != null)
                 {
                     //Add and "items" node for each "basic" member node.
@@ -3256,10 +3256,10 @@ namespace ObviNo.Connectors45.Magento
                     if (creditMemoInfo.comments != null)
                     {
                         XmlElement creditMemoCommentXMLRecordsElement = xmlDoc.NewRecordsElement("CreditMemoComment");
-                        foreach (CreditMemoComment creditMemoDetailInfo in creditMemoInfo.comments)
+                        foreach (CreditMemoComment creditMemoCommentInfo in creditMemoInfo.comments)
                         {
                             XmlElement detailRecordElement = xmlDoc.NewRecordElement();
-                            xmlDoc.AppendFieldValueChildren(detailRecordElement, creditMemoDetailInfo, creditMemoCommentsProperties);
+                            xmlDoc.AppendFieldValueChildren(detailRecordElement, creditMemoCommentInfo, creditMemoCommentsProperties);
                             // All the required and custom Response fields for the comment (CreditMemoComment)
                             if (creditMemoInfo.GetXmlResponseCommentFields() != null)
                             {
@@ -3422,9 +3422,9 @@ namespace ObviNo.Connectors45.Magento
                     xml.WriteStartDocument();
                     xml.WriteStartElementWithAttributeString("Records", "name", "Invoice");
                     var invoices = this.BuildInvoiceList(list, requestedCount);
-                    foreach (Invoice invoiceInfo in invoices) //update all..
+                    foreach (Invoice invoiceBasic in invoices) //update all..
                     {
-                        var invoice = this.GetInvoiceInfo(invoiceInfo.increment_id);
+                        var invoice = this.GetInvoiceInfo(invoiceBasic.increment_id);
                         xml.WriteStartElement("Record");
                         foreach (string invoiceProperty in invoiceProperties)
                         {
