@@ -2096,20 +2096,20 @@ namespace ObviNo.Connectors45.Magento
             string[] attributeCodes = GetAllAttributeCodes();
 
             // Always try to grab these fields (if we know of them)
-            string[] excludeFields = { "qty", "is_in_stock", "attribute_set", "attribute_set_id", "product_id", "website_ids", "categories", "type" };
-            string[] excludeFields2 = { "tier_price", "group_price" };
+            string[] additionalAttributes = { "qty", "is_in_stock", "attribute_set", "attribute_set_id", "product_id", "website_ids", "categories", "type" };
+            string[] excludedFields = { "tier_price", "group_price" };
 
             foreach (string attributeCode in attributeCodes)
             {
                 // Skip the tier and group price fields
-                if (!excludeFields2.Contains(attributeCode))
+                if (!excludedFields.Contains(attributeCode))
                 {
                     fields.Add(attributeCode);
                 }
             }
 
             // tack on all the extra fields
-            fields.AddRange(excludeFields);
+            fields.AddRange(additionalAttributes);
 
             // sort alpha
             fields.Sort();
