@@ -3625,7 +3625,7 @@ namespace ObviNo.Connectors45.Magento
             // Tier and group prices are removed so order detail records hold no price collections.
             orderDetailProperties.Remove("group_price");
             orderDetailProperties.Remove("tier_price");
-            IList<string> orderDetailTierPriceProperties = Helper.GetProperties<ProductCustomOptionAdditionalField>();
+            IList<string> orderDetailOptionProperties = Helper.GetProperties<ProductCustomOptionAdditionalField>();
 
             foreach (SalesOrder soBasic in salesOrderCollection) // update all
             {
@@ -3952,9 +3952,9 @@ namespace ObviNo.Connectors45.Magento
                                                                             XmlElement orderDetailOptionsRecordElement = NewRecordNode(xmlDoc);
                                                                             orderDetailOptionsRecordsElement.AppendChild(orderDetailOptionsRecordElement);
 
-                                                                            foreach (string orderDetailTierProperty in orderDetailTierPriceProperties)
+                                                                            foreach (string orderDetailOptionProperty in orderDetailOptionProperties)
                                                                             {
-                                                                                orderDetailOptionsRecordElement.AppendChild(NewFieldValueElement(xmlDoc, orderDetailTierProperty, Helper.GetValue(optionAdditionalFields, orderDetailTierProperty)));
+                                                                                orderDetailOptionsRecordElement.AppendChild(NewFieldValueElement(xmlDoc, orderDetailOptionProperty, Helper.GetValue(optionAdditionalFields, orderDetailOptionProperty)));
                                                                             }
                                                                             foreach (DictionaryEntry option in iOptions)
                                                                             {
@@ -4002,9 +4002,9 @@ namespace ObviNo.Connectors45.Magento
                                                                                     ProductCustomOptionAdditionalField additionalField = productCustomOptionInfo.additional_fields[0];
                                                                                     XmlElement orderDetailOptionsRecordElement = NewRecordNode(xmlDoc);
                                                                                     orderDetailOptionsRecordsElement.AppendChild(orderDetailOptionsRecordElement);
-                                                                                    foreach (string orderDetailTierProperty in orderDetailTierPriceProperties)
+                                                                                    foreach (string orderDetailOptionProperty in orderDetailOptionProperties)
                                                                                     {
-                                                                                        orderDetailOptionsRecordElement.AppendChild(NewFieldValueElement(xmlDoc, orderDetailTierProperty, Helper.GetValue(additionalField, orderDetailTierProperty)));
+                                                                                        orderDetailOptionsRecordElement.AppendChild(NewFieldValueElement(xmlDoc, orderDetailOptionProperty, Helper.GetValue(additionalField, orderDetailOptionProperty)));
                                                                                     }
 
                                                                                     foreach (DictionaryEntry option in iOptions)
@@ -4047,9 +4047,9 @@ namespace ObviNo.Connectors45.Magento
                                                                             {
                                                                                 XmlElement orderDetailOptionsRecordElement = NewRecordNode(xmlDoc);
                                                                                 orderDetailOptionsRecordsElement.AppendChild(orderDetailOptionsRecordElement);
-                                                                                foreach (string orderDetailTierProperty in orderDetailTierPriceProperties)
+                                                                                foreach (string orderDetailOptionProperty in orderDetailOptionProperties)
                                                                                 {
-                                                                                    orderDetailOptionsRecordElement.AppendChild(NewFieldValueElement(xmlDoc, orderDetailTierProperty, Helper.GetValue(optionAdditionalFields, orderDetailTierProperty)));
+                                                                                    orderDetailOptionsRecordElement.AppendChild(NewFieldValueElement(xmlDoc, orderDetailOptionProperty, Helper.GetValue(optionAdditionalFields, orderDetailOptionProperty)));
                                                                                 }
 
                                                                                 foreach (DictionaryEntry option in iOptions)
