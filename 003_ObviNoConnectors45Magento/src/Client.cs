@@ -1866,9 +1866,9 @@ namespace ObviNo.Connectors45.Magento
                 {
                     if (call.call is Array)
                     {
-                        object[] callarry = (object[])call.call;
-                        string methodName = callarry.First().ToString();
-                        object args = callarry[1];
+                        object[] callArray = (object[])call.call;
+                        string methodName = callArray.First().ToString();
+                        object args = callArray[1];
 
                         if (args is Array)
                         {
@@ -2607,7 +2607,7 @@ namespace ObviNo.Connectors45.Magento
             List<string> invoiceCommentsProperties = Helper.GetProperties<InvoiceComment>();
 
             List<string> creditMemoProperties = Helper.GetProperties<CreditMemo>();
-            List<string> creditMemodetailProperties = Helper.GetProperties<CreditMemoItem>();
+            List<string> creditMemoDetailProperties = Helper.GetProperties<CreditMemoItem>();
             List<string> creditMemoCommentsProperties = Helper.GetProperties<CreditMemoComment>();
 
             foreach (string header in customHeaderFields)
@@ -2619,7 +2619,7 @@ namespace ObviNo.Connectors45.Magento
             foreach (string detail in customDetailFields)
             {
                 orderDetailProperties.Add(detail);
-                creditMemodetailProperties.Add(detail);
+                creditMemoDetailProperties.Add(detail);
             }
 
             using (StringWriter sw = new Utf8StringWriter())
@@ -2790,12 +2790,12 @@ namespace ObviNo.Connectors45.Magento
                     creditMemoProperties.Add("customer_email");
                     creditMemoProperties.Sort();
 
-                    var addyProps = Helper.GetProperties<CustomerAddress>();
-                    foreach (var addyProp in addyProps)
+                    var addressProperties = Helper.GetProperties<CustomerAddress>();
+                    foreach (var addressProperty in addressProperties)
                     {
-                        if (addyProp != "street")
+                        if (addressProperty != "street")
                         {
-                            creditMemoProperties.Add("billing_address_" + addyProp);
+                            creditMemoProperties.Add("billing_address_" + addressProperty);
                         }
                     }
                     creditMemoProperties.Add("billing_address_street1");
@@ -2809,7 +2809,7 @@ namespace ObviNo.Connectors45.Magento
                     xml.WriteRecordFieldList(creditMemoProperties, "", new List<string> { "items", "comments", "XMLResponseHeaderFields", "XMLResponseItemFields", "XMLResponseCommentFields" });
 
                     xml.WriteStartElementWithAttributeString("Record", "name", "CreditMemoItem");
-                    xml.WriteRecordFieldList(creditMemodetailProperties);
+                    xml.WriteRecordFieldList(creditMemoDetailProperties);
                     xml.WriteEndElement();
 
                     xml.WriteStartElementWithAttributeString("Record", "name", "CreditMemoComment");
@@ -4401,7 +4401,7 @@ namespace ObviNo.Connectors45.Magento
                                         {
                                             string categoryEntry = categoriesText[i];
                                             recordsElement.AppendChild(xmlDoc.NewFieldValueElement(downloadValue, categoryEntry));
-                                            List<string> categoryHierachy = categoryEntry.Split(new string[] { "/" },
+                                            List<string> categoryHierarchy = categoryEntry.Split(new string[] { "/" },
                                                 StringSplitOptions.RemoveEmptyEntries).ToList();
 
                                             // At most the first five path segments are written.
@@ -4409,9 +4409,9 @@ namespace ObviNo.Connectors45.Magento
                                             // to 3.
                                             for (int j = 0; j < 5; j++)
                                             {
-                                                if (categoryHierachy.Count >= j + 1)
+                                                if (categoryHierarchy.Count >= j + 1)
                                                 {
-                                                    recordsElement.AppendChild(xmlDoc.NewFieldValueElement("category_level_" + (j + 1), categoryHierachy[j]));
+                                                    recordsElement.AppendChild(xmlDoc.NewFieldValueElement("category_level_" + (j + 1), categoryHierarchy[j]));
                                                 }
                                             }
                                         }
