@@ -3067,9 +3067,9 @@ namespace ObviNo.Connectors45.Magento
                         CustomerAddress[] customerAddressListInfo = GetCustomerAddresses(customerInfo.customer_id);
                         foreach (CustomerAddress customerAddressInfo in customerAddressListInfo)
                         {
-                            XmlElement customerAddressRecordsElement = xmlDoc.NewRecordElement();
-                            xmlDoc.AppendFieldValueChildren(customerAddressRecordsElement, customerAddressInfo, customerAddressInfoProperties);
-                            customerAddressXMLRecordsElement.AppendChild(customerAddressRecordsElement);
+                            XmlElement customerAddressRecordElement = xmlDoc.NewRecordElement();
+                            xmlDoc.AppendFieldValueChildren(customerAddressRecordElement, customerAddressInfo, customerAddressInfoProperties);
+                            customerAddressXMLRecordsElement.AppendChild(customerAddressRecordElement);
                         }
                     }
 
@@ -4322,12 +4322,12 @@ namespace ObviNo.Connectors45.Magento
                     Hashtable table; //make sure its a collection
                     if ((table = massDownload as Hashtable) != null)
                     {
-                        XmlElement recordsElement = xmlDoc.NewRecordElement();
+                        XmlElement recordElement = xmlDoc.NewRecordElement();
                         foreach (DictionaryEntry downloadEntry in table)
                         {
-                            recordsElement.AppendChild(xmlDoc.NewFieldValueElement(downloadEntry.Key.ToString(), downloadEntry.Value.ToString()));
+                            recordElement.AppendChild(xmlDoc.NewFieldValueElement(downloadEntry.Key.ToString(), downloadEntry.Value.ToString()));
                         }
-                        rootElementRecords.AppendChild(recordsElement);
+                        rootElementRecords.AppendChild(recordElement);
                     }
                 }
             }
@@ -4374,23 +4374,23 @@ namespace ObviNo.Connectors45.Magento
                         if (categoryIds.Count == 0)
                         {
                             // Just write this product once with no category...
-                            XmlElement recordsElement = xmlDoc.NewRecordElement(table);
-                            rootElementRecords.AppendChild(recordsElement);
+                            XmlElement recordElement = xmlDoc.NewRecordElement(table);
+                            rootElementRecords.AppendChild(recordElement);
                         }
                         else
                         {
                             for (int i = 0; i < categoryIds.Count; i++)
                             {
-                                XmlElement recordsElement = xmlDoc.NewRecordElement();
+                                XmlElement recordElement = xmlDoc.NewRecordElement();
 
                                 foreach (DictionaryEntry downloadEntry in table)
                                 {
-                                    string downloadValue = downloadEntry.Key.ToString();
-                                    if (downloadValue == "category_ids")
+                                    string downloadKey = downloadEntry.Key.ToString();
+                                    if (downloadKey == "category_ids")
                                     {
-                                        recordsElement.AppendChild(xmlDoc.NewFieldValueElement(downloadValue, categoryIds[i]));
+                                        recordElement.AppendChild(xmlDoc.NewFieldValueElement(downloadKey, categoryIds[i]));
                                     }
-                                    else if (downloadValue == "categories")
+                                    else if (downloadKey == "categories")
                                     {
                                         // 2015-08-10
                                         // M-1674 I know there are 6 categories being brought back
@@ -4400,7 +4400,7 @@ namespace ObviNo.Connectors45.Magento
                                         if (categoriesText.Count > i)
                                         {
                                             string categoryEntry = categoriesText[i];
-                                            recordsElement.AppendChild(xmlDoc.NewFieldValueElement(downloadValue, categoryEntry));
+                                            recordElement.AppendChild(xmlDoc.NewFieldValueElement(downloadKey, categoryEntry));
                                             List<string> categoryHierarchy = categoryEntry.Split(new string[] { "/" },
                                                 StringSplitOptions.RemoveEmptyEntries).ToList();
 
@@ -4411,17 +4411,17 @@ namespace ObviNo.Connectors45.Magento
                                             {
                                                 if (categoryHierarchy.Count >= j + 1)
                                                 {
-                                                    recordsElement.AppendChild(xmlDoc.NewFieldValueElement("category_level_" + (j + 1), categoryHierarchy[j]));
+                                                    recordElement.AppendChild(xmlDoc.NewFieldValueElement("category_level_" + (j + 1), categoryHierarchy[j]));
                                                 }
                                             }
                                         }
                                     }
                                     else
                                     {
-                                        recordsElement.AppendChild(xmlDoc.NewFieldValueElement(downloadEntry));
+                                        recordElement.AppendChild(xmlDoc.NewFieldValueElement(downloadEntry));
                                     }
                                 }
-                                rootElementRecords.AppendChild(recordsElement);
+                                rootElementRecords.AppendChild(recordElement);
                             }
                         }
                     }
