@@ -1993,16 +1993,14 @@ namespace ObviNo.Connectors45.Magento
         {
             TraceWriter.Write("CreateCustomerMultiCall()");
             object[] args = new object[] { customer };
-            object[] ret = new object[] { "customer.create", args };
-            return ret;
+            return new object[] { "customer.create", args };
         }
 
         public object[] CreateCustomerAddressMultiCall(XmlRpcStruct customerAddress)
         {
             TraceWriter.Write("CreateCustomerAddressMultiCall()");
             object[] args = new object[] { customerAddress };
-            object[] ret = new object[] { "customer_address.create", args };
-            return ret;
+            return new object[] { "customer_address.create", args };
         }
 
         public object[] UpdateCustomerMultiCall(XmlRpcStruct customer)
@@ -2019,8 +2017,7 @@ namespace ObviNo.Connectors45.Magento
                     // the first argument (id) and not repeated among the fields.
                     customer.Remove("customer_id");
                     object[] args = new object[] { id, customer };
-                    object[] ret = new object[] { "customer.update", args };
-                    return ret;
+                    return new object[] { "customer.update", args };
                 }
                 else
                 {
@@ -2046,8 +2043,7 @@ namespace ObviNo.Connectors45.Magento
                     // Unlike the customer update, customer_address_id stays inside the struct that
                     // is sent.
                     object[] args = new object[] { id, customerAddress };
-                    object[] ret = new object[] { "customer_address.update", args };
-                    return ret;
+                    return new object[] { "customer_address.update", args };
                 }
                 else
                 {
@@ -2071,8 +2067,7 @@ namespace ObviNo.Connectors45.Magento
             string id = "GetMasterItemDowload()";
 
             var apiResponse = CatalogProduct.MasterItemDownload(_url, _sessionId, limit, page);
-            object[] ret = Helper.HandleResponse<object[]>(apiResponse, id);
-            return ret;
+            return Helper.HandleResponse<object[]>(apiResponse, id);
         }
 
         public object[] CategoryItemDownload(int limit = int.MaxValue, int page = 1)
@@ -2513,9 +2508,7 @@ namespace ObviNo.Connectors45.Magento
 
             fields.Sort();
 
-            string[] ret = fields.ToArray();
-
-            return ret;
+            return fields.ToArray();
         }
 
         public List<string> GetMediaImageFields()
