@@ -1058,7 +1058,7 @@ namespace ObviNo.Connectors45.Magento
             // compressed block and the gzip trailer. Reading earlier would return a truncated
             // archive. The read starts at position 0 and asks for the whole buffer, so the Base64
             // text covers every compressed byte.
-            ms.Read(compressed, 0, System.Convert.ToInt32(compressed.Length));
+            ms.Read(compressed, 0, compressed.Length);
 
             string compressedValue = System.Convert.ToBase64String(compressed);
             ms.Close();
@@ -3491,7 +3491,7 @@ namespace ObviNo.Connectors45.Magento
             List<KeyValuePair<string, string>> list = new List<KeyValuePair<string, string>>();
             // The store key is the first character of the increment id. Example: "100000123" gives
             // store "1". An empty increment id makes Substring throw.
-            list.Add(new KeyValuePair<string, string>(incrementId.ToString().Substring(0, 1), incrementId.ToString()));
+            list.Add(new KeyValuePair<string, string>(incrementId.Substring(0, 1), incrementId));
 
             return XmlDocumentOrder(requestedStatus, list, customOrderDetailFields);
         }
