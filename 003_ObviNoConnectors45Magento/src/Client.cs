@@ -3939,15 +3939,15 @@ namespace ObviNo.Connectors45.Magento
                                                                 case "radio":
                                                                     try
                                                                     {
-                                                                        ProductCustomOptionAdditionalField optionAdditionalFields = this.GetOptionAdditionalField(iOptions["option_id"].ToString(), iOptions["value"].ToString());
-                                                                        if (optionAdditionalFields != null)
+                                                                        ProductCustomOptionAdditionalField optionAdditionalField = this.GetOptionAdditionalField(iOptions["option_id"].ToString(), iOptions["value"].ToString());
+                                                                        if (optionAdditionalField != null)
                                                                         {
                                                                             XmlElement orderDetailOptionsRecordElement = NewRecordNode(xmlDoc);
                                                                             orderDetailOptionsRecordsElement.AppendChild(orderDetailOptionsRecordElement);
 
                                                                             foreach (string orderDetailOptionProperty in orderDetailOptionProperties)
                                                                             {
-                                                                                orderDetailOptionsRecordElement.AppendChild(NewFieldValueElement(xmlDoc, orderDetailOptionProperty, Helper.GetValue(optionAdditionalFields, orderDetailOptionProperty)));
+                                                                                orderDetailOptionsRecordElement.AppendChild(NewFieldValueElement(xmlDoc, orderDetailOptionProperty, Helper.GetValue(optionAdditionalField, orderDetailOptionProperty)));
                                                                             }
                                                                             foreach (DictionaryEntry option in iOptions)
                                                                             {
@@ -4034,15 +4034,15 @@ namespace ObviNo.Connectors45.Magento
                                                                     {
                                                                         try
                                                                         {
-                                                                            ProductCustomOptionAdditionalField optionAdditionalFields =
+                                                                            ProductCustomOptionAdditionalField optionAdditionalField =
                                                                                     this.GetOptionAdditionalField(iOptions["option_id"].ToString(), values[valueIndex].Trim());
-                                                                            if (optionAdditionalFields != null)
+                                                                            if (optionAdditionalField != null)
                                                                             {
                                                                                 XmlElement orderDetailOptionsRecordElement = NewRecordNode(xmlDoc);
                                                                                 orderDetailOptionsRecordsElement.AppendChild(orderDetailOptionsRecordElement);
                                                                                 foreach (string orderDetailOptionProperty in orderDetailOptionProperties)
                                                                                 {
-                                                                                    orderDetailOptionsRecordElement.AppendChild(NewFieldValueElement(xmlDoc, orderDetailOptionProperty, Helper.GetValue(optionAdditionalFields, orderDetailOptionProperty)));
+                                                                                    orderDetailOptionsRecordElement.AppendChild(NewFieldValueElement(xmlDoc, orderDetailOptionProperty, Helper.GetValue(optionAdditionalField, orderDetailOptionProperty)));
                                                                                 }
 
                                                                                 foreach (DictionaryEntry option in iOptions)
