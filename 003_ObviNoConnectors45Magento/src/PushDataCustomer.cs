@@ -838,8 +838,8 @@ namespace ObviNo.Connectors45.Magento
             // example, "1 High St" plus three empty lines gives "1 High St\n\n\n".
             for (int i = 1; i < (CUSTOMER_ADDRESS_LINE_COUNT + 1); i++)
             {
-                string line = streetLineFieldName + i.ToString();
-                streetLineValues.Add(GetValueOrEmptyString(transaction, line));
+                string fieldName = streetLineFieldName + i.ToString();
+                streetLineValues.Add(GetValueOrEmptyString(transaction, fieldName));
             }
 
             customerAddress.street = string.Join("\n", streetLineValues.ToArray());
