@@ -351,15 +351,15 @@ namespace ObviNo.Connectors45.Magento
                         // Iterate through IMan dataset to write back values.
                         _iterator.MoveFirst();
 
-                        var caAtualRecord = 0;   // Track the IMan Dataset Index.
+                        var caActualRecord = 0;   // Track the IMan Dataset Index.
                         var caValidResponse = 0;  // Track the valid Xml response index from CustomerAddressMultiCall.
 
                         while (_iterator.Read())
                         {
-                            TraceWriter.Write("Test row " + caAtualRecord + " for a valid CustomerAddress call");
+                            TraceWriter.Write("Test row " + caActualRecord + " for a valid CustomerAddress call");
 
                             // If the curretn record was found in validCustomerCalls, we want write that record back.
-                            if (_validCustomerAddressCalls.Any(call => call.recordIndex == caAtualRecord))
+                            if (_validCustomerAddressCalls.Any(call => call.recordIndex == caActualRecord))
                             {
                                 TraceWriter.Write("Found a customerAddress for this customer");
 
@@ -380,18 +380,18 @@ namespace ObviNo.Connectors45.Magento
                                             // child row. This matches the addressIndex given in
                                             // CreateEntry.
                                             caDetailIndex++;
-                                            TraceWriter.Write("Looking for records where recordIndex: " + caAtualRecord + " and addressIndex: " +
+                                            TraceWriter.Write("Looking for records where recordIndex: " + caActualRecord + " and addressIndex: " +
                                                               (caDetailIndex - 1));
                                             if (
                                                 _validCustomerAddressCalls.Any(
                                                     caCall =>
-                                                        caCall.recordIndex == caAtualRecord &&
+                                                        caCall.recordIndex == caActualRecord &&
                                                         caCall.addressIndex == (caDetailIndex - 1)))
                                             {
                                                 TraceWriter.Write("Found some");
 
                                                 caValidResponse++;
-                                                TraceWriter.Write("Writing back address: recordIndex: " + caAtualRecord + ", addressIndex: " + (caDetailIndex - 1));
+                                                TraceWriter.Write("Writing back address: recordIndex: " + caActualRecord + ", addressIndex: " + (caDetailIndex - 1));
                                                 TraceWriter.Write("This is validAddressResponse #" + caValidResponse);
 
                                                 var transaction = _iterator.Item();
@@ -484,7 +484,7 @@ namespace ObviNo.Connectors45.Magento
                                 }
                             }
 
-                            caAtualRecord++;
+                            caActualRecord++;
                         }
                     }
 
