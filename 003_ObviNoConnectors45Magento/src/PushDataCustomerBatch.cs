@@ -942,20 +942,20 @@ namespace ObviNo.Connectors45.Magento
                             // [2] (if update) should be the customer identifier
                             // [2] (if create) should be the address data structure
                             // [3] (if update) will be the address data structure
-                            var temp = (object[])addressCall.call;
-                            if (temp[0] != null && temp[0] is string)
+                            var call = (object[])addressCall.call;
+                            if (call[0] != null && call[0] is string)
                             {
-                                var faultCode = (string)temp[0];
-                                TraceWriter.Write("Operation: " + faultCode + ".");
+                                var operation = (string)call[0];
+                                TraceWriter.Write("Operation: " + operation + ".");
                                 // Only validate the valid calls.
-                                if (faultCode == "customer_address.update")
+                                if (operation == "customer_address.update")
                                 {
                                     TraceWriter.Write("UPDATE: Adding to ValidCustomerAddressCalls: id: " +
                                                       addressCall.id + ", recordIndex: " + addressCall.recordIndex +
                                                       ", addressIndex: " + addressCall.addressIndex);
                                     _validCustomerAddressCalls.Add(new CustomerAddressCall(addressCall.id, addressCall.call, addressCall.recordIndex, addressCall.addressIndex));
                                 }
-                                else if (faultCode == "customer_address.create")
+                                else if (operation == "customer_address.create")
                                 {
                                     TraceWriter.Write("CREATE: Adding to ValidCustomerAddressCalls: id: " + customer_id +
                                                       ", recordIndex: " + addressCall.recordIndex + ", addressIndex: " +
@@ -992,20 +992,20 @@ namespace ObviNo.Connectors45.Magento
                             // [2] (if update) should be the customer identifier
                             // [2] (if create) should be the address data structure
                             // [3] (if update) will be the address data structure
-                            var temp = (object[])addressCall.call;
-                            if (temp[0] != null && temp[0] is string)
+                            var call = (object[])addressCall.call;
+                            if (call[0] != null && call[0] is string)
                             {
-                                var faultCode = (string)temp[0];
-                                TraceWriter.Write("Operation: " + faultCode + ".");
+                                var operation = (string)call[0];
+                                TraceWriter.Write("Operation: " + operation + ".");
                                 // Only validate the valid calls.
-                                if (faultCode == "customer_address.update")
+                                if (operation == "customer_address.update")
                                 {
                                     TraceWriter.Write("UPDATE: Adding to ValidCustomerAddressCalls: id: " +
                                                       addressCall.id + ", recordIndex: " + addressCall.recordIndex +
                                                       ", addressIndex: " + addressCall.addressIndex);
                                     _validInlineCustomerAddressCalls.Add(new CustomerAddressCall(addressCall.id, addressCall.call, addressCall.recordIndex, 0));
                                 }
-                                else if (faultCode == "customer_address.create")
+                                else if (operation == "customer_address.create")
                                 {
                                     TraceWriter.Write("CREATE: Adding to ValidCustomerAddressCalls: id: " + customer_id +
                                                       ", recordIndex: " + addressCall.recordIndex + ", addressIndex: " +
