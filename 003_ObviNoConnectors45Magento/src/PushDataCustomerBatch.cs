@@ -766,7 +766,7 @@ namespace ObviNo.Connectors45.Magento
             if (entity.ContainsKey("group_id") && (entity["group_id"].ToString() != string.Empty))
             {
                 // Create a list
-                var temp = new List<string>();
+                var groupIds = new List<string>();
 
                 // Split the string
                 var parsed =
@@ -782,13 +782,13 @@ namespace ObviNo.Connectors45.Magento
                     // Compare the group code to the group name using case-insensitive comparison.
                     if (results.Count() > 0)
                     {
-                        temp.Add(results.First().Id);
+                        groupIds.Add(results.First().Id);
                     }
                     else
                     {
                         if (groupId.Trim().IsInteger())
                         {
-                            temp.Add(groupId.Trim());
+                            groupIds.Add(groupId.Trim());
                         }
                         else
                         {
@@ -799,7 +799,7 @@ namespace ObviNo.Connectors45.Magento
 
                 // If every entry is dropped, group_id is set to an empty string rather than
                 // removed.
-                entity["group_id"] = string.Join(", ", temp.ToArray());
+                entity["group_id"] = string.Join(", ", groupIds.ToArray());
             }
 
             return entity;
