@@ -559,10 +559,10 @@ namespace ObviNo.Connectors45.Magento
                             if (ImportHelper.CanFieldBeSet(transaction, "password"))
                             {
                                 // Hash the password and store as "password_hash"
-                                string password32 = transaction.GetValue("password").ToString();
+                                string password = transaction.GetValue("password").ToString();
                                 // Only the hash is sent. The raw password is removed below,
                                 // whether or not it was mapped.
-                                customer["password_hash"] = Helper.ConvertPasswordToHash(password32);
+                                customer["password_hash"] = Helper.ConvertPasswordToHash(password);
                             }
 
                             // do not store un-hashed password.
