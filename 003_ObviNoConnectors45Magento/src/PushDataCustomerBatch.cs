@@ -504,7 +504,7 @@ namespace ObviNo.Connectors45.Magento
         {
             bool createNew = false;
             // Determine the updateOp setting.
-            var hasExistingId = (_updateOp & eERPUpdateOperation.UpdateExisting) == eERPUpdateOperation.UpdateExisting;
+            var updateExisting = (_updateOp & eERPUpdateOperation.UpdateExisting) == eERPUpdateOperation.UpdateExisting;
             var createIfNotExist = (_updateOp & eERPUpdateOperation.CreateIfNotExist) == eERPUpdateOperation.CreateIfNotExist;
 
             var updateOnly = _updateOp == eERPUpdateOperation.UpdateExisting;
@@ -523,7 +523,7 @@ namespace ObviNo.Connectors45.Magento
                         id = transaction.GetValue(CUSTOMER_ID_FIELD).ToString();
                         // An id field that is set but holds an empty string counts as "no id".
                         // Only a non-empty id produces an update.
-                        if (hasExistingId && id != string.Empty)
+                        if (updateExisting && id != string.Empty)
                         {
                             // Set the magento id and remove the password field for updates.
                             customer["customer_id"] = id;
@@ -673,13 +673,13 @@ namespace ObviNo.Connectors45.Magento
         {
             TraceWriter.Write("CreateDetailEntryAddress(transaction, " + recordIndex + ", " + addressIndex + ")");
             // Determine the updateOp setting.
-            var hasExistingId = (_updateOp & eERPUpdateOperation.UpdateExisting) == eERPUpdateOperation.UpdateExisting;
+            var updateExisting = (_updateOp & eERPUpdateOperation.UpdateExisting) == eERPUpdateOperation.UpdateExisting;
             var createIfNotExist = (_updateOp & eERPUpdateOperation.CreateIfNotExist) == eERPUpdateOperation.CreateIfNotExist;
 
             // Unlike CreateEntry, update-only here means the UpdateExisting flag without the
             // CreateIfNotExist flag, not strict equality.
-            var updateOnly = hasExistingId && !createIfNotExist;
-            var createOnly = createIfNotExist && !hasExistingId;
+            var updateOnly = updateExisting && !createIfNotExist;
+            var createOnly = createIfNotExist && !updateExisting;
 
             _wrapper.AuditController.OnProcess(_transformId, transaction);
 
@@ -694,7 +694,7 @@ namespace ObviNo.Connectors45.Magento
                     if (transaction.IsFieldSet(CUSTOMER_ADDRESS_ID_FIELD))
                     {
                         id = transaction.GetValue(CUSTOMER_ADDRESS_ID_FIELD).ToString();
-                        if (hasExistingId && id != string.Empty)
+                        if (updateExisting && id != string.Empty)
                         {
                             address["customer_address_id"] = id;
                             // An update whose required fields are incomplete is quietly skipped,
