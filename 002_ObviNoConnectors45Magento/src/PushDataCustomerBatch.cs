@@ -484,11 +484,11 @@ namespace ObviNo.Connectors45.Magento
             bool wasCallCreate = false;
 
             // The update operation is a flag set, so both modes can be on together.
-            // isUpdateExternal is true only when update is the only flag, and then a missing id is
+            // updateOnly is true only when update is the only flag, and then a missing id is
             // an error.
             var isUpdate = (_updateOp & eERPUpdateOperation.updateonlyifidexists) == eERPUpdateOperation.updateonlyifidexists;
             var isInsert = (_updateOp & eERPUpdateOperation.insertifidnotexists) == eERPUpdateOperation.insertifidnotexists;
-            var isUpdateExternal = _updateOp == eERPUpdateOperation.updateonlyifidexists;
+            var updateOnly = _updateOp == eERPUpdateOperation.updateonlyifidexists;
 
             try
             {
@@ -518,7 +518,7 @@ namespace ObviNo.Connectors45.Magento
                     }
                     else
                     {
-                        if (isUpdateExternal)
+                        if (updateOnly)
                             throw new Exception("Customer_Id must be mapped to a valid value for Update mode.");
                     }
 
@@ -660,8 +660,8 @@ namespace ObviNo.Connectors45.Magento
 
             var update = (_updateOp & eERPUpdateOperation.updateonlyifidexists) == eERPUpdateOperation.updateonlyifidexists;
             var insert = (_updateOp & eERPUpdateOperation.insertifidnotexists) == eERPUpdateOperation.insertifidnotexists;
-            // updateid means update-only mode, in which a child address without an id is rejected.
-            var updateid = (update && !insert);
+            // updateOnly means update-only mode, in which a child address without an id is rejected.
+            var updateOnly = (update && !insert);
 
             _wrapper.AuditController.OnProcess(_transformId, trn);
             try
@@ -690,7 +690,7 @@ namespace ObviNo.Connectors45.Magento
                     }
                     else
                     {
-                        if (updateid)
+                        if (updateOnly)
                             throw new Exception("Customer_Address_Id must be mapped to a valid value for Update mode.");
                     }
 
