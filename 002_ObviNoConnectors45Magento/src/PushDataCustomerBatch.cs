@@ -494,17 +494,17 @@ namespace ObviNo.Connectors45.Magento
             {
                 if (trn.HasField(CUSTOMER_ID_FIELD))
                 {
-                    var idField = string.Empty;
+                    var id = string.Empty;
                     var customer = ParseCustomerFromTransaction(trn);
 
                     if (trn.IsFieldSet(CUSTOMER_ID_FIELD))
                     {
-                        idField = trn.GetValue(CUSTOMER_ID_FIELD).ToString();
+                        id = trn.GetValue(CUSTOMER_ID_FIELD).ToString();
                         // An id that is set but empty falls through to the insert branch below. An
                         // id that is set in insert-only mode produces no call at all.
-                        if (isUpdate && idField != string.Empty)
+                        if (isUpdate && id != string.Empty)
                         {
-                            customer["customer_id"] = idField;
+                            customer["customer_id"] = id;
                             // Update sends no plain password. A hash is sent only if the mapping
                             // allows password_hash to be set.
                             customer.Remove("password");
@@ -513,7 +513,7 @@ namespace ObviNo.Connectors45.Magento
                                 customer["password_hash"] = trn.GetValue("password_hash").ToString();
                             }
 
-                            _customerCalls.Add(new CustomerCall(idField, helper.UpdateCustomerMultiCall(customer), recordIndex));
+                            _customerCalls.Add(new CustomerCall(id, helper.UpdateCustomerMultiCall(customer), recordIndex));
                         }
                     }
                     else
@@ -525,7 +525,7 @@ namespace ObviNo.Connectors45.Magento
                     // A create requires firstname, lastname and email. Otherwise the row errors,
                     // and under auditskip it is audited as an update, because wasCallCreate is
                     // still false.
-                    if (isInsert && idField == string.Empty)
+                    if (isInsert && id == string.Empty)
                     {
                         if (CustomerHasRequiredFieldsSet(customer))
                         {
@@ -556,7 +556,7 @@ namespace ObviNo.Connectors45.Magento
                     // update.
                     if (trn.HasField(CUSTOMER_ADDRESS_INLINE_ID_FIELD) && trn.IsFieldSet(CUSTOMER_ADDRESS_INLINE_ID_FIELD))
                     {
-                        var customerIdField = string.Empty;
+                        var addressId = string.Empty;
                         var customerAddress = ParseCustomerAddressFromTransaction(trn, true);
                         // An inline address always becomes the default billing and default
                         // shipping address, overriding any mapped values.
@@ -567,13 +567,13 @@ namespace ObviNo.Connectors45.Magento
 
                         if (trn.IsFieldSet(CUSTOMER_ADDRESS_INLINE_ID_FIELD) && trn.GetValue(CUSTOMER_ADDRESS_INLINE_ID_FIELD).ToString() != string.Empty)
                         {
-                            customerIdField = trn.GetValue(CUSTOMER_ADDRESS_INLINE_ID_FIELD).ToString();
+                            addressId = trn.GetValue(CUSTOMER_ADDRESS_INLINE_ID_FIELD).ToString();
 
-                            customerAddress["customer_address_id"] = customerIdField;
+                            customerAddress["customer_address_id"] = addressId;
 
                             // Inline addresses always use addressIndex 0, because a row has at
                             // most one inline address.
-                            _allInlineCustomerAddressCalls.Add(new CustomerAddressCall(customerIdField, helper.UpdateCustomerAddressMultiCall(customerAddress), recordIndex, 0));
+                            _allInlineCustomerAddressCalls.Add(new CustomerAddressCall(addressId, helper.UpdateCustomerAddressMultiCall(customerAddress), recordIndex, 0));
                         }
                         else
                         {
@@ -668,22 +668,22 @@ namespace ObviNo.Connectors45.Magento
             {
                 if (trn.HasField(CUSTOMER_ADDRESS_ID_FIELD))
                 {
-                    var customerIdField = string.Empty;
+                    var id = string.Empty;
                     var customerAddress = ParseCustomerAddressFromTransaction(trn);
 
                     if (trn.IsFieldSet(CUSTOMER_ADDRESS_ID_FIELD))
                     {
-                        customerIdField = trn.GetValue(CUSTOMER_ADDRESS_ID_FIELD).ToString();
-                        if (update && customerIdField != string.Empty)
+                        id = trn.GetValue(CUSTOMER_ADDRESS_ID_FIELD).ToString();
+                        if (update && id != string.Empty)
                         {
-                            customerAddress["customer_address_id"] = customerIdField;
+                            customerAddress["customer_address_id"] = id;
 
                             // In update mode, an address missing a required field is skipped
                             // quietly rather than raising an error.
                             if (CustomerAddressHasRequiredFieldsSet(customerAddress))
                             {
 
-                                _allCustomerAddressCalls.Add(new CustomerAddressCall(customerIdField, helper.UpdateCustomerAddressMultiCall(customerAddress), recordIndex, addressIndex));
+                                _allCustomerAddressCalls.Add(new CustomerAddressCall(id, helper.UpdateCustomerAddressMultiCall(customerAddress), recordIndex, addressIndex));
                             }
 
                         }
@@ -694,7 +694,7 @@ namespace ObviNo.Connectors45.Magento
                             throw new Exception("Customer_Address_Id must be mapped to a valid value for Update mode.");
                     }
 
-                    if (insert && customerIdField == string.Empty)
+                    if (insert && id == string.Empty)
                     {
                         if (CustomerAddressHasRequiredFieldsSet(customerAddress))
                         {
