@@ -621,9 +621,9 @@ namespace ObviNo.Connectors45.Magento
                     //check does the transaction have an Id populated; as in CreateDetailEntrySublogin, "0" counts as none
                     if (transaction.IsFieldSet(OBVINO_CUSTOMER_SUBLOGIN_ID_FIELD) && transaction.GetValue(OBVINO_CUSTOMER_SUBLOGIN_ID_FIELD).ToString() != "0")
                     {
-                        string customer_id = transaction.GetValue(OBVINO_CUSTOMER_SUBLOGIN_ID_FIELD).ToString();
-                        TraceWriter.Write("Sublogin Id: [{0}]", customer_id);
-                        if (customer_id != "0")
+                        string possibleId = transaction.GetValue(OBVINO_CUSTOMER_SUBLOGIN_ID_FIELD).ToString();
+                        TraceWriter.Write("Sublogin Id: [{0}]", possibleId);
+                        if (possibleId != "0")
                         {
                             customerSubloginId = _client.ObviNoSubloginUpdate(transaction.GetValue(OBVINO_CUSTOMER_SUBLOGIN_ID_FIELD).ToString(), sublogin);
                             _helper.AuditController.OnUpdate(_transformId, transaction);
