@@ -696,10 +696,10 @@ namespace ObviNo.Connectors45.Magento
                     } else
                     {
                         //find group by internal code
-                        var findedGroups = _customerGroups.Where(group => string.Compare(group.customer_group_code, group_id.Trim(), true) == 0);
-                        if (findedGroups.Count() > 0)
+                        var matchedGroups = _customerGroups.Where(group => string.Compare(group.customer_group_code, group_id.Trim(), true) == 0);
+                        if (matchedGroups.Count() > 0)
                         {
-                            groupIDs.Add(findedGroups.First().customer_group_id);
+                            groupIDs.Add(matchedGroups.First().customer_group_id);
                         }
                     }
                 }
