@@ -739,13 +739,13 @@ namespace ObviNo.Connectors45.Magento
             _helper.SetField(address, "Is_Default_Shipping", transaction, inline);
 
             List<string> streetValues = new List<string>();
-            string addressStreet = (inline ? "Address_StreetLine" : "StreetLine");
+            string streetLineFieldName = (inline ? "Address_StreetLine" : "StreetLine");
 
             // Always adds four entries, with unset lines becoming empty. For example, only
             // StreetLine1 = "1 High St" gives "1 High St\n\n\n".
             for (int i = 1; i < CUSTOMER_ADDRESS_LINE_COUNT + 1; i++)
             {
-                string fieldName = addressStreet + i.ToString();
+                string fieldName = streetLineFieldName + i.ToString();
                 streetValues.Add(GetValueOrEmptyString(transaction, fieldName));
             }
             address.street = string.Join("\n", streetValues.ToArray());
