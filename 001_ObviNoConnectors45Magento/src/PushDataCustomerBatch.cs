@@ -98,14 +98,14 @@ namespace ObviNo.Connectors45.Magento
         {
             if (!_iterator.EOF)
             {
-                var tempTransNo = 0;
+                var recordIndex = 0;
                 while (_iterator.Read())
                 {
                     Transaction transaction = _iterator.Item();
 
                     // Only the first row is checked for the record type. Later rows are assumed to
                     // be customer rows.
-                    if (tempTransNo == 0)
+                    if (recordIndex == 0)
                     {
                         CacheTransactionFields(transaction);
 
@@ -122,9 +122,9 @@ namespace ObviNo.Connectors45.Magento
 
                     // The zero-based row position is stored in every call built for this row. The
                     // later passes match responses back to rows by this index.
-                    CreateEntry(transaction, tempTransNo);
+                    CreateEntry(transaction, recordIndex);
 
-                    tempTransNo++;
+                    recordIndex++;
                 }
                 //All of the magento updates and inserts happen within this block
                 #region Magento Stuff
@@ -283,17 +283,17 @@ namespace ObviNo.Connectors45.Magento
 
                         TraceWriter.Write("Iterate through IMan dataset.");
                         _iterator.MoveFirst();
-                        var inlineCA = 0;
+                        var inlineCAIndex = 0;
                         var validInlineResponse = 0; 
                         while (_iterator.Read())
                         {
-                            TraceWriter.Write("Test row {0} for a valid inline CustomerAddress call.", inlineCA);
+                            TraceWriter.Write("Test row {0} for a valid inline CustomerAddress call.", inlineCAIndex);
                             #region check inline success
 
                             // Each customer has at most one inline address call, queued with
                             // address index 0. So a row match is enough here, and the n-th
                             // matching row reads inlineRes[n-1].
-                            if (_validInlineCustomerAddressCalls.Any(call => call.recordIndex == inlineCA))
+                            if (_validInlineCustomerAddressCalls.Any(call => call.recordIndex == inlineCAIndex))
                             {
                                 validInlineResponse++;
                                 TraceWriter.Write("Found an inline CustomerAddress for this customer.  This is validResponse #{0}", validInlineResponse);
@@ -356,7 +356,7 @@ namespace ObviNo.Connectors45.Magento
                                 }                                
                             } // If any
                             #endregion
-                            inlineCA++;
+                            inlineCAIndex++;
                         }
                     }// if (_validInlineCustomerAddressCalls.Count > 0)
                     #endregion
@@ -377,18 +377,18 @@ namespace ObviNo.Connectors45.Magento
                         TraceWriter.Write("Iterate through IMan dataset.");
                         _iterator.MoveFirst();
 
-                        var setBCounter = 0;
+                        var caActualRecord = 0;
                         var validRespCount = 0; //Need to count when valid ones are iterated so we're using the correct response/call
                         while (_iterator.Read())
                         {
-                            TraceWriter.Write("Test row {0} for a valid CustomerAddress call", setBCounter);
+                            TraceWriter.Write("Test row {0} for a valid CustomerAddress call", caActualRecord);
                             #region check success
                             // The valid address calls are ordered by parent row, then by child
                             // position. The running validRespCount therefore indexes
                             // validAddressResponse across all customers. This only holds if the
                             // children are walked in the same order they were walked in
                             // CreateEntry.
-                            if (_validCustomerAddressCalls.Any(call => call.recordIndex == setBCounter))
+                            if (_validCustomerAddressCalls.Any(call => call.recordIndex == caActualRecord))
                             {
                                 TraceWriter.Write("Found a customerAddress for this customer");
                                 //We need to iterate the CAL child here and line it up with it's call.  Nested loop setup.
@@ -407,16 +407,16 @@ namespace ObviNo.Connectors45.Magento
                                             // uses addressIndex 0.
                                             var tmpVar = caDetail;
                                             ((Func<int>)(() => caDetail = tmpVar + 1))();
-                                            TraceWriter.Write("Looking for records where recordIndex: {0} and addressIndex: {1}", setBCounter, caDetail - 1);
+                                            TraceWriter.Write("Looking for records where recordIndex: {0} and addressIndex: {1}", caActualRecord, caDetail - 1);
                                             // A child row is only counted if it produced a valid
                                             // call. Children that were skipped, such as updates
                                             // missing required fields, must not consume a response
                                             // slot.
-                                            if (_validCustomerAddressCalls.Any(caCall => caCall.recordIndex == setBCounter && caCall.addressIndex == caDetail - 1))
+                                            if (_validCustomerAddressCalls.Any(caCall => caCall.recordIndex == caActualRecord && caCall.addressIndex == caDetail - 1))
                                             {
                                                 TraceWriter.Write("Found some");
                                                 validRespCount++;
-                                                TraceWriter.Write("Writing back address: recordIndex: {0}, addressIndex: {1}", setBCounter, caDetail - 1);
+                                                TraceWriter.Write("Writing back address: recordIndex: {0}, addressIndex: {1}", caActualRecord, caDetail - 1);
                                                 TraceWriter.Write("This is validAddressResponse #{0}", validRespCount);
                                                 Transaction transaction = _iterator.Item();
                                                 var thisResp = validAddressResponse[validRespCount - 1];
@@ -497,11 +497,11 @@ namespace ObviNo.Connectors45.Magento
                             }
                             #endregion
 
-                            // This sets setBCounter to the next row index through a closure, with
+                            // This sets caActualRecord to the next row index through a closure, with
                             // the same effect as an increment. The counter has to move forward on
                             // every parent row, whether or not that row matched.
-                            var tempCounter = setBCounter;
-                            ((Func<int>)(() => setBCounter = tempCounter + 1))();
+                            var tempCounter = caActualRecord;
+                            ((Func<int>)(() => caActualRecord = tempCounter + 1))();
                         }
                     }//End if Any...            
                     #endregion
