@@ -370,8 +370,8 @@ namespace ObviNo.Connectors45.Magento
                     {
                         //Do our multicalls
                         TraceWriter.Write("Found {0} customer address calls to attempt.", _validCustomerAddressCalls.Count);
-                        var validAddressResponse = helper.CustomerAddressMultiCall(_validCustomerAddressCalls, 100);
-                        TraceWriter.Write("Done with CustomerAddress MultiCall.  {0} records found.", validAddressResponse.Length);
+                        var multiCallResults = helper.CustomerAddressMultiCall(_validCustomerAddressCalls, 100);
+                        TraceWriter.Write("Done with CustomerAddress MultiCall.  {0} records found.", multiCallResults.Length);
 
 
                         TraceWriter.Write("Iterate through IMan dataset.");
@@ -385,7 +385,7 @@ namespace ObviNo.Connectors45.Magento
                             #region check success
                             // The valid address calls are ordered by parent row, then by child
                             // position. The running validRespCount therefore indexes
-                            // validAddressResponse across all customers. This only holds if the
+                            // multiCallResults across all customers. This only holds if the
                             // children are walked in the same order they were walked in
                             // CreateEntry.
                             if (_validCustomerAddressCalls.Any(call => call.recordIndex == caActualRecord))
@@ -419,7 +419,7 @@ namespace ObviNo.Connectors45.Magento
                                                 TraceWriter.Write("Writing back address: recordIndex: {0}, addressIndex: {1}", caActualRecord, caDetail - 1);
                                                 TraceWriter.Write("This is validAddressResponse #{0}", validRespCount);
                                                 Transaction transaction = _iterator.Item();
-                                                var thisResp = validAddressResponse[validRespCount - 1];
+                                                var thisResp = multiCallResults[validRespCount - 1];
                                                 try
                                                 {
                                                     TraceWriter.Write("Testing validAddressResponse for null.");
