@@ -220,13 +220,13 @@ namespace ObviNo.Connectors45.Magento
                                     var structResponse = (Hashtable)customerResponse;
                                     if (structResponse.ContainsKey("isFault"))
                                     {
-                                        bool outputBool;
+                                        bool isFault;
                                         // If isFault is missing or does not parse as a boolean,
                                         // the struct response is silently ignored. Nothing is
                                         // audited for that row.
-                                        if (bool.TryParse(structResponse["isFault"].ToString(), out outputBool))
+                                        if (bool.TryParse(structResponse["isFault"].ToString(), out isFault))
                                         {
-                                            if (outputBool)//isFault was true
+                                            if (isFault)//isFault was true
                                             {
                                                 if (structResponse.ContainsKey("faultMessage"))
                                                 {
@@ -321,12 +321,12 @@ namespace ObviNo.Connectors45.Magento
                                             var structResponse = (Hashtable)caResponse;
                                             if (structResponse.ContainsKey("isFault"))//This means it is an error
                                             {
-                                                bool outputBool;
+                                                bool isFault;
                                                 // Unlike the other two response checks, this one
                                                 // throws whenever isFault parses as a boolean, even
                                                 // when it is false. A struct without isFault is
                                                 // ignored.
-                                                if (bool.TryParse(structResponse["isFault"].ToString(), out outputBool))
+                                                if (bool.TryParse(structResponse["isFault"].ToString(), out isFault))
                                                 {
                                                     if (structResponse.ContainsKey("faultMessage"))
                                                     {
@@ -450,10 +450,10 @@ namespace ObviNo.Connectors45.Magento
                                                             var structResponse = (Hashtable)thisResp;
                                                             if (structResponse.ContainsKey("isFault"))//This is just the error message structure.
                                                             {
-                                                                bool outputBool;
-                                                                if (bool.TryParse(structResponse["isFault"].ToString(), out outputBool))
+                                                                bool isFault;
+                                                                if (bool.TryParse(structResponse["isFault"].ToString(), out isFault))
                                                                 {
-                                                                    if (outputBool)//isFault was true
+                                                                    if (isFault)//isFault was true
                                                                     {
                                                                         if (structResponse.ContainsKey("faultMessage"))
                                                                         {
