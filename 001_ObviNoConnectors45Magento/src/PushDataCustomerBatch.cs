@@ -615,11 +615,11 @@ namespace ObviNo.Connectors45.Magento
                         if (transaction.IsFieldSet(CUSTOMER_ADDRESS_INLINE_ID_FIELD) && 
                             transaction.GetValue(CUSTOMER_ADDRESS_INLINE_ID_FIELD).ToString() != string.Empty)
                         {
-                            var addId = transaction.GetValue(CUSTOMER_ADDRESS_INLINE_ID_FIELD).ToString();
-                            newCAParams["customer_address_id"] = addId;
+                            var addressId = transaction.GetValue(CUSTOMER_ADDRESS_INLINE_ID_FIELD).ToString();
+                            newCAParams["customer_address_id"] = addressId;
                             // Inline calls always use address index 0. There is only ever one
                             // inline address per customer row.
-                            _allInlineCustomerAddressCalls.Add(new CustomerAddressCall(addId, helper.UpdateCustomerAddressMultiCall(newCAParams), recordIndex, 0));
+                            _allInlineCustomerAddressCalls.Add(new CustomerAddressCall(addressId, helper.UpdateCustomerAddressMultiCall(newCAParams), recordIndex, 0));
                         }
                         else
                         {
@@ -640,10 +640,10 @@ namespace ObviNo.Connectors45.Magento
                             var addressIndex = 0;
                             while (_iterator.Read())
                             {
-                                var addTransaction = _iterator.Item();
+                                var detailTransaction = _iterator.Item();
                                 TraceWriter.Write("CreateEntry - READ({0})", addressIndex);
                                 addressIndex++;
-                                CreateDetailEntryAddress(addTransaction, recordIndex, addressIndex - 1);
+                                CreateDetailEntryAddress(detailTransaction, recordIndex, addressIndex - 1);
                             }
                             TraceWriter.Write("CreateEntry - MoveParent()");
                             // The iterator must return to the parent so that the outer Read in
