@@ -707,19 +707,19 @@ namespace ObviNo.Connectors45.Magento
                 if (transaction.HasField(CUSTOMER_ADDRESS_ID_FIELD))//This is the Primary Key of an Address within Magento.
                 {
                     var customer_address_id = string.Empty;
-                    XmlRpcStruct addressDicttionary = ParseCustomerAddressFromTransaction(transaction);
+                    XmlRpcStruct addressDictionary = ParseCustomerAddressFromTransaction(transaction);
 
                     if (transaction.IsFieldSet(CUSTOMER_ADDRESS_ID_FIELD)) //When not set, we will igore it. Magento will insert the next available 
                     {
                         customer_address_id = transaction.GetValue(CUSTOMER_ADDRESS_ID_FIELD).ToString();
                         if (updateOp && customer_address_id != string.Empty) // magento will update based on customer_address_id
                         {
-                            addressDicttionary["customer_address_id"] = customer_address_id;
+                            addressDictionary["customer_address_id"] = customer_address_id;
 
                             //Check for required fields. If they don't exist don't bother.
-                            if (CustomerAddressHasRequiredFieldsSet(addressDicttionary))
+                            if (CustomerAddressHasRequiredFieldsSet(addressDictionary))
                             {
-                                _allCustomerAddressCalls.Add(new CustomerAddressCall(customer_address_id, helper.UpdateCustomerAddressMultiCall(addressDicttionary), recordIndex, addressIndex));
+                                _allCustomerAddressCalls.Add(new CustomerAddressCall(customer_address_id, helper.UpdateCustomerAddressMultiCall(addressDictionary), recordIndex, addressIndex));
                             }                            
                         }
                     }
@@ -735,9 +735,9 @@ namespace ObviNo.Connectors45.Magento
                     // customer_address_id stays non-empty.
                     if (insertOp && customer_address_id == string.Empty)//Add to the Insert Checklist
                     {
-                        if (CustomerAddressHasRequiredFieldsSet(addressDicttionary))
+                        if (CustomerAddressHasRequiredFieldsSet(addressDictionary))
                         {
-                            _allCustomerAddressCalls.Add(new CustomerAddressCall("", helper.CreateCustomerAddressMultiCall(addressDicttionary), recordIndex, addressIndex));                            
+                            _allCustomerAddressCalls.Add(new CustomerAddressCall("", helper.CreateCustomerAddressMultiCall(addressDictionary), recordIndex, addressIndex));                            
                         }
                         else
                         {
