@@ -792,7 +792,7 @@ namespace ObviNo.Connectors45.Magento
             {
                 if (customerValues["group_id"].ToString() != string.Empty)
                 {
-                    var valNames = new List<string>();
+                    var groupIds = new List<string>();
                     // group_id may list several groups separated by commas. Each entry is matched
                     // by code, ignoring case, and otherwise kept if it is numeric. Entries that
                     // match neither are dropped. Example: "Retail, 4, foo" becomes "<id of
@@ -805,13 +805,13 @@ namespace ObviNo.Connectors45.Magento
                         var Qry = _customerGroups.Where(group => string.Compare(group.customer_group_code, group_id_nospace.Trim(), true) == 0);
                         if (Qry.Count() > 0)
                         {
-                            valNames.Add(Qry.First().customer_group_id);
+                            groupIds.Add(Qry.First().customer_group_id);
                         }
                         else //Didn't match a group name, try to see if it was a group number
                         {
                             if (Helper.IsNumeric(group_id_nospace))
                             {
-                                valNames.Add(group_id_nospace);
+                                groupIds.Add(group_id_nospace);
                             }
                             else //wasn't a name or a number.  Meh.
                             {
@@ -820,7 +820,7 @@ namespace ObviNo.Connectors45.Magento
                     }
                     // If no entry resolves, group_id is sent as an empty string instead of being
                     // removed.
-                    customerValues["group_id"] = String.Join(", ", valNames.ToArray());
+                    customerValues["group_id"] = String.Join(", ", groupIds.ToArray());
                 }
             }
             return (customerValues);
