@@ -834,30 +834,30 @@ namespace ObviNo.Connectors45.Magento
             var retVal = new XmlRpcStruct();
             foreach (var fld in _customerAddressBatchFields)
             {
-                var transField = fld;
-                var tmp1 = fld;
+                var structField = fld;
+                var transactionField = fld;
                 // Inline addresses are read from parent fields that carry the "Address_" prefix,
                 // but they are sent under the plain field names.
                 if (inline) //if we're making the call inline with the parent, we need to prepend the field name
                 {
-                    tmp1 = "Address_" + fld;
+                    transactionField = "Address_" + fld;
                 }
 
-                if (transaction.HasField(tmp1) && (transaction.IsFieldSet(tmp1)))
+                if (transaction.HasField(transactionField) && (transaction.IsFieldSet(transactionField)))
                 {
                     if (fld == "is_default_billing" || fld == "is_default_shipping")
                     {
                         bool isDefault;
                         // The default flags are sent as booleans. Values that do not parse are
                         // left out rather than sent as text.
-                        if (bool.TryParse(transaction.GetValue(tmp1).ToString(), out isDefault))
+                        if (bool.TryParse(transaction.GetValue(transactionField).ToString(), out isDefault))
                         {
-                            retVal.Add(transField, isDefault);
+                            retVal.Add(structField, isDefault);
                         }
                     }
                     else
                     {
-                        retVal.Add(transField, transaction.GetValue(tmp1).ToString());
+                        retVal.Add(structField, transaction.GetValue(transactionField).ToString());
                     }
                 }
             }
