@@ -78,11 +78,11 @@ namespace ObviNo.Connectors45.Magento
             _allCustomerAddressCalls = new List<CustomerAddressCall>();
             _validCustomerAddressCalls = new List<CustomerAddressCall>();
 
-            helper.ConnectToMagento(system);
+            _client.ConnectToMagento(system);
 
-            _customerGroups = helper.GetCustomerGroups();
-            _customerBatchFields = helper.CustomerBatchXMLPushFields();
-            _customerAddressBatchFields = helper.CustomerAddressBatchXMLPushFields();
+            _customerGroups = _client.GetCustomerGroups();
+            _customerBatchFields = _client.CustomerBatchXMLPushFields();
+            _customerAddressBatchFields = _client.CustomerAddressBatchXMLPushFields();
         }
         #endregion
 
@@ -137,7 +137,7 @@ namespace ObviNo.Connectors45.Magento
                     // All customer calls are sent together here, passed with the number 100. The
                     // response array must stay in the same order as _customerCalls for the index
                     // matching below to work.
-                    var res = helper.CustomerMultiCall(_customerCalls, 100);
+                    var res = _client.CustomerMultiCall(_customerCalls, 100);
                     TraceWriter.Write("CustomerMultiCall returned {0} responses", res.Length);
                     //res will now hold an array of responses 
                     //iterate through the dataset using a counter as an index.  
@@ -277,7 +277,7 @@ namespace ObviNo.Connectors45.Magento
                     {
                         //Do our multicalls
                         TraceWriter.Write("Found {0} inline customer address call(s).", _validInlineCustomerAddressCalls.Count);
-                        var inlineRes = helper.CustomerAddressMultiCall(_validInlineCustomerAddressCalls, 100);
+                        var inlineRes = _client.CustomerAddressMultiCall(_validInlineCustomerAddressCalls, 100);
                         TraceWriter.Write("Done with inline CustomerAddress MultiCall.  {0} records found.", inlineRes.Length);
 
 
@@ -370,7 +370,7 @@ namespace ObviNo.Connectors45.Magento
                     {
                         //Do our multicalls
                         TraceWriter.Write("Found {0} customer address calls to attempt.", _validCustomerAddressCalls.Count);
-                        var multiCallResults = helper.CustomerAddressMultiCall(_validCustomerAddressCalls, 100);
+                        var multiCallResults = _client.CustomerAddressMultiCall(_validCustomerAddressCalls, 100);
                         TraceWriter.Write("Done with CustomerAddress MultiCall.  {0} records found.", multiCallResults.Length);
 
 
@@ -557,7 +557,7 @@ namespace ObviNo.Connectors45.Magento
                             {
                                 customerParams["password_hash"] = transaction.GetValue("password_hash").ToString();
                             }
-                            _customerCalls.Add(new CustomerCall(customer_id, helper.UpdateCustomerMultiCall(customerParams), recordIndex));
+                            _customerCalls.Add(new CustomerCall(customer_id, _client.UpdateCustomerMultiCall(customerParams), recordIndex));
                         }
                     }
                     else
@@ -586,7 +586,7 @@ namespace ObviNo.Connectors45.Magento
                                 customerParams["password_hash"] = Helper.ConvertPasswordToHash(password);
                             }
                             customerParams.Remove("password");
-                            _customerCalls.Add(new CustomerCall("", helper.CreateCustomerMultiCall(customerParams), recordIndex));
+                            _customerCalls.Add(new CustomerCall("", _client.CreateCustomerMultiCall(customerParams), recordIndex));
                             isInsert = true;
                         }
                         else
@@ -610,7 +610,7 @@ namespace ObviNo.Connectors45.Magento
                         newCAParams["is_default_billing"] = 1;
                         newCAParams["is_default_shipping"] = 1;
 
-                        newCAParams = helper.SetCustomerAddressRegionId(newCAParams);
+                        newCAParams = _client.SetCustomerAddressRegionId(newCAParams);
 
                         if (transaction.IsFieldSet(CUSTOMER_ADDRESS_INLINE_ID_FIELD) && 
                             transaction.GetValue(CUSTOMER_ADDRESS_INLINE_ID_FIELD).ToString() != string.Empty)
@@ -619,11 +619,11 @@ namespace ObviNo.Connectors45.Magento
                             newCAParams["customer_address_id"] = addressId;
                             // Inline calls always use address index 0. There is only ever one
                             // inline address per customer row.
-                            _allInlineCustomerAddressCalls.Add(new CustomerAddressCall(addressId, helper.UpdateCustomerAddressMultiCall(newCAParams), recordIndex, 0));
+                            _allInlineCustomerAddressCalls.Add(new CustomerAddressCall(addressId, _client.UpdateCustomerAddressMultiCall(newCAParams), recordIndex, 0));
                         }
                         else
                         {
-                            _allInlineCustomerAddressCalls.Add(new CustomerAddressCall("", helper.CreateCustomerAddressMultiCall(newCAParams), recordIndex, 0));
+                            _allInlineCustomerAddressCalls.Add(new CustomerAddressCall("", _client.CreateCustomerAddressMultiCall(newCAParams), recordIndex, 0));
                         }
                     }
                     #endregion
@@ -719,7 +719,7 @@ namespace ObviNo.Connectors45.Magento
                             //Check for required fields. If they don't exist don't bother.
                             if (CustomerAddressHasRequiredFieldsSet(addressDictionary))
                             {
-                                _allCustomerAddressCalls.Add(new CustomerAddressCall(customer_address_id, helper.UpdateCustomerAddressMultiCall(addressDictionary), recordIndex, addressIndex));
+                                _allCustomerAddressCalls.Add(new CustomerAddressCall(customer_address_id, _client.UpdateCustomerAddressMultiCall(addressDictionary), recordIndex, addressIndex));
                             }                            
                         }
                     }
@@ -737,7 +737,7 @@ namespace ObviNo.Connectors45.Magento
                     {
                         if (CustomerAddressHasRequiredFieldsSet(addressDictionary))
                         {
-                            _allCustomerAddressCalls.Add(new CustomerAddressCall("", helper.CreateCustomerAddressMultiCall(addressDictionary), recordIndex, addressIndex));                            
+                            _allCustomerAddressCalls.Add(new CustomerAddressCall("", _client.CreateCustomerAddressMultiCall(addressDictionary), recordIndex, addressIndex));                            
                         }
                         else
                         {
@@ -1021,7 +1021,7 @@ namespace ObviNo.Connectors45.Magento
         /// This one client holds the store connection made in Initialise and is used for every call
         /// in the batch.
         /// </summary>
-        Client helper = new Client();
+        Client _client = new Client();
     }
 
 
