@@ -20,7 +20,7 @@ namespace ObviNo.Connectors45.Magento
     /// </summary>
     class PushDataCustomerBatch : IImportProcess
     {
-        private Client helper = new Client();
+        private Client _client = new Client();
 
         private const string CUSTOMER_RECORD_ID = "CustomerBatch";
         private const string CUSTOMER_ID_FIELD = "Customer_Id";
@@ -69,11 +69,11 @@ namespace ObviNo.Connectors45.Magento
             _allCustomerAddressCalls = new List<CustomerAddressCall>();
             _validCustomerAddressCalls = new List<CustomerAddressCall>();
 
-            helper.ConnectToMagento(system);
+            _client.ConnectToMagento(system);
 
-            _customerGroups = helper.GetCustomerGroups();
-            _customerBatchFields = helper.CustomerBatchXMLPushFields();
-            _customerAddressBatchFields = helper.CustomerAddressBatchXMLPushFields();
+            _customerGroups = _client.GetCustomerGroups();
+            _customerBatchFields = _client.CustomerBatchXMLPushFields();
+            _customerAddressBatchFields = _client.CustomerAddressBatchXMLPushFields();
         }
 
         public void CreateTransactions()
@@ -115,7 +115,7 @@ namespace ObviNo.Connectors45.Magento
                     // Each row adds at most one call: an update when an id is present, or a create
                     // when the id is empty. So the responses come back in the same order as
                     // _customerCalls, and the nth row that has a call matches the nth response.
-                    var customerResponses = helper.CustomerMultiCall(_customerCalls, 100);
+                    var customerResponses = _client.CustomerMultiCall(_customerCalls, 100);
 
                     TraceWriter.Write(string.Format("CustomerMultiCall returned {0} responses", customerResponses.Length), "CreateTransactions");
 
@@ -237,7 +237,7 @@ namespace ObviNo.Connectors45.Magento
                     {
                         TraceWriter.Write(string.Format("Found {0} inline customer address call(s).", _validInlineCustomerAddressCalls.Count), "CreateTransactions");
 
-                        var customerInlineAddressResponses = helper.CustomerAddressMultiCall(_validInlineCustomerAddressCalls, 100);
+                        var customerInlineAddressResponses = _client.CustomerAddressMultiCall(_validInlineCustomerAddressCalls, 100);
 
                         TraceWriter.Write(string.Format("Done with inline CustomerAddress MultiCall.  {0} records found.", customerInlineAddressResponses.Length), "CreateTransactions");
 
@@ -331,7 +331,7 @@ namespace ObviNo.Connectors45.Magento
                     {
                         TraceWriter.Write(string.Format("Found {0} customer address calls to attempt.", _validCustomerAddressCalls.Count), "CreateTransactions");
 
-                        var customerAddressResponses = helper.CustomerAddressMultiCall(_validCustomerAddressCalls, 100);
+                        var customerAddressResponses = _client.CustomerAddressMultiCall(_validCustomerAddressCalls, 100);
 
                         TraceWriter.Write(string.Format("Done with CustomerAddress MultiCall.  {0} records found.", customerAddressResponses.Length), "CreateTransactions");
 
@@ -513,7 +513,7 @@ namespace ObviNo.Connectors45.Magento
                                 customer["password_hash"] = trn.GetValue("password_hash").ToString();
                             }
 
-                            _customerCalls.Add(new CustomerCall(id, helper.UpdateCustomerMultiCall(customer), recordIndex));
+                            _customerCalls.Add(new CustomerCall(id, _client.UpdateCustomerMultiCall(customer), recordIndex));
                         }
                     }
                     else
@@ -539,7 +539,7 @@ namespace ObviNo.Connectors45.Magento
                             }
                             customer.Remove("password");
 
-                            _customerCalls.Add(new CustomerCall("", helper.CreateCustomerMultiCall(customer), recordIndex));
+                            _customerCalls.Add(new CustomerCall("", _client.CreateCustomerMultiCall(customer), recordIndex));
                             // Set only after the create call is queued, so that an error raised by
                             // a later address step audits the row as an insert.
                             wasCallCreate = true;
@@ -563,7 +563,7 @@ namespace ObviNo.Connectors45.Magento
                         customerAddress["is_default_billing"] = 1;
                         customerAddress["is_default_shipping"] = 1;
 
-                        customerAddress = helper.SetCustomerAddressRegionId(customerAddress);
+                        customerAddress = _client.SetCustomerAddressRegionId(customerAddress);
 
                         if (trn.IsFieldSet(CUSTOMER_ADDRESS_INLINE_ID_FIELD) && trn.GetValue(CUSTOMER_ADDRESS_INLINE_ID_FIELD).ToString() != string.Empty)
                         {
@@ -573,11 +573,11 @@ namespace ObviNo.Connectors45.Magento
 
                             // Inline addresses always use addressIndex 0, because a row has at
                             // most one inline address.
-                            _allInlineCustomerAddressCalls.Add(new CustomerAddressCall(addressId, helper.UpdateCustomerAddressMultiCall(customerAddress), recordIndex, 0));
+                            _allInlineCustomerAddressCalls.Add(new CustomerAddressCall(addressId, _client.UpdateCustomerAddressMultiCall(customerAddress), recordIndex, 0));
                         }
                         else
                         {
-                            _allInlineCustomerAddressCalls.Add(new CustomerAddressCall("", helper.CreateCustomerAddressMultiCall(customerAddress), recordIndex, 0));
+                            _allInlineCustomerAddressCalls.Add(new CustomerAddressCall("", _client.CreateCustomerAddressMultiCall(customerAddress), recordIndex, 0));
 
 
 
@@ -683,7 +683,7 @@ namespace ObviNo.Connectors45.Magento
                             if (CustomerAddressHasRequiredFieldsSet(customerAddress))
                             {
 
-                                _allCustomerAddressCalls.Add(new CustomerAddressCall(id, helper.UpdateCustomerAddressMultiCall(customerAddress), recordIndex, addressIndex));
+                                _allCustomerAddressCalls.Add(new CustomerAddressCall(id, _client.UpdateCustomerAddressMultiCall(customerAddress), recordIndex, addressIndex));
                             }
 
                         }
@@ -699,7 +699,7 @@ namespace ObviNo.Connectors45.Magento
                         if (CustomerAddressHasRequiredFieldsSet(customerAddress))
                         {
 
-                            _allCustomerAddressCalls.Add(new CustomerAddressCall("", helper.CreateCustomerAddressMultiCall(customerAddress), recordIndex, addressIndex));
+                            _allCustomerAddressCalls.Add(new CustomerAddressCall("", _client.CreateCustomerAddressMultiCall(customerAddress), recordIndex, addressIndex));
                         }
                         else
                         {
