@@ -400,13 +400,11 @@ namespace ObviNo.Connectors45.Magento
                                         var caDetail = 0;//CounterB
                                         while (_iterator.Read())
                                         {
-                                            // The closure updates caDetail to the next child
-                                            // position. After this line, caDetail - 1 is the
-                                            // zero-based index of the current child. Example: on
-                                            // the first child, caDetail becomes 1 and the match
-                                            // uses addressIndex 0.
-                                            var tmpVar = caDetail;
-                                            ((Func<int>)(() => caDetail = tmpVar + 1))();
+                                            // After this line, caDetail - 1 is the zero-based
+                                            // index of the current child. Example: on the first
+                                            // child, caDetail becomes 1 and the match uses
+                                            // addressIndex 0.
+                                            caDetail++;
                                             TraceWriter.Write("Looking for records where recordIndex: {0} and addressIndex: {1}", caActualRecord, caDetail - 1);
                                             // A child row is only counted if it produced a valid
                                             // call. Children that were skipped, such as updates
@@ -497,11 +495,9 @@ namespace ObviNo.Connectors45.Magento
                             }
                             #endregion
 
-                            // This sets caActualRecord to the next row index through a closure, with
-                            // the same effect as an increment. The counter has to move forward on
-                            // every parent row, whether or not that row matched.
-                            var tempCounter = caActualRecord;
-                            ((Func<int>)(() => caActualRecord = tempCounter + 1))();
+                            // The counter has to move forward on every parent row, whether or not
+                            // that row matched.
+                            caActualRecord++;
                         }
                     }//End if Any...            
                     #endregion
