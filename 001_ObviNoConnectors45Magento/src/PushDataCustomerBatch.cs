@@ -93,7 +93,6 @@ namespace ObviNo.Connectors45.Magento
         /// Iterates the collection of values from the <see cref="TransactionIterator" /> instance and performs the CRUD operation defined in the import job
         /// </summary>
         [SuppressMessage("ReSharper", "FunctionComplexityOverflow")]
-        [SuppressMessage("ReSharper", "FunctionComplexityOverflow")]
         public void CreateTransactions()
         {
             if (!_iterator.EOF)
