@@ -81,7 +81,7 @@ namespace ObviNo.Connectors45.Magento
             if (!_iterator.EOF)
             {
 
-                var rowIterator = 0;
+                var rowIndex = 0;
 
                 // Reads every row to build the calls, then rewinds with MoveFirst for each
                 // response pass. Rows must come back in the same order each time for the indexes
@@ -92,7 +92,7 @@ namespace ObviNo.Connectors45.Magento
 
                     // Only the first row is checked. It must be a CustomerBatch record, or the
                     // batch is rejected before any call is built.
-                    if (rowIterator == 0)
+                    if (rowIndex == 0)
                     {
                         CacheTransactionFields(trn);
                         if (trn.TransactionId != CUSTOMER_RECORD_ID)
@@ -102,9 +102,9 @@ namespace ObviNo.Connectors45.Magento
                     // Every row is audited as processed, whether or not it produces a call.
                     _wrapper.AuditController.OnProcess(_transformId, trn);
 
-                    CreateEntry(trn, rowIterator);
+                    CreateEntry(trn, rowIndex);
 
-                    rowIterator = rowIterator + 1;
+                    rowIndex = rowIndex + 1;
                 }
 
                 // If no customer calls were built, no address calls are sent either, because
@@ -123,26 +123,26 @@ namespace ObviNo.Connectors45.Magento
                     TraceWriter.Write("Done with Customer MultiCall, iterate through IMan dataset.", "CreateTransactions");
                     _iterator.MoveFirst();
 
-                    int transactionIterator = 0;
+                    int actualRecord = 0;
 
-                    int validResponseIterator = 0;
+                    int validResponse = 0;
 
                     while (_iterator.Read())
                     {
-                        // validResponseIterator counts only rows that made a call. It stays in
+                        // validResponse counts only rows that made a call. It stays in
                         // step with the response array and with _customerCalls, as long as both
                         // were filled in row order during the first pass.
-                        if (_customerCalls.Any(customerCall => customerCall.index == transactionIterator))
+                        if (_customerCalls.Any(customerCall => customerCall.index == actualRecord))
                         {
-                            validResponseIterator++;
-                            TraceWriter.Write(string.Format("Row {0} had a valid call.  This is validResponse #{1}", transactionIterator + 1, validResponseIterator), "CreateTransactions");
+                            validResponse++;
+                            TraceWriter.Write(string.Format("Row {0} had a valid call.  This is validResponse #{1}", actualRecord + 1, validResponse), "CreateTransactions");
 
                             var trn = _iterator.Item();
-                            var response = customerResponses[validResponseIterator - 1];
+                            var response = customerResponses[validResponse - 1];
                             // For an update this is the existing customer id. For a create it is
                             // an empty string, so the id in the numeric string response is used
                             // instead.
-                            var customerId = _customerCalls[validResponseIterator - 1].customer_id;
+                            var customerId = _customerCalls[validResponse - 1].customer_id;
 
                             try
                             {
@@ -158,8 +158,8 @@ namespace ObviNo.Connectors45.Magento
                                     if ((bool)response == true)
                                     {
                                         _auditController.OnUpdate(_transformId, trn);
-                                        ProcessCustomerAddressCalls(transactionIterator, customerId);
-                                        ProcessInlineCustomerAddressCalls(transactionIterator, customerId);
+                                        ProcessCustomerAddressCalls(actualRecord, customerId);
+                                        ProcessInlineCustomerAddressCalls(actualRecord, customerId);
                                     }
 
 
@@ -175,8 +175,8 @@ namespace ObviNo.Connectors45.Magento
                                     {
                                         trn.SetFieldValue(CUSTOMER_ID_FIELD, strResponse, true);
                                         _auditController.OnInsert(_transformId, trn);
-                                        ProcessCustomerAddressCalls(transactionIterator, strResponse);
-                                        ProcessInlineCustomerAddressCalls(transactionIterator, strResponse);
+                                        ProcessCustomerAddressCalls(actualRecord, strResponse);
+                                        ProcessInlineCustomerAddressCalls(actualRecord, strResponse);
                                     }
 
                                 }
@@ -222,9 +222,9 @@ namespace ObviNo.Connectors45.Magento
                         }
                         else
                         {
-                            TraceWriter.Write(string.Format("Row {0} did not have a valid call.", transactionIterator + 1), "CreateTransactions");
+                            TraceWriter.Write(string.Format("Row {0} did not have a valid call.", actualRecord + 1), "CreateTransactions");
                         }
-                        transactionIterator = transactionIterator + 1;
+                        actualRecord = actualRecord + 1;
                     }
 
 
@@ -347,7 +347,7 @@ namespace ObviNo.Connectors45.Magento
                         // passes.
                         int recordIndex = 0;
 
-                        int validAddressResponseIterator = 0;
+                        int caValidResponse = 0;
 
                         while (_iterator.Read())
                         {
@@ -377,17 +377,17 @@ namespace ObviNo.Connectors45.Magento
                                             {
                                                 TraceWriter.Write("Found some", "CreateTransactions");
 
-                                                validAddressResponseIterator++;
+                                                caValidResponse++;
 
                                                 TraceWriter.Write(string.Format("Writing back address: recordIndex: {0}, addressIndex: {1}", recordIndex, addressIndex - 1), "CreateTransactions");
-                                                TraceWriter.Write(string.Format("This is validAddressResponse #{0}", validAddressResponseIterator), "CreateTransactions");
+                                                TraceWriter.Write(string.Format("This is validAddressResponse #{0}", caValidResponse), "CreateTransactions");
 
                                                 var trn = _iterator.Item();
                                                 // This index advances only on matched children. It
                                                 // assumes the valid calls were queued in the same
                                                 // parent-then-child order in which they are visited
                                                 // here.
-                                                var response = customerAddressResponses[validAddressResponseIterator - 1];
+                                                var response = customerAddressResponses[caValidResponse - 1];
                                                 try
                                                 {
                                                     TraceWriter.Write("Testing validAddressResponse for null.", "CreateTransactions");
@@ -597,15 +597,15 @@ namespace ObviNo.Connectors45.Magento
 
                             // The zero-based child position becomes the addressIndex that the
                             // write-back pass reconstructs.
-                            int detailTransactionIterator = 0;
+                            int detailIndex = 0;
 
                             while (_iterator.Read())
                             {
                                 var detailTrn = _iterator.Item();
-                                TraceWriter.Write(string.Format("CreateEntry - READ({0})", detailTransactionIterator), "CreateEntry");
+                                TraceWriter.Write(string.Format("CreateEntry - READ({0})", detailIndex), "CreateEntry");
 
-                                detailTransactionIterator = detailTransactionIterator + 1;
-                                CreateDetailEntryAddress(detailTrn, recordIndex, detailTransactionIterator - 1);
+                                detailIndex = detailIndex + 1;
+                                CreateDetailEntryAddress(detailTrn, recordIndex, detailIndex - 1);
                             }
 
                             TraceWriter.Write("CreateEntry - MoveParent()", "CreateEntry");
