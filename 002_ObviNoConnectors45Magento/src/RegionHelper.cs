@@ -183,7 +183,7 @@ namespace ObviNo.Connectors45.Magento
             String errorMessage = String.Format("RegionHelper.GetRegionList() - Region.List({0})",
                                                  countryCode);
 
-            XMLRPCData data = Region.List(
+            MagentoXmlRpcResponse<Region[]> data = Region.List(
                 _url,
                 _sessionId,
                 new Object[] { countryCode });
