@@ -52,21 +52,30 @@ namespace ObviNo.Connectors45.Magento
         // Setting the same system again keeps the cached document and its description flags.
         if (_connectorSettings == null || _connectorSettings.SystemId != value.SystemId)
         {
-          _connectorSettings = value;
           // The flags belong to the old metadata document, so they are reset with it. Otherwise
           // records in the new document would be treated as already described and keep blank
           // descriptions.
           _updateFlag = new Dictionary<string, bool>();
-          OpenConnection(_connectorSettings);
+          OpenConnection(value);
           // Empty arrays fetch the base layout without custom header or detail fields.
           // ValidateSettings later rebuilds the layout with them.
-          var xmlString = _client.XmlDocumentSource(new string[] { }, new string[] { });
-          CloseConnection();
+          string xmlString;
+          try
+          {
+            xmlString = _client.XmlDocumentSource(new string[] { }, new string[] { });
+          }
+          finally
+          {
+            CloseConnection();
+          }
           // open document from string source.
           var doc = new XmlDocument();
           doc.LoadXml(xmlString);
 
           _metaDocument = PullConnectorMetaGatherer.RetrieveMetaDocument(doc);
+          // The settings are kept only once their layout has loaded, so a failed load is tried
+          // again when the same system is set again.
+          _connectorSettings = value;
         }
       }
     }

@@ -43,10 +43,8 @@ namespace ObviNo.Connectors45.Magento
                 // SystemId again keeps the cached document.
                 if (this._connectorSettings == null || this._connectorSettings.SystemId != value.SystemId)
                 {
-                    this._connectorSettings = value;
-
                     // Build a new meta document from a magento call.
-                    OpenConnection(this._connectorSettings);
+                    OpenConnection(value);
                     // The connection is opened only long enough to fetch the layout XML.
                     string xmlDocumentPushSource;
                     try
@@ -61,6 +59,9 @@ namespace ObviNo.Connectors45.Magento
                     XmlDocument doc = new XmlDocument();
                     doc.LoadXml(xmlDocumentPushSource);
                     this._metaDocument = new MetaDataDocument(doc);
+                    // The settings are kept only once their layout has loaded, so a failed load
+                    // is tried again when the same system is set again.
+                    this._connectorSettings = value;
                 }
             }
         }
