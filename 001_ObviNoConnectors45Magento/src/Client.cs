@@ -3679,7 +3679,7 @@ namespace ObviNo.Connectors45.Magento
                         var recordElement = xmlDoc.NewRecordElement();
                         foreach (DictionaryEntry dicField in row)
                         {
-                            recordElement.AppendChild(xmlDoc.NewFieldValueElement(dicField.Key.ToString(), dicField.Value.ToString()));
+                            recordElement.AppendChild(xmlDoc.NewFieldValueElement(dicField));
                         }
                         recordsElement.AppendChild(recordElement);
                     }

@@ -3841,7 +3841,7 @@ namespace ObviNo.Connectors45.Magento
                         var xmlNodeRecord = xmlDoc.NewRecordElement();
                         foreach (DictionaryEntry de in row)
                         {
-                            xmlNodeRecord.AppendChild(xmlDoc.NewFieldValueElement(de.Key.ToString(), de.Value.ToString()));
+                            xmlNodeRecord.AppendChild(xmlDoc.NewFieldValueElement(de));
                         }
                         xmlNodeRecords.AppendChild(xmlNodeRecord);
                     }

@@ -4318,7 +4318,7 @@ namespace ObviNo.Connectors45.Magento
                         XmlElement recordElement = xmlDoc.NewRecordElement();
                         foreach (DictionaryEntry downloadEntry in table)
                         {
-                            recordElement.AppendChild(xmlDoc.NewFieldValueElement(downloadEntry.Key.ToString(), downloadEntry.Value.ToString()));
+                            recordElement.AppendChild(xmlDoc.NewFieldValueElement(downloadEntry));
                         }
                         rootElementRecords.AppendChild(recordElement);
                     }
