@@ -152,7 +152,8 @@ namespace ObviNo.Connectors45.Magento.Tests
         }
 
         // The shop goes away before a batch is sent: each multicall reports it instead of resending
-        // its chunk for ever, and the session the client still holds does not break its finalizer.
+        // its chunk for ever, and ending the session the client still holds does not throw, so its
+        // finalizer cannot end the process.
         [Fact]
         public void MultiCallFailureReachesTheCaller()
         {
@@ -169,6 +170,7 @@ namespace ObviNo.Connectors45.Magento.Tests
                 Assert.True(sent.Wait(TimeSpan.FromSeconds(30)), "The chunk is resent for ever.");
                 Assert.NotNull(sent.Result);
             }
+            client.Dispose();
         }
 
         [Theory]
