@@ -132,7 +132,7 @@ namespace ObviNo.Connectors45.Magento
             bool bIsOrderSet = false;
             bool bInvoicePreviouslyCreated = false;
 
-            ApplicationObject myInvoice = ApplicationObject.Create();
+            ApplicationObject invoice = ApplicationObject.Create();
             _item_ids = new XmlRpcStruct();
 
             string increment_id;
@@ -172,7 +172,7 @@ namespace ObviNo.Connectors45.Magento
                         {
                             detailCount++;
 
-                            CreateDetailEntry(myInvoice, _iterator.Item());
+                            CreateDetailEntry(invoice, _iterator.Item());
                         }
 
                         _iterator.MoveParent();
@@ -212,7 +212,7 @@ namespace ObviNo.Connectors45.Magento
                         throw;
                     case eTransformErrorAction.ReattemptTransaction:
                         _wrapper.LogError(transaction, ex, "Error whilst processing Invoice record. The entry will be attempt resave.");
-                        myInvoice.Update();
+                        invoice.Update();
                         if (isNew)
                         {
                             _wrapper.AuditController.OnInsert(_transformId, transaction);
