@@ -534,36 +534,36 @@ namespace ObviNo.Connectors45.Magento
 
             try
             {
-                string sgroup = string.Empty;
-                string sprice = string.Empty;
-                string swebsite_id = string.Empty;
+                string group = string.Empty;
+                string price = string.Empty;
+                string website_id = string.Empty;
 
                 if (_wrapper.CanFieldBeSet(transaction, "group"))
                 {
-                    sgroup = (transaction.GetValue("group")).ToString();
+                    group = (transaction.GetValue("group")).ToString();
                 }
                 if (_wrapper.CanFieldBeSet(transaction, "price"))
                 {
-                    sprice = (transaction.GetValue("price")).ToString();
+                    price = (transaction.GetValue("price")).ToString();
                 }
                 if (_wrapper.CanFieldBeSet(transaction, "website_id"))
                 {
-                    swebsite_id = (transaction.GetValue("website_id")).ToString();
+                    website_id = (transaction.GetValue("website_id")).ToString();
                 }
 
                 // A group price needs both a group and a price, otherwise it is silently skipped.
                 // website_id is added only when it is set.
-                if (sgroup != string.Empty && sprice != string.Empty)
+                if (group != string.Empty && price != string.Empty)
                 {
                     ProductGroupPrice groupPrice = new ProductGroupPrice()
                     {
-                        group = sgroup,
-                        price = sprice
+                        group = group,
+                        price = price
                     };
 
-                    if (swebsite_id != string.Empty)
+                    if (website_id != string.Empty)
                     {
-                        groupPrice.website_id = swebsite_id;
+                        groupPrice.website_id = website_id;
                     }
 
                     _groupPrices.Add(groupPrice);
