@@ -229,9 +229,9 @@ namespace ObviNo.Connectors45.Magento
                                             {
                                                 if (structResponse.ContainsKey("faultMessage"))
                                                 {
-                                                    var failMsg = structResponse["faultMessage"].ToString();
-                                                    TraceWriter.WriteError(failMsg);
-                                                    throw new Exception(failMsg);
+                                                    var faultMessage = structResponse["faultMessage"].ToString();
+                                                    TraceWriter.WriteError(faultMessage);
+                                                    throw new Exception(faultMessage);
                                                 }
                                                 throw new Exception("No fault message returned.");
                                             }
@@ -329,9 +329,9 @@ namespace ObviNo.Connectors45.Magento
                                                 {
                                                     if (structResponse.ContainsKey("faultMessage"))
                                                     {
-                                                        var failMes = structResponse["faultMessage"].ToString();
-                                                        TraceWriter.WriteError(failMes);
-                                                        throw new Exception(failMes);
+                                                        var faultMessage = structResponse["faultMessage"].ToString();
+                                                        TraceWriter.WriteError(faultMessage);
+                                                        throw new Exception(faultMessage);
                                                     }
                                                     throw new Exception("No fault message returned.");
                                                 }
@@ -454,9 +454,9 @@ namespace ObviNo.Connectors45.Magento
                                                                     {
                                                                         if (structResponse.ContainsKey("faultMessage"))
                                                                         {
-                                                                            var failMsg = structResponse["faultMessage"].ToString();
-                                                                            TraceWriter.WriteError(failMsg);
-                                                                            throw new Exception(failMsg);
+                                                                            var faultMessage = structResponse["faultMessage"].ToString();
+                                                                            TraceWriter.WriteError(faultMessage);
+                                                                            throw new Exception(faultMessage);
                                                                         }
                                                                         throw new Exception("No fault message returned.");
                                                                     }
