@@ -797,10 +797,10 @@ namespace ObviNo.Connectors45.Magento
                     {
                         string group_id_nospace = group_id.Trim();
 
-                        var Qry = _customerGroups.Where(group => string.Compare(group.customer_group_code, group_id_nospace.Trim(), true) == 0);
-                        if (Qry.Count() > 0)
+                        var matchedGroups = _customerGroups.Where(group => string.Compare(group.customer_group_code, group_id_nospace.Trim(), true) == 0);
+                        if (matchedGroups.Count() > 0)
                         {
-                            groupIds.Add(Qry.First().customer_group_id);
+                            groupIds.Add(matchedGroups.First().customer_group_id);
                         }
                         else //Didn't match a group name, try to see if it was a group number
                         {
