@@ -1754,9 +1754,9 @@ namespace ObviNo.Connectors45.Magento
 
         public static List<string> GetAllShipmentProperties()
         {
-            var shipment = Helper.GetProperties<Shipment>();
-            var shipmentInfo = Helper.GetProperties<ShipmentInfo>();
-            var total = shipment.Union(shipmentInfo).ToList();
+            var shipmentProperties = Helper.GetProperties<Shipment>();
+            var shipmentInfoProperties = Helper.GetProperties<ShipmentInfo>();
+            var total = shipmentProperties.Union(shipmentInfoProperties).ToList();
             total.Sort();
             return total;
         }
