@@ -3102,8 +3102,8 @@ namespace ObviNo.Connectors45.Magento
                     xml.WriteStartDocument();
                     xml.WriteStartElementWithAttributeString("Records", "name","Invoice");
 
-                    var Invoices = BuildInvoiceList(list, requestedCount);
-                    foreach (var invoice in Invoices)
+                    var invoices = BuildInvoiceList(list, requestedCount);
+                    foreach (var invoice in invoices)
                     {
                         var inv = GetInvoiceInfo(invoice.increment_id);
                         xml.WriteStartElement("Record");
