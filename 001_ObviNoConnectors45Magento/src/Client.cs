@@ -2846,14 +2846,14 @@ namespace ObviNo.Connectors45.Magento
 
                                 if (orderProduct.product_options != null)
                                 {
-                                    Serializer dSerializer = new Serializer();
-                                    object obj = dSerializer.Deserialize(orderProduct.product_options);
+                                    Serializer serializer = new Serializer();
+                                    object obj = serializer.Deserialize(orderProduct.product_options);
 
                                     if (obj is Hashtable)
                                     {
                                         // The serialized options are deserialized a second time
                                         // here. The first result was only used for the type test.
-                                        var productOptions = (Hashtable)dSerializer.Deserialize(orderProduct.product_options);
+                                        var productOptions = (Hashtable)serializer.Deserialize(orderProduct.product_options);
 
                                         if (productOptions.ContainsKey("options") && productOptions["options"] is ArrayList)
                                         {
