@@ -2903,7 +2903,7 @@ namespace ObviNo.Connectors45.Magento
                                                                             // option is skipped.
                                                                             if (customOption["option_id"].ToString() != int.MaxValue.ToString())
                                                                             {
-                                                                                throw new Exception(string.Format("{0}\n\nUnable to look up Custom Option field on product {1} for order {2}", ((XmlRpcFaultException)e).FaultString, catalogProduct.sku, orderDetail.increment_id));
+                                                                                throw new Exception(string.Format("{0}\n\nUnable to look up Custom Option field on product {1} for order {2}", xmlRpcFault.FaultString, catalogProduct.sku, orderDetail.increment_id));
                                                                             }
                                                                             else
                                                                             {
