@@ -2614,7 +2614,7 @@ namespace ObviNo.Connectors45.Magento
                     var orderDetailOrderProducts = orderDetail.items;
                     var orderProductOptions = orderDetail.CustomDetailFields;
 
-                    var paymentFields = orderDetail.payment;
+                    var payment = orderDetail.payment;
                     var orderDetailsPaymentCustomFields = orderDetail.PaymentFields;
                     var orderDetailAuthorizenetCustomFields = orderDetail.AuthorizeNetFields;
 
