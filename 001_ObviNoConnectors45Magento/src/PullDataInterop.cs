@@ -532,9 +532,9 @@ namespace ObviNo.Connectors45.Magento
             // For example, system "SYS1", type "INV" and store "2" give LKUPKEY 'SYS1-INV-2'. The
             // same key format is repeated in the insert and update methods and in the error
             // messages, so they must change together.
-            var result = string.Format("SELECT * FROM LOOKUP WHERE LOOKUPID = '{0}' AND LKUPKEY = '{1}-{2}-{3}'", LOOKUPID, EscapeSql(_systemId), EscapeSql(type), EscapeSql(store_id));
-            TraceWriter.Write("QUERY: {0}", result);
-            return result;
+            var query = string.Format("SELECT * FROM LOOKUP WHERE LOOKUPID = '{0}' AND LKUPKEY = '{1}-{2}-{3}'", LOOKUPID, EscapeSql(_systemId), EscapeSql(type), EscapeSql(store_id));
+            TraceWriter.Write("QUERY: {0}", query);
+            return query;
         }
         private string lookupSelect(string type, int store_id)
         {
