@@ -99,7 +99,7 @@ namespace ObviNo.Connectors45.Magento
             var properties = typeof(T).GetProperties();
             foreach (var property in properties)
             {
-                var XmlRpcMemberName = property.Name;
+                var xmlRpcMemberName = property.Name;
                 var propertyName = property.Name;
                 var attrs = property.GetCustomAttributes(true);
                 foreach (var attr in attrs)
@@ -107,12 +107,12 @@ namespace ObviNo.Connectors45.Magento
                     var memberAttr = attr as XmlRpcMemberAttribute;
                     if (memberAttr != null)
                     {
-                        XmlRpcMemberName = memberAttr.Member;
+                        xmlRpcMemberName = memberAttr.Member;
                         break;
                     }
                 }
 
-                dict.Add(XmlRpcMemberName, propertyName);
+                dict.Add(xmlRpcMemberName, propertyName);
             }
 
             return dict.OrderBy(k => k.Key).ToDictionary(k => k.Key, k => k.Value);
