@@ -2157,10 +2157,9 @@ namespace ObviNo.Connectors45.Magento
             int limit = Math.Min(max, 1000);
 
             List<object> records = new List<object>();
-            bool more = false;
+            bool isFinished = false;
             int page = 1;
-            // more means "stop" here: the loop runs until it is set.
-            while (!more)
+            while (!isFinished)
             {
                 var results = MasterItemDownload(limit, page++);
 
@@ -2178,20 +2177,20 @@ namespace ObviNo.Connectors45.Magento
                         }
                         else
                         {
-                            more = true;
+                            isFinished = true;
                             break;
                         }
                     }
                     else
                     {
-                        more = true;
+                        isFinished = true;
                         break;
                     }
                 }
                 // A short page is taken as the last page.
                 if (results.Count() < limit)
                 {
-                    more = true;
+                    isFinished = true;
                 }
 
             }
@@ -2218,9 +2217,9 @@ namespace ObviNo.Connectors45.Magento
             // and then we would run dry
             int limit = 2000;
             List<object> records = new List<object>();
-            bool more = false;
+            bool isFinished = false;
             int page = 1;
-            while (!more)
+            while (!isFinished)
             {
                 var results = CategoryItemDownload(limit, page++);
 
@@ -2238,19 +2237,19 @@ namespace ObviNo.Connectors45.Magento
                         }
                         else
                         {
-                            more = true;
+                            isFinished = true;
                             break;
                         }
                     }
                     else
                     {
-                        more = true;
+                        isFinished = true;
                         break;
                     }
                 }
                 if (results.Count() < limit)
                 {
-                    more = true;
+                    isFinished = true;
                 }
 
             }
