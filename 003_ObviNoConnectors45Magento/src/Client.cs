@@ -311,11 +311,11 @@ namespace ObviNo.Connectors45.Magento
         /// <returns>A Magento category</returns>
         public Category GetCategory(int id)
         {
-            string elementName = string.Format("GetCategory({0})", id);
+            string methodName = string.Format("GetCategory({0})", id);
             
             var apiResponse = Category.Info(_url, _sessionId, id);
 
-            return Helper.HandleResponse<Category>(apiResponse, elementName);
+            return Helper.HandleResponse<Category>(apiResponse, methodName);
         }
         #endregion
 
