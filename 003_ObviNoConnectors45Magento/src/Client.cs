@@ -3926,19 +3926,19 @@ namespace ObviNo.Connectors45.Magento
 
                                                 for (int x = 0; x < optionsList.Count; x++)
                                                 {
-                                                    Hashtable iOptions;
-                                                    if ((iOptions = optionsList[x] as Hashtable) != null)
+                                                    Hashtable customOption;
+                                                    if ((customOption = optionsList[x] as Hashtable) != null)
                                                     {
                                                         //for checking the type of object.. i sometimes wonder who comes with these
-                                                        if (iOptions["option_type"] != null)
+                                                        if (customOption["option_type"] != null)
                                                         {
-                                                            switch (iOptions["option_type"].ToString())
+                                                            switch (customOption["option_type"].ToString())
                                                             {
                                                                 case "drop_down":
                                                                 case "radio":
                                                                     try
                                                                     {
-                                                                        ProductCustomOptionAdditionalField optionAdditionalField = this.GetOptionAdditionalField(iOptions["option_id"].ToString(), iOptions["value"].ToString());
+                                                                        ProductCustomOptionAdditionalField optionAdditionalField = this.GetOptionAdditionalField(customOption["option_id"].ToString(), customOption["value"].ToString());
                                                                         if (optionAdditionalField != null)
                                                                         {
                                                                             XmlElement orderDetailOptionsRecordElement = NewRecordNode(xmlDoc);
@@ -3948,7 +3948,7 @@ namespace ObviNo.Connectors45.Magento
                                                                             {
                                                                                 orderDetailOptionsRecordElement.AppendChild(NewFieldValueElement(xmlDoc, orderDetailOptionProperty, Helper.GetValue(optionAdditionalField, orderDetailOptionProperty)));
                                                                             }
-                                                                            foreach (DictionaryEntry option in iOptions)
+                                                                            foreach (DictionaryEntry option in customOption)
                                                                             {
                                                                                 orderDetailOptionsRecordElement.AppendChild(NewFieldValueElement(xmlDoc, option.Key.ToString(), option.Value.ToString()));
                                                                             }
@@ -3967,7 +3967,7 @@ namespace ObviNo.Connectors45.Magento
                                                                             // skipped.
                                                                             if (ex.FaultCode == 105)
                                                                             {
-                                                                                if (iOptions["option_id"].ToString() != int.MaxValue.ToString())
+                                                                                if (customOption["option_id"].ToString() != int.MaxValue.ToString())
                                                                                 {
                                                                                     throw new Exception(string.Format("{0}\n\nUnable to look up Custom Option field on product {1} for order {2}",
                                                                                         ex.FaultString, catalogProductInfo.sku, orderInfo.increment_id));
@@ -3984,7 +3984,7 @@ namespace ObviNo.Connectors45.Magento
                                                                 case "area":
                                                                     try
                                                                     {
-                                                                        ProductCustomOptionInfoEntity productCustomOptionInfo = this.GetProductCustomOptionInfo(iOptions["option_id"].ToString());
+                                                                        ProductCustomOptionInfoEntity productCustomOptionInfo = this.GetProductCustomOptionInfo(customOption["option_id"].ToString());
                                                                         if (productCustomOptionInfo != null)
                                                                         {
                                                                             if (productCustomOptionInfo.additional_fields != null && productCustomOptionInfo.additional_fields.Length > 0)
@@ -3999,7 +3999,7 @@ namespace ObviNo.Connectors45.Magento
                                                                                         orderDetailOptionsRecordElement.AppendChild(NewFieldValueElement(xmlDoc, orderDetailOptionProperty, Helper.GetValue(additionalField, orderDetailOptionProperty)));
                                                                                     }
 
-                                                                                    foreach (DictionaryEntry option in iOptions)
+                                                                                    foreach (DictionaryEntry option in customOption)
                                                                                     {
                                                                                         orderDetailOptionsRecordElement.AppendChild(NewFieldValueElement(xmlDoc, option.Key.ToString(), option.Value.ToString()));
                                                                                     }
@@ -4020,13 +4020,13 @@ namespace ObviNo.Connectors45.Magento
                                                                 case "checkbox":
                                                                     // Split the user entered options on the comma
                                                                     // and go through each one...
-                                                                    string[] values = iOptions["value"].ToString().Split(',');
+                                                                    string[] values = customOption["value"].ToString().Split(',');
                                                                     // The three comma-split arrays are indexed together,
                                                                     // so entry k of value pairs with entry k of
                                                                     // option_value and print_value. Example: value
                                                                     // "Red,Blue" yields two option records.
-                                                                    string[] option_values = iOptions["option_value"].ToString().Split(',');
-                                                                    string[] print_values = iOptions["print_value"].ToString().Split(',');
+                                                                    string[] option_values = customOption["option_value"].ToString().Split(',');
+                                                                    string[] print_values = customOption["print_value"].ToString().Split(',');
                                                                     // Need to make sure that this count is less than the overall count
                                                                     // of the print_values, option_values
                                                                     for (int valueIndex = 0; valueIndex < values.Length; valueIndex++)
@@ -4034,7 +4034,7 @@ namespace ObviNo.Connectors45.Magento
                                                                         try
                                                                         {
                                                                             ProductCustomOptionAdditionalField optionAdditionalField =
-                                                                                    this.GetOptionAdditionalField(iOptions["option_id"].ToString(), values[valueIndex].Trim());
+                                                                                    this.GetOptionAdditionalField(customOption["option_id"].ToString(), values[valueIndex].Trim());
                                                                             if (optionAdditionalField != null)
                                                                             {
                                                                                 XmlElement orderDetailOptionsRecordElement = NewRecordNode(xmlDoc);
@@ -4044,7 +4044,7 @@ namespace ObviNo.Connectors45.Magento
                                                                                     orderDetailOptionsRecordElement.AppendChild(NewFieldValueElement(xmlDoc, orderDetailOptionProperty, Helper.GetValue(optionAdditionalField, orderDetailOptionProperty)));
                                                                                 }
 
-                                                                                foreach (DictionaryEntry option in iOptions)
+                                                                                foreach (DictionaryEntry option in customOption)
                                                                                 {
                                                                                     // Split these three keys per value...
                                                                                     if (option.Key.ToString() == "value")
