@@ -3651,11 +3651,11 @@ namespace ObviNo.Connectors45.Magento
                         }
                         else
                         {
-                            string orderInfoAdditionalProperty;
-                            if (orderInfoAddresses.TryGetValue(orderInfoProperty, out orderInfoAdditionalProperty))
+                            string addressValue;
+                            if (orderInfoAddresses.TryGetValue(orderInfoProperty, out addressValue))
                             {
                                 // then, just set the value direcetly
-                                value = orderInfoAdditionalProperty;
+                                value = addressValue;
                             }
                         }
                         orderRecordElement.AppendChild(NewFieldValueElement(xmlDoc, orderInfoProperty, value));
