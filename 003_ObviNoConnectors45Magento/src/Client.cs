@@ -1872,15 +1872,15 @@ namespace ObviNo.Connectors45.Magento
 
                         if (args is Array)
                         {
-                            object[] argarray = (object[])args;
+                            object[] argArray = (object[])args;
                             XmlRpcStruct original = new XmlRpcStruct();
-                            if (argarray[0] != null && argarray[0] is XmlRpcStruct)
+                            if (argArray[0] != null && argArray[0] is XmlRpcStruct)
                             {
-                                original = (XmlRpcStruct)argarray[0];
+                                original = (XmlRpcStruct)argArray[0];
                             }
-                            else if (argarray[1] != null && argarray[1] is XmlRpcStruct)
+                            else if (argArray[1] != null && argArray[1] is XmlRpcStruct)
                             {
-                                original = (XmlRpcStruct)argarray[1];
+                                original = (XmlRpcStruct)argArray[1];
                             }
 
                             string streets = string.Empty;
@@ -3909,9 +3909,9 @@ namespace ObviNo.Connectors45.Magento
                                         // Hashtable result with an "options" ArrayList produces
                                         // OrderDetailOptions records. Any other shape writes no
                                         // option records.
-                                        object product_optionsObject = serializer.Deserialize(orderProduct.product_options);
+                                        object productOptionsObject = serializer.Deserialize(orderProduct.product_options);
 
-                                        if (product_optionsObject is Hashtable)
+                                        if (productOptionsObject is Hashtable)
                                         {
                                             Hashtable productOptions = (Hashtable)serializer.Deserialize(orderProduct.product_options);
                                             // If this key exists, its an array of Hashtables
@@ -4144,9 +4144,9 @@ namespace ObviNo.Connectors45.Magento
                         orderRecordElement.AppendChild(orderPaymentTransactionRecordsElement);
                         foreach (PaymentTransaction paymentTransaction in paymentTransactions)
                         {
-                            XmlElement OrderPaymentTransactionRecordNode = NewRecordNode(xmlDoc);
-                            orderPaymentTransactionRecordsElement.AppendChild(OrderPaymentTransactionRecordNode);
-                            Helper.GetProperties<PaymentTransaction>().ForEach(pt => OrderPaymentTransactionRecordNode.AppendChild(NewFieldValueElement(xmlDoc, pt, Helper.GetValue(paymentTransaction, pt))));
+                            XmlElement orderPaymentTransactionRecordElement = NewRecordNode(xmlDoc);
+                            orderPaymentTransactionRecordsElement.AppendChild(orderPaymentTransactionRecordElement);
+                            Helper.GetProperties<PaymentTransaction>().ForEach(pt => orderPaymentTransactionRecordElement.AppendChild(NewFieldValueElement(xmlDoc, pt, Helper.GetValue(paymentTransaction, pt))));
                         }
                     }
                 }
