@@ -2683,7 +2683,7 @@ namespace ObviNo.Connectors45.Magento
                     orderProperties = orderProperties.Union(OrderAddress.OrderSourceAddressPushFields()).ToList();
 
                     // add the customer_ prefix to the customer fields
-                    orderProperties = orderProperties.Union(customerProperties.ToList().ConvertAll(cust => "customer_" + cust).ToList()).ToList();
+                    orderProperties = orderProperties.Union(customerProperties.ConvertAll(cust => "customer_" + cust).ToList()).ToList();
 
                     // Add these two specific Account Code for regions
                     orderProperties.Add("Billing_Address_Region_Code");
@@ -2694,7 +2694,7 @@ namespace ObviNo.Connectors45.Magento
 
                     // Payment fields are added after the sort, so they stay grouped at the end of
                     // the order field list.
-                    orderProperties = orderProperties.Union(orderPaymentProperties.ToList().ConvertAll(payment => "payment_" + payment).ToList()).ToList();
+                    orderProperties = orderProperties.Union(orderPaymentProperties.ConvertAll(payment => "payment_" + payment).ToList()).ToList();
 
 
                     xml.WriteRecordFieldList(orderProperties);
