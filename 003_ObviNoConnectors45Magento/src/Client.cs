@@ -2985,20 +2985,17 @@ namespace ObviNo.Connectors45.Magento
 
                     xml.WriteStartElement("VIEW");
                     xml.WriteViewHeader("", "ItemBatch", "true", "Item Batch");
-                    string[] itemBatchProperties = ItemBatchXMLPushFields();
-                    xml.WriteViewFields(itemBatchProperties);
+                    xml.WriteViewFields(ItemBatchXMLPushFields());
                     xml.WriteEndElement();
 
                     xml.WriteStartElement("VIEW");
                     xml.WriteViewHeader("ItemBatch", "ItemBatchTierPrice", "false", "Item Batch Tier Price");
-                    string[] itemBatchTierPriceProperties = ItemBatchTierPriceXMLPushFields();
-                    xml.WriteViewFields(itemBatchTierPriceProperties);
+                    xml.WriteViewFields(ItemBatchTierPriceXMLPushFields());
                     xml.WriteEndElement();
 
                     xml.WriteStartElement("VIEW");
                     xml.WriteViewHeader("ItemBatch", "ItemBatchGroupPrice", "false", "Item Batch Group Price");
-                    string[] itemBatchGroupPriceProperties = ItemBatchGroupPriceXMLPushFields();
-                    xml.WriteViewFields(itemBatchGroupPriceProperties);
+                    xml.WriteViewFields(ItemBatchGroupPriceXMLPushFields());
                     xml.WriteEndElement();
 
                     xml.WriteEndElement();
