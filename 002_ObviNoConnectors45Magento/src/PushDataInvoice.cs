@@ -66,8 +66,8 @@ namespace ObviNo.Connectors45.Magento
             bool insert = false;
             // The update operation is a bit flag: bit 2 allows updates and bit 1 allows inserts,
             // so a value of 3 allows both.
-            bool isUpdate = (((int)_updateOperation & 2) == 2);
-            bool canInsert = (((int)_updateOperation & 1) == 1);
+            bool isUpdate = (((int)_updateOperation & (int)eERPUpdateOperation.Update) == (int)eERPUpdateOperation.Update);
+            bool canInsert = (((int)_updateOperation & (int)eERPUpdateOperation.Create) == (int)eERPUpdateOperation.Create);
             bool recordExists = false;
             bool hasMagentoId = false;
 
