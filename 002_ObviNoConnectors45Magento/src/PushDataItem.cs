@@ -71,8 +71,8 @@ namespace ObviNo.Connectors45.Magento
         {
             bool insert = false;
             bool recordExists = false;
-            bool allowUpdate = (((int)_updateOp & 2) == 2);
-            bool canInsert = (((int)_updateOp & 1) == 1);
+            bool allowUpdate = (((int)_updateOp & (int)eERPUpdateOperation.Update) == (int)eERPUpdateOperation.Update);
+            bool canInsert = (((int)_updateOp & (int)eERPUpdateOperation.Create) == (int)eERPUpdateOperation.Create);
 
             CatalogProduct item = new CatalogProduct();
             // The tier price list is reset for every product so prices never leak between records.
