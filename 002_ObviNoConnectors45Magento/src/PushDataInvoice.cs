@@ -66,7 +66,7 @@ namespace ObviNo.Connectors45.Magento
             bool insert = false;
             // The update operation is a bit flag: bit 2 allows updates and bit 1 allows inserts,
             // so a value of 3 allows both.
-            bool isUpdate = (((int)_updateOperation & (int)eERPUpdateOperation.Update) == (int)eERPUpdateOperation.Update);
+            bool allowUpdate = (((int)_updateOperation & (int)eERPUpdateOperation.Update) == (int)eERPUpdateOperation.Update);
             bool canInsert = (((int)_updateOperation & (int)eERPUpdateOperation.Create) == (int)eERPUpdateOperation.Create);
             bool recordExists = false;
             bool hasMagentoId = false;
@@ -78,20 +78,20 @@ namespace ObviNo.Connectors45.Magento
 
             try
             {
-                string id = GetFieldValuesOrEmptyString("InvoiceNumber", transaction);
+                string invoiceNumber = GetFieldValuesOrEmptyString("InvoiceNumber", transaction);
                 string order_id = GetFieldValuesOrEmptyString("MagentoOrderID", transaction);
                 string comment = GetFieldValuesOrEmptyString("Comment", transaction);
                 string send_email = GetFieldValuesOrEmptyString("SendEmail", transaction);
 
-                bool idFilled = (id != "");
+                bool invoiceNumberSet = (invoiceNumber != "");
                 hasMagentoId = (order_id != "");
 
-                if (idFilled)
+                if (invoiceNumberSet)
                 {
                     // The existence lookup runs whenever an invoice number is supplied, so an
                     // existing invoice is not created again.
                     // Does the invoice exist
-                    recordExists = _client.DoesInvoiceExist(id);
+                    recordExists = _client.DoesInvoiceExist(invoiceNumber);
                 }
 
                 // The details must be read before the invoice is created, since they fill the item
@@ -119,7 +119,7 @@ namespace ObviNo.Connectors45.Magento
                 {
                     insert = true;
 
-                    id = _client.CreateInvoice(order_id, _item_ids, comment, send_email);
+                    invoiceNumber = _client.CreateInvoice(order_id, _item_ids, comment, send_email);
 
                     _auditController.OnInsert(_transformId, transaction);
 
@@ -127,7 +127,7 @@ namespace ObviNo.Connectors45.Magento
                     {
                         // Writes the new invoice number back into the record so later steps can
                         // use it.
-                        transaction.SetFieldValue("InvoiceNumber", id, true);
+                        transaction.SetFieldValue("InvoiceNumber", invoiceNumber, true);
                     }
                 }
             }
