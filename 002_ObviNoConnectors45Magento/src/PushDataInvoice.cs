@@ -98,8 +98,7 @@ namespace ObviNo.Connectors45.Magento
                 // map sent with it.
                 if (_iterator.HasChild("InvoiceDetail"))
                 {
-                    bool childLoop = _iterator.MoveChild("InvoiceDetail");
-                    if (childLoop)
+                    if (_iterator.MoveChild("InvoiceDetail"))
                     {
                         int recordChildCount = 0;
                         while (_iterator.Read())
