@@ -751,11 +751,11 @@ namespace ObviNo.Connectors45.Magento
                     else
                     {
                         // Attempt to find a group where the code matches this
-                        var customerGroup = _customerGroups.Where(group => String.Compare(group.customer_group_code, group_id.Trim(), true) == 0);
+                        var matchedGroups = _customerGroups.Where(group => String.Compare(group.customer_group_code, group_id.Trim(), true) == 0);
 
-                        if (customerGroup.Count() > 0)
+                        if (matchedGroups.Count() > 0)
                         {
-                            groupIds.Add(customerGroup.First().customer_group_id);
+                            groupIds.Add(matchedGroups.First().customer_group_id);
                         }
                     }
                 }
