@@ -753,11 +753,11 @@ namespace ObviNo.Connectors45.Magento
 
                 foreach (var group_id in customerGroups)
                 {
-                    var customerGroup = _customerGroups.Where(group => string.Compare(group.customer_group_code, group_id.Trim(), true) == 0);
+                    var matchedGroups = _customerGroups.Where(group => string.Compare(group.customer_group_code, group_id.Trim(), true) == 0);
 
-                    if (customerGroup.Count() > 0)
+                    if (matchedGroups.Count() > 0)
                     {
-                        groupIds.Add(customerGroup.First().customer_group_id);
+                        groupIds.Add(matchedGroups.First().customer_group_id);
                     }
                     else if (Helper.IsNumeric(group_id.Trim()))
                     {
