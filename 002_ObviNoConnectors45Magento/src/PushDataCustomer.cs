@@ -249,12 +249,12 @@ namespace ObviNo.Connectors45.Magento
                                     // Not mapped or not set.
                                     // Insert CustomerAddress
                                     TraceWriter.Write(String.Format("Transaction does not have {0} field set.", CUSTOMER_ADDRESS_INLINE_ID_FIELD), "CreateEntry");
-                                    string addAddressResult = _client.AddCustomerAddress(newCustomerAddress);
+                                    string newCustomerAddressId = _client.AddCustomerAddress(newCustomerAddress);
 
-                                    if (addAddressResult != string.Empty)
+                                    if (newCustomerAddressId != string.Empty)
                                     {
-                                        TraceWriter.Write(String.Format("Customer Address added with ID of {0}.", addAddressResult), "CreateEntry");
-                                        transaction.SetFieldValue(CUSTOMER_ADDRESS_INLINE_ID_FIELD, addAddressResult, true);
+                                        TraceWriter.Write(String.Format("Customer Address added with ID of {0}.", newCustomerAddressId), "CreateEntry");
+                                        transaction.SetFieldValue(CUSTOMER_ADDRESS_INLINE_ID_FIELD, newCustomerAddressId, true);
                                     }
                                     else
                                     {
@@ -355,12 +355,12 @@ namespace ObviNo.Connectors45.Magento
                                 {
                                     TraceWriter.Write("Address has required fields.", "CreateEntry");
                                     newCustomerAddress = _client.SetCustomerAddressRegionId(newCustomerAddress);
-                                    string addAddressResult = _client.AddCustomerAddress(newCustomerAddress);
+                                    string newCustomerAddressId = _client.AddCustomerAddress(newCustomerAddress);
 
-                                    if (addAddressResult != string.Empty)
+                                    if (newCustomerAddressId != string.Empty)
                                     {
-                                        TraceWriter.Write(String.Format("Customer Address created with Customer_Address_Id: {0}", addAddressResult), "CreateEntry");
-                                        transaction.SetFieldValue(CUSTOMER_ADDRESS_INLINE_ID_FIELD, addAddressResult, true);
+                                        TraceWriter.Write(String.Format("Customer Address created with Customer_Address_Id: {0}", newCustomerAddressId), "CreateEntry");
+                                        transaction.SetFieldValue(CUSTOMER_ADDRESS_INLINE_ID_FIELD, newCustomerAddressId, true);
                                     }
                                     else
                                     {
