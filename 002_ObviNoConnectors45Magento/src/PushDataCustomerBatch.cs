@@ -247,11 +247,11 @@ namespace ObviNo.Connectors45.Magento
 
 
 
-                        // inlineCAAddressIndex counts only rows whose inline address call was
+                        // validInlineResponse counts only rows whose inline address call was
                         // queued. It indexes the response array in queue order, which is row order
                         // because queuing happens during the ordered customer pass.
                         int inlineCARecordIndex = 0;
-                        int inlineCAAddressIndex = 0;
+                        int validInlineResponse = 0;
 
                         while (_iterator.Read())
                         {
@@ -259,10 +259,10 @@ namespace ObviNo.Connectors45.Magento
 
                             if (_validInlineCustomerAddressCalls.Any(call => call.recordIndex == inlineCARecordIndex))
                             {
-                                inlineCAAddressIndex++;
-                                TraceWriter.Write(string.Format("Found an inline CustomerAddress for this customer.  This is validResponse #{0}", inlineCAAddressIndex), "CreateTransactions");
+                                validInlineResponse++;
+                                TraceWriter.Write(string.Format("Found an inline CustomerAddress for this customer.  This is validResponse #{0}", validInlineResponse), "CreateTransactions");
                                 var trn = _iterator.Item();
-                                var response = customerInlineAddressResponses[inlineCAAddressIndex - 1];
+                                var response = customerInlineAddressResponses[validInlineResponse - 1];
 
                                 try
                                 {
