@@ -749,9 +749,9 @@ namespace ObviNo.Connectors45.Magento
                 // Converts group codes to ids. For example, "Retail, 5" gives Retail's id if the
                 // code matches (ignoring case), and keeps 5 because it is numeric. A non-numeric
                 // code with no match is dropped without an error. The result is joined with ", ".
-                var customerGroups = customer["group_id"].ToString().Split(new string[] { "," }, StringSplitOptions.RemoveEmptyEntries);
+                var groups = customer["group_id"].ToString().Split(new string[] { "," }, StringSplitOptions.RemoveEmptyEntries);
 
-                foreach (var group_id in customerGroups)
+                foreach (var group_id in groups)
                 {
                     var matchedGroups = _customerGroups.Where(group => string.Compare(group.customer_group_code, group_id.Trim(), true) == 0);
 
