@@ -2660,7 +2660,7 @@ namespace ObviNo.Connectors45.Magento
         public string XmlDocumentOrder(string requestedStatus, string incrementId)
         {
             var list = new List<KeyValuePair<string, string>>();
-            list.Add(new KeyValuePair<string, string>(incrementId.ToString().Substring(0, 1), incrementId.ToString()));
+            list.Add(new KeyValuePair<string, string>(incrementId.Substring(0, 1), incrementId));
             return XmlDocumentOrder(requestedStatus, list);
         }
 
