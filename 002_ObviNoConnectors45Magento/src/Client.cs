@@ -324,10 +324,10 @@ namespace ObviNo.Connectors45.Magento
             order_id_filter.Add("eq", order_id);
             filters.Add("order_id", order_id_filter);
 
-            var ordersProxy = Helper.HandleResponse(SalesOrder.List(this._url, this._sessionId, filters), methodName);
-            if (ordersProxy.Length > 0)
+            var orderList = Helper.HandleResponse(SalesOrder.List(this._url, this._sessionId, filters), methodName);
+            if (orderList.Length > 0)
             {
-                return ordersProxy[0].increment_id;
+                return orderList[0].increment_id;
             }
 
             return null;
