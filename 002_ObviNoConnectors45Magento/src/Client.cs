@@ -348,9 +348,9 @@ namespace ObviNo.Connectors45.Magento
             XmlRpcStruct filters = new XmlRpcStruct();
             if (!string.IsNullOrEmpty(store_id))
             {
-                XmlRpcStruct storeId = new XmlRpcStruct();
-                storeId.Add("eq", store_id);
-                filters.Add("store_id", storeId);
+                XmlRpcStruct storeFilter = new XmlRpcStruct();
+                storeFilter.Add("eq", store_id);
+                filters.Add("store_id", storeFilter);
             }
 
             return Helper.HandleResponse(Customer.List(_url, _sessionId, filters), methodName);
