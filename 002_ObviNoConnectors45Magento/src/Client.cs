@@ -3916,12 +3916,12 @@ namespace ObviNo.Connectors45.Magento
                                             var category = categories[i];
                                             xmlNodeRecord.AppendChild(xmlDoc.NewFieldValueElement(deKey, category));
                                             //deserialize categories now
-                                            var cat = category.Split(new string[] { "/" }, StringSplitOptions.RemoveEmptyEntries).ToList();
+                                            var categoryHierarchy = category.Split(new string[] { "/" }, StringSplitOptions.RemoveEmptyEntries).ToList();
                                             for (int catLvl = 0; catLvl < 5; catLvl++)
                                             {
-                                                if (cat.Count >= catLvl + 1)
+                                                if (categoryHierarchy.Count >= catLvl + 1)
                                                 {
-                                                    xmlNodeRecord.AppendChild(xmlDoc.NewFieldValueElement("category_level_" + (catLvl + 1).ToString(), cat[catLvl]));
+                                                    xmlNodeRecord.AppendChild(xmlDoc.NewFieldValueElement("category_level_" + (catLvl + 1).ToString(), categoryHierarchy[catLvl]));
                                                 }
                                             }
                                         }
