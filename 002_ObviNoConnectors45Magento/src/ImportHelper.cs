@@ -228,21 +228,21 @@ namespace ObviNo.Connectors45.Magento
 
         public void LogError(Transaction transaction, Exception ex, string errorMsg)
         {
-            string result = string.Empty;
+            string errorMessage = string.Empty;
             if (ex != null)
             {
-                result = (ex != null) ? string.Format("{0} - {1}", errorMsg, ex.Message) : string.Format("{0} {1}", errorMsg, ex.Message);
+                errorMessage = (ex != null) ? string.Format("{0} - {1}", errorMsg, ex.Message) : string.Format("{0} {1}", errorMsg, ex.Message);
             }
             else
             {
-                result = errorMsg;
+                errorMessage = errorMsg;
             }
 
             AuditController.OnError(_transformId, new List<ErrorEntry>
             {
                 new ErrorEntry
                 {
-                    ErrorReason = result,
+                    ErrorReason = errorMessage,
                     ResultCode = ex != null ? ex.GetType().Name : null
                 }
             }, transaction);
