@@ -121,11 +121,11 @@ namespace ObviNo.Connectors45.Magento
         {
             get
             {
-                var recordSet = _readerState.Peek();
+                var state = _readerState.Peek();
                 // Null only for the placeholder state pushed when a child set was not found.
-                if (recordSet.CurrentNodes != null)
+                if (state.CurrentNodes != null)
                 {
-                    return recordSet.CurrentNodes.Count;
+                    return state.CurrentNodes.Count;
                 }
                 return 0;
             }
