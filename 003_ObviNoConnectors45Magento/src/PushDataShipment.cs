@@ -226,10 +226,10 @@ namespace ObviNo.Connectors45.Magento
                     if (transaction.HasField("quantity") && transaction.IsFieldSet("quantity"))
                     {
 
-                        string lineItemNumber = transaction.GetValue("item_id").ToString();
+                        string itemId = transaction.GetValue("item_id").ToString();
                         string quantity = transaction.GetValue("quantity").ToString();
 
-                        _item_ids.Add(lineItemNumber, quantity);
+                        _item_ids.Add(itemId, quantity);
                     }
 
                 }
