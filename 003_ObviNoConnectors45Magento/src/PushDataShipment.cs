@@ -89,7 +89,7 @@ namespace ObviNo.Connectors45.Magento
         private void CreateEntry(Transaction transaction)
         {
             bool insertedNew = false;
-            bool orderUpdated = false;
+            bool shipmentUpdated = false;
 
             bool updateExisting = (_updateOp & eERPUpdateOperation.UpdateRecords) == eERPUpdateOperation.UpdateRecords;
             bool createNew = (_updateOp & eERPUpdateOperation.InsertRecords) == eERPUpdateOperation.InsertRecords;
@@ -165,17 +165,17 @@ namespace ObviNo.Connectors45.Magento
                     if (publicComment != "" && updateExisting && !insertedNew)
                     {
                         this._client.AddShipmentComment(shipmentIncrementId, publicComment);
-                        orderUpdated = true;
+                        shipmentUpdated = true;
                     }
 
                     //Create all the tracking number entries
                     if (trackingNumber != "" && carrier != "" && (updateExisting || insertedNew))
                     {
                         this._client.AddShipmentTrackingNumber(shipmentIncrementId, carrier, trackingTitle, trackingNumber, description);
-                        orderUpdated = true;
+                        shipmentUpdated = true;
                     }
 
-                    if (orderUpdated)
+                    if (shipmentUpdated)
                     {
                         _auditController.OnUpdate(_transformId, transaction);
                     }
