@@ -190,22 +190,22 @@ namespace ObviNo.Connectors45.Magento
 
                                 string customerCreditSetValue = transaction.GetValue("CustomerCredit").ToString();
 
-                                double value;
-                                if (double.TryParse(customerCreditSetValue, out value))
+                                double newCredit;
+                                if (double.TryParse(customerCreditSetValue, out newCredit))
                                 {
-                                    double customerCreditValue = _client.GetCustomerCredit(customer_id); // Previous value.
+                                    double oldCredit = _client.GetCustomerCredit(customer_id); // Previous value.
 
-                                    TraceWriter.Write(string.Format("Previous Credit: {0} - New Credit: {1}", customerCreditValue, value));
+                                    TraceWriter.Write(string.Format("Previous Credit: {0} - New Credit: {1}", oldCredit, newCredit));
 
                                     // This is an exact floating-point comparison. For example,
                                     // 10.1 read back as 10.0999999 counts as different and
                                     // triggers a write.
-                                    if (customerCreditValue != value)
+                                    if (oldCredit != newCredit)
                                     {
                                         TraceWriter.Write("Previous and new credit values are different ==> Attempt update");
 
                                         // Update.
-                                        _client.SetCustomerCredit(customer_id, value);
+                                        _client.SetCustomerCredit(customer_id, newCredit);
                                     }
                                     else
                                     {
@@ -331,19 +331,19 @@ namespace ObviNo.Connectors45.Magento
 
                                 string customerCreditSetValue = transaction.GetValue("CustomerCredit").ToString();
 
-                                double value;
-                                if (double.TryParse(customerCreditSetValue, out value))
+                                double newCredit;
+                                if (double.TryParse(customerCreditSetValue, out newCredit))
                                 {
-                                    double customerCreditValue = _client.GetCustomerCredit(customer_id); // Previous value.
+                                    double oldCredit = _client.GetCustomerCredit(customer_id); // Previous value.
 
-                                    TraceWriter.Write(string.Format("Previous Credit: {0} - New Credit: {1}", customerCreditValue, value));
+                                    TraceWriter.Write(string.Format("Previous Credit: {0} - New Credit: {1}", oldCredit, newCredit));
 
-                                    if (customerCreditValue != value)
+                                    if (oldCredit != newCredit)
                                     {
                                         TraceWriter.Write("Previous and new credit values are different ==> Attempt update");
 
                                         // Update.
-                                        _client.SetCustomerCredit(customer_id, value);
+                                        _client.SetCustomerCredit(customer_id, newCredit);
                                     }
                                     else
                                     {
