@@ -717,11 +717,11 @@ namespace ObviNo.Connectors45.Magento
                     // is created rather than updated.
                     if (transaction.IsFieldSet(OBVINO_CUSTOMER_SUBLOGIN_ID_FIELD) && transaction.GetValue(OBVINO_CUSTOMER_SUBLOGIN_ID_FIELD).ToString() != "0")
                     {
-                        string value = transaction.GetValue(OBVINO_CUSTOMER_SUBLOGIN_ID_FIELD).ToString();
+                        string possibleId = transaction.GetValue(OBVINO_CUSTOMER_SUBLOGIN_ID_FIELD).ToString();
 
-                        TraceWriter.Write("Sublogin Id: [" + value + "]");
+                        TraceWriter.Write("Sublogin Id: [" + possibleId + "]");
 
-                        if (value != "0")
+                        if (possibleId != "0")
                         {
                             obviNoSubloginId = _client.ObviNoSubloginUpdate(transaction.GetValue(OBVINO_CUSTOMER_SUBLOGIN_ID_FIELD).ToString(), obviNoSublogin);
                             _importHelper.AuditController.OnUpdate(_transformId, transaction);
