@@ -778,11 +778,11 @@ namespace ObviNo.Connectors45.Magento
                 // group is coded "x".
                 foreach (var groupId in parsed)
                 {
-                    var results = _customerGroups.Where(group => string.Compare(group.Code, groupId.Trim(), true) == 0);
+                    var matchedGroups = _customerGroups.Where(group => string.Compare(group.Code, groupId.Trim(), true) == 0);
                     // Compare the group code to the group name using case-insensitive comparison.
-                    if (results.Count() > 0)
+                    if (matchedGroups.Count() > 0)
                     {
-                        groupIds.Add(results.First().Id);
+                        groupIds.Add(matchedGroups.First().Id);
                     }
                     else
                     {
