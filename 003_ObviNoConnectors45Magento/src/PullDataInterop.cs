@@ -121,14 +121,14 @@ namespace ObviNo.Connectors45.Magento
         }
         public bool MoveChild(string recordId)
         {
-            XmlNode parentState = _readerState.Peek().CurrentNode;
-            XmlNode childState = parentState.SelectSingleNode("Records[@name='" + recordId + "']");
+            XmlNode currentNode = _readerState.Peek().CurrentNode;
+            XmlNode childNode = currentNode.SelectSingleNode("Records[@name='" + recordId + "']");
 
             // A state is pushed even when the child is missing. This keeps every MoveChild paired
             // with one MoveParent, and the empty state reports a RecordCount of 0.
-            PushReaderState(childState);
+            PushReaderState(childNode);
 
-            return childState != null;
+            return childNode != null;
         }
         public bool MoveNext()
         {
