@@ -131,11 +131,9 @@ namespace ObviNo.Connectors45.Magento
             bool flagUpdate = ((_updateOperation & eERPUpdateOperation.UpdateExisting) == eERPUpdateOperation.UpdateExisting);
             bool flagInsert = ((_updateOperation & eERPUpdateOperation.AddNew) == eERPUpdateOperation.AddNew);
 
-            bool onlyInsert = false;
-            onlyInsert = flagInsert && !flagUpdate;
+            bool onlyInsert = flagInsert && !flagUpdate;
 
-            bool onlyUpdate = false;
-            onlyUpdate = flagUpdate && !flagInsert;
+            bool onlyUpdate = flagUpdate && !flagInsert;
 
             try
             {
@@ -493,11 +491,9 @@ namespace ObviNo.Connectors45.Magento
             bool flagUpdate = ((_updateOperation & eERPUpdateOperation.UpdateExisting) == eERPUpdateOperation.UpdateExisting);
             bool flagInsert = ((_updateOperation & eERPUpdateOperation.AddNew) == eERPUpdateOperation.AddNew);
 
-            bool onlyInsert = false;
-            onlyInsert = flagInsert && !flagUpdate;
+            bool onlyInsert = flagInsert && !flagUpdate;
 
-            bool onlyUpdate = false;
-            onlyUpdate = flagUpdate && !flagInsert;
+            bool onlyUpdate = flagUpdate && !flagInsert;
 
             // Set the Primary Key field AND the Unique Key(s) field(s)
             _helper.AuditController.OnProcess(_transformId, transaction);
