@@ -529,8 +529,7 @@ namespace ObviNo.Connectors45.Magento
         public bool DoesItemExistByProductId(int product_id)
         {
             TraceWriter.Write("DoesItemExistByProductId({0})",product_id);
-            CatalogProduct prod = new CatalogProduct();
-            prod = GetProductByProductId(product_id);
+            CatalogProduct prod = GetProductByProductId(product_id);
             return prod != null;
         }
 
