@@ -45,7 +45,7 @@ namespace ObviNo.Connectors45.Magento
         private TransactionIterator _iterator;
         private eERPUpdateOperation _updateOperation;
         private eTransformErrorAction _errorAction;
-        private ImportHelper _helper;
+        private ImportHelper _importHelper;
         private SystemConnectorDTO _systemConnector;
         private ITransformAuditController _auditController;
 
@@ -66,7 +66,7 @@ namespace ObviNo.Connectors45.Magento
             _iterator = iterator;
             _updateOperation = updateOperation;
             _errorAction = errorAction;
-            _helper = helper;
+            _importHelper = helper;
             _systemConnector = systemConnector;
             _auditController = auditController;
 
@@ -104,7 +104,7 @@ namespace ObviNo.Connectors45.Magento
 
                     // OnProcess is recorded before CreateEntry runs, so the record is audited as
                     // processed even when CreateEntry then fails and the error action is Continue.
-                    _helper.AuditController.OnProcess(_transformId, transaction);
+                    _importHelper.AuditController.OnProcess(_transformId, transaction);
                     CreateEntry(transaction);
                     count++;
                 }
@@ -172,18 +172,18 @@ namespace ObviNo.Connectors45.Magento
                         // The password hash is sent only on update, and the plain Password only on
                         // insert. Moving either call to the other path changes what is sent to the
                         // store.
-                        _helper.SetField(newCustomer, "Password_hash", transaction);
+                        _importHelper.SetField(newCustomer, "Password_hash", transaction);
 
                         if (_client.UpdateCustomer(newCustomer))
                         {
                             // Update has succeeded.
                             TraceWriter.Write("Customer Updated.");
-                            _helper.AuditController.OnUpdate(_transformId, transaction);
+                            _importHelper.AuditController.OnUpdate(_transformId, transaction);
 
                             // Store credit is handled by separate calls after the customer itself
                             // has been saved, so a failed credit call leaves the customer already
                             // updated.
-                            if (_helper.CanFieldBeSet(transaction, "CustomerCredit"))
+                            if (_importHelper.CanFieldBeSet(transaction, "CustomerCredit"))
                             {
                                 TraceWriter.Write(string.Format("{0} field is mapped and set.", "CustomerCredit"));
                                 double newCredit;
@@ -292,7 +292,7 @@ namespace ObviNo.Connectors45.Magento
                     if (newCustomer.HasRequiredFieldsSet())
                     {
                         TraceWriter.Write("Customer has required fields set.", "CreateEntry");
-                        _helper.SetField(newCustomer, "Password", transaction);
+                        _importHelper.SetField(newCustomer, "Password", transaction);
                         
                         // An empty string from CreateCustomer means the insert failed.
                         id = _client.CreateCustomer(newCustomer);
@@ -313,9 +313,9 @@ namespace ObviNo.Connectors45.Magento
                             inserted = true;
                             // From here on, any failure makes TryUpdate record an insert rather
                             // than an update.
-                            _helper.AuditController.OnInsert(_transformId, transaction);
+                            _importHelper.AuditController.OnInsert(_transformId, transaction);
 
-                            if (_helper.CanFieldBeSet(transaction, "CustomerCredit"))
+                            if (_importHelper.CanFieldBeSet(transaction, "CustomerCredit"))
                             {
                                 TraceWriter.Write("CustomerCredit field is mapped and set.", "CreateEntry");
                                 double newCredit;
@@ -455,25 +455,25 @@ namespace ObviNo.Connectors45.Magento
                     case eTransformErrorAction.Abort:
                         // Abort Entire Import
                         // This needs to be thrown so that the entire import is stopped.
-                        _helper.LogError(transaction, ex, string.Format(System.Globalization.CultureInfo.CurrentCulture, "{0}  The entry will be discarded.", errorMessage));
+                        _importHelper.LogError(transaction, ex, string.Format(System.Globalization.CultureInfo.CurrentCulture, "{0}  The entry will be discarded.", errorMessage));
                         // Re-thrown so the import ends at this record. Records that were already
                         // saved stay saved.
                         throw;
                     case eTransformErrorAction.TryUpdate:
-                        _helper.LogError(transaction, ex, string.Format(System.Globalization.CultureInfo.CurrentCulture, "{0}  The entry will attempt to re-save.", errorMessage));
+                        _importHelper.LogError(transaction, ex, string.Format(System.Globalization.CultureInfo.CurrentCulture, "{0}  The entry will attempt to re-save.", errorMessage));
                         // TryUpdate still records the record as inserted or updated, even though
                         // it failed partway through.
                         if (inserted)
                         {
-                            _helper.AuditController.OnInsert(_transformId, transaction);
+                            _importHelper.AuditController.OnInsert(_transformId, transaction);
                         }
                         else
                         {
-                            _helper.AuditController.OnUpdate(_transformId, transaction);
+                            _importHelper.AuditController.OnUpdate(_transformId, transaction);
                         }
                         break;
                     case eTransformErrorAction.Continue:
-                        _helper.LogError(transaction, ex, string.Format(System.Globalization.CultureInfo.CurrentCulture, "{0}  The entry will be discarded.", errorMessage));
+                        _importHelper.LogError(transaction, ex, string.Format(System.Globalization.CultureInfo.CurrentCulture, "{0}  The entry will be discarded.", errorMessage));
                         break;
                 }
             }
@@ -496,7 +496,7 @@ namespace ObviNo.Connectors45.Magento
             bool onlyUpdate = flagUpdate && !flagInsert;
 
             // Set the Primary Key field AND the Unique Key(s) field(s)
-            _helper.AuditController.OnProcess(_transformId, transaction);
+            _importHelper.AuditController.OnProcess(_transformId, transaction);
 
             // Rows that do not map Customer_Address_Id are skipped without any log entry.
             try
@@ -527,7 +527,7 @@ namespace ObviNo.Connectors45.Magento
                             {
                                 // The update has succeeded.
                                 TraceWriter.Write("Customer Address updated.", "CreateDetailEntryAddress");
-                                _helper.AuditController.OnUpdate(_transformId, transaction);
+                                _importHelper.AuditController.OnUpdate(_transformId, transaction);
                             }
                             else
                             {
@@ -560,7 +560,7 @@ namespace ObviNo.Connectors45.Magento
 
                                 // Set the Primary Key
                                 transaction.SetFieldValue(CUSTOMER_ADDRESS_ID_FIELD, id, true);
-                                _helper.AuditController.OnInsert(_transformId, transaction);
+                                _importHelper.AuditController.OnInsert(_transformId, transaction);
                             }
                             else
                             {
@@ -579,7 +579,7 @@ namespace ObviNo.Connectors45.Magento
             {
                 // Failures on a child row are logged, and the other children and the parent still
                 // go on. Only Abort stops the import.
-                _helper.LogError(transaction, ex.Message);
+                _importHelper.LogError(transaction, ex.Message);
                 switch (_errorAction)
                 {
                     case eTransformErrorAction.Abort:
@@ -604,7 +604,7 @@ namespace ObviNo.Connectors45.Magento
             TraceWriter.Write("CreateDetailEntrySublogin()", "CreateDetailEntrySublogin");
 
             // Set the Primary Key field AND the Unique Key(s) field(s)
-            _helper.AuditController.OnProcess(_transformId, transaction);
+            _importHelper.AuditController.OnProcess(_transformId, transaction);
 
             try
             {
@@ -617,12 +617,12 @@ namespace ObviNo.Connectors45.Magento
                     if (transaction.IsFieldSet(CUSTOMER_SUBLOGIN_ID_FIELD) && transaction.GetValue(CUSTOMER_SUBLOGIN_ID_FIELD).ToString() != "0")
                     {
                         id = _client.SubloginUpdate(transaction.GetValue(CUSTOMER_SUBLOGIN_ID_FIELD).ToString(), subLogin);
-                        _helper.AuditController.OnUpdate(_transformId, transaction);
+                        _importHelper.AuditController.OnUpdate(_transformId, transaction);
                     }
                     else
                     {
                         id = _client.SubloginCreate(subLogin);
-                        _helper.AuditController.OnInsert(_transformId, transaction);
+                        _importHelper.AuditController.OnInsert(_transformId, transaction);
                     }
                     transaction.SetFieldValue(CUSTOMER_SUBLOGIN_ID_FIELD, id, true);
                 }
@@ -633,7 +633,7 @@ namespace ObviNo.Connectors45.Magento
             }
             catch (Exception ex)
             {
-                _helper.LogError(transaction, ex.Message);
+                _importHelper.LogError(transaction, ex.Message);
                 switch (_errorAction)
                 {
                     case eTransformErrorAction.Abort:
@@ -657,7 +657,7 @@ namespace ObviNo.Connectors45.Magento
             TraceWriter.Write("CreateDetailEntryObviNoSublogin()", "CreateDetailEntryObviNoSublogin");
 
             // Set the Primary Key field AND the Unique Key(s) field(s)
-            _helper.AuditController.OnProcess(_transformId, transaction);
+            _importHelper.AuditController.OnProcess(_transformId, transaction);
 
             try
             {
@@ -674,13 +674,13 @@ namespace ObviNo.Connectors45.Magento
                         if (possibleId != "0")
                         {
                             id = _client.ObviNoSubloginUpdate(transaction.GetValue(CUSTOMER_SUBLOGIN_ID_FIELD).ToString(), subLogin);
-                            _helper.AuditController.OnUpdate(_transformId, transaction);
+                            _importHelper.AuditController.OnUpdate(_transformId, transaction);
                         }
                     }
                     else
                     {
                         id = _client.ObviNoSubloginCreate(subLogin);
-                        _helper.AuditController.OnInsert(_transformId, transaction);
+                        _importHelper.AuditController.OnInsert(_transformId, transaction);
                     }
                     transaction.SetFieldValue(CUSTOMER_SUBLOGIN_ID_FIELD, id, true);
 
@@ -688,7 +688,7 @@ namespace ObviNo.Connectors45.Magento
             }
             catch (Exception ex)
             {
-                _helper.LogError(transaction, ex.Message);
+                _importHelper.LogError(transaction, ex.Message);
                 switch (_errorAction)
                 {
                     case eTransformErrorAction.Abort:
@@ -709,21 +709,21 @@ namespace ObviNo.Connectors45.Magento
         private Customer ParseCustomerFromTransaction(Transaction transaction)
         {
             var parsedCustomer = new Customer();
-            _helper.SetField(parsedCustomer, "Created_At", transaction);
-            _helper.SetField(parsedCustomer, "Default_Billing", transaction);
-            _helper.SetField(parsedCustomer, "Default_Shipping", transaction);
-            _helper.SetField(parsedCustomer, "DOB", transaction);
-            _helper.SetField(parsedCustomer, "Email", transaction);
-            _helper.SetField(parsedCustomer, "FirstName", transaction);
-            _helper.SetField(parsedCustomer, "Gender", transaction);
-            _helper.SetField(parsedCustomer, "Group_Id", transaction);
-            _helper.SetField(parsedCustomer, "LastName", transaction);
-            _helper.SetField(parsedCustomer, "MiddleName", transaction);
-            _helper.SetField(parsedCustomer, "Prefix", transaction);
-            _helper.SetField(parsedCustomer, "Store_Id", transaction);
-            _helper.SetField(parsedCustomer, "Suffix", transaction);
-            _helper.SetField(parsedCustomer, "Taxvat", transaction);
-            _helper.SetField(parsedCustomer, "Website_Id", transaction);
+            _importHelper.SetField(parsedCustomer, "Created_At", transaction);
+            _importHelper.SetField(parsedCustomer, "Default_Billing", transaction);
+            _importHelper.SetField(parsedCustomer, "Default_Shipping", transaction);
+            _importHelper.SetField(parsedCustomer, "DOB", transaction);
+            _importHelper.SetField(parsedCustomer, "Email", transaction);
+            _importHelper.SetField(parsedCustomer, "FirstName", transaction);
+            _importHelper.SetField(parsedCustomer, "Gender", transaction);
+            _importHelper.SetField(parsedCustomer, "Group_Id", transaction);
+            _importHelper.SetField(parsedCustomer, "LastName", transaction);
+            _importHelper.SetField(parsedCustomer, "MiddleName", transaction);
+            _importHelper.SetField(parsedCustomer, "Prefix", transaction);
+            _importHelper.SetField(parsedCustomer, "Store_Id", transaction);
+            _importHelper.SetField(parsedCustomer, "Suffix", transaction);
+            _importHelper.SetField(parsedCustomer, "Taxvat", transaction);
+            _importHelper.SetField(parsedCustomer, "Website_Id", transaction);
 
             // Dealing with group_id is problematic as it could be an ID or code
             // If it is an ID then do nothing as it is already populated
@@ -770,22 +770,22 @@ namespace ObviNo.Connectors45.Magento
         private CustomerAddress ParseAddressFromTransaction(Transaction transaction, bool inline)
         {
             var parsedAddress = new CustomerAddress();
-            _helper.SetField(parsedAddress, "City", transaction, inline);
-            _helper.SetField(parsedAddress, "Company", transaction, inline);
-            _helper.SetField(parsedAddress, "Country_Id", transaction, inline);
-            _helper.SetField(parsedAddress, "Fax", transaction, inline);
-            _helper.SetField(parsedAddress, "Firstname", transaction, inline);
-            _helper.SetField(parsedAddress, "Lastname", transaction, inline);
-            _helper.SetField(parsedAddress, "Middlename", transaction, inline);
-            _helper.SetField(parsedAddress, "Postcode", transaction, inline);
-            _helper.SetField(parsedAddress, "Prefix", transaction, inline);
-            _helper.SetField(parsedAddress, "Region_Id", transaction, inline);
-            _helper.SetField(parsedAddress, "Region", transaction, inline);
-            _helper.SetField(parsedAddress, "Suffix", transaction, inline);
-            _helper.SetField(parsedAddress, "Telephone", transaction, inline);
-            _helper.SetField(parsedAddress, "Tax_Id", transaction, inline);
-            _helper.SetField(parsedAddress, "Is_Default_Billing", transaction, inline);
-            _helper.SetField(parsedAddress, "Is_Default_Shipping", transaction, inline);
+            _importHelper.SetField(parsedAddress, "City", transaction, inline);
+            _importHelper.SetField(parsedAddress, "Company", transaction, inline);
+            _importHelper.SetField(parsedAddress, "Country_Id", transaction, inline);
+            _importHelper.SetField(parsedAddress, "Fax", transaction, inline);
+            _importHelper.SetField(parsedAddress, "Firstname", transaction, inline);
+            _importHelper.SetField(parsedAddress, "Lastname", transaction, inline);
+            _importHelper.SetField(parsedAddress, "Middlename", transaction, inline);
+            _importHelper.SetField(parsedAddress, "Postcode", transaction, inline);
+            _importHelper.SetField(parsedAddress, "Prefix", transaction, inline);
+            _importHelper.SetField(parsedAddress, "Region_Id", transaction, inline);
+            _importHelper.SetField(parsedAddress, "Region", transaction, inline);
+            _importHelper.SetField(parsedAddress, "Suffix", transaction, inline);
+            _importHelper.SetField(parsedAddress, "Telephone", transaction, inline);
+            _importHelper.SetField(parsedAddress, "Tax_Id", transaction, inline);
+            _importHelper.SetField(parsedAddress, "Is_Default_Billing", transaction, inline);
+            _importHelper.SetField(parsedAddress, "Is_Default_Shipping", transaction, inline);
             List<string> streetLines = new List<string>();
             string fieldPrefix = inline ? "Address_StreetLine" : "StreetLine";
             // All four street lines are always sent, and empty ones are kept as blank lines.
@@ -802,36 +802,36 @@ namespace ObviNo.Connectors45.Magento
         private Sublogin ParseSubloginFromTransaction(Transaction transaction)
         {
             var parsedSublogin = new Sublogin();
-            _helper.SetField(parsedSublogin, "EntityId", transaction);
-            _helper.SetField(parsedSublogin, "Email", transaction);
-            _helper.SetField(parsedSublogin, "FirstName", transaction);
-            _helper.SetField(parsedSublogin, "LastName", transaction);
-            _helper.SetField(parsedSublogin, "Active", transaction);
-            _helper.SetField(parsedSublogin, "StoreId", transaction);
+            _importHelper.SetField(parsedSublogin, "EntityId", transaction);
+            _importHelper.SetField(parsedSublogin, "Email", transaction);
+            _importHelper.SetField(parsedSublogin, "FirstName", transaction);
+            _importHelper.SetField(parsedSublogin, "LastName", transaction);
+            _importHelper.SetField(parsedSublogin, "Active", transaction);
+            _importHelper.SetField(parsedSublogin, "StoreId", transaction);
             return parsedSublogin;
         }
 
         private ObviNoSublogin ParseObviNoSubloginFromTransaction(Transaction transaction)
         {
             var parsedObviNoSublogin = new ObviNoSublogin();
-            _helper.SetField(parsedObviNoSublogin, "EntityId", transaction);
-            _helper.SetField(parsedObviNoSublogin, "CustomerId", transaction);
-            _helper.SetField(parsedObviNoSublogin, "Email", transaction);
-            _helper.SetField(parsedObviNoSublogin, "OptionalEmail", transaction);
-            _helper.SetField(parsedObviNoSublogin, "Password", transaction);
-            _helper.SetField(parsedObviNoSublogin, "FirstName", transaction);
-            _helper.SetField(parsedObviNoSublogin, "LastName", transaction);
-            _helper.SetField(parsedObviNoSublogin, "ExpireDate", transaction);
-            _helper.SetField(parsedObviNoSublogin, "Active", transaction);
-            _helper.SetField(parsedObviNoSublogin, "SendBackendEmails", transaction);
-            _helper.SetField(parsedObviNoSublogin, "StoreId", transaction);
-            _helper.SetField(parsedObviNoSublogin, "AddressIds", transaction);
-            _helper.SetField(parsedObviNoSublogin, "CreateSublogins", transaction);
-            _helper.SetField(parsedObviNoSublogin, "IsSubscribed", transaction);
-            _helper.SetField(parsedObviNoSublogin, "Prefix", transaction);
-            _helper.SetField(parsedObviNoSublogin, "Acl", transaction);
-            _helper.SetField(parsedObviNoSublogin, "OrderNeedsApproval", transaction);
-            _helper.SetField(parsedObviNoSublogin, "OrderApprovalAmountCheck", transaction);
+            _importHelper.SetField(parsedObviNoSublogin, "EntityId", transaction);
+            _importHelper.SetField(parsedObviNoSublogin, "CustomerId", transaction);
+            _importHelper.SetField(parsedObviNoSublogin, "Email", transaction);
+            _importHelper.SetField(parsedObviNoSublogin, "OptionalEmail", transaction);
+            _importHelper.SetField(parsedObviNoSublogin, "Password", transaction);
+            _importHelper.SetField(parsedObviNoSublogin, "FirstName", transaction);
+            _importHelper.SetField(parsedObviNoSublogin, "LastName", transaction);
+            _importHelper.SetField(parsedObviNoSublogin, "ExpireDate", transaction);
+            _importHelper.SetField(parsedObviNoSublogin, "Active", transaction);
+            _importHelper.SetField(parsedObviNoSublogin, "SendBackendEmails", transaction);
+            _importHelper.SetField(parsedObviNoSublogin, "StoreId", transaction);
+            _importHelper.SetField(parsedObviNoSublogin, "AddressIds", transaction);
+            _importHelper.SetField(parsedObviNoSublogin, "CreateSublogins", transaction);
+            _importHelper.SetField(parsedObviNoSublogin, "IsSubscribed", transaction);
+            _importHelper.SetField(parsedObviNoSublogin, "Prefix", transaction);
+            _importHelper.SetField(parsedObviNoSublogin, "Acl", transaction);
+            _importHelper.SetField(parsedObviNoSublogin, "OrderNeedsApproval", transaction);
+            _importHelper.SetField(parsedObviNoSublogin, "OrderApprovalAmountCheck", transaction);
             return parsedObviNoSublogin;
         }
 
