@@ -36,7 +36,7 @@ namespace ObviNo.Connectors45.Magento
         private TransactionIterator _iterator;
         private eERPUpdateOperation _updateOperation;
         private eTransformErrorAction _errorAction;
-        private ImportHelper _helper;
+        private ImportHelper _importHelper;
         private SystemConnectorDTO _systemConnector;
         private ITransformAuditController _auditController;
         private Client _client = new Client();
@@ -50,7 +50,7 @@ namespace ObviNo.Connectors45.Magento
             _iterator = iterator;
             _updateOperation = updateOperation;
             _errorAction = errorAction;
-            _helper = helper;
+            _importHelper = helper;
             _systemConnector = systemConnector;
             _auditController = auditController;
 
@@ -82,7 +82,7 @@ namespace ObviNo.Connectors45.Magento
                     }
                     // The record is audited as processed before any store call, so even records
                     // that later fail show up in the audit.
-                    _helper.AuditController.OnProcess(_transformId, transaction);
+                    _importHelper.AuditController.OnProcess(_transformId, transaction);
 
                     CreateEntry(transaction);
                     recCount++;
@@ -129,14 +129,14 @@ namespace ObviNo.Connectors45.Magento
                         {
                             TraceWriter.Write("Preparing Customer update...");
                             customer.customer_id = customerId; //set the Customer ID
-                            _helper.SetField(customer, "Password_hash", transaction); //for update we need to set the hash not the password in Helper!
+                            _importHelper.SetField(customer, "Password_hash", transaction); //for update we need to set the hash not the password in Helper!
 
                             if (_client.UpdateCustomer(customer))
                             {
                                 TraceWriter.Write("Customer Updated.");
-                                _helper.AuditController.OnUpdate(_transformId, transaction);
+                                _importHelper.AuditController.OnUpdate(_transformId, transaction);
 
-                                if (_helper.CanFieldBeSet(transaction, "CustomerCredit"))
+                                if (_importHelper.CanFieldBeSet(transaction, "CustomerCredit"))
                                 {
                                     TraceWriter.Write("{0} field is mapped and set.", "CustomerCredit");
                                     string customerCreditValue = transaction.GetValue("CustomerCredit").ToString();
@@ -255,7 +255,7 @@ namespace ObviNo.Connectors45.Magento
                         {
                             TraceWriter.Write("Customer has required fields set.");
 
-                            _helper.SetField(customer, "Password", transaction); //For Magento for insertion we need to set the password in Helper!
+                            _importHelper.SetField(customer, "Password", transaction); //For Magento for insertion we need to set the password in Helper!
 
                             customerId = _client.CreateCustomer(customer);
                             if (customerId != string.Empty)
@@ -269,10 +269,10 @@ namespace ObviNo.Connectors45.Magento
                                 // failure before this point is audited as an update when the error
                                 // action is Retry.
                                 isInsert = true;
-                                _helper.AuditController.OnInsert(_transformId, transaction);
+                                _importHelper.AuditController.OnInsert(_transformId, transaction);
 
 
-                                if (_helper.CanFieldBeSet(transaction, "CustomerCredit"))
+                                if (_importHelper.CanFieldBeSet(transaction, "CustomerCredit"))
                                 {
                                     TraceWriter.Write("CustomerCredit field is mapped and set.");
                                     string customerCreditValue = transaction.GetValue("CustomerCredit").ToString();
@@ -418,22 +418,22 @@ namespace ObviNo.Connectors45.Magento
                 switch (_errorAction)
                 {
                     case eTransformErrorAction.Exit:
-                        _helper.LogError(transaction, ex, string.Format("{0}  The entry will be discarded.", errorMsg));
+                        _importHelper.LogError(transaction, ex, string.Format("{0}  The entry will be discarded.", errorMsg));
                         throw;
                     case eTransformErrorAction.Retry:
-                        _helper.LogError(transaction, ex, string.Format("{0}  The entry will attempt to re-save.", errorMsg));
+                        _importHelper.LogError(transaction, ex, string.Format("{0}  The entry will attempt to re-save.", errorMsg));
 
                         if (isInsert)
                         {
-                            _helper.AuditController.OnInsert(_transformId, transaction);
+                            _importHelper.AuditController.OnInsert(_transformId, transaction);
                         }
                         else
                         {
-                            _helper.AuditController.OnUpdate(_transformId, transaction);
+                            _importHelper.AuditController.OnUpdate(_transformId, transaction);
                         }
                         break;
                     case eTransformErrorAction.Discard:
-                        _helper.LogError(transaction, ex, string.Format("{0}  The entry will be discarded.", errorMsg));
+                        _importHelper.LogError(transaction, ex, string.Format("{0}  The entry will be discarded.", errorMsg));
                         break;
                 }
             }
@@ -455,7 +455,7 @@ namespace ObviNo.Connectors45.Magento
 
             // Audited as processed before the try block, so failed addresses are counted as
             // processed too.
-            _helper.AuditController.OnProcess(_transformId, transaction);
+            _importHelper.AuditController.OnProcess(_transformId, transaction);
             try
             {
                 // When Customer_Address_Id is not mapped, the record is skipped quietly, unlike
@@ -488,7 +488,7 @@ namespace ObviNo.Connectors45.Magento
                             if (_client.UpdateCustomerAddress(address))
                             {
                                 TraceWriter.Write("Customer Address updated.");
-                                _helper.AuditController.OnUpdate(_transformId, transaction);
+                                _importHelper.AuditController.OnUpdate(_transformId, transaction);
                             }
                             else
                             {
@@ -520,7 +520,7 @@ namespace ObviNo.Connectors45.Magento
                                 TraceWriter.Write("Customer Address created with Customer_Address_Id: {0}.", customerAddressId);
                                 // The new id is written back into the address record.
                                 transaction.SetFieldValue(CUSTOMER_ADDRESS_ID_FIELD, customerAddressId, true);
-                                _helper.AuditController.OnInsert(_transformId, transaction);
+                                _importHelper.AuditController.OnInsert(_transformId, transaction);
                             }
                             else
                             {
@@ -536,7 +536,7 @@ namespace ObviNo.Connectors45.Magento
             }
             catch (Exception ex)
             {
-                _helper.LogError(transaction, ex.Message);
+                _importHelper.LogError(transaction, ex.Message);
                 switch (_errorAction)
                 {
                     case eTransformErrorAction.Exit:
@@ -556,7 +556,7 @@ namespace ObviNo.Connectors45.Magento
         private void CreateDetailEntrySublogin(Transaction transaction)
         {
             TraceWriter.Write("CreateDetailEntrySublogin()");
-            _helper.AuditController.OnProcess(_transformId, transaction);
+            _importHelper.AuditController.OnProcess(_transformId, transaction);
             try
             {
                 if (transaction.HasField(CUSTOMER_SUBLOGIN_ID_FIELD))
@@ -570,12 +570,12 @@ namespace ObviNo.Connectors45.Magento
                     if (transaction.IsFieldSet(CUSTOMER_SUBLOGIN_ID_FIELD) && transaction.GetValue(CUSTOMER_SUBLOGIN_ID_FIELD).ToString() != "0")
                     {
                         customerSubloginId = _client.SubloginUpdate(transaction.GetValue(CUSTOMER_SUBLOGIN_ID_FIELD).ToString(), sublogin);
-                        _helper.AuditController.OnUpdate(_transformId, transaction);
+                        _importHelper.AuditController.OnUpdate(_transformId, transaction);
                     }
                     else
                     {
                         customerSubloginId = _client.SubloginCreate(sublogin);
-                        _helper.AuditController.OnInsert(_transformId, transaction);
+                        _importHelper.AuditController.OnInsert(_transformId, transaction);
                     }
                     // The id returned by the store is written back into Id for both the create and
                     // the update path.
@@ -588,7 +588,7 @@ namespace ObviNo.Connectors45.Magento
             }
             catch (Exception ex)
             {
-                _helper.LogError(transaction, ex.Message);
+                _importHelper.LogError(transaction, ex.Message);
                 switch (_errorAction)
                 {
                     case eTransformErrorAction.Exit:
@@ -608,7 +608,7 @@ namespace ObviNo.Connectors45.Magento
         private void CreateDetailEntryObviNoSublogin(Transaction transaction)
         {
             TraceWriter.Write("CreateDetailEntryObviNoSublogin()");
-            _helper.AuditController.OnProcess(_transformId, transaction);
+            _importHelper.AuditController.OnProcess(_transformId, transaction);
             try
             {
                 if (transaction.HasField(OBVINO_CUSTOMER_SUBLOGIN_ID_FIELD))
@@ -626,21 +626,21 @@ namespace ObviNo.Connectors45.Magento
                         if (possibleId != "0")
                         {
                             customerSubloginId = _client.ObviNoSubloginUpdate(transaction.GetValue(OBVINO_CUSTOMER_SUBLOGIN_ID_FIELD).ToString(), sublogin);
-                            _helper.AuditController.OnUpdate(_transformId, transaction);
+                            _importHelper.AuditController.OnUpdate(_transformId, transaction);
                         }
                     }
                     else
                     {
                         // A create happens when Id is mapped but not set, or set to "0".
                         customerSubloginId = _client.ObviNoSubloginCreate(sublogin);
-                        _helper.AuditController.OnInsert(_transformId, transaction);
+                        _importHelper.AuditController.OnInsert(_transformId, transaction);
                     }
                     transaction.SetFieldValue(OBVINO_CUSTOMER_SUBLOGIN_ID_FIELD, customerSubloginId, true);
                 }
             }
             catch (Exception ex)
             {
-                _helper.LogError(transaction, ex.Message);
+                _importHelper.LogError(transaction, ex.Message);
                 switch (_errorAction)
                 {
                     case eTransformErrorAction.Exit:
@@ -660,21 +660,21 @@ namespace ObviNo.Connectors45.Magento
         private Customer ParseCustomerFromTransaction(Transaction transaction)
         {
             Customer customer = new Customer();
-            _helper.SetField(customer, "Created_At", transaction);
-            _helper.SetField(customer, "Default_Billing", transaction);
-            _helper.SetField(customer, "Default_Shipping", transaction);
-            _helper.SetField(customer, "DOB", transaction);
-            _helper.SetField(customer, "Email", transaction);
-            _helper.SetField(customer, "FirstName", transaction);
-            _helper.SetField(customer, "Gender", transaction);
-            _helper.SetField(customer, "Group_Id", transaction);
-            _helper.SetField(customer, "LastName", transaction);
-            _helper.SetField(customer, "MiddleName", transaction);
-            _helper.SetField(customer, "Prefix", transaction);
-            _helper.SetField(customer, "Store_Id", transaction);
-            _helper.SetField(customer, "Suffix", transaction);
-            _helper.SetField(customer, "Taxvat", transaction);
-            _helper.SetField(customer, "Website_Id", transaction);
+            _importHelper.SetField(customer, "Created_At", transaction);
+            _importHelper.SetField(customer, "Default_Billing", transaction);
+            _importHelper.SetField(customer, "Default_Shipping", transaction);
+            _importHelper.SetField(customer, "DOB", transaction);
+            _importHelper.SetField(customer, "Email", transaction);
+            _importHelper.SetField(customer, "FirstName", transaction);
+            _importHelper.SetField(customer, "Gender", transaction);
+            _importHelper.SetField(customer, "Group_Id", transaction);
+            _importHelper.SetField(customer, "LastName", transaction);
+            _importHelper.SetField(customer, "MiddleName", transaction);
+            _importHelper.SetField(customer, "Prefix", transaction);
+            _importHelper.SetField(customer, "Store_Id", transaction);
+            _importHelper.SetField(customer, "Suffix", transaction);
+            _importHelper.SetField(customer, "Taxvat", transaction);
+            _importHelper.SetField(customer, "Website_Id", transaction);
 
             //process group_id
             if (!string.IsNullOrEmpty(customer.group_id)) {
@@ -718,25 +718,25 @@ namespace ObviNo.Connectors45.Magento
         private CustomerAddress ParseAddressFromTransaction(Transaction transaction, bool inline)
         {
             CustomerAddress address = new CustomerAddress();
-            _helper.SetField(address, "City", transaction, inline);
-            _helper.SetField(address, "Company", transaction, inline);
-            _helper.SetField(address, "Country_Id", transaction, inline);
-            _helper.SetField(address, "Fax", transaction, inline);
-            _helper.SetField(address, "Firstname", transaction, inline);
-            _helper.SetField(address, "Lastname", transaction, inline);
-            _helper.SetField(address, "Middlename", transaction, inline);
-            _helper.SetField(address, "Postcode", transaction, inline);
-            _helper.SetField(address, "Prefix", transaction, inline);
-            _helper.SetField(address, "Region_Id", transaction, inline);
-            _helper.SetField(address, "Region", transaction, inline);
-            _helper.SetField(address, "Suffix", transaction, inline);
-            _helper.SetField(address, "Telephone", transaction, inline);
-            _helper.SetField(address, "Tax_Id", transaction, inline);
+            _importHelper.SetField(address, "City", transaction, inline);
+            _importHelper.SetField(address, "Company", transaction, inline);
+            _importHelper.SetField(address, "Country_Id", transaction, inline);
+            _importHelper.SetField(address, "Fax", transaction, inline);
+            _importHelper.SetField(address, "Firstname", transaction, inline);
+            _importHelper.SetField(address, "Lastname", transaction, inline);
+            _importHelper.SetField(address, "Middlename", transaction, inline);
+            _importHelper.SetField(address, "Postcode", transaction, inline);
+            _importHelper.SetField(address, "Prefix", transaction, inline);
+            _importHelper.SetField(address, "Region_Id", transaction, inline);
+            _importHelper.SetField(address, "Region", transaction, inline);
+            _importHelper.SetField(address, "Suffix", transaction, inline);
+            _importHelper.SetField(address, "Telephone", transaction, inline);
+            _importHelper.SetField(address, "Tax_Id", transaction, inline);
 
             // For the inline address these two values are always overwritten afterwards by
             // CreateEntry.
-            _helper.SetField(address, "Is_Default_Billing", transaction, inline);
-            _helper.SetField(address, "Is_Default_Shipping", transaction, inline);
+            _importHelper.SetField(address, "Is_Default_Billing", transaction, inline);
+            _importHelper.SetField(address, "Is_Default_Shipping", transaction, inline);
 
             List<string> streetValues = new List<string>();
             string streetLineFieldName = (inline ? "Address_StreetLine" : "StreetLine");
@@ -755,36 +755,36 @@ namespace ObviNo.Connectors45.Magento
         private Sublogin ParseSubloginFromTransaction(Transaction transaction)
         {
             Sublogin sublogin = new Sublogin();
-            _helper.SetField(sublogin, "EntityId", transaction);
-            _helper.SetField(sublogin, "Email", transaction);
-            _helper.SetField(sublogin, "FirstName", transaction);
-            _helper.SetField(sublogin, "LastName", transaction);
-            _helper.SetField(sublogin, "Active", transaction);
-            _helper.SetField(sublogin, "StoreId", transaction);
+            _importHelper.SetField(sublogin, "EntityId", transaction);
+            _importHelper.SetField(sublogin, "Email", transaction);
+            _importHelper.SetField(sublogin, "FirstName", transaction);
+            _importHelper.SetField(sublogin, "LastName", transaction);
+            _importHelper.SetField(sublogin, "Active", transaction);
+            _importHelper.SetField(sublogin, "StoreId", transaction);
             return sublogin;
         }
 
         private ObviNoSublogin ParseObviNoSubloginFromTransaction(Transaction transaction)
         {
             ObviNoSublogin sublogin = new ObviNoSublogin();
-            _helper.SetField(sublogin, "EntityId", transaction);
-            _helper.SetField(sublogin, "CustomerId", transaction);
-            _helper.SetField(sublogin, "Email", transaction);
-            _helper.SetField(sublogin, "OptionalEmail", transaction);
-            _helper.SetField(sublogin, "Password", transaction);
-            _helper.SetField(sublogin, "FirstName", transaction);
-            _helper.SetField(sublogin, "LastName", transaction);
-            _helper.SetField(sublogin, "ExpireDate", transaction);
-            _helper.SetField(sublogin, "Active", transaction);
-            _helper.SetField(sublogin, "SendBackendEmails", transaction);
-            _helper.SetField(sublogin, "StoreId", transaction);
-            _helper.SetField(sublogin, "AddressIds", transaction);
-            _helper.SetField(sublogin, "CreateSublogins", transaction);
-            _helper.SetField(sublogin, "IsSubscribed", transaction);
-            _helper.SetField(sublogin, "Prefix", transaction);
-            _helper.SetField(sublogin, "Acl", transaction);
-            _helper.SetField(sublogin, "OrderNeedsApproval", transaction);
-            _helper.SetField(sublogin, "OrderApprovalAmountCheck", transaction);
+            _importHelper.SetField(sublogin, "EntityId", transaction);
+            _importHelper.SetField(sublogin, "CustomerId", transaction);
+            _importHelper.SetField(sublogin, "Email", transaction);
+            _importHelper.SetField(sublogin, "OptionalEmail", transaction);
+            _importHelper.SetField(sublogin, "Password", transaction);
+            _importHelper.SetField(sublogin, "FirstName", transaction);
+            _importHelper.SetField(sublogin, "LastName", transaction);
+            _importHelper.SetField(sublogin, "ExpireDate", transaction);
+            _importHelper.SetField(sublogin, "Active", transaction);
+            _importHelper.SetField(sublogin, "SendBackendEmails", transaction);
+            _importHelper.SetField(sublogin, "StoreId", transaction);
+            _importHelper.SetField(sublogin, "AddressIds", transaction);
+            _importHelper.SetField(sublogin, "CreateSublogins", transaction);
+            _importHelper.SetField(sublogin, "IsSubscribed", transaction);
+            _importHelper.SetField(sublogin, "Prefix", transaction);
+            _importHelper.SetField(sublogin, "Acl", transaction);
+            _importHelper.SetField(sublogin, "OrderNeedsApproval", transaction);
+            _importHelper.SetField(sublogin, "OrderApprovalAmountCheck", transaction);
             return sublogin;
         }
 
